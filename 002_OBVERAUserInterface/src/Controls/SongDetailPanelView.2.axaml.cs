@@ -1,0 +1,209 @@
+using System;
+using System.Collections.Generic;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
+using Avalonia.Controls.Templates;
+using Avalonia.Data.Converters;
+using Avalonia.Data.Core;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.Layout;
+using Avalonia.Markup.Xaml;
+using Avalonia.Markup.Xaml.MarkupExtensions;
+using Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindings;
+using Avalonia.Media;
+using OBVERA.Core.Utils;
+using OBVERA.UserInterface.ViewModels;
+using CompiledAvaloniaXaml;
+
+namespace OBVERA.UserInterface.Controls;
+
+public partial class SongDetailPanelView : UserControl
+{
+    private partial class ds
+    {
+        public static object Build_13(IServiceProvider a)
+        {
+            // The root provider supplies the owning view, which is needed for FindResource lookups
+            // and as the tap handler target.
+            var rootProvider = (IRootObjectProvider)a.GetService(typeof(IRootObjectProvider))!;
+            var view = (SongDetailPanelView)rootProvider.RootObject;
+
+            var card = new Border
+            {
+                Padding = new Thickness(12, 10, 12, 10),
+                CornerRadius = new CornerRadius(8, 8, 8, 8),
+                BorderThickness = new Thickness(1, 1, 1, 1)
+            };
+            BindResource(card, Border.BackgroundProperty, "AppBackground");
+            BindResource(card, Border.BorderBrushProperty, "BorderSubtle");
+            // The "lyrics" class and the lyrics link visibility read the same property, so a
+            // styled lyrics card always shows the link.
+            StyledElementExtensions.BindClass(card, "lyrics", CardBinding<bool>(XamlIlHelpers.blj()), null);
+            StyledElementExtensions.BindClass(card, "expandable", CardBinding<bool>(XamlIlHelpers.bll()), null);
+            // Handles Direct and Bubble routes without handledEventsToo, so taps already marked
+            // handled by child controls never reach the panel's handler.
+            card.AddHandler(
+                InputElement.TappedEvent,
+                new EventHandler<TappedEventArgs>(view.OnArrangementCardTapped),
+                RoutingStrategies.Direct | RoutingStrategies.Bubble,
+                false);
+            card.Bind(ToolTip.TipProperty, CardBinding<string>(XamlIlHelpers.bln()));
+
+            var content = new StackPanel { Spacing = 8.0 };
+            card.Child = content;
+
+            // Columns: letter badge, stretching title, tuning badge or lyrics link, then the DD
+            // marker.
+            var header = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto,Auto") };
+            content.Children.Add(header);
+
+            var letterBadge = new Border
+            {
+                Width = 22,
+                Height = 22,
+                CornerRadius = new CornerRadius(5, 5, 5, 5)
+            };
+            header.Children.Add(letterBadge);
+            var letterBackground = CardBinding<string>(XamlIlHelpers.blp());
+            // Both badge brushes come from one converter; the "bg" parameter selects the
+            // background variant, and the text foreground binding omits it to get the contrasting
+            // brush.
+            letterBackground.Converter = (IValueConverter)view.FindResource("ArrangementLetterBrush")!;
+            letterBackground.ConverterParameter = "bg";
+            letterBadge.Bind(Border.BackgroundProperty, letterBackground);
+
+            var letter = new TextBlock
+            {
+                FontSize = 12.0,
+                FontWeight = FontWeight.Bold,
+                HorizontalAlignment = HorizontalAlignment.Center,
+                VerticalAlignment = VerticalAlignment.Center
+            };
+            letterBadge.Child = letter;
+            letter.Bind(TextBlock.TextProperty, CardBinding<string>(XamlIlHelpers.blp()));
+            var letterForeground = CardBinding<string>(XamlIlHelpers.blp());
+            letterForeground.Converter = (IValueConverter)view.FindResource("ArrangementLetterBrush")!;
+            letter.Bind(TextBlock.ForegroundProperty, letterForeground);
+
+            var title = new TextBlock
+            {
+                Margin = new Thickness(8, 0, 8, 0),
+                FontSize = 13.0,
+                FontWeight = FontWeight.SemiBold,
+                VerticalAlignment = VerticalAlignment.Center,
+                TextTrimming = TextTrimming.CharacterEllipsis
+            };
+            header.Children.Add(title);
+            // The title takes the star column and trims with an ellipsis, keeping the Auto badges
+            // on screen when the name is long.
+            Grid.SetColumn(title, 1);
+            title.Bind(TextBlock.TextProperty, CardBinding<string>(XamlIlHelpers.blr()));
+            BindResource(title, TextBlock.ForegroundProperty, "TextPrimary");
+
+            var tuningBadge = new Border
+            {
+                Height = 20,
+                Padding = new Thickness(7, 0, 7, 0),
+                CornerRadius = new CornerRadius(10, 10, 10, 10)
+            };
+            header.Children.Add(tuningBadge);
+            Grid.SetColumn(tuningBadge, 2);
+            tuningBadge.Bind(Visual.IsVisibleProperty, CardBinding<bool>(XamlIlHelpers.blt()));
+            var tuningBackground = CardBinding<TuningFamily>(XamlIlHelpers.blv());
+            // Same converter pattern as the letter badge: "bg" yields the badge fill, no parameter
+            // yields the text colour.
+            tuningBackground.Converter = (IValueConverter)view.FindResource("TuningFamilyBrush")!;
+            tuningBackground.ConverterParameter = "bg";
+            tuningBadge.Bind(Border.BackgroundProperty, tuningBackground);
+
+            var tuning = new TextBlock
+            {
+                FontSize = 11.0,
+                VerticalAlignment = VerticalAlignment.Center
+            };
+            tuningBadge.Child = tuning;
+            tuning.Bind(TextBlock.TextProperty, CardBinding<string>(XamlIlHelpers.blx()));
+            var tuningForeground = CardBinding<TuningFamily>(XamlIlHelpers.blv());
+            tuningForeground.Converter = (IValueConverter)view.FindResource("TuningFamilyBrush")!;
+            tuning.Bind(TextBlock.ForegroundProperty, tuningForeground);
+
+            var lyricsLink = new TextBlock
+            {
+                Text = "Lyrics ›",
+                FontSize = 12.0,
+                VerticalAlignment = VerticalAlignment.Center
+            };
+            header.Children.Add(lyricsLink);
+            // Shares column 2 with the tuning badge; both can be visible at once and then overlap,
+            // so their visibility bindings decide what shows there.
+            Grid.SetColumn(lyricsLink, 2);
+            BindResource(lyricsLink, TextBlock.ForegroundProperty, "AccentText");
+            lyricsLink.Bind(Visual.IsVisibleProperty, CardBinding<bool>(XamlIlHelpers.blj()));
+
+            var dynamicDifficulty = new TextBlock
+            {
+                Text = "DD",
+                FontSize = 11.0,
+                Margin = new Thickness(8, 0, 0, 0),
+                VerticalAlignment = VerticalAlignment.Center
+            };
+            header.Children.Add(dynamicDifficulty);
+            Grid.SetColumn(dynamicDifficulty, 3);
+            BindResource(dynamicDifficulty, TextBlock.ForegroundProperty, "Success");
+            dynamicDifficulty.Bind(Visual.IsVisibleProperty, CardBinding<bool>(XamlIlHelpers.blz()));
+            ToolTip.SetTip(dynamicDifficulty, "Has dynamic difficulty");
+
+            var progressRow = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto") };
+            content.Children.Add(progressRow);
+            // Hiding the row also removes it from the stack, so the 8 spacing does not leave a gap
+            // when there is no progress.
+            progressRow.Bind(Visual.IsVisibleProperty, CardBinding<bool>(XamlIlHelpers.bmb()));
+
+            var progress = new ProgressBar { VerticalAlignment = VerticalAlignment.Center };
+            progressRow.Children.Add(progress);
+            progress.Classes.Add("thin");
+            progress.Bind(RangeBase.ValueProperty, CardBinding<double>(XamlIlHelpers.bmd()));
+            BindResource(progress, TemplatedControl.BackgroundProperty, "SurfaceRaised");
+            BindResource(progress, TemplatedControl.ForegroundProperty, "Accent");
+
+            var progressText = new TextBlock
+            {
+                Margin = new Thickness(10, 0, 0, 0),
+                FontSize = 12.0
+            };
+            progressRow.Children.Add(progressText);
+            Grid.SetColumn(progressText, 1);
+            progressText.Bind(TextBlock.TextProperty, CardBinding<string>(XamlIlHelpers.bmf()));
+            BindResource(progressText, TextBlock.ForegroundProperty, "TextSecondary");
+
+            var details = new ItemsControl { Margin = new Thickness(0, 2, 0, 0) };
+            content.Children.Add(details);
+            details.Bind(ItemsControl.ItemsSourceProperty, CardBinding<IReadOnlyList<ArrangementDetailRow>>(XamlIlHelpers.bmh()));
+            // Detail rows are hidden by their own flag even when the items source is filled.
+            details.Bind(Visual.IsVisibleProperty, CardBinding<bool>(XamlIlHelpers.bmk()));
+            // Each detail row builds its template from the same service provider, so every row
+            // resolves the same root view for its resources and handlers.
+            details.ItemTemplate = new FuncDataTemplate<ArrangementDetailRow>((_, _) => (Control)Build_14(a));
+
+            return card;
+        }
+
+        /// <summary>
+        /// Builds a one-step compiled binding against ArrangementCard through an INPC accessor, so
+        /// each bound control follows change notifications for that property.
+        /// </summary>
+        private static CompiledBindingExtension CardBinding<T>(IPropertyInfo property) =>
+            new CompiledBindingExtension(new Avalonia.Data.CompiledBindingPathBuilder()
+                .Property<ArrangementCard, T>(property, PropertyInfoAccessorFactory.CreateInpcPropertyAccessor, false)
+                .Build());
+
+        /// <summary>
+        /// Binds through the resource observable rather than a one-time lookup, so theme changes
+        /// re-colour the card without rebuilding it.
+        /// </summary>
+        private static void BindResource(StyledElement target, AvaloniaProperty property, string key) =>
+            target.Bind(property, target.GetResourceObservable(key));
+    }
+}

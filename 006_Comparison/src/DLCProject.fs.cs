@@ -1,0 +1,554 @@
+#nullable disable
+
+namespace Comparison {
+    /// <summary>
+    /// Comparison is split into a chain of methods: CompareTitleKeys, then CompareSortKeys, then
+    /// CompareAudioFields, then CompareMetadataTail. Each one returns the first non-zero field
+    /// result and passes ties on to the next. The *WithComparer variants follow the same field
+    /// order but use the supplied comparer instead of GenericComparer. Both chains must stay in the
+    /// same order, or the two kinds of ordering will disagree.
+    /// </summary>
+    internal static class DLCProjectComparer {
+        internal static int CompareMetadataTail(global::Rocksmith2014.DLCProject.DLCProject @this, global::Rocksmith2014.DLCProject.DLCProject obj, global::Microsoft.FSharp.Core.Unit unitVar) {
+            int num = global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<global::System.TimeSpan>>(global::Microsoft.FSharp.Core.LanguagePrimitives.GenericComparer, @this.nz, obj.nz);
+            if (num < 0) {
+                return num;
+            }
+            if (num > 0) {
+                return num;
+            }
+            int num2 = global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<short>>(global::Microsoft.FSharp.Core.LanguagePrimitives.GenericComparer, @this.oa, obj.oa);
+            if (num2 < 0) {
+                return num2;
+            }
+            if (num2 > 0) {
+                return num2;
+            }
+            int num3 = global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Collections.FSharpSet<string>>(global::Microsoft.FSharp.Core.LanguagePrimitives.GenericComparer, @this.ob, obj.ob);
+            if (num3 < 0) {
+                return num3;
+            }
+            if (num3 > 0) {
+                return num3;
+            }
+            int num4;
+            global::System.Collections.IComparer comparer = global::Microsoft.FSharp.Core.LanguagePrimitives.GenericComparer;
+            global::Microsoft.FSharp.Collections.FSharpList<global::Rocksmith2014.DLCProject.Arrangement> fSharpList = @this.oc;
+            global::Microsoft.FSharp.Collections.FSharpList<global::Rocksmith2014.DLCProject.Arrangement> obj2 = obj.oc;
+            // Lists compare element by element. If one list is a prefix of the other, the shorter
+            // list sorts first.
+            num4 = fSharpList.CompareTo((object)obj2, comparer);
+            if (num4 < 0) {
+                return num4;
+            }
+            if (num4 > 0) {
+                return num4;
+            }
+            comparer = global::Microsoft.FSharp.Core.LanguagePrimitives.GenericComparer;
+            global::Microsoft.FSharp.Collections.FSharpList<global::Rocksmith2014.Common.Manifest.Tone> fSharpList2 = @this.od;
+            global::Microsoft.FSharp.Collections.FSharpList<global::Rocksmith2014.Common.Manifest.Tone> obj3 = obj.od;
+            // od is the last tie-breaker, so its result decides the order when every earlier field
+            // is equal.
+            return fSharpList2.CompareTo((object)obj3, comparer);
+        }
+        internal static int CompareAudioFields(global::Rocksmith2014.DLCProject.DLCProject @this, global::Rocksmith2014.DLCProject.DLCProject obj, global::Microsoft.FSharp.Core.Unit unitVar) {
+            int num;
+            global::System.Collections.IComparer comparer = global::Microsoft.FSharp.Core.LanguagePrimitives.GenericComparer;
+            // The comparer set on the line above is not used by this ordinal string comparison.
+            num = string.CompareOrdinal(@this.nv, obj.nv);
+            if (num < 0) {
+                return num;
+            }
+            if (num > 0) {
+                return num;
+            }
+            comparer = global::Microsoft.FSharp.Core.LanguagePrimitives.GenericComparer;
+            int num2;
+            global::Rocksmith2014.Common.AudioFile audioFile = @this.nw;
+            global::Rocksmith2014.Common.AudioFile obj2 = obj.nw;
+            num2 = audioFile.CompareTo((object)obj2, comparer);
+            if (num2 < 0) {
+                return num2;
+            }
+            if (num2 > 0) {
+                return num2;
+            }
+            int num3 = global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<global::System.TimeSpan>>(global::Microsoft.FSharp.Core.LanguagePrimitives.GenericComparer, @this.nx, obj.nx);
+            if (num3 < 0) {
+                return num3;
+            }
+            if (num3 > 0) {
+                return num3;
+            }
+            comparer = global::Microsoft.FSharp.Core.LanguagePrimitives.GenericComparer;
+            audioFile = @this.ny;
+            obj2 = obj.ny;
+            int num4 = audioFile.CompareTo((object)obj2, comparer);
+            if (num4 < 0) {
+                return num4;
+            }
+            if (num4 > 0) {
+                return num4;
+            }
+            return CompareMetadataTail(@this, obj, null);
+        }
+        internal static int CompareSortKeys(global::Rocksmith2014.DLCProject.DLCProject @this, global::Rocksmith2014.DLCProject.DLCProject obj, global::Microsoft.FSharp.Core.Unit unitVar) {
+            int num = global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<string>>(global::Microsoft.FSharp.Core.LanguagePrimitives.GenericComparer, @this.nq, obj.nq);
+            if (num < 0) {
+                return num;
+            }
+            if (num > 0) {
+                return num;
+            }
+            int num2;
+            global::System.Collections.IComparer comparer = global::Microsoft.FSharp.Core.LanguagePrimitives.GenericComparer;
+            global::Rocksmith2014.DLCProject.SortableString sortableString = @this.nr;
+            global::Rocksmith2014.DLCProject.SortableString obj2 = obj.nr;
+            num2 = sortableString.CompareTo((object)obj2, comparer);
+            if (num2 < 0) {
+                return num2;
+            }
+            if (num2 > 0) {
+                return num2;
+            }
+            comparer = global::Microsoft.FSharp.Core.LanguagePrimitives.GenericComparer;
+            sortableString = @this.nt;
+            obj2 = obj.nt;
+            int num3 = sortableString.CompareTo((object)obj2, comparer);
+            if (num3 < 0) {
+                return num3;
+            }
+            if (num3 > 0) {
+                return num3;
+            }
+            comparer = global::Microsoft.FSharp.Core.LanguagePrimitives.GenericComparer;
+            int num4;
+            int num5 = @this.nu;
+            int num6 = obj.nu;
+            // This yields exactly -1, 0 or 1, and avoids the overflow that num5 - num6 could cause
+            // near the int limits.
+            num4 = ((num5 > num6) ? 1 : 0) - ((num5 < num6) ? 1 : 0);
+            if (num4 < 0) {
+                return num4;
+            }
+            if (num4 > 0) {
+                return num4;
+            }
+            return CompareAudioFields(@this, obj, null);
+        }
+        /// <summary>
+        /// This is the entry point of the comparison chain, with field order nm, nn, no, np. A None
+        /// option sorts before Some.
+        /// </summary>
+        internal static int CompareTitleKeys(global::Rocksmith2014.DLCProject.DLCProject @this, global::Rocksmith2014.DLCProject.DLCProject obj, global::Microsoft.FSharp.Core.Unit unitVar) {
+            int num = global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<string>>(global::Microsoft.FSharp.Core.LanguagePrimitives.GenericComparer, @this.nm, obj.nm);
+            if (num < 0) {
+                return num;
+            }
+            if (num > 0) {
+                return num;
+            }
+            int num2;
+            global::System.Collections.IComparer comparer = global::Microsoft.FSharp.Core.LanguagePrimitives.GenericComparer;
+            // nn is compared ordinally, so the result is culture-independent and case-sensitive.
+            num2 = string.CompareOrdinal(@this.nn, obj.nn);
+            if (num2 < 0) {
+                return num2;
+            }
+            if (num2 > 0) {
+                return num2;
+            }
+            comparer = global::Microsoft.FSharp.Core.LanguagePrimitives.GenericComparer;
+            int num3;
+            global::Rocksmith2014.DLCProject.SortableString sortableString = @this.no;
+            global::Rocksmith2014.DLCProject.SortableString obj2 = obj.no;
+            num3 = sortableString.CompareTo((object)obj2, comparer);
+            if (num3 < 0) {
+                return num3;
+            }
+            if (num3 > 0) {
+                return num3;
+            }
+            int num4 = global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<string>>(global::Microsoft.FSharp.Core.LanguagePrimitives.GenericComparer, @this.np, obj.np);
+            if (num4 < 0) {
+                return num4;
+            }
+            if (num4 > 0) {
+                return num4;
+            }
+            return CompareSortKeys(@this, obj, null);
+        }
+        /// <summary>
+        /// The comparer passed in as comp is forwarded unchanged to every nested option, set and
+        /// list comparison.
+        /// </summary>
+        internal static int CompareMetadataTailWithComparer(global::System.Collections.IComparer comp, global::Rocksmith2014.DLCProject.DLCProject @this, global::Rocksmith2014.DLCProject.DLCProject objTemp, global::Microsoft.FSharp.Core.Unit unitVar) {
+            int num = global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<global::System.TimeSpan>>(comp, @this.nz, objTemp.nz);
+            if (num < 0) {
+                return num;
+            }
+            if (num > 0) {
+                return num;
+            }
+            int num2 = global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<short>>(comp, @this.oa, objTemp.oa);
+            if (num2 < 0) {
+                return num2;
+            }
+            if (num2 > 0) {
+                return num2;
+            }
+            int num3 = global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Collections.FSharpSet<string>>(comp, @this.ob, objTemp.ob);
+            if (num3 < 0) {
+                return num3;
+            }
+            if (num3 > 0) {
+                return num3;
+            }
+            int num4;
+            global::Microsoft.FSharp.Collections.FSharpList<global::Rocksmith2014.DLCProject.Arrangement> fSharpList = @this.oc;
+            global::Microsoft.FSharp.Collections.FSharpList<global::Rocksmith2014.DLCProject.Arrangement> obj = objTemp.oc;
+            num4 = fSharpList.CompareTo((object)obj, comp);
+            if (num4 < 0) {
+                return num4;
+            }
+            if (num4 > 0) {
+                return num4;
+            }
+            global::Microsoft.FSharp.Collections.FSharpList<global::Rocksmith2014.Common.Manifest.Tone> fSharpList2 = @this.od;
+            global::Microsoft.FSharp.Collections.FSharpList<global::Rocksmith2014.Common.Manifest.Tone> obj2 = objTemp.od;
+            return fSharpList2.CompareTo((object)obj2, comp);
+        }
+        internal static int CompareAudioFieldsWithComparer(global::System.Collections.IComparer comp, global::Rocksmith2014.DLCProject.DLCProject @this, global::Rocksmith2014.DLCProject.DLCProject objTemp, global::Microsoft.FSharp.Core.Unit unitVar) {
+            int num = string.CompareOrdinal(@this.nv, objTemp.nv);
+            if (num < 0) {
+                return num;
+            }
+            if (num > 0) {
+                return num;
+            }
+            int num2;
+            global::Rocksmith2014.Common.AudioFile audioFile = @this.nw;
+            global::Rocksmith2014.Common.AudioFile obj = objTemp.nw;
+            num2 = audioFile.CompareTo((object)obj, comp);
+            if (num2 < 0) {
+                return num2;
+            }
+            if (num2 > 0) {
+                return num2;
+            }
+            int num3 = global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<global::System.TimeSpan>>(comp, @this.nx, objTemp.nx);
+            if (num3 < 0) {
+                return num3;
+            }
+            if (num3 > 0) {
+                return num3;
+            }
+            audioFile = @this.ny;
+            obj = objTemp.ny;
+            int num4 = audioFile.CompareTo((object)obj, comp);
+            if (num4 < 0) {
+                return num4;
+            }
+            if (num4 > 0) {
+                return num4;
+            }
+            return CompareMetadataTailWithComparer(comp, @this, objTemp, null);
+        }
+        internal static int CompareSortKeysWithComparer(global::System.Collections.IComparer comp, global::Rocksmith2014.DLCProject.DLCProject @this, global::Rocksmith2014.DLCProject.DLCProject objTemp, global::Microsoft.FSharp.Core.Unit unitVar) {
+            int num = global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<string>>(comp, @this.nq, objTemp.nq);
+            if (num < 0) {
+                return num;
+            }
+            if (num > 0) {
+                return num;
+            }
+            int num2;
+            global::Rocksmith2014.DLCProject.SortableString sortableString = @this.nr;
+            global::Rocksmith2014.DLCProject.SortableString obj = objTemp.nr;
+            num2 = sortableString.CompareTo((object)obj, comp);
+            if (num2 < 0) {
+                return num2;
+            }
+            if (num2 > 0) {
+                return num2;
+            }
+            sortableString = @this.nt;
+            obj = objTemp.nt;
+            int num3 = sortableString.CompareTo((object)obj, comp);
+            if (num3 < 0) {
+                return num3;
+            }
+            if (num3 > 0) {
+                return num3;
+            }
+            int num4;
+            int num5 = @this.nu;
+            int num6 = objTemp.nu;
+            num4 = ((num5 > num6) ? 1 : 0) - ((num5 < num6) ? 1 : 0);
+            if (num4 < 0) {
+                return num4;
+            }
+            if (num4 > 0) {
+                return num4;
+            }
+            return CompareAudioFieldsWithComparer(comp, @this, objTemp, null);
+        }
+        internal static int CompareTitleKeysWithComparer(global::System.Collections.IComparer comp, global::Rocksmith2014.DLCProject.DLCProject @this, global::Rocksmith2014.DLCProject.DLCProject objTemp, global::Microsoft.FSharp.Core.Unit unitVar) {
+            int num = global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<string>>(comp, @this.nm, objTemp.nm);
+            if (num < 0) {
+                return num;
+            }
+            if (num > 0) {
+                return num;
+            }
+            int num2 = string.CompareOrdinal(@this.nn, objTemp.nn);
+            if (num2 < 0) {
+                return num2;
+            }
+            if (num2 > 0) {
+                return num2;
+            }
+            int num3;
+            global::Rocksmith2014.DLCProject.SortableString sortableString = @this.no;
+            global::Rocksmith2014.DLCProject.SortableString obj = objTemp.no;
+            num3 = sortableString.CompareTo((object)obj, comp);
+            if (num3 < 0) {
+                return num3;
+            }
+            if (num3 > 0) {
+                return num3;
+            }
+            int num4 = global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<string>>(comp, @this.np, objTemp.np);
+            if (num4 < 0) {
+                return num4;
+            }
+            if (num4 > 0) {
+                return num4;
+            }
+            return CompareSortKeysWithComparer(comp, @this, objTemp, null);
+        }
+        /// <summary>
+        /// Combines every field, from the last one to the first, into a single hash using the same
+        /// seed constant and shift-mix step. The fields used are the same ones that comparison and
+        /// equality look at, plus nl. Records that compare equal must hash equal, so any field
+        /// added to equality also has to be added here.
+        /// </summary>
+        internal static int ComputeHash(global::System.Collections.IEqualityComparer comp, global::Rocksmith2014.DLCProject.DLCProject @this, global::Microsoft.FSharp.Core.Unit unitVar) {
+            int num = 0;
+            // Each step works as seed + fieldHash + (num << 6) + (num >> 2). The int arithmetic is
+            // allowed to wrap, so an overflow never throws.
+            num = -1640531527 + (@this.od.GetHashCode(comp) + ((num << 6) + (num >> 2)));
+            num = -1640531527 + (@this.oc.GetHashCode(comp) + ((num << 6) + (num >> 2)));
+            num = -1640531527 + (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<global::Microsoft.FSharp.Collections.FSharpSet<string>>(comp, @this.ob) + ((num << 6) + (num >> 2)));
+            num = -1640531527 + (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<short>>(comp, @this.oa) + ((num << 6) + (num >> 2)));
+            num = -1640531527 + (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<global::System.TimeSpan>>(comp, @this.nz) + ((num << 6) + (num >> 2)));
+            num = -1640531527 + (@this.ny.GetHashCode(comp) + ((num << 6) + (num >> 2)));
+            num = -1640531527 + (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<global::System.TimeSpan>>(comp, @this.nx) + ((num << 6) + (num >> 2)));
+            num = -1640531527 + (@this.nw.GetHashCode(comp) + ((num << 6) + (num >> 2)));
+            // A null string hashes to 0 here instead of throwing.
+            int num2 = -1640531527;
+            string text = @this.nv;
+            int num3;
+            if (text == null) {
+                num3 = 0;
+            } else {
+                object obj = text;
+                num3 = ((object)obj).GetHashCode();
+            }
+            num = num2 + (num3 + ((num << 6) + (num >> 2)));
+            num = -1640531527 + (@this.nu + ((num << 6) + (num >> 2)));
+            num = -1640531527 + (@this.nt.GetHashCode(comp) + ((num << 6) + (num >> 2)));
+            num = -1640531527 + (@this.nr.GetHashCode(comp) + ((num << 6) + (num >> 2)));
+            num = -1640531527 + (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<string>>(comp, @this.nq) + ((num << 6) + (num >> 2)));
+            num = -1640531527 + (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<string>>(comp, @this.np) + ((num << 6) + (num >> 2)));
+            num = -1640531527 + (@this.no.GetHashCode(comp) + ((num << 6) + (num >> 2)));
+            int num4 = -1640531527;
+            text = @this.nn;
+            int num5;
+            if (text == null) {
+                num5 = 0;
+            } else {
+                object obj = text;
+                num5 = ((object)obj).GetHashCode();
+            }
+            num = num4 + (num5 + ((num << 6) + (num >> 2)));
+            // nm and nl are the final inputs to the hash. nl has no counterpart in the comparison
+            // chain that starts at nm, so it can only affect this hash.
+            num = -1640531527 + (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<string>>(comp, @this.nm) + ((num << 6) + (num >> 2)));
+            int num6 = -1640531527;
+            text = @this.nl;
+            int num7;
+            if (text == null) {
+                num7 = 0;
+            } else {
+                object obj = text;
+                num7 = ((object)obj).GetHashCode();
+            }
+            num = num6 + (num7 + ((num << 6) + (num >> 2)));
+            return num;
+        }
+        /// <summary>
+        /// This is the second half of the equality chain, reached only after the sort-key fields
+        /// have matched. It checks the audio fields first and then the metadata lists, stopping at
+        /// the first difference.
+        /// </summary>
+        internal static bool EqualsAudioFieldsWithComparer(global::Rocksmith2014.DLCProject.DLCProject @this, global::Rocksmith2014.DLCProject.DLCProject obj, global::System.Collections.IEqualityComparer comp, global::Microsoft.FSharp.Core.Unit unitVar) {
+            global::Rocksmith2014.Common.AudioFile audioFile = @this.nw;
+            global::Rocksmith2014.Common.AudioFile obj2 = obj.nw;
+            if (audioFile.Equals((object)obj2, comp)) {
+                if (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<global::System.TimeSpan>>(comp, @this.nx, obj.nx)) {
+                    audioFile = @this.ny;
+                    obj2 = obj.ny;
+                    if (audioFile.Equals((object)obj2, comp)) {
+                        if (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<global::System.TimeSpan>>(comp, @this.nz, obj.nz)) {
+                            if (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<short>>(comp, @this.oa, obj.oa)) {
+                                if (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<global::Microsoft.FSharp.Collections.FSharpSet<string>>(comp, @this.ob, obj.ob)) {
+                                    global::Microsoft.FSharp.Collections.FSharpList<global::Rocksmith2014.DLCProject.Arrangement> fSharpList = @this.oc;
+                                    global::Microsoft.FSharp.Collections.FSharpList<global::Rocksmith2014.DLCProject.Arrangement> obj3 = obj.oc;
+                                    if (fSharpList.Equals((object)obj3, comp)) {
+                                        global::Microsoft.FSharp.Collections.FSharpList<global::Rocksmith2014.Common.Manifest.Tone> fSharpList2 = @this.od;
+                                        global::Microsoft.FSharp.Collections.FSharpList<global::Rocksmith2014.Common.Manifest.Tone> obj4 = obj.od;
+                                        return fSharpList2.Equals((object)obj4, comp);
+                                    }
+                                    return false;
+                                }
+                                return false;
+                            }
+                            return false;
+                        }
+                        return false;
+                    }
+                    return false;
+                }
+                return false;
+            }
+            return false;
+        }
+        /// <summary>
+        /// Checks fields from nn through nv, then moves on to the audio fields. nm is not checked
+        /// by this method or by EqualsAudioFieldsWithComparer.
+        /// </summary>
+        internal static bool EqualsSortKeysWithComparer(global::Rocksmith2014.DLCProject.DLCProject @this, global::Rocksmith2014.DLCProject.DLCProject obj, global::System.Collections.IEqualityComparer comp, global::Microsoft.FSharp.Core.Unit unitVar) {
+            // string.Equals treats two nulls as equal and returns false when only one side is
+            // null.
+            if (string.Equals(@this.nn, obj.nn)) {
+                global::Rocksmith2014.DLCProject.SortableString sortableString = @this.no;
+                global::Rocksmith2014.DLCProject.SortableString obj2 = obj.no;
+                if (sortableString.Equals(obj2, comp)) {
+                    if (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<string>>(comp, @this.np, obj.np)) {
+                        if (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<string>>(comp, @this.nq, obj.nq)) {
+                            sortableString = @this.nr;
+                            obj2 = obj.nr;
+                            if (sortableString.Equals(obj2, comp)) {
+                                sortableString = @this.nt;
+                                obj2 = obj.nt;
+                                if (sortableString.Equals(obj2, comp)) {
+                                    if (@this.nu == obj.nu) {
+                                        if (string.Equals(@this.nv, obj.nv)) {
+                                            return EqualsAudioFieldsWithComparer(@this, obj, comp, unitVar);
+                                        }
+                                        return false;
+                                    }
+                                    return false;
+                                }
+                                return false;
+                            }
+                            return false;
+                        }
+                        return false;
+                    }
+                    return false;
+                }
+                return false;
+            }
+            return false;
+        }
+        /// <summary>
+        /// Structural equality begins at nu and covers only the fields from nu through od. The
+        /// earlier title and sort fields are not checked here.
+        /// </summary>
+        internal static bool EqualsStructural(global::Rocksmith2014.DLCProject.DLCProject @this, global::Rocksmith2014.DLCProject.DLCProject obj, global::Microsoft.FSharp.Core.Unit unitVar) {
+            if (@this.nu == obj.nu) {
+                if (string.Equals(@this.nv, obj.nv)) {
+                    if (@this.nw.Equals((object)obj.nw)) {
+                        // The ER form of equality follows F# rules, under which NaN equals NaN
+                        // inside nested values.
+                        if (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<global::System.TimeSpan>>(@this.nx, obj.nx)) {
+                            if (@this.ny.Equals((object)obj.ny)) {
+                                if (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<global::System.TimeSpan>>(@this.nz, obj.nz)) {
+                                    if (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<short>>(@this.oa, obj.oa)) {
+                                        if (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<global::Microsoft.FSharp.Collections.FSharpSet<string>>(@this.ob, obj.ob)) {
+                                            if (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<global::Microsoft.FSharp.Collections.FSharpList<global::Rocksmith2014.DLCProject.Arrangement>>(@this.oc, obj.oc)) {
+                                                return global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<global::Microsoft.FSharp.Collections.FSharpList<global::Rocksmith2014.Common.Manifest.Tone>>(@this.od, obj.od);
+                                            }
+                                            return false;
+                                        }
+                                        return false;
+                                    }
+                                    return false;
+                                }
+                                return false;
+                            }
+                            return false;
+                        }
+                        return false;
+                    }
+                    return false;
+                }
+                return false;
+            }
+            return false;
+        }
+    }
+}
+namespace Rocksmith2014.DLCProject {
+    /// <summary>
+    /// Utility functions to generate DLC keys automatically.
+    /// </summary>
+    [global::Microsoft.FSharp.Core.CompilationMapping(global::Microsoft.FSharp.Core.SourceConstructFlags.Module)]
+    public static partial class DLCKey {
+        /// <summary>
+        /// Minimum length of the key.
+        /// </summary>
+        [global::Microsoft.FSharp.Core.LiteralAttribute()]
+        [global::System.Diagnostics.DebuggerBrowsableAttribute(global::System.Diagnostics.DebuggerBrowsableState.Never)]
+        public const int MinimumLength = 5;
+
+        /// <summary>
+        /// Builds a string of count random letters taken from RandomGenerator.nextAlphabet. A count
+        /// of 0 returns an empty string. A negative count throws an ArgumentException whose message
+        /// uses the F# "input must be non-negative" text.
+        /// </summary>
+        internal static string randomChars(int count) {
+            string text;
+            if (count < 0) {
+                object[] args = new object[3] { global::Microsoft.FSharp.Core.LanguagePrimitives.ErrorStrings.InputMustBeNonNegativeString, "count", count };
+                text = string.Format("{0}\n{1} = {2}", args);
+                throw new global::System.ArgumentException(text, "count");
+            }
+            // The array length is count, which the check above has already shown to be
+            // non-negative, so the loop runs exactly count times.
+            char[] chars = new char[count];
+            for (int i = 0; i < chars.Length; i++) {
+                chars[i] = global::Rocksmith2014.Common.RandomGenerator.nextAlphabet();
+            }
+            return new global::System.String(chars);
+        }
+
+        /// <summary>
+        /// This marks the function as taking three separate curried arguments when it is called
+        /// from F#.
+        /// </summary>
+        [global::Microsoft.FSharp.Core.CompilationArgumentCounts(new int[] { 1, 1, 1 })]
+        public static global::System.String create(global::System.String charterName, global::System.String artist, global::System.String title) {
+            // The charter prefix comes first, then the artist part, then the title part. Changing
+            // this order changes every generated key.
+            string text = global::Rocksmith2014.DLCProject.DLCKey.createPrefix(charterName) + global::Rocksmith2014.DLCProject.DLCKey.createPart(artist) + global::Rocksmith2014.DLCProject.DLCKey.createPart(title);
+            // Pads keys shorter than MinimumLength with random letters, so the result always has
+            // at least 5 characters. For example, a 3-character key gets 2 random letters
+            // appended, while a key of 5 or more characters is returned unchanged. Because of that
+            // padding, two calls with the same short inputs can return different keys.
+            return (text.Length < 5) ? (text + global::Rocksmith2014.DLCProject.DLCKey.randomChars(5 - text.Length)) : text;
+        }
+    }
+}

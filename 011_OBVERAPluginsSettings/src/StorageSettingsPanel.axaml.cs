@@ -1,0 +1,7 @@
+using Avalonia.Controls;
+
+namespace OBVERA.Plugins.Settings;
+
+public partial class SettingsView : UserControl
+{
+}
