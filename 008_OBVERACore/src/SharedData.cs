@@ -210,6 +210,48 @@ public class SharedData : ObservableObject
         finally { _saveLock.Release(); }
     }
 
+    /// <summary>
+    /// Replaces the collection with the songs in the songs info file and takes its data version
+    /// as LoadedSongCollectionVersion. A file that exists but can't be read is replaced by its
+    /// newest readable backup, which is then loaded. Returns false, leaving the collection
+    /// alone, when there is no file (a first run or a reset) or nothing readable.
+    /// </summary>
+    public async Task<bool> LoadSongCollectionFromFileAsync()
+    {
+        // Shares the save lock so a load never reads, or restores over, a file mid-save.
+        await _saveLock.WaitAsync().ConfigureAwait(false);
+        try
+        {
+            string path = SongsInfoPath;
+            // A missing file is left missing: restoring a backup here would undo a deliberate
+            // reset, which deletes only the primary file.
+            if (!File.Exists(path)) return false;
+
+            SongInfo? songInfo = await ReadSongInfoAsync(path).ConfigureAwait(false);
+            if (songInfo?.Songs is null)
+            {
+                if (!TryRestoreFromBackup(path)) return false;
+                songInfo = await ReadSongInfoAsync(path).ConfigureAwait(false);
+                if (songInfo?.Songs is null) return false;
+            }
+
+            ReplaceCollection(songInfo.Songs);
+            LoadedSongCollectionVersion = string.IsNullOrEmpty(songInfo.SongDataVersion) ? "0" : songInfo.SongDataVersion;
+            return true;
+        }
+        finally { _saveLock.Release(); }
+    }
+
+    private static async Task<SongInfo?> ReadSongInfoAsync(string path)
+    {
+        try
+        {
+            await using var stream = File.OpenRead(path);
+            return await JsonSerializer.DeserializeAsync(stream, SongInfoJsonContext.Default.SongInfo).ConfigureAwait(false);
+        }
+        catch (Exception ex) when (ex is JsonException or IOException or UnauthorizedAccessException) { return null; }
+    }
+
     private static async Task MoveWithRetryAsync(string tempPath, string targetPath, int attempts = 4)
     {
         // Why retry at all: replacing the target can transiently fail with a sharing violation or

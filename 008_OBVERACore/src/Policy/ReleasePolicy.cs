@@ -20,13 +20,16 @@ public static class ReleasePolicy
     /// </summary>
     public static bool ShowExternalToolIntegrations { get; } = false;
 
+    /// <summary>The agreement version an install must have accepted.</summary>
+    public static int AgreementVersion => UserAgreement.Version;
+
     /// <summary>
     /// True when the acceptance dialog must be shown: the current agreement has not
     /// been accepted, regardless of login. A fresh install therefore shows it even
     /// before login.
     /// </summary>
     public static bool NeedsAgreement(AppSettings settings) =>
-        settings.AcceptedAgreementVersion < 2;
+        settings.AcceptedAgreementVersion < AgreementVersion;
 
     /// <summary>
     /// True when the startup gate must be shown for this install: the current agreement

@@ -189,6 +189,9 @@ namespace OBVERA.Core.Utils
             return results;
         }
 
+        /// <summary>The game folders found, verified ones first.</summary>
+        public static IReadOnlyList<string> DetectRocksmithFolders() => EnumerateRocksmithDirectories();
+
         [SupportedOSPlatform("windows")]
         private static string? GetRegistryString(string keyName, string valueName)
         {
