@@ -6,6 +6,8 @@
 using Microsoft.FSharp.Core;
 using Rocksmith2014.Common.Manifest;
 using Rocksmith2014.XML;
+using Phrase = Rocksmith2014.XML.Phrase;
+using PhraseIteration = Rocksmith2014.XML.PhraseIteration;
 using Sng = Rocksmith2014.SNG;
 
 namespace Rocksmith2014.Conversion;
