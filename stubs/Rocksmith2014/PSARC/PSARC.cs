@@ -96,6 +96,14 @@ public sealed class PSARC : IAsyncDisposable, IDisposable
         return new PSARC(input, new Toc(blockSize, sizes, entries));
     }
 
+    /// <summary>Writes a new archive holding the given entries, in order, to the stream, and closes it.</summary>
+    internal static async Task Create(Stream output, FSharpList<NamedEntry> entries)
+    {
+        await using var archive = new PSARC(output, new Toc(DefaultBlockSize, [], []));
+        await archive.Edit(new EditOptions(EditMode.InMemory, false),
+            FSharpFunc<FSharpList<NamedEntry>, FSharpList<NamedEntry>>.FromConverter(_ => entries)).ConfigureAwait(false);
+    }
+
     /// <summary>Returns the uncompressed data of the named entry, positioned at 0.</summary>
     public async Task<RecyclableMemoryStream> GetEntryStream(string name)
     {
