@@ -50,17 +50,17 @@ public partial class PluginEntry : ObservableObject
     [NotifyPropertyChangedFor(nameof(HasUpdate), nameof(CanRemove))]
     private bool _restartPending;
 
-    public bool HasUpdate => !RestartPending && Catalog?.Availability == PluginAvailability.UpdateFromCatalog;
+    public bool HasUpdate => !RestartPending && Catalog?.Availability == PluginAvailability.UpdateAvailable;
 
     /// <summary>
     /// What happens at the next startup when this plugin is sitting in the refusal list.
     /// </summary>
-    public string? BlockedText => Catalog?.Availability == PluginAvailability.BlockedByCatalog
+    public string? BlockedText => Catalog?.Availability == PluginAvailability.Blocked
         ? Capitalize(Catalog.RefusedReason ?? "turned off by CalbeTor") + ". It won't load after a restart."
         : null;
 
     /// <summary>
-    /// Blocked state follows BlockedText, which is null for anything other than BlockedByCatalog.
+    /// Blocked state follows BlockedText, which is null for anything other than Blocked.
     /// </summary>
     public bool IsBlocked => BlockedText is not null;
 
@@ -118,8 +118,8 @@ public class CatalogRow(PluginCatalogItem item, bool restartPending) : Observabl
     public string Status => RestartPending ? "Restart OBVERA to finish"
         : Item.Availability switch
         {
-            PluginAvailability.BlockedByCatalog => PluginEntry.Capitalize(Item.RefusedReason ?? "turned off by CalbeTor"),
-            PluginAvailability.NeedsNewerObvera => "Needs a newer OBVERA",
+            PluginAvailability.Blocked => PluginEntry.Capitalize(Item.RefusedReason ?? "turned off by CalbeTor"),
+            PluginAvailability.RequiresNewerApp => "Needs a newer OBVERA",
             _ when Item.RefusedReason is not null => $"Installed {Item.InstalledVersion} won't load: {Item.RefusedReason}",
             _ when Item.InstalledIsIncompatible => $"Installed {Item.InstalledVersion} doesn't work with this OBVERA",
             _ => "",

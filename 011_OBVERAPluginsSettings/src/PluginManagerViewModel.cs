@@ -167,7 +167,7 @@ internal class PluginManagerViewModel : ViewModelBase, IActivatable
         CatalogFailed = !_updates.HasChecked && !_updates.IsChecking
                         && (_updates.SignInNeeded || _updates.Status.Length > 0);
         CatalogProblem = !CatalogFailed ? "" : _updates.SignInNeeded
-            ? "The plugin list needs a CustomsForge sign-in. Sign in from the account menu, then retry."
+            ? "The plugin list needs an Ignition sign-in. Sign in from the account menu, then retry."
             : _updates.Status + " Check your internet connection, then retry.";
         // ShowAvailable is computed from HasCheckedCatalog and CatalogFailed, so it must be raised
         // by hand after both are set.
@@ -190,13 +190,13 @@ internal class PluginManagerViewModel : ViewModelBase, IActivatable
         }
 
         // Rebuilt from scratch on each change. A catalog item already shown as a list row is
-        // skipped, as is one marked Uninstalled.
+        // skipped, as is one marked NotInstalled.
         CatalogRows.Clear();
         foreach (var item in _updates.Items)
         {
             // Only catalog rows that aren't already in the list above.
             if (shownIds.Contains(item.Entry.Id)) continue;
-            if (item.Availability == PluginAvailability.Uninstalled) continue;
+            if (item.Availability == PluginAvailability.NotInstalled) continue;
             CatalogRows.Add(new CatalogRow(item, _updates.IsRestartNeeded(item.Entry.Id)));
         }
         // Both HasCatalogRows and the restart properties are computed, so they need explicit
@@ -232,7 +232,7 @@ internal class PluginManagerViewModel : ViewModelBase, IActivatable
         if (!item.CanInstall)
         {
             await _dialogService.ShowSimpleDialogAsync(
-                item.Availability == PluginAvailability.RequiresNewerObvera
+                item.Availability == PluginAvailability.RequiresNewerApp
                     ? "'" + item.Name + "' needs a newer version of OBVERA. The app updates itself; this will be installable after it has."
                     : "'" + item.Name + "' has nothing to install.");
             return;

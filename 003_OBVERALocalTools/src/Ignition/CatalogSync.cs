@@ -60,7 +60,7 @@ public sealed record CatalogEntry
         Year = row.Year,
         Version = row.Version,
         AlbumArtUrl = row.AlbumArtUrl,
-        Genres = row.Genres.Count == 0 ? null : string.Join(", ", row.Genres.Select(g => g.Name)),
+        Genres = row.Genres is not { Count: > 0 } ? null : string.Join(", ", row.Genres.Select(g => g.Name)),
         IsOfficial = row.IsOfficial,
         IsDisabled = row.IsDisabled,
         Abandoned = row.Abandoned,

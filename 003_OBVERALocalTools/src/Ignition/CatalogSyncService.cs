@@ -98,7 +98,7 @@ public class CatalogSyncService
     /// Pulls everything created or changed since the last sync, folds in the deletion feed, and writes the
     /// mirror.
     /// </summary>
-    public async Task<CatalogSyncResult> SyncAsync(bool full = false, IProgress<CatalogSyncProgress>? progress = null,
+    public async Task<CatalogSyncResult> SyncAsync(bool forceFull = false, IProgress<CatalogSyncProgress>? progress = null,
                                                    CancellationToken ct = default)
     {
         await _syncLock.WaitAsync(ct).ConfigureAwait(false);
@@ -108,7 +108,7 @@ public class CatalogSyncService
 
             // The next "since" is the API's clock, not ours - anything created while we were syncing lands back
             // inside the next window instead of falling in the gap between two calls.
-            var since = full || current.Entries.Count == 0 ? null : current.ServerTime;
+            var since = forceFull || current.Entries.Count == 0 ? null : current.ServerTime;
             // A full sync starts from an empty map, so anything the server no longer lists simply
             // drops out without needing the deletion feed.
             var baseline = since is not null
@@ -203,7 +203,7 @@ public class CatalogSyncService
             _logger.Log(LogLevel.Information,
                 $"Ignition catalog synced: {added} new, {changed} changed, {removed} removed, {merged.Entries.Count} total.");
 
-            return new CatalogSyncResult(IsFull: since is null, Added: added, Changed: changed, Removed: removed,
+            return new CatalogSyncResult(FullSync: since is null, Added: added, Updated: changed, Removed: removed,
                                          Total: merged.Entries.Count, SyncedAt: syncedAt);
         }
         finally

@@ -631,7 +631,7 @@ namespace OBVERA.LocalTools.Ignition
 
                 var body = await response.Content.ReadFromJsonAsync<T>(JsonOptions, ct);
                 // A 200 that will not deserialize is reported as 500.
-                return body is null ? PaneResult<T>.From(500) : new PaneResult<T>(body, PaneStatus.Ok);
+                return body is null ? PaneResult<T>.From(500) : new PaneResult<T>(body, PaneStatus.Ready);
             }
             catch (Exception ex) when (!IsCallerCancel(ex, ct))
             {
@@ -768,20 +768,20 @@ namespace OBVERA.LocalTools.Ignition
                     // a reference.
                     long? id = body?.Data?.Id;
                     return new DiagnosticsUploadResult(
-                        DiagnosticsUploadOutcome.Uploaded, status,
+                        DiagnosticsUploadOutcome.Sent, status,
                         id is > 0 ? $"#{id}" : null, null);
                 }
 
                 var outcome = response.StatusCode switch
                 {
-                    HttpStatusCode.NotFound or HttpStatusCode.MethodNotAllowed => DiagnosticsUploadOutcome.NotAvailable,
-                    HttpStatusCode.Unauthorized => DiagnosticsUploadOutcome.NotSignedIn,
+                    HttpStatusCode.NotFound or HttpStatusCode.MethodNotAllowed => DiagnosticsUploadOutcome.SendingDisabled,
+                    HttpStatusCode.Unauthorized => DiagnosticsUploadOutcome.NotAuthorised,
                     HttpStatusCode.Forbidden =>
-                        body?.RequiredScopes is { Count: > 0 } ? DiagnosticsUploadOutcome.NeedsNewLogin
-                        : DiagnosticsUploadOutcome.NotAllowed,
+                        body?.RequiredScopes is { Count: > 0 } ? DiagnosticsUploadOutcome.LoginOutdated
+                        : DiagnosticsUploadOutcome.AccountBlocked,
                     HttpStatusCode.RequestEntityTooLarge => DiagnosticsUploadOutcome.TooLarge,
                     HttpStatusCode.UnprocessableEntity => DiagnosticsUploadOutcome.Rejected,
-                    HttpStatusCode.TooManyRequests => DiagnosticsUploadOutcome.TooMany,
+                    HttpStatusCode.TooManyRequests => DiagnosticsUploadOutcome.RateLimited,
                     _ => DiagnosticsUploadOutcome.Failed,
                 };
 

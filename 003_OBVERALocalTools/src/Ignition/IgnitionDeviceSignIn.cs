@@ -137,7 +137,7 @@ internal sealed class IgnitionDeviceSignIn
             {
                 StoreToken(answer!.Token!);
                 _logger.Log(LogLevel.Information, "Ignition sign-in with a code completed.");
-                return DeviceSignInResult.SignedIn;
+                return DeviceSignInResult.Success;
             }
 
             // A body that parsed to nothing makes answer null, so it lands in the default case and

@@ -259,7 +259,15 @@ public class IgnitionLibraryService
         var (recommended, recommendationsEmpty, recommendationsMessage) =
             BuildRecommendations(recommendations, favorites, library, includeAccountLists);
 
-        var snapshot = new IgnitionLibrarySnapshot
+        // Updates can be incomplete only when they came from the collection feed.
+        var updatesIncomplete = includeAccountLists && !hasCatalog;
+        if (updatesIncomplete)
+        {
+            var (_, complete) = await collectionTask;
+            updatesIncomplete = !complete;
+        }
+
+        return new IgnitionLibrarySnapshot
         {
             Updates = updates,
             SavedNotDownloaded = favorites is null ? [] : BuildSavedNotDownloaded(favorites, library),
@@ -268,23 +276,14 @@ public class IgnitionLibraryService
             RecommendationsMessage = recommendationsMessage,
             RecommendationsLoaded = recommendations is not null,
             FavoritesLoaded = favorites is not null,
+            UpdatesIncomplete = updatesIncomplete,
+            UpdatesNotInLibrary = notInLibrary,
+            // Without a catalog, both the only-in-library and matched lists are empty.
+            OnlyInLibrary = matches?.Where(m => !m.IsMatched).Select(m => m.Song).ToList() ?? [],
+            Matched = matches?.Where(m => m.IsMatched).ToList() ?? [],
+            HasCatalog = hasCatalog,
+            CatalogSyncedAt = _catalog.LastSyncedAt,
         };
-
-        // Updates can be incomplete only when they came from the collection feed.
-        var updatesIncomplete = includeAccountLists && !hasCatalog;
-        if (updatesIncomplete)
-        {
-            var (_, complete) = await collectionTask;
-            updatesIncomplete = !complete;
-        }
-        snapshot.UpdatesIncomplete = updatesIncomplete;
-        snapshot.UpdatesNotInLibrary = notInLibrary;
-        // Without a catalog, both the only-in-library and matched lists are empty.
-        snapshot.OnlyInLibrary = matches?.Where(m => !m.IsMatched).Select(m => m.Song).ToList() ?? [];
-        snapshot.Matched = matches?.Where(m => m.IsMatched).ToList() ?? [];
-        snapshot.HasCatalog = hasCatalog;
-        snapshot.CatalogSyncedAt = _catalog.LastSyncedAt;
-        return snapshot;
     }
 
     internal List<IgnitionUpdateItem> UpdatesFromCatalog(IEnumerable<CatalogMatch> matches) =>

@@ -90,21 +90,21 @@ public record IgnitionCollectionUpdate : IgnitionCDLC
 internal sealed record PaneResult<T>(T? Value, PaneStatus Status)
 {
     /// <summary>
-    /// Classifies an HTTP status: 2xx Ok, 401 SignedOut, 403 MissingScope,
-    /// 404 NotAvailable, everything else Failed.
+    /// Classifies an HTTP status: 2xx Ready, 401 SignedOut, 403 NeedsSignIn,
+    /// 404 Unavailable, everything else Failed.
     /// </summary>
     internal static PaneStatus StatusFor(int status) => status switch
     {
-        >= 200 and < 300 => PaneStatus.Ok,
+        >= 200 and < 300 => PaneStatus.Ready,
         401 => PaneStatus.SignedOut,
-        403 => PaneStatus.MissingScope,
-        404 => PaneStatus.NotAvailable,
+        403 => PaneStatus.NeedsSignIn,
+        404 => PaneStatus.Unavailable,
         _ => PaneStatus.Failed
     };
 
     /// <summary>
     /// Builds a result with no payload, so Value is default here even when the status classifies as
-    /// Ok; callers holding a parsed body must construct the record directly.
+    /// Ready; callers holding a parsed body must construct the record directly.
     /// </summary>
     public static PaneResult<T> From(int status) => new(default, StatusFor(status));
 }

@@ -77,13 +77,12 @@ public static class UriProtocolRegistration
         Directory.CreateDirectory(localShare);
 
         var desktopPath = Path.Combine(localShare, $"{Scheme}-handler.desktop");
-        // Exec holds the path without quotes, so a path that contains spaces splits into separate
-        // arguments.
-        var desktopContent = $"[Desktop Entry]\r\nType=Application\r\nName=CalbeTor Song Manager\r\nExec={exePath} %u\r\nStartupNotify=false\r\nMimeType=x-scheme-handler/{Scheme};\r\nNoDisplay=true";
+        // The path is quoted in Exec, so a path that contains spaces stays one argument.
+        var desktopContent = $"[Desktop Entry]\r\nType=Application\r\nName=CalbeTor Song Manager\r\nExec=\"{exePath}\" %u\r\nStartupNotify=false\r\nMimeType=x-scheme-handler/{Scheme};\r\nNoDisplay=true";
 
         // Only the Exec line is checked, so the file is rewritten only when the executable path
         // changes.
-        if (File.Exists(desktopPath) && File.ReadAllText(desktopPath).Contains($"Exec={exePath} %u"))
+        if (File.Exists(desktopPath) && File.ReadAllText(desktopPath).Contains($"Exec=\"{exePath}\" %u"))
             return; // Already installed
 
         File.WriteAllText(desktopPath, desktopContent);

@@ -335,7 +335,7 @@ public class PluginInstallerService
         {
             Id = id,
             Name = string.IsNullOrWhiteSpace(manifest?.Name) ? id.Replace("OBVERA.Plugins.", "") : manifest.Name,
-            Version = !string.IsNullOrWhiteSpace(manifest?.Version) ? manifest.Version : PluginStore.ReadVersion(entry) ?? "",
+            Version = !string.IsNullOrWhiteSpace(version) ? version : PluginStore.ReadVersion(entry) ?? "",
             Description = manifest?.Description ?? "",
             Author = manifest?.Author ?? "",
             EntryDll = Path.GetFileName(entry),

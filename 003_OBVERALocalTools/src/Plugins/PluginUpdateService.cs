@@ -408,7 +408,7 @@ public class PluginUpdateService {
         int updates = UpdateCount;
         // What the badge counts, not raw change-counts.
         int restarts = RestartCount;
-        int news = Items.Count(i => i.Availability == PluginAvailability.NotInstalled);
+        int news = Items.Count(i => i.Availability == PluginAvailability.Available);
 
         var parts = new List<string>();
         if (updates > 0) {
