@@ -63,8 +63,7 @@ public class DrawImage : DrawInstruction
             _sourceRect.Width == 0 ? overlay.Width : _sourceRect.Width,
             _sourceRect.Height == 0 ? overlay.Height : _sourceRect.Height);
 
-        using SKBitmap temp = ImageExtensions.CreateImage(targetRect.Width, targetRect.Height);
-        using SKCanvas canvas = new(temp);
+        using SKCanvas canvas = new(image);
         using SKPaint paint = new SKPaint { ColorF = new SKColorF(1f, 1f, 1f, Opacity) };
 
         // The destination uses the source size, so nothing is scaled.

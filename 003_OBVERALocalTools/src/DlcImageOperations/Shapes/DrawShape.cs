@@ -12,7 +12,7 @@ public abstract class DrawShape : DrawInstruction
 {
     #region Variables 
 
-    [XmlAttribute("pen-size")] public float PenSize = 1;
+    [XmlAttribute("pensize")] public float PenSize = 1;
 
     [XmlAttribute("type")] public DrawShapeType DrawType;
 

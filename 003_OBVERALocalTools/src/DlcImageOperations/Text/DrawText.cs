@@ -12,7 +12,7 @@ public class DrawText : DrawInstruction
 {
     #region Variables
 
-    [XmlAttribute] public bool Bold;
+    [XmlAttribute("bold")] public bool Bold;
 
     [XmlAttribute] public bool Italic;
 
