@@ -172,7 +172,7 @@ namespace OBVERA.LocalTools
         {
             // Fewer than six strings is never treated as a drop tuning, so such arrangements are
             // shifted to offset 0.
-            return tuning.Length >= 6 && TuningCategory.Classify(tuning, false) == TuningFamily.DropStyle;
+            return tuning.Length >= 6 && TuningCategory.Classify(tuning, false) == TuningFamily.Drop;
         }
     }
 }

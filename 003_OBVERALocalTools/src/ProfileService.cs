@@ -50,7 +50,7 @@ public class ProfileService
                 var prfldbPath = DetectProfilePath(profileDir);
 
                 results.Add(new DiscoveredProfile(
-                    SteamId: steamId,
+                    SteamUserId: steamId,
                     ProfileDir: profileDir,
                     PlayerName: playerName,
                     PrfldbPath: prfldbPath

@@ -54,7 +54,7 @@ public class ProfileSongListWriter
 
         var profile = await Load(profilePath);
         if (profile?.RawJson is null)
-            return SongListWriteResult.ProfileUnreadable;
+            return SongListWriteResult.ReadFailed;
 
         // Keys that differ only in letter case count as duplicates, and the first spelling of each
         // one is kept.
@@ -74,6 +74,6 @@ public class ProfileSongListWriter
         // The logged count is the number of keys passed in, before duplicates were removed.
         _logger.Log(LogLevel.Information,
             $"Wrote {songKeys.Count} song(s) to {list} in {Path.GetFileName(profilePath)}");
-        return SongListWriteResult.Written;
+        return SongListWriteResult.Succeeded;
     }
 }

@@ -212,7 +212,7 @@ public class XmlSongCollectionReader
         // status the old file recorded. An empty path also counts as missing.
         if (!File.Exists(filePath))
         {
-            song.Status = SongDataStatus.FileNotFound;
+            song.Status = SongDataStatus.NotFound;
         }
 
         var ignitionIdStr = GetElementValue(element, "IgnitionId");

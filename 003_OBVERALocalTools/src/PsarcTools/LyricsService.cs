@@ -187,7 +187,7 @@ public partial class LyricsService
                     "L00",
                     "Characters weren't checked: the custom font's .glyphs.xml wasn't found",
                     null,
-                    SongIssueSeverity.Warn));
+                    SongIssueSeverity.Warning));
             }
 
             return LyricsLoadResult.Loaded(new[] { doc });

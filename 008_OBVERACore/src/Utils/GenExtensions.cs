@@ -36,6 +36,56 @@ public static class GenExtensions
     }
 
     /// <summary>
+    /// A package version as digits joined by dots: "v1_5" gives "1.5", "2,0" gives "2.0", and text
+    /// with no digits gives "1".
+    /// </summary>
+    public static string GetValidVersion(this string source)
+    {
+        var version = string.Concat(source.Select(c => c is '_' or ',' or '-' ? '.' : c).Where(c => char.IsAsciiDigit(c) || c == '.'));
+        version = string.Join('.', version.Split('.', StringSplitOptions.RemoveEmptyEntries));
+        return version.Length == 0 ? "1" : version;
+    }
+
+    /// <summary>
+    /// A tempo as digits with at most one decimal point, e.g. "120,5 bpm" gives "120.5"; empty
+    /// when there are no digits.
+    /// </summary>
+    public static string GetValidTempo(this string source)
+    {
+        var tempo = new System.Text.StringBuilder();
+        var point = false;
+        foreach (char c in source)
+        {
+            if (char.IsAsciiDigit(c))
+                tempo.Append(c);
+            else if (c is '.' or ',' && !point && tempo.Length > 0)
+            {
+                tempo.Append('.');
+                point = true;
+            }
+        }
+
+        return tempo.ToString().TrimEnd('.');
+    }
+
+    /// <summary>
+    /// The year when the text's digits make one from 1900 to next year, e.g. "(1999)" gives "1999";
+    /// otherwise empty.
+    /// </summary>
+    public static string GetValidYear(this string source)
+    {
+        var digits = string.Concat(source.Where(char.IsAsciiDigit));
+        return int.TryParse(digits, out int year) && year >= 1900 && year <= DateTime.Now.Year + 1 ? digits : string.Empty;
+    }
+
+    /// <summary>
+    /// Text reduced for comparing names: lower case letters and digits only, e.g. "AC/DC" gives
+    /// "acdc" and "The Beatles" gives "thebeatles".
+    /// </summary>
+    public static string CleanString(this string source) =>
+        string.Concat(source.Where(char.IsLetterOrDigit)).ToLowerInvariant();
+
+    /// <summary>
     /// Extracts embedded resources (non code files only) from a .NET Assembly and saves them to a local folder.
     /// </summary>
     /// <param name="outputDirectory">Folder where embedded resources should be extracted. Subfolders will be created based on the embedded resource's namespace.</param>
