@@ -9,6 +9,7 @@ using Rocksmith2014.Common.Manifest;
 using Rocksmith2014.DD;
 using Rocksmith2014.DD.Types;
 using Rocksmith2014.DLCProject;
+using Arrangement = Rocksmith2014.DLCProject.Arrangement;
 using static Rocksmith2014.DLCProject.PackageBuilder;
 using Rocksmith2014.PSARC;
 using Rocksmith2014.Essentials;
@@ -272,7 +273,7 @@ public sealed class BuildBasedRepair
             // other arrangements unchanged.
             if (options.AdjustScrollSpeed)
                 arrangements = ListModule.OfSeq(arrangements.Select(a =>
-                    MapInstrumental(a, i => WithScrollSpeed(i, options.ScrollSpeed))));
+                    MapInstrumental(a, i => WithScrollSpeed(i, (double)options.ScrollSpeed))));
 
             int removedCount = 0;
             if (options.RepairMaxFive)

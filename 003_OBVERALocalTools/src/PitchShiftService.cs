@@ -49,7 +49,7 @@ namespace OBVERA.LocalTools
                     return res;
                 }
 
-                var opts = new EditOptions(EditMode.InMemory, ignoreVersionWarning: true);
+                var opts = new EditOptions(EditMode.InMemory, true);
                 bool modified = false;
 
                 await using (var session = PsarcEditSession.Begin(song.FilePath))
@@ -131,7 +131,7 @@ namespace OBVERA.LocalTools
                 res.Success = false;
                 res.Skipped = false;
                 res.Failed = true;
-                res.Message = SongToolFailure.Log(_logger, "Pitch shift", song.Title, song.FilePath, ex);
+                res.Message = SongToolFailure.Log(_logger, "Pitch shift", song.Title.Value, song.FilePath, ex);
             }
 
             return res;

@@ -105,7 +105,7 @@ public class RepairTools
 
     /// <summary>The scroll speed stored for the level the song plays at:
     /// DynamicVisualDensity[min(MaxPhraseDifficulty, length - 1)].</summary>
-    private static decimal? ReadScrollSpeed(Attributes attrs)
+    internal static decimal? ReadScrollSpeed(Attributes attrs)
     {
         // Returns null for a missing or empty array, so the caller leaves the density untouched
         // instead of inventing a speed.
@@ -173,7 +173,7 @@ public class RepairTools
 
             var parsed = await psarcExplorer.ParseFileFlat(srcFilePath);
 
-            var editOptions = new EditOptions(EditMode.InMemory, forceManifestOverwrite: true);
+            var editOptions = new EditOptions(EditMode.InMemory, true);
             await using var session = PsarcEditSession.Begin(srcFilePath);
 
             var psarc = session.Psarc;
@@ -712,7 +712,7 @@ public class RepairTools
             }
 
             var toolkitMetadataParser = new ToolkitMetadataParser(
-                await PsarcFileTools.TryGetFileContentsAsync(fileName: "toolkit.version", psarc) ?? "");
+                await PsarcFileTools.TryGetFileContentsAsync(pathInPsarc: "toolkit.version", psarc) ?? "");
             var rawVersion = toolkitMetadataParser.Parse("Package Version", defaultValue: null);
             string? packageVersion;
             // A missing or empty Package Version becomes "1". Any other value is normalized
@@ -1167,7 +1167,7 @@ public class RepairTools
             || arrangementName == "Guitar";
     }
 
-    private static Func<Rocksmith2014.PSARC.NamedEntry, Rocksmith2014.PSARC.NamedEntry> ApplyDefaultAppId()
+    internal static Func<Rocksmith2014.PSARC.NamedEntry, Rocksmith2014.PSARC.NamedEntry> ApplyDefaultAppId()
         => manifestFile =>
         {
             // The app id file is replaced by these ASCII digits, with nothing else in it.
@@ -1400,7 +1400,7 @@ public class RepairTools
                 // Skip already remastered: the song's own repair state first, the
                 // PSARC's toolkit.version marker as the fallback.
                 bool alreadyRemastered = options.SkipRemastered
-                    && (songData.RepairStatus != Song.RepairStatusType.NotRepaired
+                    && (songData.RepairStatus != RepairStatus.NotRepaired
                         || await ToolkitVersionWriter.HasRemasterMarkerAsync(srcFilePath));
                 if (alreadyRemastered)
                 {
@@ -1546,7 +1546,7 @@ public class RepairTools
         // A hint is added only for an issue the song has, when its option is off and the run
         // produced no step of that name.
         if (!options.AddDynamicDifficulty
-            && song.QualityIssues.Contains(SongIssueType.NotDD)
+            && song.QualityIssues.Contains(SongIssueType.NoDynamicDifficulty)
             && result.Steps.All(s => s.StepName != "Add DD"))
         {
             result.AddStep("Add DD", RepairStepStatus.Skipped,

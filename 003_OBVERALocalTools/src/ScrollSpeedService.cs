@@ -103,7 +103,7 @@ public class ScrollSpeedBackupService
                 await using (var session = PsarcEditSession.Begin(song.FilePath))
                 {
                     var psarc = session.Psarc;
-                    var editOptions = new EditOptions(EditMode.InMemory, modifyOnlyChangedEntries: true);
+                    var editOptions = new EditOptions(EditMode.InMemory, true);
 
                     var jsonFiles = EnumerationUtil.FilterFilesWithExtension(psarc.Manifest, "json").ToList();
                     // Keyed by file name without extension, so "x.json" pairs with "x.sng"; two
@@ -199,7 +199,7 @@ public class ScrollSpeedBackupService
             {
                 await using var session = PsarcEditSession.Begin(filePath);
                 var psarc = session.Psarc;
-                var editOptions = new EditOptions(EditMode.InMemory, modifyOnlyChangedEntries: true);
+                var editOptions = new EditOptions(EditMode.InMemory, true);
 
                 var modifiedEntries = new System.Collections.Concurrent.ConcurrentBag<NamedEntry>();
 

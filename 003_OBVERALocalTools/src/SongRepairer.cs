@@ -1,5 +1,8 @@
 namespace OBVERA.LocalTools;
 
+/// <summary>How a repair step ended.</summary>
+public enum RepairStepStatus { Applied, Skipped, Failed }
+
 /// <summary>Outcome of a single repair step.</summary>
 public record RepairStepResult(string StepName, RepairStepStatus Status, string Detail = "");
 

@@ -2,6 +2,16 @@ using OBVERA.Core.Entities;
 
 namespace OBVERA.LocalTools;
 
+/// <summary>What is wrong with a bass arrangement's tuning or flags, or that the user edited it.</summary>
+public enum TuningIssueType
+{
+    BrokenStandardBassTuning,
+    BrokenDropBassTuning,
+    WildErBassTuning,
+    ErBassNotBonusRhythm,
+    ManualEdit
+}
+
 public class TuningIssue
 {
     public Song Song { get; init; } = null!;

@@ -652,7 +652,7 @@ namespace OBVERA.Plugins.SongManager
                     {
                         Song = song,
                         ArrangementName = edit.ArrangementName, PersistentId = edit.PersistentId,
-                        IssueType = TuningIssueType.Correctable, CurrentTuning = edit.OriginalTuning,
+                        IssueType = TuningIssueType.ManualEdit, CurrentTuning = edit.OriginalTuning,
                         SuggestedTuning = suggested, SuggestedCentOffset = centOffset,
                     });
                 }

@@ -512,14 +512,14 @@ internal partial class SongManagerViewModel
                 // Filter by selected options so the picker only shows the enabled categories.
                 if (!options.FixBassTuning)
                 {
-                    // With only ER notation ticked, keep just ERNotATU issues; the next filter
+                    // With only ER notation ticked, keep just ErBassNotBonusRhythm issues; the next filter
                     // does the opposite, so with both ticked every scanned issue stays.
-                    issues.RemoveAll(i => i.IssueType != TuningIssueType.ERNotATU);
+                    issues.RemoveAll(i => i.IssueType != TuningIssueType.ErBassNotBonusRhythm);
                 }
 
                 if (!options.FixErBassFlags)
                 {
-                    issues.RemoveAll(i => i.IssueType == TuningIssueType.ERNotATU);
+                    issues.RemoveAll(i => i.IssueType == TuningIssueType.ErBassNotBonusRhythm);
                 }
 
                 if (issues.Count > 0)

@@ -65,7 +65,7 @@ internal sealed partial class InboxRowViewModel : ObservableObject, IDisposable
                 ("File", Item.FileState),
             })
             {
-                if (asking && state is InboxStageState.NotStarted or InboxStageState.InProgress)
+                if (asking && state is InboxStageState.Pending or InboxStageState.Running)
                 {
                     // The plugins stop once a decision is needed. Show it as
                     // yellow rather than grey or blue.
@@ -77,7 +77,7 @@ internal sealed partial class InboxRowViewModel : ObservableObject, IDisposable
                 tiles.Add(state switch
                 {
                     InboxStageState.Done => new StagePill(label, DoneBg, DoneFg),
-                    InboxStageState.InProgress => new StagePill(label, NowBg, NowFg),
+                    InboxStageState.Running => new StagePill(label, NowBg, NowFg),
                     InboxStageState.Failed => new StagePill(label, BadBg, BadFg),
                     _ => new StagePill(label, WaitBg, WaitFg),
                 });
@@ -98,16 +98,16 @@ internal sealed partial class InboxRowViewModel : ObservableObject, IDisposable
         InboxOutcome.Filed => "Filed to dlc",
         InboxOutcome.Replaced => "Replaced the old version. It was kept as .org",
         InboxOutcome.KeptBoth => "Filed next to the existing version",
-        InboxOutcome.DuplicateRemoved => "Same file as the one in your library. Removed the download copy",
+        InboxOutcome.DroppedIdentical => "Same file as the one in your library. Removed the download copy",
         InboxOutcome.AlreadyInLibrary => "Your library already has this version. Moved to Duplicates",
         InboxOutcome.Skipped => "Skipped. Left in the downloads folder",
-        InboxOutcome.ToQuarantine => "Couldn't read this file. Moved to Quarantine",
+        InboxOutcome.Quarantined => "Couldn't read this file. Moved to Quarantine",
         InboxOutcome.Failed => "Failed",
         _ => "Done"
     };
 
     // A failed or quarantined row reads red.
-    private bool IsBad => Item.CurrentStage == InboxStage.Failed || Item.Outcome is InboxOutcome.ToQuarantine or InboxOutcome.Failed;
+    private bool IsBad => Item.CurrentStage == InboxStage.Failed || Item.Outcome is InboxOutcome.Quarantined or InboxOutcome.Failed;
 
     public Geometry NoteIcon => Icon(Item.NeedsDecision ? WarnIcon :
         IsBad ? FailIcon :
@@ -137,7 +137,7 @@ internal sealed partial class InboxRowViewModel : ObservableObject, IDisposable
         NormalBorder;
 
     public bool ShowDecision => Item.NeedsDecision;
-    public bool ShowProgress => Item.RepairState == InboxStageState.InProgress;
+    public bool ShowProgress => Item.RepairState == InboxStageState.Running;
     public double ProgressPercent => Math.Clamp(Item.RepairProgress, 0, 1) * 100;
 
     // Try processing it again. Only a failed row does, and a failure that
@@ -181,7 +181,7 @@ internal sealed partial class InboxRowViewModel : ObservableObject, IDisposable
     private Task KeepBoth() => _owner.ResolveAsync(this, InboxDecision.KeepBoth);
 
     [RelayCommand]
-    private Task Replace() => _owner.ResolveAsync(this, InboxDecision.Replace);
+    private Task Replace() => _owner.ResolveAsync(this, InboxDecision.ReplaceArchiveOld);
 
     // The failed row's way forward: process it again.
     [RelayCommand]

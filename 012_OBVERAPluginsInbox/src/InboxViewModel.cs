@@ -249,7 +249,7 @@ internal partial class InboxViewModel : ViewModelBase, IActivatable
         ArrivedCount = items.Count;
         RepairedCount = items.Count(i => i.RepairState == InboxStageState.Done);
         NeedsDecisionCount = items.Count(i => i.NeedsDecision);
-        FiledCount = items.Count(i => i.Outcome is InboxOutcome.Filed or InboxOutcome.Replaced or InboxOutcome.FiledNextToExisting);
+        FiledCount = items.Count(i => i.Outcome is InboxOutcome.Filed or InboxOutcome.Replaced or InboxOutcome.KeptBoth);
         HasFinished = items.Any(i => i.IsFinished);
         HasRows = items.Count > 0;
     }
@@ -364,7 +364,7 @@ internal partial class InboxViewModel : ViewModelBase, IActivatable
     }
 
     [RelayCommand]
-    private Task ReplaceAll() => ResolveAllAsync(InboxDecision.Replace,
+    private Task ReplaceAll() => ResolveAllAsync(InboxDecision.ReplaceArchiveOld,
         "Replace {0} older version(s)? Each old file is kept as a .org backup.");
 
     [RelayCommand]

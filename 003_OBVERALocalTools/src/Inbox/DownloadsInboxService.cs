@@ -7,7 +7,6 @@ using OBVERA.Core.Entities;
 using OBVERA.Core.Interfaces;
 using OBVERA.Core.Messages;
 using OBVERA.LocalTools.FileOperations;
-using OBVERA.LocalTools.Processing;
 using CommunityToolkit.Mvvm.Messaging;
 using Microsoft.Extensions.Logging;
 using Rocksmith2014.PSARC;

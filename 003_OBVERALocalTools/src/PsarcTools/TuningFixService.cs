@@ -376,7 +376,7 @@ namespace OBVERA.LocalTools.PsarcTools
                     result.Failed = true;
                     // One archive failing does not stop the rest; the exception becomes a failure
                     // message on this result.
-                    result.Message = SongToolFailure.Log(_logger, "Tuning fix", song.Title, group.Key, ex);
+                    result.Message = SongToolFailure.Log(_logger, "Tuning fix", song.Title.Value, group.Key, ex);
                 }
 
                 results.Add(result);
