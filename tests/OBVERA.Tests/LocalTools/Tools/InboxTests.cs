@@ -39,7 +39,7 @@ public class InboxTests
     public async Task ADownloadIsCheckedRepairedAndFiledAndAnIdenticalOneIsDropped()
     {
         using var inbox = Inbox();
-        string download = await new TestSong { AppId = "221680" }.WriteAsync(Path.Combine(_downloads, "inbox_song_p.psarc"));
+        string download = await new TestSong { AppId = "221680", AudioSeconds = 1 }.WriteAsync(Path.Combine(_downloads, "inbox_song_p.psarc"));
 
         await RunAsync(inbox, _downloads);
 
