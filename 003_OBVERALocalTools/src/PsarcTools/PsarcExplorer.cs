@@ -66,10 +66,12 @@ public class PsarcExplorer
                 .GroupBy(a => a.Attributes.DLCKey ?? string.Empty, StringComparer.OrdinalIgnoreCase)
                 .ToList();
             var tk = toolkit is null ? null : new ToolkitMetadataParser(toolkit);
+            // Official packages carry no toolkit.version and an app id of their own.
+            bool official = toolkit is null && appId?.Trim() != CherubRockAppId;
             var songs = new List<Song>(groups.Count);
             foreach (var group in groups)
             {
-                var song = BuildSong(path, info, group.ToList(), tk, hasShowlights);
+                var song = BuildSong(path, info, group.ToList(), tk, official, hasShowlights);
                 song.IsPartOfPack = groups.Count > 1;
                 song.PackSongCount = groups.Count > 1 ? groups.Count : 0;
                 if (appId is not null && appId.Trim() != CherubRockAppId)
@@ -153,13 +155,12 @@ public class PsarcExplorer
         && entry.EndsWith(".json", StringComparison.OrdinalIgnoreCase);
 
     private Song BuildSong(string path, FileInfo info, List<(Attributes Attributes, JsonElement Raw)> arrangements,
-        ToolkitMetadataParser? toolkit, bool hasShowlights)
+        ToolkitMetadataParser? toolkit, bool official, bool hasShowlights)
     {
         // Names come from the first playable arrangement; vocals carry them too when alone.
         var main = arrangements.FirstOrDefault(a => !IsVocals(a.Attributes)).Attributes ?? arrangements[0].Attributes;
         var guitar = arrangements.Select(a => a.Attributes)
             .FirstOrDefault(a => !IsVocals(a) && !(a.ArrangementName ?? "").Contains("Bass", StringComparison.OrdinalIgnoreCase));
-        bool official = toolkit is null;
         var versionText = toolkit?.ParsePackage("Version");
         var comment = toolkit?.ParsePackage("Comment") ?? string.Empty;
 
