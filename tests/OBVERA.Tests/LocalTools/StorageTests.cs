@@ -4,6 +4,8 @@ using OBVERA.Tests.Core;
 
 namespace OBVERA.Tests.LocalTools;
 
+// Shares the work folder's audio cache with the audio tool tests, so the two never run at once.
+[Collection("Audio cache")]
 public class StorageTests : IDisposable
 {
     private readonly string _gameFolder = TestWorkFolder.NewFolder();
@@ -14,6 +16,8 @@ public class StorageTests : IDisposable
     public async Task FoldersAreMeasuredAndTheCacheIsCleaned()
     {
         var storage = new StorageService(new AppSettings { RsInstalledDir = _gameFolder });
+        if (Directory.Exists(Constants.AudioCacheFolder))
+            Directory.Delete(Constants.AudioCacheFolder, recursive: true);
         Directory.CreateDirectory(Path.Combine(Constants.AudioCacheFolder, "sub"));
         File.WriteAllBytes(Path.Combine(Constants.AudioCacheFolder, "a.ogg"), new byte[1000]);
         File.WriteAllBytes(Path.Combine(Constants.AudioCacheFolder, "sub", "b.wav"), new byte[24]);

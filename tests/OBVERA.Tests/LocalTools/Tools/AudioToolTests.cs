@@ -3,6 +3,7 @@ using OBVERA.Tests.Core;
 
 namespace OBVERA.Tests.LocalTools.Tools;
 
+[Collection("Audio cache")]
 public class AudioToolTests
 {
     [Fact]
