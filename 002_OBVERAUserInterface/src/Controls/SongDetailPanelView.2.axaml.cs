@@ -5,17 +5,15 @@ using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Templates;
 using Avalonia.Data.Converters;
-using Avalonia.Data.Core;
+using Avalonia.Data;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
 using Avalonia.Markup.Xaml.MarkupExtensions;
-using Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindings;
 using Avalonia.Media;
 using OBVERA.Core.Utils;
 using OBVERA.UserInterface.ViewModels;
-using CompiledAvaloniaXaml;
 
 namespace OBVERA.UserInterface.Controls;
 
@@ -40,8 +38,8 @@ public partial class SongDetailPanelView : UserControl
             BindResource(card, Border.BorderBrushProperty, "BorderSubtle");
             // The "lyrics" class and the lyrics link visibility read the same property, so a
             // styled lyrics card always shows the link.
-            StyledElementExtensions.BindClass(card, "lyrics", CardBinding<bool>(XamlIlHelpers.blj()), null);
-            StyledElementExtensions.BindClass(card, "expandable", CardBinding<bool>(XamlIlHelpers.bll()), null);
+            StyledElementExtensions.BindClass(card, "lyrics", CardBinding(nameof(ArrangementCard.IsVocals)), null);
+            StyledElementExtensions.BindClass(card, "expandable", CardBinding(nameof(ArrangementCard.CanExpand)), null);
             // Handles Direct and Bubble routes without handledEventsToo, so taps already marked
             // handled by child controls never reach the panel's handler.
             card.AddHandler(
@@ -49,7 +47,7 @@ public partial class SongDetailPanelView : UserControl
                 new EventHandler<TappedEventArgs>(view.OnArrangementCardTapped),
                 RoutingStrategies.Direct | RoutingStrategies.Bubble,
                 false);
-            card.Bind(ToolTip.TipProperty, CardBinding<string>(XamlIlHelpers.bln()));
+            card.Bind(ToolTip.TipProperty, CardBinding(nameof(ArrangementCard.TooltipText)));
 
             var content = new StackPanel { Spacing = 8.0 };
             card.Child = content;
@@ -66,11 +64,11 @@ public partial class SongDetailPanelView : UserControl
                 CornerRadius = new CornerRadius(5, 5, 5, 5)
             };
             header.Children.Add(letterBadge);
-            var letterBackground = CardBinding<string>(XamlIlHelpers.blp());
+            var letterBackground = CardBinding(nameof(ArrangementCard.Letter));
             // Both badge brushes come from one converter; the "bg" parameter selects the
             // background variant, and the text foreground binding omits it to get the contrasting
             // brush.
-            letterBackground.Converter = (IValueConverter)view.FindResource("ArrangementLetterBrush")!;
+            letterBackground.Converter = (IValueConverter)view.FindResource("ArrangementLetterBrushConverter")!;
             letterBackground.ConverterParameter = "bg";
             letterBadge.Bind(Border.BackgroundProperty, letterBackground);
 
@@ -82,9 +80,9 @@ public partial class SongDetailPanelView : UserControl
                 VerticalAlignment = VerticalAlignment.Center
             };
             letterBadge.Child = letter;
-            letter.Bind(TextBlock.TextProperty, CardBinding<string>(XamlIlHelpers.blp()));
-            var letterForeground = CardBinding<string>(XamlIlHelpers.blp());
-            letterForeground.Converter = (IValueConverter)view.FindResource("ArrangementLetterBrush")!;
+            letter.Bind(TextBlock.TextProperty, CardBinding(nameof(ArrangementCard.Letter)));
+            var letterForeground = CardBinding(nameof(ArrangementCard.Letter));
+            letterForeground.Converter = (IValueConverter)view.FindResource("ArrangementLetterBrushConverter")!;
             letter.Bind(TextBlock.ForegroundProperty, letterForeground);
 
             var title = new TextBlock
@@ -99,7 +97,7 @@ public partial class SongDetailPanelView : UserControl
             // The title takes the star column and trims with an ellipsis, keeping the Auto badges
             // on screen when the name is long.
             Grid.SetColumn(title, 1);
-            title.Bind(TextBlock.TextProperty, CardBinding<string>(XamlIlHelpers.blr()));
+            title.Bind(TextBlock.TextProperty, CardBinding(nameof(ArrangementCard.Name)));
             BindResource(title, TextBlock.ForegroundProperty, "TextPrimary");
 
             var tuningBadge = new Border
@@ -110,11 +108,11 @@ public partial class SongDetailPanelView : UserControl
             };
             header.Children.Add(tuningBadge);
             Grid.SetColumn(tuningBadge, 2);
-            tuningBadge.Bind(Visual.IsVisibleProperty, CardBinding<bool>(XamlIlHelpers.blt()));
-            var tuningBackground = CardBinding<TuningFamily>(XamlIlHelpers.blv());
+            tuningBadge.Bind(Visual.IsVisibleProperty, CardBinding(nameof(ArrangementCard.HasTuning)));
+            var tuningBackground = CardBinding(nameof(ArrangementCard.Family));
             // Same converter pattern as the letter badge: "bg" yields the badge fill, no parameter
             // yields the text colour.
-            tuningBackground.Converter = (IValueConverter)view.FindResource("TuningFamilyBrush")!;
+            tuningBackground.Converter = (IValueConverter)view.FindResource("TuningFamilyBrushConverter")!;
             tuningBackground.ConverterParameter = "bg";
             tuningBadge.Bind(Border.BackgroundProperty, tuningBackground);
 
@@ -124,9 +122,9 @@ public partial class SongDetailPanelView : UserControl
                 VerticalAlignment = VerticalAlignment.Center
             };
             tuningBadge.Child = tuning;
-            tuning.Bind(TextBlock.TextProperty, CardBinding<string>(XamlIlHelpers.blx()));
-            var tuningForeground = CardBinding<TuningFamily>(XamlIlHelpers.blv());
-            tuningForeground.Converter = (IValueConverter)view.FindResource("TuningFamilyBrush")!;
+            tuning.Bind(TextBlock.TextProperty, CardBinding(nameof(ArrangementCard.TuningText)));
+            var tuningForeground = CardBinding(nameof(ArrangementCard.Family));
+            tuningForeground.Converter = (IValueConverter)view.FindResource("TuningFamilyBrushConverter")!;
             tuning.Bind(TextBlock.ForegroundProperty, tuningForeground);
 
             var lyricsLink = new TextBlock
@@ -140,7 +138,7 @@ public partial class SongDetailPanelView : UserControl
             // so their visibility bindings decide what shows there.
             Grid.SetColumn(lyricsLink, 2);
             BindResource(lyricsLink, TextBlock.ForegroundProperty, "AccentText");
-            lyricsLink.Bind(Visual.IsVisibleProperty, CardBinding<bool>(XamlIlHelpers.blj()));
+            lyricsLink.Bind(Visual.IsVisibleProperty, CardBinding(nameof(ArrangementCard.IsVocals)));
 
             var dynamicDifficulty = new TextBlock
             {
@@ -152,19 +150,19 @@ public partial class SongDetailPanelView : UserControl
             header.Children.Add(dynamicDifficulty);
             Grid.SetColumn(dynamicDifficulty, 3);
             BindResource(dynamicDifficulty, TextBlock.ForegroundProperty, "Success");
-            dynamicDifficulty.Bind(Visual.IsVisibleProperty, CardBinding<bool>(XamlIlHelpers.blz()));
+            dynamicDifficulty.Bind(Visual.IsVisibleProperty, CardBinding(nameof(ArrangementCard.HasDd)));
             ToolTip.SetTip(dynamicDifficulty, "Has dynamic difficulty");
 
             var progressRow = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto") };
             content.Children.Add(progressRow);
             // Hiding the row also removes it from the stack, so the 8 spacing does not leave a gap
             // when there is no progress.
-            progressRow.Bind(Visual.IsVisibleProperty, CardBinding<bool>(XamlIlHelpers.bmb()));
+            progressRow.Bind(Visual.IsVisibleProperty, CardBinding(nameof(ArrangementCard.ShowStats)));
 
             var progress = new ProgressBar { VerticalAlignment = VerticalAlignment.Center };
             progressRow.Children.Add(progress);
             progress.Classes.Add("thin");
-            progress.Bind(RangeBase.ValueProperty, CardBinding<double>(XamlIlHelpers.bmd()));
+            progress.Bind(RangeBase.ValueProperty, CardBinding(nameof(ArrangementCard.MasteryPercent)));
             BindResource(progress, TemplatedControl.BackgroundProperty, "SurfaceRaised");
             BindResource(progress, TemplatedControl.ForegroundProperty, "Accent");
 
@@ -175,29 +173,26 @@ public partial class SongDetailPanelView : UserControl
             };
             progressRow.Children.Add(progressText);
             Grid.SetColumn(progressText, 1);
-            progressText.Bind(TextBlock.TextProperty, CardBinding<string>(XamlIlHelpers.bmf()));
+            progressText.Bind(TextBlock.TextProperty, CardBinding(nameof(ArrangementCard.StatsText)));
             BindResource(progressText, TextBlock.ForegroundProperty, "TextSecondary");
 
             var details = new ItemsControl { Margin = new Thickness(0, 2, 0, 0) };
             content.Children.Add(details);
-            details.Bind(ItemsControl.ItemsSourceProperty, CardBinding<IReadOnlyList<ArrangementDetailRow>>(XamlIlHelpers.bmh()));
+            details.Bind(ItemsControl.ItemsSourceProperty, CardBinding(nameof(ArrangementCard.Details)));
             // Detail rows are hidden by their own flag even when the items source is filled.
-            details.Bind(Visual.IsVisibleProperty, CardBinding<bool>(XamlIlHelpers.bmk()));
+            details.Bind(Visual.IsVisibleProperty, CardBinding(nameof(ArrangementCard.IsExpanded)));
             // Each detail row builds its template from the same service provider, so every row
             // resolves the same root view for its resources and handlers.
-            details.ItemTemplate = new FuncDataTemplate<ArrangementDetailRow>((_, _) => (Control)Build_14(a));
+            details.ItemTemplate = new FuncDataTemplate<ArrangementDetailRow>((_, _) => (Control)TagOptionViewBuilder.BuildDetailRow(a));
 
             return card;
         }
 
         /// <summary>
-        /// Builds a one-step compiled binding against ArrangementCard through an INPC accessor, so
-        /// each bound control follows change notifications for that property.
+        /// Builds a one-step binding to an ArrangementCard property, so each bound control follows
+        /// change notifications for that property.
         /// </summary>
-        private static CompiledBindingExtension CardBinding<T>(IPropertyInfo property) =>
-            new CompiledBindingExtension(new Avalonia.Data.CompiledBindingPathBuilder()
-                .Property<ArrangementCard, T>(property, PropertyInfoAccessorFactory.CreateInpcPropertyAccessor, false)
-                .Build());
+        private static Binding CardBinding(string property) => new(property);
 
         /// <summary>
         /// Binds through the resource observable rather than a one-time lookup, so theme changes

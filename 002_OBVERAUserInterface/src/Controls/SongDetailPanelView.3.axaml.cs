@@ -5,6 +5,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Data;
 using Avalonia.Layout;
+using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
 using OBVERA.UserInterface.ViewModels;
 
@@ -94,11 +95,8 @@ namespace OBVERA.UserInterface.Controls
                 // the DataContext of the element named "TagChips". The name scope from the service
                 // provider lets that name be found, held weakly so the binding does not keep the
                 // scope alive.
-                var commandBinding = new Binding("DataContext.RemoveTagCommand") { ElementName = "TagChips" };
-                if (serviceProvider?.GetService(typeof(INameScope)) is INameScope nameScope)
-                {
-                    commandBinding.NameScope = new WeakReference<INameScope>(nameScope);
-                }
+                var commandBinding = new ReflectionBindingExtension("DataContext.RemoveTagCommand") { ElementName = "TagChips" }
+                    .ProvideValue(serviceProvider);
                 removeButton.Bind(Button.CommandProperty, commandBinding);
                 // The command parameter is the chip's own tag, which tells the shared command
                 // which tag to remove.

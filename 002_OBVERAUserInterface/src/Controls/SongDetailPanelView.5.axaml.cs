@@ -23,7 +23,7 @@ namespace OBVERA.UserInterface.Controls {
             public static object Build_19(System.IServiceProvider serviceProvider) {
                 // The converter is resolved once and shared by the chip dot, the flyout dot and
                 // the severity label, so all three always show the same severity colour.
-                var severityToBrush = (IValueConverter)new StaticResourceExtension("IssueSeverityToBrush").ProvideValue(serviceProvider);
+                var severityToBrush = (IValueConverter)new StaticResourceExtension("IssueSeverityToBrushConverter").ProvideValue(serviceProvider);
                 
                 var button = new Button {
                     Padding = new Thickness(8, 3, 8, 3),
@@ -83,7 +83,7 @@ namespace OBVERA.UserInterface.Controls {
                 fixable.Bind(TextBlock.ForegroundProperty, fixable.GetResourceObservable("Success"));
                 // Visibility follows IsResolvable directly, so the hint takes no space when the
                 // issue cannot be repaired.
-                fixable.Bind(Visual.IsVisibleProperty, new Binding("IsResolvable"));
+                fixable.Bind(Visual.IsVisibleProperty, new Binding("IsResolvable") { FallbackValue = false });
                 
                 // MaxWidth caps the flyout at 300 so a long body wraps instead of stretching the
                 // popup; wrapping only works because the body sets TextWrapping.

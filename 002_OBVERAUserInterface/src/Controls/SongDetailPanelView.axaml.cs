@@ -1,8 +1,13 @@
+using System;
+using System.Collections.Generic;
 using Avalonia.Controls;
 using Avalonia.Controls.Templates;
 using Avalonia.Markup.Xaml;
+using Avalonia.Markup.Xaml.XamlIl.Runtime;
 using Avalonia.Media;
+using OBVERA.Core.Entities;
 using OBVERA.UserInterface.Converters;
+using OBVERA.UserInterface.ViewModels;
 
 namespace OBVERA.UserInterface.Controls
 {
@@ -38,6 +43,31 @@ namespace OBVERA.UserInterface.Controls
             // A FuncTemplate builds a new StackPanel for each items control that uses it, spaced 8
             // pixels apart.
             Resources["DetailItemsPanel"] = new FuncTemplate<Panel?>(() => new StackPanel { Spacing = 8 });
+
+            // The item templates come from the builders, each handed this view as its root.
+            var services = new TemplateServices(this);
+            Resources["TagWrapPanel"] = new FuncTemplate<Panel?>(() => (Panel)TagOptionViewBuilder.BuildTagWrapPanel(services));
+            Resources["ArrangementCardTemplate"] = new FuncDataTemplate<ArrangementCard>((_, _) => (Control)ds.Build_13(services));
+            Resources["TagChipTemplate"] = new FuncDataTemplate<string>((_, _) => (Control)TagOptionViewBuilder.BuildTagChip(services));
+            Resources["TagOptionTemplate"] = new FuncDataTemplate<TagOption>((_, _) => (Control)TagOptionViewBuilder.BuildTagOptionButton(services));
+            Resources["IssueChipTemplate"] = new FuncDataTemplate<SongIssueInfo>((_, _) => (Control)ds.Build_19(services));
+        }
+
+        /// <summary>
+        /// What the builders ask of their service provider: this view as the root object, the
+        /// parent stack for static resource lookups, and the view's name scope for element names.
+        /// </summary>
+        private sealed class TemplateServices(SongDetailPanelView view)
+            : IServiceProvider, IRootObjectProvider, IAvaloniaXamlIlParentStackProvider
+        {
+            public object RootObject => view;
+            public object IntermediateRootObject => view;
+            public IEnumerable<object> Parents => [view];
+
+            public object? GetService(Type serviceType) =>
+                serviceType == typeof(INameScope) ? NameScope.GetNameScope(view)
+                : serviceType.IsInstanceOfType(this) ? this
+                : null;
         }
     }
 }

@@ -7,11 +7,6 @@ namespace OBVERA.UserInterface.Controls;
 
 public partial class SongDetailPanelView : UserControl
 {
-    public SongDetailPanelView()
-    {
-        InitializeComponent();
-    }
-
     private void OnArrangementCardTapped(object? sender, TappedEventArgs e)
     {
         if (sender is not Control { DataContext: ArrangementCard card })

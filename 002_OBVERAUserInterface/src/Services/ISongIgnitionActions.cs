@@ -1,5 +1,6 @@
 using System.Threading;
 using System.Threading.Tasks;
+using OBVERA.UserInterface.Models;
 
 namespace OBVERA.UserInterface.Services;
 

@@ -2,14 +2,13 @@ using System.Diagnostics.CodeAnalysis;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 
-using OBVERA.UserInterface.Views.Main.Dialogs;
 
 
 namespace OBVERA.UserInterface.ViewModels;
 
 
 /// <summary>
-/// ViewModel for the <see cref="CreateProjectDialog"/>.
+/// ViewModel for the <see cref="Controls.CreateProjectDialogView"/>.
 /// Owns the song-metadata inputs (artist, song, album, year), runs validation,
 /// and invokes the <see cref="OnCreate"/> callback to finish creating the project.
 /// </summary>

@@ -3,14 +3,13 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 
 using OBVERA.Core.Entities;
-using OBVERA.UserInterface.Views.Main.Dialogs;
 
 
 namespace OBVERA.UserInterface.ViewModels;
 
 
 /// <summary>
-/// ViewModel for the <see cref="EditSongDialog"/>.
+/// ViewModel for the <see cref="Controls.EditSongDialogView"/>.
 /// Owns the song-metadata inputs (artist, song, album, year, version),
 /// loads the existing song, and orchestrates save/cancel callbacks.
 /// </summary>

@@ -28,7 +28,10 @@ public partial class EditableArrangement : ObservableObject
     /// <summary>The offsets the XML loaded with, so an unchanged box isn't reported as dirty.</summary>
     public short[] OriginalTuning { get; init; } = Array.Empty<short>();
 
-    public double OriginalPitch { get; init; } = 440;
+    /// <summary>Concert A in hertz, the pitch an arrangement without one is tuned to.</summary>
+    public const double DefaultBasePitch = 440;
+
+    public double OriginalPitch { get; init; } = DefaultBasePitch;
 
     /// <summary>Reads the two fields back into songs.xml values; the dirty flag is how the caller skips the rewrite when nothing here changed.</summary>
     public (bool Dirty, short[] Tuning, double? Pitch, string? Error) ReadTuning()

@@ -509,7 +509,7 @@ public partial class LyricsViewerDialogViewModel : ViewModelBase
                  {
                      (OBVERA.Core.Entities.SongIssueSeverity.Error, "Errors"),
                      (OBVERA.Core.Entities.SongIssueSeverity.Warning, "Warnings"),
-                     (OBVERA.Core.Entities.SongIssueSeverity.InfoOnly, "Info")
+                     (OBVERA.Core.Entities.SongIssueSeverity.Info, "Info")
                  })
         {
             // Severities with no findings get no filter; the order is fixed at errors, warnings,

@@ -91,7 +91,7 @@ public partial class RepairResultsDialogViewModel : ViewModelBase
             // can match.
             Rows.Add(new RepairResultRow
             {
-                Title = r.Song != null ? $"{r.Song.ArtistName} - {r.Song.Title}" : Path.GetFileName(r.FilePath),
+                Title = r.Song != null ? $"{r.Song.ArtistName.Value} - {r.Song.Title.Value}" : Path.GetFileName(r.FilePath),
                 Subtitle = Path.GetFileName(r.FilePath),
                 Error = r.Error,
                 Succeeded = r.Success,

@@ -7,7 +7,6 @@ using OBVERA.Core.Interfaces;
 using OBVERA.Core.Utils;
 using OBVERA.LocalTools;
 using OBVERA.LocalTools.Tags;
-using OBVERA.UserInterface.Infrastructure;
 using OBVERA.UserInterface.Strings;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
@@ -30,6 +29,31 @@ public partial class SmartListDialogViewModel : ViewModelBase
     private readonly TagService _tagService;
     private readonly ILoggingService _logger;
 
+    public SmartListDialogViewModel(
+        SharedData sharedData,
+        AppSettings appSettings,
+        ProfileService profileService,
+        ProfileSongListWriter writer,
+        SongUserDataStore userData,
+        TagService tagService,
+        ILoggingService logger)
+    {
+        _sharedData = sharedData;
+        _appSettings = appSettings;
+        _profileService = profileService;
+        _writer = writer;
+        _userData = userData;
+        _tagService = tagService;
+        _logger = logger;
+        EnumerateProfiles = _profileService.EnumerateAllProfiles;
+        ReadStats = path => _profileService.ReadSongStatsAsync(path);
+
+        // The game's favourites and its six song lists, in the order the game shows them.
+        Lists.Add(new SmartListTargetChoice(ProfileListType.Favorites, "Favorites"));
+        for (var i = 1; i <= 6; i++)
+            Lists.Add(new SmartListTargetChoice(ProfileListType.SongList1 + (i - 1), $"Song List {i}"));
+    }
+
     private List<Song> _songs = new();
     private List<SmartListMatch> _selected = new();
     private bool _initializing;
@@ -39,13 +63,12 @@ public partial class SmartListDialogViewModel : ViewModelBase
     public ObservableCollection<SmartRuleRowViewModel> Rules { get; } = new();
     public ObservableCollection<SmartListPreviewRow> Preview { get; } = new();
 
+    /// <summary>The order labels, one per <see cref="SmartListOrder"/> member in its order.</summary>
     public string[] OrderOptions { get; } = new[]
     {
-        SongLocalization.SmartListOrderOldestPlayedFirst,
-        SongLocalization.SmartListOrderMostPlayedFirst,
-        SongLocalization.SmartListOrderRandom,
-        SongLocalization.SmartListOrderHighestMasteryFirst,
         SongLocalization.SmartListOrderLowestMasteryFirst,
+        SongLocalization.SmartListOrderOldestPlayedFirst,
+        SongLocalization.SmartListOrderRandom,
     };
 
     /// <summary>Tag names the tag rule can offer.</summary>
@@ -100,7 +123,7 @@ public partial class SmartListDialogViewModel : ViewModelBase
 
     public async Task InitializeAsync(
         IEnumerable<SmartRule>? rules = null,
-        SmartListOrder order = SmartListOrder.OldestPlayedFirst,
+        SmartListOrder order = SmartListOrder.LeastRecentlyPlayed,
         int limit = 30,
         ProfileListType? list = null,
         string? profilePath = null)

@@ -26,11 +26,11 @@ public partial class SmartRuleRowViewModel : ObservableObject {
         { "Arrangement", "Tuning family", "Mastery", "Last played", "Plays", "Rating", "Tag" };
     public static string[] PartNames { get; } = { "Lead", "Rhythm", "Bass" };
     public static TuningFamily[] Families { get; } =
-        { TuningFamily.Standard, TuningFamily.Drop, TuningFamily.Open, TuningFamily.Holding };
+        { TuningFamily.Standard, TuningFamily.Drop, TuningFamily.Alternate, TuningFamily.Custom };
     public static string[] FamilyNames { get; } =
         Families.Select(TuningCategory.FamilyDisplayName).ToArray();
     public static string[] TuningNames { get; } =
-        SmartListRules.CommonTunings.Select(static t => t.DisplayName + " without retuning").ToArray();
+        SmartListRules.CommonTunings.Select(static t => t.Name + " without retuning").ToArray();
 
     private readonly SmartListDialogViewModel? _owner;
 
@@ -146,7 +146,7 @@ public partial class SmartRuleRowViewModel : ObservableObject {
     private PlaysFromRule TuningRule() {
         // An out-of-range index is clamped to the nearest common tuning.
         var t = SmartListRules.CommonTunings[Math.Clamp(TuningIndex, 0, SmartListRules.CommonTunings.Count - 1)];
-        return new PlaysFromRule(t.DisplayName, t.Semitones);
+        return new PlaysFromRule(t.Name, t.Offsets);
     }
 
     /// <summary>Rebuild a row (for editing) from an existing rule.</summary>
@@ -165,7 +165,7 @@ public partial class SmartRuleRowViewModel : ObservableObject {
                 // The tuning is matched by display name. An unknown name selects the first common
                 // tuning.
                 row.TuningIndex = Math.Max(0, SmartListRules.CommonTunings.ToList()
-                    .FindIndex(t => t.DisplayName == p.TuningName)); break;
+                    .FindIndex(t => t.Name == p.TuningName)); break;
             case MasteryBetweenRule m:
                 row.FieldIndex = 2; row.MinPercent = (decimal)m.MinPercent; row.MaxPercent = (decimal)m.MaxPercent; break;
             case LastPlayedRule lp:

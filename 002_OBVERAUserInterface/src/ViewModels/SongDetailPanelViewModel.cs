@@ -203,7 +203,7 @@ public partial class SongDetailPanelViewModel : ViewModelBase,
             if (AudioPlayer.IsPlaying)
                 AudioPlayer.StopCommand.Execute(null);
 
-            AudioPlayer.SongTitle = $"{song.ArtistName} - {song.Title}";
+            AudioPlayer.SongTitle = $"{song.ArtistName.Value} - {song.Title.Value}";
             AudioPlayer.Duration = song.AudioFileLength?.TotalSeconds ?? 0;
             AudioPlayer.Position = 0;
             AudioPlayer.Progress = 0;
@@ -553,7 +553,7 @@ public partial class SongDetailPanelViewModel : ViewModelBase,
             if (result is null)
             {
                 set(before);
-                _logger?.LogError($"Ignition {what} failed for {song.ArtistName} - {song.Title}");
+                _logger?.LogError($"Ignition {what} failed for {song.ArtistName.Value} - {song.Title.Value}");
                 return;
             }
             set(result.Value);
@@ -564,7 +564,7 @@ public partial class SongDetailPanelViewModel : ViewModelBase,
             // ShowSongData already reset both flags for a new selection.
             if (SelectedSong == song)
                 set(before);
-            _logger?.LogError($"Ignition {what} failed for {song.ArtistName} - {song.Title}: {ex.Message}");
+            _logger?.LogError($"Ignition {what} failed for {song.ArtistName.Value} - {song.Title.Value}: {ex.Message}");
         }
         finally
         {
@@ -628,7 +628,7 @@ public partial class SongDetailPanelViewModel : ViewModelBase,
         }
 
         // Extract the preview audio.
-        _logger?.Log(LogLevel.Information, $"Extracting audio for: {song.ArtistName} - {song.Title}");
+        _logger?.Log(LogLevel.Information, $"Extracting audio for: {song.ArtistName.Value} - {song.Title.Value}");
         IsExtractingAudio = true;
         Error = string.Empty;
         try
@@ -639,7 +639,7 @@ public partial class SongDetailPanelViewModel : ViewModelBase,
         }
         catch (Exception ex)
         {
-            _logger?.LogError($"Audio extraction failed for {song.Title}: {ex.Message}");
+            _logger?.LogError($"Audio extraction failed for {song.Title.Value}: {ex.Message}");
             Error = "Could not play this song: " + ex.Message;
             return;
         }
@@ -651,11 +651,11 @@ public partial class SongDetailPanelViewModel : ViewModelBase,
 
         if (string.IsNullOrEmpty(song.AudioFile) || !File.Exists(song.AudioFile))
         {
-            _logger?.LogWarning($"Audio extraction failed for: {song.Title}");
+            _logger?.LogWarning($"Audio extraction failed for: {song.Title.Value}");
             return;
         }
 
-        AudioPlayer.SongTitle = $"{song.ArtistName} - {song.Title}";
+        AudioPlayer.SongTitle = $"{song.ArtistName.Value} - {song.Title.Value}";
         AudioPlayer.FilePath = song.AudioFile;
         AudioPlayer.PlayCommand.Execute(null);
     }

@@ -24,8 +24,8 @@ public partial class TuningIssuePreviewDialogViewModel : ViewModelBase
 
         // Every issue that is not an arrangement flag counts as a tuning issue, so the two counts
         // always add up to Issues.Count.
-        var tuningCount = issues.Count(i => i.IssueType != TuningIssueType.ArrangementFlag);
-        var bonusCount = issues.Count(i => i.IssueType == TuningIssueType.ArrangementFlag);
+        var tuningCount = issues.Count(i => i.IssueType != TuningIssueType.ErBassNotBonusRhythm);
+        var bonusCount = issues.Count(i => i.IssueType == TuningIssueType.ErBassNotBonusRhythm);
 
         var parts = new List<string>();
         if (tuningCount > 0) parts.Add($"{tuningCount} tuning issue(s)");
