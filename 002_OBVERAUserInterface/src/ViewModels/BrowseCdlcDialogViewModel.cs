@@ -12,27 +12,21 @@ namespace OBVERA.UserInterface.ViewModels;
 public partial class BrowseCdlcDialogViewModel : ViewModelBase
 {
     [ObservableProperty]
-    [property: ExcludeFromCodeCoverage]
     private string dialogTitle = "Browse CDLCs on Ignition";
 
     [ObservableProperty]
-    [property: ExcludeFromCodeCoverage]
     private bool isLoading;
 
     [ObservableProperty]
-    [property: ExcludeFromCodeCoverage]
     private string statusText = string.Empty;
 
     [ObservableProperty]
-    [property: ExcludeFromCodeCoverage]
     private ObservableCollection<IgnitionCDLC> results = new();
 
     [ObservableProperty]
-    [property: ExcludeFromCodeCoverage]
     private IgnitionCDLC? selectedResult;
 
     [ObservableProperty]
-    [property: ExcludeFromCodeCoverage]
     private bool hasResults;
 
     /// <summary>

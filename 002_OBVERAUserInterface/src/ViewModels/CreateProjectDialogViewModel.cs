@@ -15,27 +15,21 @@ namespace OBVERA.UserInterface.ViewModels;
 public partial class CreateProjectDialogViewModel : ViewModelBase
 {
     [ObservableProperty]
-    [property: ExcludeFromCodeCoverage]
     private string artistName = string.Empty;
 
     [ObservableProperty]
-    [property: ExcludeFromCodeCoverage]
     private string songName = string.Empty;
 
     [ObservableProperty]
-    [property: ExcludeFromCodeCoverage]
     private string albumName = string.Empty;
 
     [ObservableProperty]
-    [property: ExcludeFromCodeCoverage]
     private string year = string.Empty;
 
     [ObservableProperty]
-    [property: ExcludeFromCodeCoverage]
     private string error = string.Empty;
 
     [ObservableProperty]
-    [property: ExcludeFromCodeCoverage]
     private bool isCreating;
 
     /// <summary>

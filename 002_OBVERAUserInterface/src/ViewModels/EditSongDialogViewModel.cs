@@ -16,35 +16,27 @@ namespace OBVERA.UserInterface.ViewModels;
 public partial class EditSongDialogViewModel : ViewModelBase
 {
     [ObservableProperty]
-    [property: ExcludeFromCodeCoverage]
     private string artistName = string.Empty;
 
     [ObservableProperty]
-    [property: ExcludeFromCodeCoverage]
     private string titleName = string.Empty;
 
     [ObservableProperty]
-    [property: ExcludeFromCodeCoverage]
     private string albumName = string.Empty;
 
     [ObservableProperty]
-    [property: ExcludeFromCodeCoverage]
     private string year = string.Empty;
 
     [ObservableProperty]
-    [property: ExcludeFromCodeCoverage]
     private string version = string.Empty;
 
     [ObservableProperty]
-    [property: ExcludeFromCodeCoverage]
     private string dlcKey = string.Empty;
 
     [ObservableProperty]
-    [property: ExcludeFromCodeCoverage]
     private string error = string.Empty;
 
     [ObservableProperty]
-    [property: ExcludeFromCodeCoverage]
     private bool isSaving;
 
     /// <summary>The original song being edited — used to compare DLC key changes.</summary>

@@ -42,6 +42,5 @@ public sealed partial class LyricLineRow : ObservableObject
 
     /// <summary>Whether this line covers the dialog's current playback time.</summary>
     [ObservableProperty]
-    [property: System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage]
     private bool isCurrent;
 }
