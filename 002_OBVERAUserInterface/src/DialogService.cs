@@ -120,10 +120,16 @@ public class DialogService(ILoggingService? logger = null) : IDialogService
     private Task ShowOnHostAsync(Func<Task> show, string what)
         => ShowOnHostAsync(async () => { await show(); return true; }, false, what);
 
+    /// <summary>
+    /// The open windows the dialog host is looked for in: the desktop lifetime's, unless set
+    /// (tests without a desktop lifetime set it).
+    /// </summary>
+    public Func<IEnumerable<Window>> Windows { get; init; } = () =>
+        (Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.Windows ?? [];
+
     // The first host with the dialog identifier in any open window.
-    private static DialogHostAvalonia.DialogHost? FindHost() =>
-        (Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)
-            ?.Windows
+    private DialogHostAvalonia.DialogHost? FindHost() =>
+        Windows()
             .SelectMany(w => w.GetVisualDescendants())
             .OfType<DialogHostAvalonia.DialogHost>()
             .FirstOrDefault(h => Equals(h.Identifier, DialogIdentifier));
@@ -293,10 +299,10 @@ public class DialogService(ILoggingService? logger = null) : IDialogService
     /// <summary>
     /// Shows a save-file dialog with an initial filename pre-filled.
     /// </summary>
-    public async Task<string> ShowSaveFileDialogAsync(string title, string suggestedFileName)
+    public async Task<string?> ShowSaveFileDialogAsync(string title, string suggestedFileName)
     {
         var window = (Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.MainWindow;
-        if (window == null) return string.Empty;
+        if (window == null) return null;
 
         // Derive a file-type filter from the extension, guard against a name without extension.
         var ext = Path.GetExtension(suggestedFileName)?.TrimStart('.');
@@ -316,7 +322,7 @@ public class DialogService(ILoggingService? logger = null) : IDialogService
         });
 
         var uri = file?.Path;
-        if (uri == null) return string.Empty;
+        if (uri == null) return null;
         return uri.IsFile ? uri.LocalPath : uri.ToString().Replace("file://", "");
     }
 

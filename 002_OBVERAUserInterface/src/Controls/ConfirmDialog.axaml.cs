@@ -37,9 +37,9 @@ namespace OBVERA.UserInterface.Controls
                 if (e.Key == Key.Enter)
                 {
                     e.Handled = true;
-                    // Enter always resolves the dialog as false, whichever button has focus. Even
-                    // the positive button's IsDefault never confirms through Enter.
-                    Close(false);
+                    // Enter answers with the default button, whichever button has focus: the
+                    // positive one, or the negative one for a destructive action.
+                    Close(!IsDestructive);
                 }
             }, RoutingStrategies.Tunnel);
         }
