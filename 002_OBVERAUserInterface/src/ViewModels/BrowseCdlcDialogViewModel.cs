@@ -12,27 +12,21 @@ namespace OBVERA.UserInterface.ViewModels;
 public partial class BrowseCdlcDialogViewModel : ViewModelBase
 {
     [ObservableProperty]
-    [property: ExcludeFromCodeCoverage]
     private string dialogTitle = "Browse CDLCs on Ignition";
 
     [ObservableProperty]
-    [property: ExcludeFromCodeCoverage]
     private bool isLoading;
 
     [ObservableProperty]
-    [property: ExcludeFromCodeCoverage]
     private string statusText = string.Empty;
 
     [ObservableProperty]
-    [property: ExcludeFromCodeCoverage]
     private ObservableCollection<IgnitionCDLC> results = new();
 
     [ObservableProperty]
-    [property: ExcludeFromCodeCoverage]
     private IgnitionCDLC? selectedResult;
 
     [ObservableProperty]
-    [property: ExcludeFromCodeCoverage]
     private bool hasResults;
 
     /// <summary>
@@ -101,7 +95,7 @@ public partial class BrowseCdlcDialogViewModel : ViewModelBase
         if (cdlc is null)
             return;
 
-        var url = $"https://ignition.example/cdlc/{cdlc.Id}";
+        var url = IgnitionLibraryService.CdlcUrl(cdlc.Id);
         // Failures from launching the browser are swallowed; the dialog shows no error and stays
         // open.
         try

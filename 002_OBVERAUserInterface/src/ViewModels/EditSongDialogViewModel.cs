@@ -3,49 +3,40 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 
 using OBVERA.Core.Entities;
-using OBVERA.UserInterface.Views.Main.Dialogs;
 
 
 namespace OBVERA.UserInterface.ViewModels;
 
 
 /// <summary>
-/// ViewModel for the <see cref="EditSongDialog"/>.
+/// ViewModel for the <see cref="Controls.EditSongDialogView"/>.
 /// Owns the song-metadata inputs (artist, song, album, year, version),
 /// loads the existing song, and orchestrates save/cancel callbacks.
 /// </summary>
 public partial class EditSongDialogViewModel : ViewModelBase
 {
     [ObservableProperty]
-    [property: ExcludeFromCodeCoverage]
     private string artistName = string.Empty;
 
     [ObservableProperty]
-    [property: ExcludeFromCodeCoverage]
     private string titleName = string.Empty;
 
     [ObservableProperty]
-    [property: ExcludeFromCodeCoverage]
     private string albumName = string.Empty;
 
     [ObservableProperty]
-    [property: ExcludeFromCodeCoverage]
     private string year = string.Empty;
 
     [ObservableProperty]
-    [property: ExcludeFromCodeCoverage]
     private string version = string.Empty;
 
     [ObservableProperty]
-    [property: ExcludeFromCodeCoverage]
     private string dlcKey = string.Empty;
 
     [ObservableProperty]
-    [property: ExcludeFromCodeCoverage]
     private string error = string.Empty;
 
     [ObservableProperty]
-    [property: ExcludeFromCodeCoverage]
     private bool isSaving;
 
     /// <summary>The original song being edited — used to compare DLC key changes.</summary>
