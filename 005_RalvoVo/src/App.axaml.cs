@@ -10,14 +10,10 @@ using RalvoVo.ViewModels.Common;
 using RalvoVo.Views;
 using Microsoft.Extensions.DependencyInjection;
 using OBVERA.Core.Interfaces;
-using RalvoVo.Interfaces;
-using RalvoVo.ViewModels.ConversionTool;
-using RalvoVo.ViewModels.CreaTone;
-using RalvoVo.ViewModels.PlaylistEditor;
-using RalvoVo.ViewModels.TagEditor;
 using Avalonia.Media;
 using System.Runtime.InteropServices;
 using System.Runtime.Versioning;
+using Sentry;
 
 namespace RalvoVo;
 

@@ -28,6 +28,7 @@ using OBVERA.UserInterface.Controls;
 using OBVERA.UserInterface.Services;
 using OBVERA.UserInterface.ViewModels;
 using CommunityToolkit.Mvvm.Messaging;
+using RalvoVo.DebugTools;
 using RalvoVo.Services;
 using RalvoVo.ViewModels.Common;
 using RalvoVo.Views;
@@ -61,6 +62,8 @@ internal static class ServiceCollectionExtensions
         collection.AddSingleton<MigrationService>();
         collection.AddTransient<NoteViewerService>();
         collection.AddSingleton<SharedData>();
+        collection.AddSingleton<DebugViewModel>();
+        collection.AddTransient<DebugView>();
 
         // Local Tools
         collection.AddSingleton<PsarcExplorer>();
@@ -117,7 +120,12 @@ internal static class ServiceCollectionExtensions
         collection.AddSingleton<IgnitionTokenStorage>();
         collection.AddSingleton<IgnitionAuthService>();
         collection.AddSingleton<IgnitionUserService>();
-        collection.AddSingleton<AnnouncementsViewModel>();
+        // Its constructor takes delegates, so DI builds it through this factory.
+        collection.AddSingleton(sp => new AnnouncementsViewModel(
+            sp.GetRequiredService<IgnitionApiClient>().GetAnnouncementsAsync,
+            () => sp.GetRequiredService<IgnitionUserService>().IsLoggedIn,
+            sp.GetRequiredService<AppSettings>(),
+            sp.GetService<ILoggingService>()));
         collection.AddSingleton<ToastService>();
         collection.AddSingleton<NotificationsViewModel>();
 

@@ -1,6 +1,6 @@
 using OBVERA.Core;
 
-namespace Ralvovo.Services;
+namespace RalvoVo.Services;
 
 /// <summary>
 /// Logs a saved Ignition account out once. The version this was done for is

@@ -2,7 +2,7 @@ using System.IO;
 using OBVERA.Core.Interfaces;
 using Microsoft.Extensions.Logging;
 
-namespace Ralvovo.Services;
+namespace RalvoVo.Services;
 
 /// <summary>
 /// Moves the install onto the new exe name. Started as the old exe, it

@@ -1,6 +1,6 @@
 using OBVERA.Core;
 
-namespace Ralvovo.Services;
+namespace RalvoVo.Services;
 
 /// <summary>
 /// What the Notifications card toggles, read the same way the app reads every

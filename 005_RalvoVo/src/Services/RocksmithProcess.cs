@@ -1,6 +1,6 @@
 using System.Diagnostics;
 
-namespace Ralvovo.Services;
+namespace RalvoVo.Services;
 
 /// <summary>
 /// Is the game itself running. Only asks the OS for the processes by name;

@@ -1,8 +1,9 @@
 using Avalonia.Controls;
 using Avalonia.Controls.Notifications;
 using Avalonia.Threading;
+using OBVERA.Core;
 
-namespace Ralvovo.Services;
+namespace RalvoVo.Services;
 
 /// <summary>A toast as it was raised, kept for the notification center.</summary>
 internal sealed record ToastRecord(
@@ -21,6 +22,9 @@ internal sealed class ToastService
     private readonly NotificationPreferences? _prefs;
     private WindowNotificationManager? _manager;
     private TopLevel? _host;
+
+    /// <summary>Per-kind toast switches and the game pause come from the settings.</summary>
+    public ToastService(AppSettings settings) => _prefs = new NotificationPreferences(settings);
 
     /// <summary>The last 20 raised, in order, for tests to inspect.</summary>
     internal List<(string Title, string? Message, NotificationType Type)> Shown { get; } = [];

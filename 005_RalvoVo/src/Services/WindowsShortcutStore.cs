@@ -1,7 +1,7 @@
 using System.IO;
 using System.Runtime.Versioning;
 
-namespace Ralvovo.Services;
+namespace RalvoVo.Services;
 
 /// <summary>
 /// Reads and rewrites .lnk files through the WScript.Shell COM object, which

@@ -6,7 +6,7 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
 
-namespace Ralvovo.Views;
+namespace RalvoVo.Views;
 
 public partial class MainView : UserControl
 {
@@ -143,9 +143,9 @@ public partial class MainView : UserControl
             // through the element named ShellRoot; the FallbackValue of null leaves the button
             // with no command, rather than a binding error, when that element or path is not
             // found.
-            openButton.Bind(Button.CommandProperty, new Binding("DataContext.Notifications.OpenCommand")
+            openButton.Bind(Button.CommandProperty, new Binding("DataContext.Notifications.OpenRowCommand")
             {
-                ElementName = "ShellRoot",
+                RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(MainView), Tree = TreeType.Logical },
                 FallbackValue = null
             });
             // An empty Binding passes the whole row item as the parameter, so the open command

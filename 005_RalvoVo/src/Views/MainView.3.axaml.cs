@@ -9,11 +9,8 @@ using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Platform;
 using Avalonia.Threading;
-using RalvoVo.FFmpeg;
 using RalvoVo.Services;
 using RalvoVo.ViewModels.Common;
-using RalvoVo.ViewModels.SongGrid;
-using RalvoVo.ViewModels.Management;
 using Avalonia.Styling;
 using DataGridSelectionChangedEventArgs = Avalonia.Controls.SelectionChangedEventArgs;
 
@@ -24,9 +21,7 @@ public partial class MainView : UserControl
     private Button CreateSidebarItemButton()
     {
         // The button is built in code, so it is not in the view's name scope. The "ShellRoot"
-        // ElementName bindings below need this scope passed in explicitly.
-        var shellScope = new WeakReference<INameScope?>(NameScope.GetNameScope(this));
-
+        // bindings below take that element as their source.
         var button = new Button();
         button.Classes.Add("navitem");
         button.BindClass("active", new Binding("IsActive"), null!);
@@ -34,15 +29,14 @@ public partial class MainView : UserControl
         // to.
         button.Bind(Button.CommandProperty, new Binding("DataContext.NavigateCommand")
         {
-            ElementName = "ShellRoot",
-            NameScope = shellScope
+            Source = ShellRoot
         });
         // An empty binding passes the entry itself as the navigation target.
         button.Bind(Button.CommandParameterProperty, new Binding());
         // The title text is hidden when the sidebar collapses, so the automation name and tooltip
         // still carry it.
-        button.Bind(AutomationProperties.NameProperty, new Binding("Page.Title"));
-        button.Bind(ToolTip.TipProperty, new Binding("Page.Title"));
+        button.Bind(AutomationProperties.NameProperty, new Binding("Plugin.Label"));
+        button.Bind(ToolTip.TipProperty, new Binding("Plugin.Label"));
 
         var grid = new Grid
         {
@@ -59,7 +53,7 @@ public partial class MainView : UserControl
             VerticalAlignment = VerticalAlignment.Center
         };
         Grid.SetColumn(icon, 0);
-        icon.Bind(PathIcon.DataProperty, new Binding("Page.Icon"));
+        icon.Bind(PathIcon.DataProperty, new Binding("Icon"));
         grid.Children.Add(icon);
 
         var title = new TextBlock
@@ -70,11 +64,10 @@ public partial class MainView : UserControl
             TextTrimming = TextTrimming.CharacterEllipsis
         };
         Grid.SetColumn(title, 1);
-        title.Bind(TextBlock.TextProperty, new Binding("Page.Title"));
+        title.Bind(TextBlock.TextProperty, new Binding("Plugin.Label"));
         title.Bind(IsVisibleProperty, new Binding("DataContext.IsSidebarExpanded")
         {
-            ElementName = "ShellRoot",
-            NameScope = shellScope
+            Source = ShellRoot
         });
         grid.Children.Add(title);
 

@@ -62,7 +62,7 @@ public partial class MainView : UserControl
             text.Inlines.Add(new Run { Text = "  " });
             text.Inlines.Add(" ");
             var message = new Run();
-            message.Bind(Run.TextProperty, new Binding("Message"));
+            message.Bind(Run.TextProperty, new Binding("Body"));
             text.Inlines.Add(message);
             grid.Children.Add(text);
 
@@ -78,10 +78,10 @@ public partial class MainView : UserControl
                 BorderThickness = new Thickness(1)
             };
             Grid.SetColumn(actionButton, 2);
-            // When HasAction is false the button is hidden and its Auto column takes no width.
-            actionButton.Bind(Visual.IsVisibleProperty, new Binding("HasAction"));
-            actionButton.Bind(ContentControl.ContentProperty, new Binding("ActionText"));
-            actionButton.Bind(Button.CommandProperty, ShellAnnouncementCommand("ActionCommand"));
+            // When HasLink is false the button is hidden and its Auto column takes no width.
+            actionButton.Bind(Visual.IsVisibleProperty, new Binding("HasLink"));
+            actionButton.Bind(ContentControl.ContentProperty, new Binding("LinkLabel"));
+            actionButton.Bind(Button.CommandProperty, ShellAnnouncementCommand("OpenLinkCommand"));
             // An empty binding passes the AnnouncementItem itself, so the command knows which
             // announcement to act on.
             actionButton.Bind(Button.CommandParameterProperty, new Binding());
@@ -124,14 +124,12 @@ public partial class MainView : UserControl
 
     private Binding ShellAnnouncementCommand(string commandName)
     {
-        // Template controls are not in this view's name scope, so the scope is passed in
-        // explicitly; without it the ElementName lookup for ShellRoot cannot resolve. The path
-        // starts at ShellRoot's DataContext because each banner's own DataContext is the
-        // AnnouncementItem.
+        // Template controls are not in this view's name scope, so ShellRoot is given as the
+        // source. The path starts at ShellRoot's DataContext because each banner's own
+        // DataContext is the AnnouncementItem.
         return new Binding("DataContext.Announcements." + commandName)
         {
-            ElementName = "ShellRoot",
-            NameScope = new WeakReference<INameScope?>(NameScope.GetNameScope(this))
+            Source = ShellRoot
         };
     }
 }

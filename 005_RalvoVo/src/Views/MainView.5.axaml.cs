@@ -15,6 +15,7 @@ public partial class MainView : UserControl
     public MainView()
     {
         InitializeComponent();
+        InitializeShell();
     }
 
     private static Control BuildLogEntryTemplate()
@@ -53,10 +54,10 @@ public partial class MainView : UserControl
             FontFamily = new FontFamily("Consolas,Courier New,monospace"),
             MinWidth = 36
         };
-        level.Bind(TextBlock.TextProperty, new Binding("Level"));
-        // Colour is bound per entry through LevelBrush, unlike the fixed theme brushes used for
+        level.Bind(TextBlock.TextProperty, new Binding("LevelTag"));
+        // Colour is bound per entry through LevelColor, unlike the fixed theme brushes used for
         // the other columns.
-        level.Bind(TextBlock.ForegroundProperty, new Binding("LevelBrush"));
+        level.Bind(TextBlock.ForegroundProperty, new Binding("LevelColor"));
         row.Children.Add(level);
 
         var message = new TextBlock
@@ -85,7 +86,7 @@ public partial class MainView : UserControl
 
         var rows = new ItemsControl
         {
-            ItemTemplate = new FuncDataTemplate<PaletteRow>((_, _) => BuildPaletteRowTemplate())
+            ItemTemplate = new FuncDataTemplate<PaletteRow>((_, _) => BuildPaletteRow())
         };
         // Rows and Title are resolved against the group item at runtime, since these bindings use
         // string paths.

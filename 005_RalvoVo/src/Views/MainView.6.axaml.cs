@@ -9,30 +9,10 @@ using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
 using CommunityToolkit.Mvvm.Input;
-using OBVERA.UserInterface.Abstract;
-using OBVERA.UserInterface.Core;
-using OBVERA.UserInterface.Events;
-using OBVERA.UserInterface.Input;
-using RalvoVo.ContractedData.Common;
-using RalvoVo.ContractedData.Events;
-using RalvoVo.Models.Common;
 using RalvoVo.Services;
-using RalvoVo.Services.Common;
-using RalvoVo.Services.Common.Constants;
-using RalvoVo.ViewModels.Admin;
-using RalvoVo.ViewModels.Collections;
 using RalvoVo.ViewModels.Common;
-using RalvoVo.ViewModels.Duplicates;
-using RalvoVo.ViewModels.Library;
-using RalvoVo.ViewModels.Pipeline;
-using RalvoVo.ViewModels.Setlists;
-using RalvoVo.ViewModels.Settings;
-using RalvoVo.ViewModels.Songs;
-using RalvoVo.ViewModels.Tuning;
-using RalvoVo.ViewModels.Tools;
 using Avalonia.Media.Imaging;
 using Avalonia.Rendering.Composition;
-using RalvoVo.Chrome;
 
 namespace RalvoVo.Views;
 
@@ -55,11 +35,6 @@ public partial class MainView : UserControl
     private static readonly IDataTemplate ShortcutSectionTemplate =
         new FuncDataTemplate<ShortcutSection>((section, scope) => BuildShortcutSection());
 
-    public MainView()
-    {
-        InitializeComponent();
-    }
-
     private static void BindResource(Control control, AvaloniaProperty property, string key)
     {
         // Binding to the resource observable rather than reading the resource once lets colours
@@ -71,11 +46,11 @@ public partial class MainView : UserControl
     {
         var button = new Button();
         button.Classes.Add("navitem");
-        button.BindClass("active", new Binding("IsSelected"), null);
+        button.BindClass("active", new Binding("IsHighlighted"), null);
         // The row's own DataContext is the PaletteRow, so the command is reached through the
         // element named ShellRoot; the row must sit inside that element's name scope or the button
         // stays without a command.
-        button.Bind(Button.CommandProperty, new Binding("DataContext.ExecutePaletteRowCommand") { ElementName = "ShellRoot" });
+        button.Bind(Button.CommandProperty, new Binding("DataContext.ExecutePaletteRowCommand") { RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(MainView), Tree = TreeType.Logical } });
         // An empty binding passes the whole PaletteRow as the parameter, so the command receives
         // the row that was clicked.
         button.Bind(Button.CommandParameterProperty, new Binding());
@@ -98,7 +73,7 @@ public partial class MainView : UserControl
             TextTrimming = TextTrimming.CharacterEllipsis
         };
         Grid.SetColumn(title, 0);
-        title.Bind(TextBlock.TextProperty, new Binding("Entry.Title"));
+        title.Bind(TextBlock.TextProperty, new Binding("Command.Label"));
         grid.Children.Add(title);
 
         var detail = new TextBlock
@@ -108,7 +83,7 @@ public partial class MainView : UserControl
             Margin = new Thickness(12, 0, 0, 0)
         };
         Grid.SetColumn(detail, 1);
-        detail.Bind(TextBlock.TextProperty, new Binding("Entry.Subtitle"));
+        detail.Bind(TextBlock.TextProperty, new Binding("Command.Hint"));
         BindResource(detail, TextBlock.ForegroundProperty, "TextDim");
         grid.Children.Add(detail);
 
@@ -121,15 +96,15 @@ public partial class MainView : UserControl
             VerticalAlignment = VerticalAlignment.Center
         };
         Grid.SetColumn(badge, 2);
-        // The badge's visibility follows HasShortcut rather than the text, so border and padding
+        // The badge's visibility follows HasGesture rather than the text, so border and padding
         // vanish too when there is no shortcut.
-        badge.Bind(Visual.IsVisibleProperty, new Binding("HasShortcut"));
+        badge.Bind(Visual.IsVisibleProperty, new Binding("HasGesture"));
         BindResource(badge, Border.BackgroundProperty, "SurfaceRaised");
         BindResource(badge, Border.BorderBrushProperty, "BorderStrong");
         grid.Children.Add(badge);
 
         var shortcut = new TextBlock { FontSize = 11 };
-        shortcut.Bind(TextBlock.TextProperty, new Binding("Entry.Shortcut"));
+        shortcut.Bind(TextBlock.TextProperty, new Binding("Command.Gesture"));
         BindResource(shortcut, TextBlock.ForegroundProperty, "TextSecondary");
         badge.Child = shortcut;
 
@@ -146,7 +121,7 @@ public partial class MainView : UserControl
         title.Bind(TextBlock.TextProperty, new Binding("Title"));
         panel.Children.Add(title);
 
-        var entries = new ItemsControl { ItemTemplate = ShortcutEntryTemplate };
+        var entries = new ItemsControl { ItemTemplate = new FuncDataTemplate<ShortcutEntry>((_, _) => BuildShortcutRow()) };
         entries.Bind(ItemsControl.ItemsSourceProperty, new Binding("Entries"));
         panel.Children.Add(entries);
 

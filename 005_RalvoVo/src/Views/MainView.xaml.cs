@@ -3,7 +3,7 @@ using Avalonia.Controls;
 using Avalonia.Data;
 using Avalonia.Layout;
 
-namespace Ralvovo.Views
+namespace RalvoVo.Views
 {
     public partial class MainView : UserControl
     {
@@ -29,9 +29,9 @@ namespace Ralvovo.Views
             row.Child = grid;
 
             var description = new TextBlock { FontSize = 13 };
-            // Description and Key are resolved against the DataContext the row inherits from its
+            // Action and Keys are resolved against the DataContext the row inherits from its
             // list item. The row creates no data of its own.
-            description.Bind(TextBlock.TextProperty, new Binding("Description"));
+            description.Bind(TextBlock.TextProperty, new Binding("Action"));
             description.Bind(TextBlock.ForegroundProperty, description.GetResourceObservable("TextSecondary"));
             grid.Children.Add(description);
 
@@ -48,7 +48,7 @@ namespace Ralvovo.Views
             grid.Children.Add(keyBadge);
 
             var key = new TextBlock { FontSize = 12 };
-            key.Bind(TextBlock.TextProperty, new Binding("Key"));
+            key.Bind(TextBlock.TextProperty, new Binding("Keys"));
             key.Bind(TextBlock.ForegroundProperty, key.GetResourceObservable("TextPrimary"));
             keyBadge.Child = key;
 

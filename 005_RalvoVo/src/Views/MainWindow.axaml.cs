@@ -13,11 +13,11 @@ using OBVERA.Core.Interfaces;
 using OBVERA.Core.Interfaces.Ui;
 using OBVERA.LocalTools;
 using OBVERA.LocalTools.FileOperations;
-using Ralvovo.ViewModels.Common;
+using RalvoVo.ViewModels.Common;
 using Microsoft.Extensions.Logging;
 using System.Reflection;
 
-namespace Ralvovo.Views;
+namespace RalvoVo.Views;
 
 public partial class MainWindow : Window
 {
@@ -134,19 +134,16 @@ public partial class MainWindow : Window
                 // Setting the flag before Close or Shutdown stops the re-entered Closing handler
                 // from gating that close a second time.
                 _closeHandled = true;
-                if (exiting)
-                {
-                    // App-driven shutdown: ask the desktop lifetime to exit with a success code.
-                    if (Avalonia.Application.Current?.ApplicationLifetime
+                // App-driven shutdown: ask the desktop lifetime to exit with a success code.
+                if (exiting && Avalonia.Application.Current?.ApplicationLifetime
                         is IClassicDesktopStyleApplicationLifetime classic)
-                    {
-                        // This ends the whole desktop lifetime with exit code 0 instead of only
-                        // closing this window. Close is used when no classic lifetime is present.
-                        classic.Shutdown(0);
-                        return;
-                    }
+                {
+                    // This ends the whole desktop lifetime with exit code 0 instead of only
+                    // closing this window. Close is used when no classic lifetime is present.
+                    classic.Shutdown(0);
                 }
-                Close();
+                else
+                    Close();
             }
         };
     }

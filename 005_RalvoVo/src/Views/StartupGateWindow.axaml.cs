@@ -1,8 +1,9 @@
 using Avalonia.Controls;
 using Avalonia.Input;
-using Ralvovo.ViewModels.Common;
+using Avalonia.Input.Platform;
+using RalvoVo.ViewModels.Common;
 
-namespace Ralvovo.Views;
+namespace RalvoVo.Views;
 
 public partial class StartupGateWindow : Window
 {
@@ -19,7 +20,7 @@ public partial class StartupGateWindow : Window
         InitializeComponent();
         DataContext = viewModel;
         // ??= keeps a clipboard handler the view model already has.
-        viewModel.CopyToClipboard ??= async text =>
+        viewModel.CopyToClipboard ??= async (string text) =>
         {
             var clipboard = TopLevel.GetTopLevel(this)?.Clipboard;
             if (clipboard != null) await clipboard.SetTextAsync(text);

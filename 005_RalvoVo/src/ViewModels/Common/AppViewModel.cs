@@ -6,6 +6,7 @@ using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
 using Avalonia;
+using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Threading;
 using OBVERA.Core;
@@ -18,9 +19,7 @@ using OBVERA.UserInterface;
 using CommunityToolkit.Mvvm.Input;
 using CommunityToolkit.Mvvm.Messaging;
 using RalvoVo.Services;
-using RalvoVo.ViewModels.Notification;
 using RalvoVo.Views;
-using RalvoVo.Views.Notification;
 using Microsoft.Extensions.Logging;
 
 namespace RalvoVo.ViewModels.Common;
@@ -213,11 +212,11 @@ public partial class AppViewModel : ViewModelBase, IRecipient<ReturnToLoginReque
             // An open gate means sign-in is already in progress, and a second gate would orphan
             // the first window's handlers. Passing loggedIn false asks whether the release policy
             // would gate a signed-out user.
-            if (_gateWindow != null || !ReleasePolicy.NeedsGate(_appSettings, loggedIn: false))
+            if (_gateWindow != null || !ReleasePolicy.NeedsGate(_appSettings, isLoggedIn: false))
                 return;
 
             var gate = new StartupGateViewModel(_appSettings, _ignitionAuth, _ignitionUsers,
-                _httpClientFactory, _logger, signedOut: false);
+                _httpClientFactory, _logger, loggedOutForUpdate: false);
             // A gate that is already finished needs no sign-in, so the main window is left
             // running.
             if (gate.IsFinished)

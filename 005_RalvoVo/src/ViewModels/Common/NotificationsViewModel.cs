@@ -16,9 +16,9 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.Logging;
 
-using Ralvovo.Services;
+using RalvoVo.Services;
 
-namespace Ralvovo.ViewModels.Common
+namespace RalvoVo.ViewModels.Common
 {
     /// <summary>
     /// Everything that happens, in one bell. What the app did for you, what
@@ -428,7 +428,7 @@ namespace Ralvovo.ViewModels.Common
             {
                 // The user just logged in; neither page has anything to show
                 // from an anonymous look yet.
-                ReportsState = AchievementsState = IgnitionPaneState.Reading;
+                ReportsState = AchievementsState = IgnitionPaneState.Loading;
                 _ = RefreshIgnitionAsync();
             }
             RaiseIgnitionFlags();
@@ -721,7 +721,7 @@ namespace Ralvovo.ViewModels.Common
             {
                 Key = "update", Kind = NotificationKind.AppUpdates,
                 Icon = icon, Accent = accent!, Title = title, Message = message!,
-                Progress = _updateState == UpdateState.Downloading ? _updateProgress : null,
+                Progress = _updateState == UpdateState.Downloading ? _updateProgress * 100 : null,
                 IsUnread = unread,
                 ActionLabel = _updateState switch
                 {

@@ -39,21 +39,7 @@ internal sealed partial class SidebarItem : ObservableObject
     /// A negative count shows no badge, same as zero.
     /// </summary>
     public bool HasBadge => BadgeCount > 0;
-}
 
-/// <summary>
-/// A titled grouping of items on the sidebar.
-/// </summary>
-internal sealed class SidebarSection
-{
-    public SidebarSection ( string title )
-    {
-        Title = title;
-        // Items is observable so the sidebar updates as tabs are added or removed after binding.
-        Items = new ObservableCollection<SidebarItem> ();
-    }
-
-    public string Title { get; }
-
-    public ObservableCollection<SidebarItem> Items { get; }
+    /// <summary>The plugin's icon; IPlugin.Icon is a default interface member, which bindings can't reach.</summary>
+    public Avalonia.Media.StreamGeometry? Icon => Plugin?.Icon;
 }

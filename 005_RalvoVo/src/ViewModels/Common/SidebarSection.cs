@@ -6,7 +6,7 @@ namespace RalvoVo.ViewModels.Common;
 /// <summary>
 /// A sidebar section: an h1 label with a vertical list of nav items beneath it.
 /// </summary>
-public partial class SidebarSection : ObservableObject
+internal partial class SidebarSection : ObservableObject
 {
     /// <summary>
     /// Sections start visible until something sets this to false.

@@ -12,7 +12,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.Logging;
 
-namespace Ralvovo.ViewModels.Common
+namespace RalvoVo.ViewModels.Common
 {
     /// <summary>
     /// Decides what happens before the main window appears: is the beta
