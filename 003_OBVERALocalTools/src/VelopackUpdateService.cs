@@ -1,4 +1,5 @@
 using Velopack;
+using Velopack.Locators;
 
 namespace OBVERA.LocalTools;
 
@@ -19,16 +20,17 @@ public enum UpdateState
 /// </summary>
 public sealed class VelopackUpdateService
 {
-    private readonly UpdateManager _manager = new(new UpdateOptions());
+    // Velopack knows the install only in a process that ran VelopackApp at its start.
+    private readonly UpdateManager? _manager = VelopackLocator.IsCurrentSet ? new(new UpdateOptions()) : null;
 
-    public bool IsSupported => _manager.IsInstalled;
+    public bool IsSupported => _manager?.IsInstalled == true;
 
     /// <summary>The newer release on the feed, or null when this one is the latest.</summary>
-    public Task<UpdateInfo?> CheckForUpdateAsync() => _manager.CheckForUpdatesAsync();
+    public Task<UpdateInfo?> CheckForUpdateAsync() => _manager!.CheckForUpdatesAsync();
 
     /// <summary>Downloads the release; <paramref name="progress"/> gets the percent done.</summary>
     public Task DownloadAsync(UpdateInfo update, Action<int> progress) =>
-        _manager.DownloadUpdatesAsync(update, progress, CancellationToken.None);
+        _manager!.DownloadUpdatesAsync(update, progress, CancellationToken.None);
 
     /// <summary>
     /// Applies a downloaded release and restarts into it. False when there is none (or the app is
@@ -36,7 +38,7 @@ public sealed class VelopackUpdateService
     /// </summary>
     public bool ApplyAndRestart()
     {
-        if (!IsSupported || _manager.UpdatePendingRestart is not { } pending)
+        if (!IsSupported || _manager!.UpdatePendingRestart is not { } pending)
             return false;
         _manager.ApplyUpdatesAndRestart(pending, ["--obvera-restart"]);
         return true;

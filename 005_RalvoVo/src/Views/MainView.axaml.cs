@@ -64,14 +64,34 @@ namespace RalvoVo.Views
             if (DataContext is not MainViewModel vm) return;
             vm.PropertyChanged += ViewModel_PropertyChanged;
             if (TopLevel.GetTopLevel(this) is { } topLevel)
+            {
+                topLevel.KeyDown += TopLevel_KeyDown;
                 vm.OnShown(topLevel);
+            }
         }
 
         protected override void OnUnloaded(RoutedEventArgs e)
         {
             if (DataContext is MainViewModel vm)
                 vm.PropertyChanged -= ViewModel_PropertyChanged;
+            if (TopLevel.GetTopLevel(this) is { } topLevel)
+                topLevel.KeyDown -= TopLevel_KeyDown;
             base.OnUnloaded(e);
+        }
+
+        // The shell's keys work wherever the focus is in the window, or with none.
+        private void TopLevel_KeyDown(object? sender, KeyEventArgs e)
+        {
+            if (e.Handled || DataContext is not MainViewModel vm) return;
+            if (e.Key == Key.K && e.KeyModifiers == KeyModifiers.Control)
+                vm.OpenPaletteCommand.Execute(null);
+            else if (e.Key == Key.F1)
+                vm.ShowShortcutsCommand.Execute(null);
+            else if (e.Key == Key.Escape)
+                vm.ClosePanelsCommand.Execute(null);
+            else
+                return;
+            e.Handled = true;
         }
 
         // An opened palette takes the keyboard.

@@ -2,6 +2,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
 using Microsoft.Extensions.DependencyInjection;
 using OBVERA.Core;
 using OBVERA.Core.Interfaces;
@@ -14,13 +15,24 @@ namespace OBVERA.Tests.App;
 
 public class MainWindowTests
 {
+    private sealed class LibraryPage : ViewModelBase;
+
+    private sealed class Plugin : IPlugin
+    {
+        public string Label => "Library";
+        public string IconKey => "List";
+        public Type ViewModelType => typeof(LibraryPage);
+        public int Order => 0;
+    }
+
     [AvaloniaFact]
     public void MainWindowShowsTheShellWithItsSidebar()
     {
-        // The program's services, as App.Initialize builds them, with no plugin loaded.
+        // The program's services, as App.Initialize builds them, with one plugin loaded.
         var services = new ServiceCollection();
         services.AddCommonServices();
-        services.AddSingleton<IReadOnlyList<IPlugin>>([]);
+        services.AddSingleton<LibraryPage>();
+        services.AddSingleton<IReadOnlyList<IPlugin>>([new Plugin()]);
         using var provider = services.BuildServiceProvider();
         var settings = provider.GetRequiredService<AppSettings>();
         string folder = Core.TestWorkFolder.NewFolder();
@@ -36,8 +48,19 @@ public class MainWindowTests
             var view = Assert.IsType<MainView>(((DialogHostAvalonia.DialogHost)window.Content!).Content);
             var shell = Assert.IsType<MainViewModel>(view.DataContext);
             Assert.NotNull(view.FindControl<TransitioningContentControl>("CurrentTab"));
-            Assert.Equal("Modules", shell.SidebarSections.Single().Title);
             Assert.StartsWith("CalbeTor Song Manager 2 - v", window.Title);
+
+            // The first page opens, and its sidebar button and the palette rows reach the shell's
+            // commands.
+            Assert.IsType<LibraryPage>(shell.CurrentPage);
+            var buttons = view.GetVisualDescendants().OfType<Button>().ToList();
+            var library = buttons.Single(b => b.Classes.Contains("navitem") && ToolTip.GetTip(b) as string == "Library");
+            Assert.Same(shell.NavigateCommand, library.Command);
+            Assert.Contains("active", library.Classes);
+            shell.OpenPaletteCommand.Execute(null);
+            Dispatcher.UIThread.RunJobs();
+            var row = view.GetVisualDescendants().OfType<Button>().First(b => b.CommandParameter is PaletteRow);
+            Assert.Same(shell.ExecutePaletteRowCommand, row.Command);
         }
         finally
         {
