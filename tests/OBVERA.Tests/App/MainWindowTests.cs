@@ -13,6 +13,12 @@ using RalvoVo.Views;
 
 namespace OBVERA.Tests.App;
 
+// The window's dialog host is named MainHost, like the test windows of the dialog tests; a name
+// has to be unique among the open windows, so this runs with no other test beside it.
+[CollectionDefinition(nameof(MainWindowTests), DisableParallelization = true)]
+public class MainWindowCollection;
+
+[Collection(nameof(MainWindowTests))]
 public class MainWindowTests
 {
     private sealed class LibraryPage : ViewModelBase;
@@ -38,10 +44,11 @@ public class MainWindowTests
         string folder = Core.TestWorkFolder.NewFolder();
         settings.LoadFromFile(Path.Combine(folder, "appSettings.json"), false);
         settings.RsInstalledDir = folder;
+        settings.TrayHintShown = true;
         Application.Current!.Resources[typeof(IServiceProvider)] = provider;
+        var window = new MainWindow(provider.GetRequiredService<ILoggingService>(), settings);
         try
         {
-            var window = new MainWindow(provider.GetRequiredService<ILoggingService>(), settings);
             window.Show();
             Dispatcher.UIThread.RunJobs();
 
@@ -64,6 +71,8 @@ public class MainWindowTests
         }
         finally
         {
+            window.Close();
+            Dispatcher.UIThread.RunJobs();
             Application.Current.Resources.Remove(typeof(IServiceProvider));
         }
     }
