@@ -26,7 +26,7 @@ namespace OBVERA.Plugins.Settings;
 /// update controls. Toggling a switch or moving a row takes effect the next time
 /// OBVERA starts.
 /// </summary>
-internal class PluginManagerViewModel : ViewModelBase, IActivatable
+internal partial class PluginManagerViewModel : ViewModelBase, IActivatable
 {
     // ── Services / data (set by the constructor) ────────────────────────────
     private readonly ILoggingService _logger;
@@ -265,7 +265,7 @@ internal class PluginManagerViewModel : ViewModelBase, IActivatable
         if (row?.Item.IsInstalled != true || _updates == null) return;
         if (!await _dialogService.ShowConfirmDialogAsync(
                 "Remove '" + row.Name + "'?", "Remove", "Keep it", null,
-                "Remove plugin", danger: true))
+                "Remove plugin", destructive: true))
             return;
         var id = row.Item.Entry.Id;
         // Uninstall is synchronous, so it runs off the UI thread; the id is copied first so the
@@ -417,7 +417,7 @@ internal class PluginManagerViewModel : ViewModelBase, IActivatable
     {
         if (entry == null || entry.IsBuiltIn) return;
 
-        if (!await _dialogService.ShowConfirmDialogAsync("Remove '" + entry.Plugin.Label + "'? It will be removed when OBVERA restarts.", "Remove", "Keep it", null, "Remove plugin", danger: true))
+        if (!await _dialogService.ShowConfirmDialogAsync("Remove '" + entry.Plugin.Label + "'? It will be removed when OBVERA restarts.", "Remove", "Keep it", null, "Remove plugin", destructive: true))
             return;
 
         var id = entry.Id;

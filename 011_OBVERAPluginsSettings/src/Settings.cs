@@ -38,7 +38,7 @@ public partial class SettingsView : UserControl
 		header.Children.Add(description);
 
 		var content = new ContentControl();
-		content.Bind(ContentControl.ContentProperty, new Binding("Content"));
+		content.Bind(ContentControl.ContentProperty, new Binding("ViewModel"));
 
 		var card = new Border { Child = content };
 		card.Classes.Add("card");
@@ -46,16 +46,11 @@ public partial class SettingsView : UserControl
 		var section = new StackPanel { Spacing = 18d };
 		section.Classes.Add("section");
 		// Tags each section "plugin:{Id}", e.g. Id "lyrics" gives "plugin:lyrics".
-		section.Bind(Control.TagProperty, new Binding("Id") { StringFormat = "plugin:{0}" });
+		section.Bind(Control.TagProperty, new Binding("PluginLabel") { StringFormat = "plugin:{0}" });
 		section.Children.Add(header);
 		section.Children.Add(card);
 		return section;
 	});
-
-	public SettingsView()
-	{
-		InitializeComponent();
-	}
 }
 
 internal sealed record InstalledPluginRow(string Label, string Version);

@@ -128,29 +128,29 @@ public partial class SettingsView : UserControl
     {
         // The item's own DataContext is the SettingsNavItem, so the command is looked up on the
         // DataContext of the nearest UserControl ancestor, which is the screen's view model.
-        // PluginName is passed as the parameter so that one shared command can tell which section
-        // to open. IsEnabled is bound to visibility, not to enabled state, so an item that is not
-        // enabled is hidden rather than greyed out.
+        // Id is passed as the parameter so that one shared command can tell which section
+        // to open. IsSection is bound to visibility, not to enabled state, so a header row
+        // shows no button rather than a greyed-out one.
         var navButton = new Button
         {
             Classes = { "nav" },
             [!Button.ContentProperty] = new Avalonia.Data.Binding(nameof(SettingsNavItem.Title)),
-            [!Visual.IsVisibleProperty] = new Avalonia.Data.Binding(nameof(SettingsNavItem.IsEnabled)),
-            [!Button.CommandProperty] = new Avalonia.Data.Binding("DataContext." + nameof(SettingsViewModel.SelectNavItemCommand))
+            [!Visual.IsVisibleProperty] = new Avalonia.Data.Binding(nameof(SettingsNavItem.IsSection)),
+            [!Button.CommandProperty] = new Avalonia.Data.Binding("DataContext." + nameof(SettingsViewModel.SelectSectionCommand))
             {
                 RelativeSource = new Avalonia.Data.RelativeSource(Avalonia.Data.RelativeSourceMode.FindAncestor)
                 {
                     AncestorType = typeof(UserControl),
                 },
             },
-            [!Button.CommandParameterProperty] = new Avalonia.Data.Binding(nameof(SettingsNavItem.PluginName)),
+            [!Button.CommandParameterProperty] = new Avalonia.Data.Binding(nameof(SettingsNavItem.Id)),
         };
         // The "on" class follows IsSelected, which lets styles highlight the open section without
         // an extra property.
         navButton.BindClass("on", new Avalonia.Data.Binding(nameof(SettingsNavItem.IsSelected)), null);
 
         // Both the header text and the button sit in the same Panel cell, and the item's flags
-        // decide which one is visible. An item with IsHeader false and IsEnabled false takes up no
+        // decide which one is visible. An item with IsHeader false and IsSection false takes up no
         // visible space.
         return new Panel
         {

@@ -30,8 +30,8 @@ public partial class SettingsView : UserControl
                 Orientation = Orientation.Horizontal,
                 Children =
                 {
-                    CreateNotificationToggle("ShowPopup", "{0}: pop-up"),
-                    CreateNotificationToggle("ShowBadge", "{0}: badge"),
+                    CreateNotificationToggle("Toast", "{0}: pop-up"),
+                    CreateNotificationToggle("Badge", "{0}: badge"),
                 },
             },
         };
@@ -44,23 +44,18 @@ public partial class SettingsView : UserControl
     internal static readonly FuncDataTemplate<InstalledPluginRow> InstalledPluginTemplate = new((_, _) =>
     {
         var settingRow = new SettingRow();
-        settingRow.Bind(SettingRow.TitleProperty, new Binding("Name"));
+        settingRow.Bind(SettingRow.TitleProperty, new Binding("Label"));
         settingRow.Bind(SettingRow.HelpProperty, new Binding("Version") { StringFormat = "Version {0}" });
         return settingRow;
     });
 
     /// <summary>A path entry whose Remove button runs the view model's remove command for scan folders.</summary>
     internal static readonly FuncDataTemplate<string> ScanFolderTemplate =
-        new((_, _) => CreateRemovableEntry("RemoveScanFolderCommand"));
+        new((_, _) => CreateRemovableEntry("RemoveAdditionalDlcDirCommand"));
 
     /// <summary>A path entry whose Remove button runs the view model's remove command for excluded paths.</summary>
     internal static readonly FuncDataTemplate<string> ExcludedPathTemplate =
-        new((_, _) => CreateRemovableEntry("RemoveExcludedPathCommand"));
-
-    public SettingsView()
-    {
-        InitializeComponent();
-    }
+        new((_, _) => CreateRemovableEntry("RemoveMonitoredFolderCommand"));
 
     private static Panel CreateNotificationToggle(string checkedPath, string nameFormat)
     {

@@ -3,6 +3,7 @@ using System.ComponentModel;
 using System.Linq;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.LogicalTree;
 using Avalonia.Threading;
 
@@ -22,6 +23,15 @@ namespace OBVERA.Plugins.Settings
         public SettingsView()
         {
             InitializeComponent();
+            // Rows are TemplatedControls: without their theme they draw nothing.
+            Resources[typeof(SettingRow)] = CreateSettingRowTheme();
+            // The item templates are built in code (SettingsView.2/.3, Settings.cs).
+            NavList.ItemTemplate = new FuncDataTemplate<SettingsNavItem>((_, _) => CreateNavItem());
+            NotificationList.ItemTemplate = NotificationKindTemplate;
+            InstalledPluginList.ItemTemplate = InstalledPluginTemplate;
+            ScanFolderList.ItemTemplate = ScanFolderTemplate;
+            WatchedFolderList.ItemTemplate = ExcludedPathTemplate;
+            PluginSectionList.ItemTemplate = SectionTemplate;
         }
 
         protected override void OnDataContextChanged(System.EventArgs e)

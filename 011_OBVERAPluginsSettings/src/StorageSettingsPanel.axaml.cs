@@ -2,6 +2,10 @@ using Avalonia.Controls;
 
 namespace OBVERA.Plugins.Settings;
 
-public partial class SettingsView : UserControl
+public partial class StorageSettingsPanel : UserControl
 {
+    public StorageSettingsPanel()
+    {
+        InitializeComponent();
+    }
 }
