@@ -65,7 +65,7 @@ public class SettingsPageTests : IDisposable
     }
 
     private SettingsViewModel Page(AppSettings settings, SharedData? shared = null) =>
-        new(_logger, new D3DValidator(_logger, settings), settings, _dialogs.Service, shared ?? new SharedData(),
+        new(_logger, new D3DValidator(settings, _logger), settings, _dialogs.Service, shared ?? new SharedData(),
             new MigrationService(_logger), new WeakReferenceMessenger(), storageService: new StorageService(settings));
 
     private string Folder(params string[] parts) => Directory.CreateDirectory(Path.Combine([_root, .. parts])).FullName;
