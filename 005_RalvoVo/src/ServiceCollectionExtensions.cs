@@ -128,7 +128,7 @@ internal static class ServiceCollectionExtensions
         {
             // With BaseAddress ending in "/", relative request paths are appended after "v1/" and
             // do not replace it.
-            client.BaseAddress = new Uri("https://ignition4.example/api/v1/");
+            client.BaseAddress = new Uri(IgnitionSite.At("https://ignition4.example/api/v1/"));
             // Set to unlimited since we are using the loading animator
 
             client.Timeout = Timeout.InfiniteTimeSpan;

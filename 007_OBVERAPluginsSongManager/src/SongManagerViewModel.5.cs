@@ -230,8 +230,8 @@ internal partial class SongManagerViewModel : ViewModelBase, IRecipient<SongsCha
         // Without a usable id, the page falls back to a search on artist and title.
         // EscapeDataString encodes the space between them as %20.
         string url = song.IgnitionId is not null && song.IgnitionId.Value > 0
-            ? $"https://cdlc-archive.example/cdlc/{song.IgnitionId}"
-            : "https://cdlc-archive.example/?search=" + Uri.EscapeDataString(song.ArtistName.Value + " " + song.Title.Value);
+            ? IgnitionSite.At($"https://cdlc-archive.example/cdlc/{song.IgnitionId}")
+            : IgnitionSite.At("https://cdlc-archive.example/?search=") + Uri.EscapeDataString(song.ArtistName.Value + " " + song.Title.Value);
 
         try
         {

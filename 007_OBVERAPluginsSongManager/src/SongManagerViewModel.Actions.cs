@@ -335,8 +335,8 @@ internal partial class SongManagerViewModel
         // An id of null or zero or below falls back to an artist and title search. The terms are
         // escaped so spaces and symbols survive in the query.
         var url = song.IgnitionId is > 0
-            ? $"https://ignition.example/cdlc/{song.IgnitionId}"
-            : "https://ignition.example/?search=" +
+            ? IgnitionSite.At($"https://ignition.example/cdlc/{song.IgnitionId}")
+            : IgnitionSite.At("https://ignition.example/?search=") +
               System.Uri.EscapeDataString(song.ArtistName.Value + " " + song.Title.Value);
 
         try

@@ -161,7 +161,7 @@ internal partial class SettingsViewModel : ViewModelBase, ILeavable, IActivatabl
     private readonly SettingsAutoSaver _autoSaver;
 
     internal const string BackupFolderPrefix = "settings_";
-    internal const string DiagnosticsUploadPage = "https://ignition4.calbetor.com/tools/obvera2/diagnostics";
+    internal static readonly string DiagnosticsUploadPage = IgnitionSite.At("https://ignition4.calbetor.com/tools/obvera2/diagnostics");
     internal const int DescriptionMin = 10;
     internal const int DescriptionMax = 5000;
 
@@ -633,13 +633,13 @@ internal partial class SettingsViewModel : ViewModelBase, ILeavable, IActivatabl
     private void OpenIgnitionProfile()
     {
         var id = _ignitionUserService?.User?.Id;
-        OpenUrl(id.HasValue && id.Value > 0 ? $"https://ignition4.calbetor.com/profile/{id}" : "https://ignition4.calbetor.com/");
+        OpenUrl(IgnitionSite.At(id.HasValue && id.Value > 0 ? $"https://ignition4.calbetor.com/profile/{id}" : "https://ignition4.calbetor.com/"));
     }
 
     [RelayCommand]
     private void OpenActivityLog() => AppSettings!.ShowLogWindow = true;
 
-    public string HelpUrl => "https://ignition4.calbetor.com/kb/OBVERA";
+    public string HelpUrl => IgnitionSite.At("https://ignition4.calbetor.com/kb/OBVERA");
 
     // Version + OS/.NET detail surfaced on the About page.
     public string AppVersion => $"{AppVersionText.Display} (build {Constants.CustomVersion()})";
@@ -1489,7 +1489,7 @@ internal partial class SettingsViewModel : ViewModelBase, ILeavable, IActivatabl
     }
 
     [RelayCommand]
-    private void OpenIgnitionNotificationSettings() => OpenUrl("https://ignition4.calbetor.com/user/notifications");
+    private void OpenIgnitionNotificationSettings() => OpenUrl(IgnitionSite.At("https://ignition4.calbetor.com/user/notifications"));
 
     // ===== Storage =====
 

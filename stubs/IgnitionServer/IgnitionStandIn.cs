@@ -208,6 +208,19 @@ public static class IgnitionStandIn
             }
         });
 
+        // The site's search page, where links without an id land.
+        app.MapGet("/", (string? search) =>
+        {
+            var words = (search ?? "").Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            using (data.Gate.EnterScope())
+            {
+                var hits = data.Cdlcs.Where(c => words.All(w =>
+                    $"{data.ArtistName(c.Artist)} {c.Title}".Contains(w, StringComparison.OrdinalIgnoreCase)));
+                return Results.Content(Page($"Search: {search}",
+                    string.Join("; ", hits.Select(c => $"{data.ArtistName(c.Artist)} - {c.Title} ({c.Version})"))), "text/html");
+            }
+        });
+
         // ---- the account ----
 
         app.MapGet("/api/v1/users/me", () =>

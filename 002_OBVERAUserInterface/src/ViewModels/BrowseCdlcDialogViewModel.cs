@@ -95,7 +95,7 @@ public partial class BrowseCdlcDialogViewModel : ViewModelBase
         if (cdlc is null)
             return;
 
-        var url = $"https://ignition.example/cdlc/{cdlc.Id}";
+        var url = IgnitionSite.At($"https://ignition.example/cdlc/{cdlc.Id}");
         // Failures from launching the browser are swallowed; the dialog shows no error and stays
         // open.
         try

@@ -697,7 +697,7 @@ public partial class SongDetailPanelViewModel : ViewModelBase,
         // Falls back to a search link by artist and title when no id could be found.
         url = SelectedSong.IgnitionId is > 0
             ? IgnitionLibraryService.CdlcUrl(SelectedSong.IgnitionId!.Value)
-            : "https://cdlc-library.example/?search=" +
+            : IgnitionSite.At("https://cdlc-library.example/?search=") +
               Uri.EscapeDataString(SelectedSong.ArtistName.Value + " " + SelectedSong.Title.Value);
 
         try { ProcessHelper.OpenUrl(url); }

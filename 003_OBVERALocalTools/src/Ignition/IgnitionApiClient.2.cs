@@ -9,7 +9,7 @@ namespace OBVERA.LocalTools.Ignition
         /// The Ignition site root, ending in '/'. Pages for people, such as a CDLC's page, are built on
         /// it; the API itself is the named HttpClient's base address.
         /// </summary>
-        internal static string BaseUrl { get; set; } = "https://ignition4.example/";
+        internal static string BaseUrl { get; set; } = IgnitionSite.At("https://ignition4.example/");
 
         private sealed partial class PartialSearchException
         {

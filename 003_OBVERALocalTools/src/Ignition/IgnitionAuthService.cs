@@ -16,7 +16,7 @@ public class IgnitionAuthService
     /// <summary>One attempt's whole budget: the wait for the browser redirect.</summary>
     private const int TimeoutSeconds = 300;
 
-    private static readonly string AuthBaseUrl = "https://ignition4.calbetor.com/".TrimEnd('/');
+    private static readonly string AuthBaseUrl = IgnitionSite.At("https://ignition4.calbetor.com/").TrimEnd('/');
     private static readonly string AuthPath = "/auth/ipboard";
 
     private readonly IgnitionTokenStorage _tokenStorage;

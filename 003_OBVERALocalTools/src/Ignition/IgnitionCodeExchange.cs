@@ -14,7 +14,7 @@ namespace OBVERA.LocalTools.Ignition
     internal static class IgnitionCodeExchange
     {
         /// <summary>Where the exchange is performed.</summary>
-        internal static string BaseUrl { get; set; } = "https://ignition4.service.example/";
+        internal static string BaseUrl { get; set; } = IgnitionSite.At("https://ignition4.service.example/");
 
         /// <summary>
         /// Resolved against BaseUrl, which must end in '/', or the last segment of its path would

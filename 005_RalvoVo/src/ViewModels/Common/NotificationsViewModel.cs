@@ -843,7 +843,7 @@ namespace Ralvovo.ViewModels.Common
                 return absolute.AbsoluteUri;
             // Anything that is not an absolute http(s) link is joined to the API root. This
             // includes other absolute schemes, which TryCreate then resolves on its own terms.
-            return Uri.TryCreate(new Uri("https://ignition.example/api/v1/"), link, out var joined)
+            return Uri.TryCreate(new Uri(IgnitionSite.At("https://ignition.example/api/v1/")), link, out var joined)
                 ? joined.AbsoluteUri : null;
         }
 

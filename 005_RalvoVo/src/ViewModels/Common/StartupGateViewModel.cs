@@ -661,7 +661,7 @@ namespace Ralvovo.ViewModels.Common
             // Any HTTP response at all - including 401 Unauthorized, which is
             // what a signed-out client gets back - means the server is up.
             // Only a transport failure counts as unreachable.
-            const string probeUrl = "https://ignition4.calbetor.com/api/v1/cdlcs?per_page=1";
+            string probeUrl = IgnitionSite.At("https://ignition4.calbetor.com/api/v1/cdlcs?per_page=1");
             try
             {
                 // Eight seconds bounds the wait. Reading only the headers means the response body
