@@ -276,10 +276,7 @@ public static class IgnitionStandIn
         {
             using (data.Gate.EnterScope())
             {
-                var rows = data.User.Collection
-                    .Select(e => (e, c: data.Cdlc(e.Id))).Where(x => x.c is not null)
-                    // The collection lists the version the user collected.
-                    .Select(x => ListForm(data, x.c!) with { Version = x.e.Version });
+                var rows = data.User.Collection.Select(e => data.Cdlc(e.Id)).OfType<StandInCdlc>().Select(c => ListForm(data, c));
                 return Results.Json(Paged(rows, page, per_page));
             }
         });
