@@ -29,7 +29,7 @@ public class IgnitionServiceTests
         await standIn.SignInAsync();
 
         Assert.False(string.IsNullOrEmpty(standIn.Tokens.GetToken()));
-        var users = new IgnitionUserService(standIn.Api, standIn.Tokens, standIn.Logger);
+        var users = standIn.Get<IgnitionUserService>();
         await users.RefreshAsync();
         Assert.Equal("player", users.User?.Name);
     }
@@ -90,7 +90,7 @@ public class IgnitionServiceTests
         await standIn.SignInAsync();
         var songs = new[] { StandIn.Song("Marrow Kings", "Bone Orchard", "3.0"), StandIn.Song("Marrow Kings", "Crown of Ash", "1.0") };
 
-        var result = await new IgnitionCollectionComparer(standIn.Api, standIn.Logger).CompareAsync(songs);
+        var result = await standIn.Get<IgnitionCollectionComparer>().CompareAsync(songs);
 
         Assert.Equal(2, result.Matched.Count);
         var outdated = Assert.Single(result.Outdated);
@@ -109,7 +109,7 @@ public class IgnitionServiceTests
         ];
         await using var standIn = await StandIn.StartAsync(data);
         await standIn.SignInAsync();
-        var users = new IgnitionUserService(standIn.Api, standIn.Tokens, standIn.Logger);
+        var users = standIn.Get<IgnitionUserService>();
 
         await users.RefreshNotificationsAsync();
         var before = users.UnreadNotificationCount;
@@ -128,7 +128,7 @@ public class IgnitionServiceTests
     {
         await using var standIn = await StandIn.StartAsync(StandIn.Catalogue(Rows));
         standIn.Tokens.SetToken("a-token-the-service-never-issued");
-        var users = new IgnitionUserService(standIn.Api, standIn.Tokens, standIn.Logger);
+        var users = standIn.Get<IgnitionUserService>();
 
         await users.RefreshAsync();
 
@@ -140,7 +140,8 @@ public class IgnitionServiceTests
     public async Task TheRateLimiterHoldsBackRequestsPastItsWindow()
     {
         await using var standIn = await StandIn.StartAsync(StandIn.Catalogue(Rows));
-        using var http = StandIn.Client(new RateLimitingHandler(maxRequests: 2, windowSeconds: 1));
+        using var http = StandIn.Client(new RateLimitingHandler(maxRequests: 2, windowSeconds: 1), TimeSpan.FromSeconds(30),
+            IgnitionSite.At("https://ignition4.example/api/v1/"));
         var clock = Stopwatch.StartNew();
 
         for (var i = 0; i < 2; i++) (await http.GetAsync("cdlcs?q=")).EnsureSuccessStatusCode();
@@ -158,7 +159,7 @@ public class IgnitionServiceTests
         using var silent = new TcpListener(IPAddress.Loopback, 0);
         silent.Start();
         var api = new IgnitionApiClient(
-            StandIn.Client(attempt: TimeSpan.FromMilliseconds(300), baseAddress: $"http://127.0.0.1:{((IPEndPoint)silent.LocalEndpoint).Port}/api/v1/"),
+            StandIn.Client(new RateLimitingHandler(), TimeSpan.FromMilliseconds(300), $"http://127.0.0.1:{((IPEndPoint)silent.LocalEndpoint).Port}/api/v1/"),
             () => null, new OBVERA.Core.Utils.LoggingService(Microsoft.Extensions.Logging.Abstractions.NullLoggerFactory.Instance));
 
         var timeout = await Assert.ThrowsAsync<TimeoutException>(() => api.GetCatalogSyncPageAsync());

@@ -3,38 +3,43 @@ using System.Net.Sockets;
 using System.Runtime.CompilerServices;
 using IgnitionServer;
 using Microsoft.AspNetCore.Builder;
-using Microsoft.Extensions.Logging.Abstractions;
+using Microsoft.Extensions.DependencyInjection;
 using OBVERA.Core.Entities;
 using OBVERA.Core.Interfaces;
-using OBVERA.Core.Utils;
 using OBVERA.LocalTools.Ignition;
+using RalvoVo;
 
 namespace OBVERA.Tests.Ignition;
 
 /// <summary>
 /// The Ignition stand-in server on a free loopback port, with the program's Ignition address setting
-/// pointed at it before anything reads it; each test starts it with its own data.
+/// pointed at it before anything reads it; each test starts it with its own data and gets the
+/// Ignition services from the program's own service registration.
 /// </summary>
 internal sealed class StandIn : IAsyncDisposable
 {
     private static readonly int Port = FreePort();
     private readonly WebApplication _app;
+    private readonly ServiceProvider _services;
 
     [ModuleInitializer]
     internal static void PointSettingAtStandIn() =>
         Environment.SetEnvironmentVariable(IgnitionSite.UrlVariable, $"http://127.0.0.1:{Port}/");
 
     public StandInData Data { get; }
-    public ILoggingService Logger { get; } = new LoggingService(NullLoggerFactory.Instance);
-    public IgnitionTokenStorage Tokens { get; } = new();
-    public IgnitionApiClient Api { get; }
+    public T Get<T>() where T : notnull => _services.GetRequiredService<T>();
+    public ILoggingService Logger => Get<ILoggingService>();
+    public IgnitionTokenStorage Tokens => Get<IgnitionTokenStorage>();
+    public IgnitionApiClient Api => Get<IgnitionApiClient>();
 
     private StandIn(StandInData data)
     {
         Data = data;
         _app = IgnitionStandIn.Create(["--urls", $"http://127.0.0.1:{Port}"], data);
+        var services = new ServiceCollection();
+        services.AddCommonServices();
+        _services = services.BuildServiceProvider();
         Tokens.ClearToken();
-        Api = new IgnitionApiClient(Client(), Tokens.GetToken, Logger);
     }
 
     public static async Task<StandIn> StartAsync(StandInData data)
@@ -44,22 +49,17 @@ internal sealed class StandIn : IAsyncDisposable
         return standIn;
     }
 
-    /// <summary>The named client's pipeline as the program registers it: rate limit, then a 30 s limit per attempt.</summary>
-    public static HttpClient Client(RateLimitingHandler? limiter = null, TimeSpan? attempt = null, string? baseAddress = null)
+    /// <summary>The named client's pipeline, rate limit then a limit per attempt, with other limits.</summary>
+    public static HttpClient Client(RateLimitingHandler limiter, TimeSpan attempt, string baseAddress)
     {
-        var pipeline = limiter ?? new RateLimitingHandler();
-        pipeline.InnerHandler = new AttemptTimeoutHandler(attempt ?? TimeSpan.FromSeconds(30)) { InnerHandler = new SocketsHttpHandler() };
-        return new HttpClient(pipeline)
-        {
-            BaseAddress = new Uri(baseAddress ?? IgnitionSite.At("https://ignition4.example/api/v1/")),
-            Timeout = Timeout.InfiniteTimeSpan,
-        };
+        limiter.InnerHandler = new AttemptTimeoutHandler(attempt) { InnerHandler = new SocketsHttpHandler() };
+        return new HttpClient(limiter) { BaseAddress = new Uri(baseAddress), Timeout = Timeout.InfiniteTimeSpan };
     }
 
     /// <summary>Signs in with a code, the way the startup gate does.</summary>
     public async Task SignInAsync()
     {
-        var device = new IgnitionAuthService(Tokens, Logger).Device;
+        var device = Get<IgnitionAuthService>().Device;
         var offer = await device.StartAsync(CancellationToken.None);
         Assert.Equal(DeviceSignInResult.Success, await device.WaitForTokenAsync(offer!, CancellationToken.None));
     }
@@ -110,6 +110,7 @@ internal sealed class StandIn : IAsyncDisposable
     public async ValueTask DisposeAsync()
     {
         Tokens.ClearToken();
+        await _services.DisposeAsync();
         await _app.StopAsync();
         await _app.DisposeAsync();
     }
