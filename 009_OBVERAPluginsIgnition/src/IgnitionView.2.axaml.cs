@@ -1,5 +1,6 @@
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Layout;
 using Avalonia.Media;
@@ -7,6 +8,10 @@ using System;
 namespace OBVERA.Plugins.Ignition;
 public partial class IgnitionView : UserControl
 {
+    private static readonly FuncDataTemplate<LocalRow> LocalTitleTemplate = new((_, _) => (Control)w.Build_5(null));
+    private static readonly FuncDataTemplate<UpdateRow> UpdateChipTemplate = new((_, _) => (Control)w.Build_6(null));
+    private static readonly FuncDataTemplate<UpdateRow> UpdateActionsTemplate = new((_, _) => (Control)w.Build_7(null));
+
     private partial class w {
         /// <summary>
         /// Row templates bind to the song item, so commands live on the view model; this walks up
@@ -71,13 +76,13 @@ public partial class IgnitionView : UserControl
             chip.Classes.Add("chip");
             // Both class bindings may apply at once; styling decides which wins if IsIdMatch and
             // IsExactMatch are both true.
-            chip.BindClass("id", new Binding("IsIdMatch"), null);
-            chip.BindClass("exact", new Binding("IsExactMatch"), null);
+            chip.BindClass("id", new Binding("IsById"), null);
+            chip.BindClass("exact", new Binding("IsExact"), null);
             // The chip and the confirm button share one spot and are toggled by IsFuzzy in
             // opposite ways, so exactly one of the two shows at a time.
             chip.Bind(Visual.IsVisibleProperty, new Binding("!IsFuzzy"));
             var chipText = new TextBlock();
-            chipText.Bind(TextBlock.TextProperty, new Binding("MatchLabel"));
+            chipText.Bind(TextBlock.TextProperty, new Binding("ChipText"));
             chip.Child = chipText;
             panel.Children.Add(chip);
 
@@ -85,10 +90,10 @@ public partial class IgnitionView : UserControl
             confirm.Classes.Add("fuzzy");
             // A fuzzy match shows its label on a button instead of the chip, so the label itself
             // is the thing to click to confirm.
-            confirm.Bind(ContentControl.ContentProperty, new Binding("MatchLabel"));
+            confirm.Bind(ContentControl.ContentProperty, new Binding("ChipText"));
             confirm.Bind(Visual.IsVisibleProperty, new Binding("IsFuzzy"));
             ToolTip.SetTip(confirm, "Confirm this match. The Ignition ID is saved on the song.");
-            confirm.Bind(Button.CommandProperty, ViewModelBinding("ConfirmMatchCommand"));
+            confirm.Bind(Button.CommandProperty, ViewModelBinding("ConfirmUpdateMatchCommand"));
             // An empty binding passes the row's own item, so the command knows which song to act
             // on.
             confirm.Bind(Button.CommandParameterProperty, new Binding());
@@ -128,7 +133,7 @@ public partial class IgnitionView : UserControl
             open.Classes.Add("ghost");
             open.Classes.Add("small");
             ToolTip.SetTip(open, "Open this song's page on Ignition");
-            open.Bind(Button.CommandProperty, ViewModelBinding("OpenPageCommand"));
+            open.Bind(Button.CommandProperty, ViewModelBinding("OpenUpdateCommand"));
             open.Bind(Button.CommandParameterProperty, new Binding());
             panel.Children.Add(open);
 

@@ -1,10 +1,10 @@
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
-using OBVERA.LocalTools.Platform;
 using Microsoft.Extensions.Logging;
 using System.Net.Http.Headers;
 
@@ -12,6 +12,10 @@ namespace OBVERA.Plugins.Ignition;
 
 public partial class IgnitionView : UserControl
 {
+    private static readonly FuncDataTemplate<RemoteRow> RemoteIdentityTemplate = new((_, _) => BuildRemoteIdentityCell());
+    private static readonly FuncDataTemplate<RemoteRow> RemoteActionsTemplate = new((_, _) => BuildRemoteActionsCell());
+    private static readonly FuncDataTemplate<MatchedRow> MatchedTemplate = new((_, _) => BuildMatchedCell());
+
     /// <summary>
     /// Remote row identity cell: a coloured tile with a short label, followed by
     /// the row's title and subtitle.
@@ -29,15 +33,15 @@ public partial class IgnitionView : UserControl
             CornerRadius = new CornerRadius(6),
             Child        = tileText
         };
-        tile.Bind(Border.BackgroundProperty, new Binding(nameof(RemoteRow.AccentBrush)));
+        tile.Bind(Border.BackgroundProperty, new Binding(nameof(RemoteRow.TileBrush)));
 
         var title = new TextBlock();
         title.Classes.Add("title");
-        title.Bind(TextBlock.TextProperty, new Binding(nameof(RemoteRow.DisplayName)));
+        title.Bind(TextBlock.TextProperty, new Binding(nameof(RemoteRow.Title)));
 
         var sub = new TextBlock();
         sub.Classes.Add("sub");
-        sub.Bind(TextBlock.TextProperty, new Binding(nameof(RemoteRow.Address)));
+        sub.Bind(TextBlock.TextProperty, new Binding(nameof(RemoteRow.Artist)));
 
         var details = new StackPanel
         {
@@ -118,11 +122,11 @@ public partial class IgnitionView : UserControl
     {
         var title = new TextBlock();
         title.Classes.Add("title");
-        title.Bind(TextBlock.TextProperty, new Binding(nameof(MatchedRow.SourceName)));
+        title.Bind(TextBlock.TextProperty, new Binding(nameof(MatchedRow.Title)));
 
         var sub = new TextBlock();
         sub.Classes.Add("sub");
-        sub.Bind(TextBlock.TextProperty, new Binding(nameof(MatchedRow.MatchedRemoteEndPoint)));
+        sub.Bind(TextBlock.TextProperty, new Binding(nameof(MatchedRow.IgnitionTitle)));
 
         var panel = new StackPanel
         {

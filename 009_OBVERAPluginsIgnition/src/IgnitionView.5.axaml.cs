@@ -9,7 +9,7 @@ namespace OBVERA.Plugins.Ignition;
 public partial class IgnitionView : Avalonia.Controls.UserControl
 {
     /// <summary>Row layout for a remote entry: an accent tile, a title with a subtitle, and an Open link.</summary>
-    public static readonly FuncDataTemplate<RemoteRow> RemoteRowTemplate = new((_, _) =>
+    private static readonly FuncDataTemplate<RemoteRow> RemoteRowTemplate = new((_, _) =>
     {
         // Each row takes 36 + 4 margin = 40 pixels of height.
         var row = new Grid
@@ -31,7 +31,7 @@ public partial class IgnitionView : Avalonia.Controls.UserControl
             CornerRadius = new CornerRadius(5),
             Child = tileText
         };
-        tile.Bind(Border.BackgroundProperty, new Binding("Accent"));
+        tile.Bind(Border.BackgroundProperty, new Binding("TileBrush"));
         row.Children.Add(tile);
 
         var text = new StackPanel
@@ -43,12 +43,12 @@ public partial class IgnitionView : Avalonia.Controls.UserControl
 
         var title = new TextBlock { FontSize = 12 };
         title.Classes.Add("title");
-        title.Bind(TextBlock.TextProperty, new Binding("Name"));
+        title.Bind(TextBlock.TextProperty, new Binding("Title"));
         text.Children.Add(title);
 
         var sub = new TextBlock { FontSize = 11 };
         sub.Classes.Add("sub");
-        sub.Bind(TextBlock.TextProperty, new Binding("Sub"));
+        sub.Bind(TextBlock.TextProperty, new Binding("Artist"));
         text.Children.Add(sub);
 
         row.Children.Add(text);
@@ -63,7 +63,7 @@ public partial class IgnitionView : Avalonia.Controls.UserControl
         // Row DataContext is the RemoteRow, so the command comes from the nearest enclosing
         // UserControl's DataContext. If the template is hosted inside another UserControl, that
         // one is found first.
-        open.Bind(Button.CommandProperty, new Binding("DataContext.OpenCommand")
+        open.Bind(Button.CommandProperty, new Binding("DataContext.OpenRemoteCommand")
         {
             RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(UserControl) }
         });

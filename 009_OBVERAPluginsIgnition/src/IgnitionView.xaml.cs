@@ -12,8 +12,6 @@ namespace OBVERA.Plugins.Ignition;
 
 public partial class IgnitionView : UserControl
 {
-    public IgnitionView() => InitializeComponent();
-
     /// <summary>
     /// Tabs are laid out side by side with a 4-pixel gap instead of the default vertical stack.
     /// </summary>
@@ -29,7 +27,7 @@ public partial class IgnitionView : UserControl
     private static readonly FuncDataTemplate<IgnitionTab> TabTemplate = new FuncDataTemplate<IgnitionTab>((tab, _) =>
     {
         var title = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
-        title.Bind(TextBlock.TextProperty, new Binding(nameof(IgnitionTab.Title)));
+        title.Bind(TextBlock.TextProperty, new Binding(nameof(IgnitionTab.Label)));
 
         var countText = new TextBlock();
         countText.Bind(TextBlock.TextProperty, new Binding(nameof(IgnitionTab.CountText)));
@@ -68,7 +66,7 @@ public partial class IgnitionView : UserControl
     {
         var tileText = new TextBlock();
         tileText.Classes.Add("tile");
-        tileText.Bind(TextBlock.TextProperty, new Binding(nameof(UpdateRow.TileText)));
+        tileText.Bind(TextBlock.TextProperty, new Binding(nameof(UpdateRow.Initials)));
 
         var tile = new Border
         {
@@ -85,7 +83,7 @@ public partial class IgnitionView : UserControl
 
         var subtitle = new TextBlock();
         subtitle.Classes.Add("sub");
-        subtitle.Bind(TextBlock.TextProperty, new Binding(nameof(UpdateRow.Subtitle)));
+        subtitle.Bind(TextBlock.TextProperty, new Binding(nameof(UpdateRow.Artist)));
 
         var texts = new StackPanel
         {
@@ -116,13 +114,13 @@ public partial class IgnitionView : UserControl
             FontSize = 13,
             FontWeight = FontWeight.SemiBold
         };
-        version.Bind(TextBlock.TextProperty, new Binding(nameof(UpdateRow.VersionText)));
+        version.Bind(TextBlock.TextProperty, new Binding(nameof(UpdateRow.OnIgnition)));
         // The foreground follows the "AccentText" resource through an observable rather than a
         // one-off lookup, so a theme change recolours existing rows.
         version.Bind(TextBlock.ForegroundProperty, version.GetResourceObservable("AccentText"));
 
         var note = new TextBlock { FontSize = 11 };
-        note.Bind(TextBlock.TextProperty, new Binding(nameof(UpdateRow.VersionNote)));
+        note.Bind(TextBlock.TextProperty, new Binding(nameof(UpdateRow.UpdatedAgo)));
         // "TextDim" is likewise observed so the note stays dimmed across theme switches.
         note.Bind(TextBlock.ForegroundProperty, note.GetResourceObservable("TextDim"));
 

@@ -28,6 +28,7 @@ internal sealed class StandIn : IAsyncDisposable
 
     public StandInData Data { get; }
     public T Get<T>() where T : notnull => _services.GetRequiredService<T>();
+    public object Get(Type type) => _services.GetRequiredService(type);
     public ILoggingService Logger => Get<ILoggingService>();
     public IgnitionTokenStorage Tokens => Get<IgnitionTokenStorage>();
     public IgnitionApiClient Api => Get<IgnitionApiClient>();
@@ -38,6 +39,7 @@ internal sealed class StandIn : IAsyncDisposable
         _app = IgnitionStandIn.Create(["--urls", $"http://127.0.0.1:{Port}"], data);
         var services = new ServiceCollection();
         services.AddCommonServices();
+        services.AddSingleton(new OBVERA.Plugins.Ignition.IgnitionPlugin().ViewModelType);
         _services = services.BuildServiceProvider();
         Tokens.ClearToken();
     }
