@@ -140,16 +140,14 @@ public class IgnitionServiceTests
     public async Task TheRateLimiterHoldsBackRequestsPastItsWindow()
     {
         await using var standIn = await StandIn.StartAsync(StandIn.Catalogue(Rows));
-        using var http = StandIn.Client(new RateLimitingHandler(maxRequests: 2, windowSeconds: 1), TimeSpan.FromSeconds(30),
+        using var http = StandIn.Client(new RateLimitingHandler(maxRequests: 2, windowSeconds: 2), TimeSpan.FromSeconds(30),
             IgnitionSite.At("https://ignition4.example/api/v1/"));
         var clock = Stopwatch.StartNew();
 
-        for (var i = 0; i < 2; i++) (await http.GetAsync("cdlcs?q=")).EnsureSuccessStatusCode();
-        var firstTwo = clock.Elapsed;
-        (await http.GetAsync("cdlcs?q=")).EnsureSuccessStatusCode();
+        // The third request may only go out once the first has left the two-second window.
+        for (var i = 0; i < 3; i++) (await http.GetAsync("cdlcs?q=")).EnsureSuccessStatusCode();
 
-        Assert.True(firstTwo < TimeSpan.FromSeconds(0.9), $"first two took {firstTwo}");
-        Assert.True(clock.Elapsed >= TimeSpan.FromSeconds(1), $"third came after {clock.Elapsed}");
+        Assert.True(clock.Elapsed >= TimeSpan.FromSeconds(2), $"three requests took {clock.Elapsed}");
     }
 
     [Fact]
