@@ -2,41 +2,34 @@ using System.Diagnostics.CodeAnalysis;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 
-using OBVERA.UserInterface.Views.Main.Dialogs;
 
 
 namespace OBVERA.UserInterface.ViewModels;
 
 
 /// <summary>
-/// ViewModel for the <see cref="CreateProjectDialog"/>.
+/// ViewModel for the <see cref="Controls.CreateProjectDialogView"/>.
 /// Owns the song-metadata inputs (artist, song, album, year), runs validation,
 /// and invokes the <see cref="OnCreate"/> callback to finish creating the project.
 /// </summary>
 public partial class CreateProjectDialogViewModel : ViewModelBase
 {
     [ObservableProperty]
-    [property: ExcludeFromCodeCoverage]
     private string artistName = string.Empty;
 
     [ObservableProperty]
-    [property: ExcludeFromCodeCoverage]
     private string songName = string.Empty;
 
     [ObservableProperty]
-    [property: ExcludeFromCodeCoverage]
     private string albumName = string.Empty;
 
     [ObservableProperty]
-    [property: ExcludeFromCodeCoverage]
     private string year = string.Empty;
 
     [ObservableProperty]
-    [property: ExcludeFromCodeCoverage]
     private string error = string.Empty;
 
     [ObservableProperty]
-    [property: ExcludeFromCodeCoverage]
     private bool isCreating;
 
     /// <summary>
