@@ -5,6 +5,7 @@ using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Layout;
 using Avalonia.Media;
+using Path = Avalonia.Controls.Shapes.Path;
 
 namespace OBVERA.Plugins.Inbox;
 
@@ -23,7 +24,7 @@ public partial class InboxView : UserControl
     BindResource(card, Border.BackgroundProperty, "Surface");
     // The border brush comes from the row, so it can change with the row's state while the
     // background stays on the shared Surface resource.
-    BindTo(card, Border.BorderBrushProperty, nameof(InboxRowViewModel.CardBorderBrush));
+    BindTo(card, Border.BorderBrushProperty, nameof(InboxRowViewModel.BorderColor));
 
     var rows = new StackPanel { Spacing = 10 };
     card.Child = rows;
@@ -45,7 +46,7 @@ public partial class InboxView : UserControl
       FontWeight = FontWeight.SemiBold,
       TextTrimming = TextTrimming.CharacterEllipsis,
     };
-    BindTo(title, TextBlock.TextProperty, nameof(InboxRowViewModel.DisplayName));
+    BindTo(title, TextBlock.TextProperty, nameof(InboxRowViewModel.SongName));
     BindResource(title, TextBlock.ForegroundProperty, "TextPrimary");
     names.Children.Add(title);
 
@@ -62,8 +63,8 @@ public partial class InboxView : UserControl
     var stages = new ItemsControl
     {
       VerticalAlignment = VerticalAlignment.Center,
-      ItemsPanel = new FuncTemplate<Panel?>(() => BuildPillPanel()),
-      ItemTemplate = new FuncDataTemplate<StagePill>((_, _) => BuildStagePill()),
+      ItemsPanel = StagePillsPanelTemplate,
+      ItemTemplate = StagePillTemplate,
     };
     Grid.SetColumn(stages, 1);
     BindTo(stages, ItemsControl.ItemsSourceProperty, nameof(InboxRowViewModel.Stages));
@@ -76,7 +77,7 @@ public partial class InboxView : UserControl
       VerticalAlignment = VerticalAlignment.Center,
     };
     Grid.SetColumn(age, 2);
-    BindTo(age, TextBlock.TextProperty, nameof(InboxRowViewModel.ReceivedText));
+    BindTo(age, TextBlock.TextProperty, nameof(InboxRowViewModel.TimeText));
     BindResource(age, TextBlock.ForegroundProperty, "TextDim");
     header.Children.Add(age);
 
@@ -98,8 +99,8 @@ public partial class InboxView : UserControl
       StrokeLineCap = PenLineCap.Round,
       StrokeJoin = PenLineJoin.Round,
     };
-    BindTo(icon, Path.DataProperty, nameof(InboxRowViewModel.StatusIcon));
-    BindTo(icon, Shape.StrokeProperty, nameof(InboxRowViewModel.StatusBrush));
+    BindTo(icon, Path.DataProperty, nameof(InboxRowViewModel.NoteIcon));
+    BindTo(icon, Shape.StrokeProperty, nameof(InboxRowViewModel.NoteColor));
     status.Children.Add(icon);
 
     var statusText = new TextBlock
@@ -109,7 +110,7 @@ public partial class InboxView : UserControl
       VerticalAlignment = VerticalAlignment.Center,
     };
     Grid.SetColumn(statusText, 1);
-    BindTo(statusText, TextBlock.TextProperty, nameof(InboxRowViewModel.StatusText));
+    BindTo(statusText, TextBlock.TextProperty, nameof(InboxRowViewModel.Note));
     BindResource(statusText, TextBlock.ForegroundProperty, "TextSecondary");
     status.Children.Add(statusText);
 
@@ -121,7 +122,7 @@ public partial class InboxView : UserControl
     var conflict = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6 };
     // The three conflict buttons take no visibility path of their own. This panel shows or hides
     // them together.
-    BindTo(conflict, Visual.IsVisibleProperty, nameof(InboxRowViewModel.HasConflict));
+    BindTo(conflict, Visual.IsVisibleProperty, nameof(InboxRowViewModel.ShowDecision));
     actions.Children.Add(conflict);
 
     conflict.Children.Add(SmallButton("Skip", nameof(InboxRowViewModel.SkipCommand), null,
@@ -148,28 +149,28 @@ public partial class InboxView : UserControl
       Maximum = 100,
       VerticalAlignment = VerticalAlignment.Center,
     };
-    BindTo(progress, ProgressBar.ValueProperty, nameof(InboxRowViewModel.Progress));
-    BindTo(progress, Visual.IsVisibleProperty, nameof(InboxRowViewModel.IsWorking));
+    BindTo(progress, ProgressBar.ValueProperty, nameof(InboxRowViewModel.ProgressPercent));
+    BindTo(progress, Visual.IsVisibleProperty, nameof(InboxRowViewModel.ShowProgress));
     actions.Children.Add(progress);
 
     // Visibility follows CanRetry. A hidden button stays out of the row layout.
     actions.Children.Add(SmallButton("Retry", nameof(InboxRowViewModel.RetryCommand),
-      nameof(InboxRowViewModel.CanRetry), null));
+      nameof(InboxRowViewModel.ShowRetry), null));
 
-    var openFolder = SmallButton(null, nameof(InboxRowViewModel.OpenFolderCommand),
-      nameof(InboxRowViewModel.CanOpenFolder), "Open the folder this file is in");
+    var openFolder = SmallButton(null, nameof(InboxRowViewModel.OpenLocationCommand),
+      nameof(InboxRowViewModel.ShowOpenLocation), "Open the folder this file is in");
     // The label comes from the view model, so null content is passed above to leave Content free
     // for this binding.
-    BindTo(openFolder, ContentControl.ContentProperty, nameof(InboxRowViewModel.OpenFolderLabel));
+    BindTo(openFolder, ContentControl.ContentProperty, nameof(InboxRowViewModel.OpenLocationText));
     actions.Children.Add(openFolder);
 
-    actions.Children.Add(SmallButton("Show in Song Manager", nameof(InboxRowViewModel.ShowInManagerCommand),
-      nameof(InboxRowViewModel.CanShowInManager), null));
+    actions.Children.Add(SmallButton("Show in Song Manager", nameof(InboxRowViewModel.ShowInSongManagerCommand),
+      nameof(InboxRowViewModel.ShowInLibrary), null));
 
     // Offered only while CanUndoReplace is true, which is meant to follow a replace that left a
     // .org backup.
     actions.Children.Add(SmallButton("Undo Replace", nameof(InboxRowViewModel.UndoReplaceCommand),
-      nameof(InboxRowViewModel.CanUndoReplace), "Put the old version back from its .org backup"));
+      nameof(InboxRowViewModel.ShowUndo), "Put the old version back from its .org backup"));
 
     return card;
   }

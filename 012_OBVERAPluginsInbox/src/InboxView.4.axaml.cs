@@ -7,7 +7,6 @@ using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
-using OBVERA.LocalTools.MessageQueue;
 
 // ReSharper disable UnusedType.Global //Used by PluginLoader
 namespace OBVERA.Plugins.Inbox
@@ -37,7 +36,7 @@ namespace OBVERA.Plugins.Inbox
             [!Border.BackgroundProperty] = new Binding(nameof(StagePill.Background)),
             Child = new TextBlock
             {
-                [!TextBlock.TextProperty] = new Binding(nameof(StagePill.Label)),
+                [!TextBlock.TextProperty] = new Binding(nameof(StagePill.Name)),
                 FontSize = 11,
                 [!TextBlock.ForegroundProperty] = new Binding(nameof(StagePill.Foreground)),
                 VerticalAlignment = VerticalAlignment.Center

@@ -11,6 +11,7 @@ using Avalonia.Layout;
 using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
 using Avalonia.Styling;
+using Path = Avalonia.Controls.Shapes.Path;
 
 namespace OBVERA.Plugins.Inbox;
 
@@ -212,14 +213,14 @@ public partial class InboxView : UserControl
 		};
 		// The missing-folder row and the watching line are bound to HasDownloadsFolder with
 		// opposite signs, so only one of them shows at a time.
-		missingFolder.Bind(Visual.IsVisibleProperty, new Binding("!HasDownloadsFolder"));
+		missingFolder.Bind(Visual.IsVisibleProperty, new Binding("!HasFolders"));
 
 		Run folder = new Run
 		{
 			FontFamily = new FontFamily("Consolas"),
 			FontSize = 12
 		};
-		folder.Bind(Run.TextProperty, new Binding("DownloadsFolder"));
+		folder.Bind(Run.TextProperty, new Binding("WatchedFolders"));
 		BindResource(folder, TextElement.ForegroundProperty, "TextSecondary");
 
 		TextBlock watching = new TextBlock
@@ -229,21 +230,19 @@ public partial class InboxView : UserControl
 			Inlines = new InlineCollection
 			{
 				new Run("Watching "),
-				new Run(" "),
 				folder,
-				new Run(" "),
 				new Run(" for .psarc files")
 			}
 		};
 		BindResource(watching, TextBlock.ForegroundProperty, "TextMuted");
-		watching.Bind(Visual.IsVisibleProperty, new Binding("HasDownloadsFolder"));
+		watching.Bind(Visual.IsVisibleProperty, new Binding("HasFolders"));
 
 		TextBlock status = new TextBlock { FontSize = 12 };
-		status.Bind(TextBlock.TextProperty, new Binding("StatusMessage"));
+		status.Bind(TextBlock.TextProperty, new Binding("StatusText"));
 		BindResource(status, TextBlock.ForegroundProperty, "AccentText");
 		// The status line is hidden when the message is null or empty, so clearing StatusMessage
 		// also removes the gap it would take.
-		status.Bind(Visual.IsVisibleProperty, new Binding("StatusMessage")
+		status.Bind(Visual.IsVisibleProperty, new Binding("StatusText")
 		{
 			Converter = StringConverters.IsNotNullOrEmpty
 		});
@@ -256,11 +255,11 @@ public partial class InboxView : UserControl
 		};
 
 		ToggleSwitch autoRepair = new ToggleSwitch { VerticalAlignment = VerticalAlignment.Center };
-		autoRepair.Bind(ToggleButton.IsCheckedProperty, new Binding("AutoRepair"));
+		autoRepair.Bind(ToggleButton.IsCheckedProperty, new Binding("IsWatching"));
 		// On and off content both bind to the same label, so the view model's text alone tells
 		// which state the switch is in.
-		autoRepair.Bind(ToggleSwitch.OnContentProperty, new Binding("AutoRepairLabel"));
-		autoRepair.Bind(ToggleSwitch.OffContentProperty, new Binding("AutoRepairLabel"));
+		autoRepair.Bind(ToggleSwitch.OnContentProperty, new Binding("WatchLabel"));
+		autoRepair.Bind(ToggleSwitch.OffContentProperty, new Binding("WatchLabel"));
 		ToolTip.SetTip(autoRepair, "Process new files as they land in the downloads folder");
 
 		Border switchFrame = new Border
@@ -284,7 +283,7 @@ public partial class InboxView : UserControl
 			VerticalContentAlignment = VerticalAlignment.Center
 		};
 		openFolder.Bind(Button.CommandProperty, new Binding("OpenDownloadsFolderCommand"));
-		openFolder.Bind(InputElement.IsEnabledProperty, new Binding("HasDownloadsFolder"));
+		openFolder.Bind(InputElement.IsEnabledProperty, new Binding("HasFolders"));
 		ToolTip.SetTip(openFolder, "Open the downloads folder in your file manager");
 		Grid.SetColumn(openFolder, 2);
 
@@ -320,7 +319,7 @@ public partial class InboxView : UserControl
 		// The icon strings are SVG-style path data parsed by Geometry.Parse; a malformed one
 		// throws when the tile is built.
 		tiles.Children.Add(BuildTile("M4 13l2-8h12l2 8M4 13v6h16v-6M4 13h5l1 3h4l1-3h5",
-			"ArrivedTodayCount", "Arrived today", new Thickness(0, 0, 12, 0)));
+			"ArrivedCount", "Arrived today", new Thickness(0, 0, 12, 0)));
 		tiles.Children.Add(BuildTile("M14.7 6.3a4 4 0 0 0-5.4 5.4L3 18l3 3 6.3-6.3a4 4 0 0 0 5.4-5.4l-2.5 2.5-2.4-.6-.6-2.4z",
 			"RepairedCount", "Repaired", new Thickness(0, 0, 12, 0)));
 		tiles.Children.Add(BuildTile("M12 8v5M12 16h.01M10.3 3.9L2 18a2 2 0 0 0 1.7 3h16.6a2 2 0 0 0 1.7-3L13.7 3.9a2 2 0 0 0-3.4 0z",
@@ -404,7 +403,7 @@ public partial class InboxView : UserControl
 			}
 		};
 		// The bulk decision buttons are shown only while some row is waiting on a decision.
-		decideAll.Bind(Visual.IsVisibleProperty, new Binding("HasPendingDecisions"));
+		decideAll.Bind(Visual.IsVisibleProperty, new Binding("ShowBulk"));
 
 		Button clearFinished = new Button
 		{
@@ -413,7 +412,7 @@ public partial class InboxView : UserControl
 			Background = Brushes.Transparent
 		};
 		clearFinished.Bind(Button.CommandProperty, new Binding("ClearFinishedCommand"));
-		clearFinished.Bind(Visual.IsVisibleProperty, new Binding("HasFinishedRows"));
+		clearFinished.Bind(Visual.IsVisibleProperty, new Binding("HasFinished"));
 		BindResource(clearFinished, TemplatedControl.ForegroundProperty, "AccentText");
 
 		StackPanel actions = new StackPanel
@@ -443,8 +442,8 @@ public partial class InboxView : UserControl
 
 		ItemsControl rows = new ItemsControl
 		{
-			ItemsPanel = new FuncTemplate<Panel?>(CreateRowsPanel),
-			ItemTemplate = new FuncDataTemplate<InboxRowViewModel>((row, _) => CreateRowView(row))
+			ItemsPanel = new FuncTemplate<Panel?>(BuildTemplatePanel),
+			ItemTemplate = new FuncDataTemplate<InboxRowViewModel>((_, _) => BuildRowCard())
 		};
 		rows.Bind(ItemsControl.ItemsSourceProperty, new Binding("Rows"));
 
@@ -542,14 +541,14 @@ public partial class InboxView : UserControl
 	private static Control BuildRepairStep()
 	{
 		CheckBox runPreset = new CheckBox { Content = "Run a repair preset", FontSize = 13 };
-		runPreset.Bind(ToggleButton.IsCheckedProperty, new Binding("RunRepairPreset"));
+		runPreset.Bind(ToggleButton.IsCheckedProperty, new Binding("RepairOnArrival"));
 		BindResource(runPreset, TemplatedControl.ForegroundProperty, "TextPrimary");
 
 		// Enabled only while Normalize volume is checked, so it can't be changed when volume
 		// normalization is off.
-		CheckBox toolkitOnly = PresetCheckBox("Only for RSTK-built charts", "NormalizeToolkitChartsOnly");
+		CheckBox toolkitOnly = PresetCheckBox("Only for RSTK-built charts", "VolumeFixToolkitOnly");
 		toolkitOnly.Margin = new Thickness(20, 0, 0, 0);
-		toolkitOnly.Bind(InputElement.IsEnabledProperty, new Binding("NormalizeVolume"));
+		toolkitOnly.Bind(InputElement.IsEnabledProperty, new Binding("FixVolume"));
 
 		// Limits the value to 0.5–4.5 in steps of 0.1, shown with one decimal.
 		NumericUpDown scrollSpeed = new NumericUpDown
@@ -570,25 +569,25 @@ public partial class InboxView : UserControl
 			Margin = new Thickness(4, 0, 0, 0),
 			Children =
 			{
-				PresetCheckBox("Add dynamic difficulty", "AddDynamicDifficulty"),
+				PresetCheckBox("Add dynamic difficulty", "AddDd"),
 				PresetCheckBox("Fix App ID", "FixAppId"),
-				PresetCheckBox("Keep play stats (arrangement IDs)", "KeepPlayStats"),
-				PresetCheckBox("Fix arrangement names", "FixArrangementNames"),
+				PresetCheckBox("Keep play stats (arrangement IDs)", "PreserveStats"),
+				PresetCheckBox("Fix arrangement names", "FixArrangements"),
 				PresetCheckBox("Fix bass tuning", "FixBassTuning"),
 				PresetCheckBox("Fix ER bass flags", "FixErBassFlags"),
-				PresetCheckBox("Normalize volume", "NormalizeVolume"),
+				PresetCheckBox("Normalize volume", "FixVolume"),
 				toolkitOnly,
 				new StackPanel
 				{
 					Orientation = Orientation.Horizontal,
 					Spacing = 8,
-					Children = { PresetCheckBox("Set scroll speed", "SetScrollSpeed"), scrollSpeed }
+					Children = { PresetCheckBox("Set scroll speed", "AdjustScrollSpeed"), scrollSpeed }
 				}
 			}
 		};
 		// Turning off the repair preset disables every preset box, including the scroll speed one,
 		// but does not clear their values.
-		presets.Bind(InputElement.IsEnabledProperty, new Binding("RunRepairPreset"));
+		presets.Bind(InputElement.IsEnabledProperty, new Binding("RepairOnArrival"));
 
 		TextBlock note = new TextBlock
 		{
@@ -634,8 +633,8 @@ public partial class InboxView : UserControl
 			HorizontalAlignment = HorizontalAlignment.Stretch,
 			FontSize = 12
 		};
-		choice.Bind(ItemsControl.ItemsSourceProperty, new Binding("OlderVersionChoices"));
-		choice.Bind(SelectingItemsControl.SelectedIndexProperty, new Binding("OlderVersionChoiceIndex"));
+		choice.Bind(ItemsControl.ItemsSourceProperty, new Binding("OlderVersionOptions"));
+		choice.Bind(SelectingItemsControl.SelectedIndexProperty, new Binding("OlderVersionIndex"));
 
 		return new StackPanel
 		{
@@ -658,7 +657,7 @@ public partial class InboxView : UserControl
 		};
 		// Written back only on lost focus, so the folder preview does not change on every
 		// keystroke of a half-typed pattern.
-		pattern.Bind(TextBox.TextProperty, new Binding("DlcFolderPattern")
+		pattern.Bind(TextBox.TextProperty, new Binding("SubfolderTemplate")
 		{
 			UpdateSourceTrigger = UpdateSourceTrigger.LostFocus
 		});
@@ -668,7 +667,7 @@ public partial class InboxView : UserControl
 			FontSize = 11,
 			TextWrapping = TextWrapping.Wrap
 		};
-		preview.Bind(TextBlock.TextProperty, new Binding("DlcFolderPreview"));
+		preview.Bind(TextBlock.TextProperty, new Binding("TemplateHint"));
 		BindResource(preview, TextBlock.ForegroundProperty, "TextDim");
 
 		return new StackPanel
