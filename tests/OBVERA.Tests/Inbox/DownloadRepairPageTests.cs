@@ -47,6 +47,8 @@ public sealed class DownloadRepairPageTests : IDisposable
     {
         _monitor.Dispose();
         _inbox.Dispose();
+        foreach (var folder in new[] { _downloads, _game, _work })
+            Directory.Delete(folder, recursive: true);
     }
 
     private static async Task Until(Func<bool> condition)

@@ -179,6 +179,7 @@ internal sealed partial class MainViewModel : ViewModelBase, IPaletteCommandSour
 
     private async Task StartUpAsync()
     {
+        if (Settings.FolderMonitoringEnabled) _services.GetRequiredService<FolderMonitorService>().StartMonitoring();
         if (_startup != null)
             await _startup.RunAsync();
         ShowRsFolderProblem();
