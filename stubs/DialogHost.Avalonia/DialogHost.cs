@@ -177,12 +177,14 @@ public class DialogHost : ContentControl
                 {
                     Name = "PART_DialogPresenter",
                     [~ContentPresenter.ContentProperty] = host[~DialogContentProperty],
+                    // Text content (a plain string) is shown selectable, so it can be copied out.
+                    // Only the dialog content itself: text inside a dialog (a button's label) keeps
+                    // its own template, or the selectable text would take the button's clicks.
+                    ContentTemplate = new FuncDataTemplate<object>(content => content is string or Control,
+                        (content, _) => content as Control ?? new SelectableTextBlock { Text = (string)content, TextWrapping = TextWrapping.NoWrap }),
                 },
             },
         }.RegisterInNameScope(scope);
-        // Text content (a plain string) is shown selectable, so it can be copied out.
-        card.DataTemplates.Add(new FuncDataTemplate<string>((text, _) =>
-            new SelectableTextBlock { Text = text, TextWrapping = TextWrapping.NoWrap }));
         card.Resources.ThemeDictionaries[ThemeVariant.Light] = new ResourceDictionary
         {
             ["DialogHostCardBackground"] = new SolidColorBrush(Colors.White),
