@@ -8,11 +8,10 @@ using Avalonia.Media;
 using Avalonia.Styling;
 using Avalonia.Threading;
 using System.Globalization;
+using Avalonia.Data.Converters;
 using System.Runtime.InteropServices;
 using System.Threading;
 using OBVERA.Core.Entities;
-using OBVERA.Core.UserInterface;
-using OBVERA.Core.UserInterface.Converters;
 
 namespace OBVERA.Plugins.SongManager;
 
@@ -30,6 +29,12 @@ internal sealed class ScanGate
 	public bool IsRunning
 	{
 		get { using (_lock.EnterScope()) return _running; }
+	}
+
+	/// <summary>True while a rerun waits for the running scan to end.</summary>
+	public bool RerunQueued
+	{
+		get { using (_lock.EnterScope()) return _queued; }
 	}
 
 	/// <summary>True when the caller should scan; false when one is running and a rerun was queued.</summary>

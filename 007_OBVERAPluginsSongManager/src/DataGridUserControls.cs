@@ -14,8 +14,6 @@ using System.Diagnostics.CodeAnalysis;
 using System.Globalization;
 using OBVERA.Core;
 using OBVERA.Core.Entities;
-using OBVERA.Core.Helpers;
-using OBVERA.Core.UserInterface;
 using OBVERA.Core.Utils;
 using OBVERA.LocalTools;
 

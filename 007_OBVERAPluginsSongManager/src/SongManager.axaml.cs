@@ -208,6 +208,10 @@ partial class SongManagerViewModel : ViewModelBase, IExportableGrid, ILeavable, 
             try
             {
                 await RescanSongCollection(filesList, existingSnapshot);
+                // The scan filled the grid's collection with the whole library; it becomes the
+                // shared collection the save writes.
+                List<Song> scanned = await Dispatcher.UIThread.InvokeAsync(() => SongCollection.ToList());
+                _sharedData.WriteCollection(c => RestoreCollection(c, scanned));
             }
             catch (OperationCanceledException)
             {
@@ -414,6 +418,7 @@ partial class SongManagerViewModel : ViewModelBase, IExportableGrid, ILeavable, 
             ? "Performing full rescan of song collection ..."
             : "Performing quick rescan of song collection ...");
 
+        _scanCancelled = false;
         ToggleUiControls(false);
 
         _ = Task.Run(async () =>
@@ -422,9 +427,9 @@ partial class SongManagerViewModel : ViewModelBase, IExportableGrid, ILeavable, 
             {
                 if (!await Rescan(fullRescan)) return;
 
-                // Complete returning true sets a reload flag and saves only; false saves and
+                // A queued rerun sets a reload flag and saves only; otherwise the scan saves and
                 // reloads from the file straight away.
-                if (_scanGate.Complete())
+                if (_scanGate.RerunQueued)
                 {
                     _needsReload = true;
                     await SaveSongCollectionToFile();
@@ -444,10 +449,10 @@ partial class SongManagerViewModel : ViewModelBase, IExportableGrid, ILeavable, 
             }
             finally
             {
-                // Finish reports whether another scan was queued meanwhile. If none is, the
+                // End reports whether another scan was queued meanwhile. If none is, the
                 // controls come back and the progress line is cleared; if one is and this scan was
-                // cancelled, the cancel is passed on.
-                bool queued = _scanGate.Finish();
+                // cancelled, the cancel is passed on; otherwise the queued scan starts.
+                (bool queued, bool queuedFull) = _scanGate.End();
                 if (!queued)
                 {
                     Dispatcher.UIThread.Post(() =>
@@ -464,7 +469,32 @@ partial class SongManagerViewModel : ViewModelBase, IExportableGrid, ILeavable, 
                     try { _scanCts?.Cancel(); }
                     catch (ObjectDisposedException) { }
                 }
+                else
+                {
+                    PopulateSongManager(queuedFull);
+                }
             }
+        });
+    }
+
+    /// <summary>
+    /// Reads the library back from the saved file into the shared collection and shows it,
+    /// with the search and filters in force.
+    /// </summary>
+    internal async Task LoadFromSaveFileAsync()
+    {
+        if (!await _sharedData.LoadSongCollectionFromFileAsync()) return;
+        // Tags and ratings go onto the freshly read songs once their stores are loaded.
+        await _userDataLoaded;
+        await Dispatcher.UIThread.InvokeAsync(() =>
+        {
+            ApplyUserData(_sharedData.ReadCollection(c => c.ToList()));
+            // A scan that reloads still holds the gate, so the rebuild is forced.
+            if (!string.IsNullOrEmpty(SearchText)) SearchCdlc(SearchText, force: true);
+            else RebuildSongList(clearSearchBox: false, force: true);
+            SongsMasterVisible = SongCollection.Count > 0;
+            UpdateChipCounts();
+            UpdateStatusText();
         });
     }
 
@@ -783,3 +813,6 @@ partial class SongManagerViewModel : ViewModelBase, IExportableGrid, ILeavable, 
         _appSettings.SongManagerFilter = BuildFilterState().Serialize();
     }
 }
+
+/// <summary>What a song command acts on: the checked songs, the highlighted rows, or every displayed song.</summary>
+internal enum SongScope { Checked, Highlighted, AllDisplayed }

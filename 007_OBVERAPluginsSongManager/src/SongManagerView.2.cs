@@ -16,13 +16,13 @@ namespace OBVERA.Plugins.SongManager
             var panel = new StackPanel { Orientation = Orientation.Horizontal };
             // The tooltip binds to the row's RatingToolTip, so hovering anywhere across the five
             // stars shows it.
-            panel.Bind(ToolTip.TipProperty, new Binding("RatingToolTip"));
+            panel.Bind(ToolTip.TipProperty, new Binding("RatingTip"));
 
-            panel.Children.Add(CreateStar("1", "Star1Brush"));
-            panel.Children.Add(CreateStar("2", "Star2Brush"));
-            panel.Children.Add(CreateStar("3", "Star3Brush"));
-            panel.Children.Add(CreateStar("4", "Star4Brush"));
-            panel.Children.Add(CreateStar("5", "Star5Brush"));
+            panel.Children.Add(CreateStar("1", "Star1"));
+            panel.Children.Add(CreateStar("2", "Star2"));
+            panel.Children.Add(CreateStar("3", "Star3"));
+            panel.Children.Add(CreateStar("4", "Star4"));
+            panel.Children.Add(CreateStar("5", "Star5"));
             return panel;
         }
 
@@ -35,7 +35,7 @@ namespace OBVERA.Plugins.SongManager
             // the path inside it; the tag string tells the handler which star was hit.
             star.AddHandler(InputElement.PointerPressedEvent, OnStarPressed, RoutingStrategies.Direct | RoutingStrategies.Bubble);
 
-            var shape = new Path();
+            var shape = new Avalonia.Controls.Shapes.Path();
             shape.Bind(Shape.FillProperty, new Binding(fillPath));
             star.Child = shape;
             return star;
@@ -50,13 +50,13 @@ namespace OBVERA.Plugins.SongManager
                 ClipToBounds = true
             };
 
-            // Passing the row itself and the view's TagsVersion through one converter means a bump
-            // of TagsVersion rebuilds the row's tag info even when the song object is unchanged.
+            // Passing the row itself and the view model's RowVersion through one converter means a bump
+            // of RowVersion rebuilds the row's tag info even when the song object is unchanged.
             var rowBinding = new MultiBinding { Converter = SongRowInfoConverter.Instance };
             rowBinding.Bindings.Add(new Binding());
             // The lookup walks the visual tree, so the binding stays unresolved until the cell is
             // attached under a SongManagerView.
-            rowBinding.Bindings.Add(new Binding("DataContext.TagsVersion")
+            rowBinding.Bindings.Add(new Binding("DataContext.RowVersion")
             {
                 RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor)
                 {

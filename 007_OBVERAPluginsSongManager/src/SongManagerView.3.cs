@@ -7,11 +7,7 @@ using Avalonia.Media;
 using Avalonia.Platform.Storage;
 
 using OBVERA.Core.Interfaces.Ui;
-using OBVERA.Core.Models;
-using OBVERA.Core.Services;
-using OBVERA.Core.Utilities;
 using OBVERA.LocalTools;
-using OBVERA.LocalTools.Extensions;
 using OBVERA.UserInterface;
 using OBVERA.UserInterface.ViewModels;
 
@@ -23,7 +19,7 @@ namespace OBVERA.Plugins.SongManager
         /// Code-built cell templates for song rows. Each cell hosts a ContentControl whose content
         /// is converted from the row item, and a typed template renders that result.
         /// </summary>
-        private sealed class SongManagerXamlBuilders
+        private sealed partial class SongManagerXamlBuilders
         {
             public static object BuildRowHost(IServiceProvider serviceProvider)
             {
@@ -40,7 +36,7 @@ namespace OBVERA.Plugins.SongManager
                 // The version is passed so the binding re-evaluates when it changes. Without it,
                 // rows would not refresh when the view model bumps it. It is resolved from the
                 // enclosing SongManagerView's data context.
-                content.Bindings.Add(new Binding("DataContext.RowInfoVersion")
+                content.Bindings.Add(new Binding("DataContext.RowVersion")
                 {
                     RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(SongManagerView) }
                 });
@@ -81,7 +77,7 @@ namespace OBVERA.Plugins.SongManager
                 chip.Classes.Add("statuschip");
                 chip.Bind(Border.BackgroundProperty, new Binding("Background"));
                 // A null ToolTip shows no tooltip for that chip.
-                chip.Bind(ToolTip.TipProperty, new Binding("ToolTip"));
+                chip.Bind(ToolTip.TipProperty, new Binding("Tip"));
 
                 var label = new TextBlock();
                 chip.Child = label;
@@ -105,7 +101,7 @@ namespace OBVERA.Plugins.SongManager
                 // change.
                 var content = new MultiBinding { Converter = SongRowInfoConverter.Instance };
                 content.Bindings.Add(new Binding());
-                content.Bindings.Add(new Binding("DataContext.RowInfoVersion")
+                content.Bindings.Add(new Binding("DataContext.RowVersion")
                 {
                     RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(SongManagerView) }
                 });
@@ -118,7 +114,7 @@ namespace OBVERA.Plugins.SongManager
             public static object BuildTitleText(IServiceProvider serviceProvider)
             {
                 var text = new TextBlock();
-                text.Bind(TextBlock.TextProperty, new Binding("Title"));
+                text.Bind(TextBlock.TextProperty, new Binding("Song.Title.Value"));
                 text.FontSize = 12;
                 // Follows the resource, so the colour updates when the resource changes after the
                 // control is built.
@@ -138,7 +134,7 @@ namespace OBVERA.Plugins.SongManager
                 // change.
                 var content = new MultiBinding { Converter = SongRowInfoConverter.Instance };
                 content.Bindings.Add(new Binding());
-                content.Bindings.Add(new Binding("DataContext.RowInfoVersion")
+                content.Bindings.Add(new Binding("DataContext.RowVersion")
                 {
                     RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(SongManagerView) }
                 });
@@ -151,7 +147,7 @@ namespace OBVERA.Plugins.SongManager
             public static object BuildSubtitleText(IServiceProvider serviceProvider)
             {
                 var text = new TextBlock();
-                text.Bind(TextBlock.TextProperty, new Binding("Subtitle"));
+                text.Bind(TextBlock.TextProperty, new Binding("Song.ArtistName.Value"));
                 text.FontSize = 12;
                 text.Bind(TextBlock.ForegroundProperty, text.GetResourceObservable("TextSecondary"));
                 return text;

@@ -11,9 +11,7 @@ using Avalonia.Media.Immutable;
 using Avalonia.Platform.Storage;
 using OBVERA.Core.Entities;
 using OBVERA.Core.Interfaces.Ui;
-using OBVERA.LocalTools.Lookup;
 using CommunityToolkit.Mvvm.Messaging;
-using DialogHost;
 using Microsoft.Extensions.DependencyInjection;
 using System;
 using System.Linq;
@@ -22,38 +20,6 @@ namespace OBVERA.Plugins.SongManager
 {
     public partial class SongManagerView : UserControl, IClosableView
     {
-        public SongManagerView()
-        {
-            AvaloniaXamlLoader.Load(this);
-            // Both handlers are hooked once per instance, and the attach and detach events can
-            // fire many times over the view's life.
-            AttachedToVisualTree += SongManagerView_AttachedToVisualTree;
-            DetachedFromVisualTree += SongManagerView_DetachedFromVisualTree;
-        }
-
-        private void SongManagerView_AttachedToVisualTree(object? sender, Avalonia.VisualTreeAttachmentEventArgs e)
-        {
-            // Registration happens on attach, not in the constructor, so that a view taken out of
-            // the tree and put back gets the messages again. Reloading and reacting to changes
-            // both go through the view model and do nothing when it is not a SongManagerViewModel.
-            WeakReferenceMessenger.Default.Register<SongManager.SettingsApplied>(this, (r, m) =>
-            {
-                (vm as SongManagerViewModel)?.ReloadSetting(m.SettingsName);
-            });            
-            WeakReferenceMessenger.Default.Register<SongManager.SettingChanged>(this, (r, m) =>
-            {
-                (vm as SongManagerViewModel)?.ViewModelSettingChanged(m.SettingsName);
-            });
-        }
-
-        private void SongManagerView_DetachedFromVisualTree(object? sender, Avalonia.VisualTreeAttachmentEventArgs e)
-        {
-            // Mirrors the attach handler. Without this, a detached view would still react to
-            // settings messages until it is collected.
-            WeakReferenceMessenger.Default.Unregister<SongManager.SettingsApplied>(this);
-            WeakReferenceMessenger.Default.Unregister<SongManager.SettingChanged>(this);
-        }
-
         // Badge for a single arrangement, with a tooltip card describing it.
         private static Control BuildArrangementBadge()
         {
@@ -85,9 +51,6 @@ namespace OBVERA.Plugins.SongManager
             };
             DockPanel.SetDock(typeText, Dock.Right);
             typeText.Bind(TextBlock.TextProperty, new Binding("Type"));
-            // Hides the type when the name already includes it, so the header never shows it
-            // twice; "!" negates the bound value.
-            typeText.Bind(Visual.IsVisibleProperty, new Binding("!NameIncludesType"));
             typeText.Bind(TextBlock.ForegroundProperty, typeText.GetResourceObservable("TextMuted"));
             header.Children.Add(typeText);
 
@@ -96,7 +59,7 @@ namespace OBVERA.Plugins.SongManager
                 FontSize = 13,
                 FontWeight = FontWeight.Bold
             };
-            nameText.Bind(TextBlock.TextProperty, new Binding("Name"));
+            nameText.Bind(TextBlock.TextProperty, new Binding("BadgeTitle"));
             nameText.Bind(TextBlock.ForegroundProperty, nameText.GetResourceObservable("TextPrimary"));
             header.Children.Add(nameText);
 
@@ -109,9 +72,9 @@ namespace OBVERA.Plugins.SongManager
                 FontSize = 11,
                 Margin = new Thickness(0, -3, 0, 0)
             };
-            tuningText.Bind(TextBlock.TextProperty, new Binding("TuningName"));
+            tuningText.Bind(TextBlock.TextProperty, new Binding("TuningDisplay"));
             // Also hidden for an empty name, so a blank line does not take up card space.
-            tuningText.Bind(Visual.IsVisibleProperty, new Binding("TuningName") { Converter = StringConverters.IsNotNullOrEmpty });
+            tuningText.Bind(Visual.IsVisibleProperty, new Binding("TuningDisplay") { Converter = StringConverters.IsNotNullOrEmpty });
             tuningText.Bind(TextBlock.ForegroundProperty, tuningText.GetResourceObservable("TextMuted"));
             card.Children.Add(tuningText);
 
@@ -122,7 +85,7 @@ namespace OBVERA.Plugins.SongManager
             };
             // The whole string row, both captions included, is hidden when there are no notes, so
             // "LOW" and "HIGH" never show without any notes between them.
-            tuningGrid.Bind(Visual.IsVisibleProperty, new Binding("HasTuningNotes"));
+            tuningGrid.Bind(Visual.IsVisibleProperty, new Binding("StringNotes.Count"));
 
             var lowCap = new TextBlock { Text = "LOW" };
             lowCap.Classes.Add("stringcap");
@@ -131,13 +94,13 @@ namespace OBVERA.Plugins.SongManager
 
             var notes = new ItemsControl
             {
-                ItemsPanel = new FuncTemplate<Panel?>(() => BuildTuningItemsPanel()),
-                ItemTemplate = new FuncDataTemplate<TuningStringNote>((note, scope) => BuildTuningNoteItem())
+                ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)CreateTuningStringsPanel()),
+                ItemTemplate = new FuncDataTemplate<TuningStringNote>((note, scope) => CreateTuningStringNoteBox())
             };
             Grid.SetColumn(notes, 1);
             // Each entry is drawn with the note template, in the order the source gives, from the
             // lowest string to the highest.
-            notes.Bind(ItemsControl.ItemsSourceProperty, new Binding("TuningNotes"));
+            notes.Bind(ItemsControl.ItemsSourceProperty, new Binding("StringNotes"));
             tuningGrid.Children.Add(notes);
 
             var highCap = new TextBlock { Text = "HIGH" };
@@ -148,8 +111,8 @@ namespace OBVERA.Plugins.SongManager
             card.Children.Add(tuningGrid);
 
             var extraText = new TextBlock { FontSize = 11 };
-            extraText.Bind(TextBlock.TextProperty, new Binding("ExtraInfo"));
-            extraText.Bind(Visual.IsVisibleProperty, new Binding("HasExtraInfo"));
+            extraText.Bind(TextBlock.TextProperty, new Binding("Tones"));
+            extraText.Bind(Visual.IsVisibleProperty, new Binding("Tones") { Converter = StringConverters.IsNotNullOrEmpty });
             extraText.Bind(TextBlock.ForegroundProperty, extraText.GetResourceObservable("TextSecondary"));
             card.Children.Add(extraText);
 
@@ -174,7 +137,7 @@ namespace OBVERA.Plugins.SongManager
                 FontSize = 12,
                 FontWeight = FontWeight.Bold
             };
-            label.Bind(TextBlock.TextProperty, new Binding("BadgeText"));
+            label.Bind(TextBlock.TextProperty, new Binding("BadgeLetter"));
             label.Bind(TextBlock.ForegroundProperty, new Binding { Converter = ArrangementBadgeBrushConverter.Instance, ConverterParameter = "fg" });
             circle.Child = label;
             badge.Children.Add(circle);

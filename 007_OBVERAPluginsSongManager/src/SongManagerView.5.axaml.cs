@@ -23,7 +23,7 @@ public partial class SongManagerView : UserControl, IClosableView
         var border = new Border();
         border.Classes.Add("stringbox");
         // The "changed" class tracks IsChanged so styles can mark strings that differ.
-        border.BindClass("changed", new Binding("IsChanged"), null);
+        border.BindClass("changed", new Binding("Changed"), null);
         border.Margin = new Thickness(1.5, 0, 1.5, 0);
 
         var stack = new StackPanel();
@@ -55,7 +55,7 @@ public partial class SongManagerView : UserControl, IClosableView
         };
 
         // Hides the badge when there is no tuning text, so no empty coloured pill is drawn.
-        badge.Bind(Visual.IsVisibleProperty, new Binding("Tuning") { Converter = StringConverters.IsNotNullOrEmpty });
+        badge.Bind(Visual.IsVisibleProperty, new Binding("TuningShortName") { Converter = StringConverters.IsNotNullOrEmpty });
         // A binding with no path passes the whole data item, so the converter can work out the
         // colour from more than the Tuning text; the parameter selects which value it returns.
         badge.Bind(Border.BackgroundProperty, new Binding
@@ -71,7 +71,7 @@ public partial class SongManagerView : UserControl, IClosableView
 
         var tuningText = new TextBlock();
         badge.Child = tuningText;
-        tuningText.Bind(TextBlock.TextProperty, new Binding("Tuning"));
+        tuningText.Bind(TextBlock.TextProperty, new Binding("TuningShortName"));
         tuningText.FontSize = 12;
         tuningText.VerticalAlignment = VerticalAlignment.Center;
         tuningText.Bind(TextBlock.ForegroundProperty, new Binding
@@ -97,8 +97,8 @@ public partial class SongManagerView : UserControl, IClosableView
         // value.
         rowInfo.Bindings.Add(new Binding());
         // Walks up the visual tree to the enclosing SongManagerView so every row reads the same
-        // RowInfoSettings from the view's DataContext rather than from the song item.
-        rowInfo.Bindings.Add(new Binding("DataContext.RowInfoSettings")
+        // RowVersion from the view's DataContext rather than from the song item.
+        rowInfo.Bindings.Add(new Binding("DataContext.RowVersion")
         {
             RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor)
             {
@@ -110,7 +110,7 @@ public partial class SongManagerView : UserControl, IClosableView
 
         // The template builds its view with a fresh call each time; the (_, _) ignores the data
         // and namescope, and the SongRowInfo comes in through the DataContext.
-        cell.ContentTemplate = new FuncDataTemplate<SongRowInfo>((_, _) => CreateSongRowInfoView());
+        cell.ContentTemplate = new FuncDataTemplate<SongRowInfo>((_, _) => (Control)SongManagerXamlBuilders.BuildSongManagerLayout(null!));
 
         return cell;
     }

@@ -3,17 +3,14 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
-using Avalonia.Data.Core;
 using Avalonia.Layout;
-using Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindings;
 using Avalonia.Media;
-using CompiledAvaloniaXaml;
 
 namespace OBVERA.Plugins.SongManager;
 
 public partial class SongManagerView
 {
-    private partial class SongManagerXamlBuilders
+    private sealed partial class SongManagerXamlBuilders
     {
         public static object BuildSongManagerLayout(IServiceProvider serviceProvider)
         {
@@ -23,7 +20,7 @@ public partial class SongManagerView
 
             var details = new StackPanel { Spacing = 5d };
             root.Children.Add(details);
-            details.Bind(Visual.IsVisibleProperty, RowBinding<bool>(XamlIlHelpers.cdn()));
+            details.Bind(Visual.IsVisibleProperty, RowBinding("HasStats"));
 
             var header = new DockPanel();
             details.Children.Add(header);
@@ -33,13 +30,13 @@ public partial class SongManagerView
             // Dock Right is set on the first child so the title added next, as the last child,
             // fills the remaining width.
             DockPanel.SetDock(secondaryText, Dock.Right);
-            secondaryText.Bind(TextBlock.TextProperty, RowBinding<string>(XamlIlHelpers.cdq()));
+            secondaryText.Bind(TextBlock.TextProperty, RowBinding("PlaysText"));
             secondaryText.FontSize = 12d;
             secondaryText.Bind(TextBlock.ForegroundProperty, secondaryText.GetResourceObservable("TextDim"));
 
             var primaryText = new TextBlock();
             header.Children.Add(primaryText);
-            primaryText.Bind(TextBlock.TextProperty, RowBinding<string>(XamlIlHelpers.cdt()));
+            primaryText.Bind(TextBlock.TextProperty, RowBinding("MasteryText"));
             primaryText.FontSize = 12d;
             primaryText.FontWeight = FontWeight.SemiBold;
             primaryText.Bind(TextBlock.ForegroundProperty, primaryText.GetResourceObservable("TextPrimary"));
@@ -56,17 +53,17 @@ public partial class SongManagerView
             // The fill has no width of its own, so it stretches to the track width and its visible
             // length comes only from the bound transform.
             progressTrack.Child = progressFill;
-            progressFill.Bind(Border.BackgroundProperty, RowBinding<IBrush>(XamlIlHelpers.cdw()));
+            progressFill.Bind(Border.BackgroundProperty, RowBinding("MasteryBrush"));
             progressFill.CornerRadius = new CornerRadius(2d, 2d, 2d, 2d);
             // The origin is the left edge at half height, so the bound transform is anchored to
             // the start of the track.
             progressFill.RenderTransformOrigin = new RelativePoint(0d, 0.5, RelativeUnit.Relative);
-            progressFill.Bind(Visual.RenderTransformProperty, RowBinding<ITransform>(XamlIlHelpers.cdz()));
+            progressFill.Bind(Visual.RenderTransformProperty, RowBinding("MasteryScale"));
 
             var notPlayedText = new TextBlock();
             root.Children.Add(notPlayedText);
             notPlayedText.Text = "Not played yet";
-            notPlayedText.Bind(Visual.IsVisibleProperty, RowBinding<bool>(XamlIlHelpers.ceb()));
+            notPlayedText.Bind(Visual.IsVisibleProperty, RowBinding("NoStats"));
             notPlayedText.FontSize = 12d;
             notPlayedText.Bind(TextBlock.ForegroundProperty, notPlayedText.GetResourceObservable("TextDim"));
 
@@ -94,10 +91,10 @@ public partial class SongManagerView
         {
             var textBlock = new TextBlock();
 
-            textBlock.Bind(TextBlock.TextProperty, RowBinding<string>(XamlIlHelpers.cee()));
+            textBlock.Bind(TextBlock.TextProperty, RowBinding("LastPlayedText"));
             textBlock.FontSize = 12d;
             textBlock.Bind(TextBlock.ForegroundProperty, textBlock.GetResourceObservable("TextSecondary"));
-            textBlock.Bind(ToolTip.TipProperty, RowBinding<string>(XamlIlHelpers.ceh()));
+            textBlock.Bind(ToolTip.TipProperty, RowBinding("LastPlayedTip"));
 
             return textBlock;
         }
@@ -117,34 +114,30 @@ public partial class SongManagerView
             return container;
         }
 
+        public static object Build_21(IServiceProvider serviceProvider)
+        {
+            var textBlock = new TextBlock();
+            textBlock.Bind(TextBlock.TextProperty, RowBinding("PlayCountText"));
+            textBlock.FontSize = 12d;
+            textBlock.Bind(TextBlock.ForegroundProperty, textBlock.GetResourceObservable("TextSecondary"));
+            return textBlock;
+        }
+
         /// <summary>
         /// The path starts at the DataContext, which must be a SongRowInfo, and follows
         /// property-change notifications.
         /// </summary>
-        private static CompiledBinding RowBinding<TValue>(IPropertyInfo property)
-        {
-            return new CompiledBinding
-            {
-                Path = new CompiledBindingPathBuilder()
-                    .Property<SongRowInfo, TValue>(property, PropertyInfoAccessorFactory.CreateInpcPropertyAccessor, false)
-                    .Build(),
-            };
-        }
+        private static Binding RowBinding(string path) => new(path);
 
         /// <summary>
         /// The converter receives the values in this order: the row's own DataContext, then a
         /// property of the SongManagerViewModel read from the nearest SongManagerView ancestor.
         /// </summary>
-        private static MultiBinding CreateRowInfoBinding()
+        internal static MultiBinding CreateRowInfoBinding()
         {
-            var viewModelBinding = new CompiledBinding
+            var viewModelBinding = new Binding("DataContext.RowVersion")
             {
-                Path = new CompiledBindingPathBuilder()
-                    .VisualAncestor(typeof(SongManagerView), 0)
-                    .Property(StyledElement.DataContextProperty, PropertyInfoAccessorFactory.CreateAvaloniaPropertyAccessor)
-                    .TypeCast<SongManagerViewModel>()
-                    .Property(XamlIlHelpers.cdk(), PropertyInfoAccessorFactory.CreateInpcPropertyAccessor)
-                    .Build(),
+                RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(SongManagerView) }
             };
 
             return new MultiBinding
@@ -152,7 +145,7 @@ public partial class SongManagerView
                 Converter = SongRowInfoConverter.Instance,
                 Bindings =
                 {
-                    new CompiledBinding(),
+                    new Binding(),
                     viewModelBinding,
                 },
             };

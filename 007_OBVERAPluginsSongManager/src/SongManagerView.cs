@@ -12,6 +12,7 @@ using Avalonia;
 using Avalonia.Data;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
+using Avalonia.Controls.Templates;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Platform.Storage;
@@ -20,7 +21,6 @@ using Avalonia.Markup.Xaml;
 using Avalonia.Styling;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
-using OBVERA.UserInterface.Dialogs;
 
 namespace OBVERA.Plugins.SongManager
 {
@@ -64,6 +64,9 @@ namespace OBVERA.Plugins.SongManager
         {
             _appSettings = appSettings;
             InitializeComponent();
+            foreach (var column in SongListMaster.Columns.OfType<DataGridTemplateColumn>())
+                if (column.CellTemplate is null && CellBuilder(column.Header as string) is { } build)
+                    column.CellTemplate = new FuncDataTemplate<Song>((_, _) => build());
 
             // Restore persisted detail-panel width
             if (_appSettings.UiState.TryGetValue("SongManager.DetailPanelWidth", out var widthStr) &&
@@ -328,6 +331,41 @@ namespace OBVERA.Plugins.SongManager
             vm.IsDetailPanelVisible = true;
             e.Handled = true;
         }
+
+        /// <summary>The code-built cell of a template column, by header.</summary>
+        private Func<Control>? CellBuilder(string? header) => header switch
+        {
+            SongGridLayout.TitleColumn => () => new StackPanel
+            {
+                VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center,
+                Children = { (Control)SongManagerXamlBuilders.BuildTitleRow(null!), (Control)SongManagerXamlBuilders.BuildSubtitleRow(null!) },
+            },
+            "Arrangements" => () => new ItemsControl
+            {
+                VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center,
+                Margin = new Thickness(8, 0),
+                [!ItemsControl.ItemsSourceProperty] = new Binding(nameof(Song.Arrangements)),
+                ItemsPanel = new FuncTemplate<Panel?>(() => new StackPanel { Orientation = Avalonia.Layout.Orientation.Horizontal, Spacing = 4 }),
+                ItemTemplate = new FuncDataTemplate<Arrangement>((_, _) => BuildArrangementBadge()),
+            },
+            "Tuning" => CreateTuningBadge,
+            "Mastery" => CreateSongRowInfoCell,
+            "Last Played" => () => (Control)SongManagerXamlBuilders.BuildRowContainer(null!),
+            "Rating" => () => RowInfoCell(CreateRatingCell),
+            "Status" => () => (Control)SongManagerXamlBuilders.BuildRowHost(null!),
+            "Tags" => CreateTagsCell,
+            "Play count" => () => (Control)SongManagerXamlBuilders.BuildCompactRowContainer(null!),
+            _ => null,
+        };
+
+        /// <summary>Hosts a cell drawn from the row's SongRowInfo, rebuilt when RowVersion moves.</summary>
+        private static Control RowInfoCell(Func<Control> build) => new ContentControl
+        {
+            Margin = new Thickness(8, 0),
+            VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center,
+            [!ContentControl.ContentProperty] = SongManagerXamlBuilders.CreateRowInfoBinding(),
+            ContentTemplate = new FuncDataTemplate<SongRowInfo>((_, _) => build()),
+        };
 
         private static bool IsPlatformModifier(KeyModifiers modifiers) =>
             OperatingSystem.IsMacOS()

@@ -6,11 +6,8 @@ using Avalonia.Threading;
 using OBVERA.Core;
 using OBVERA.Core.DataGrid;
 using OBVERA.Core.Entities;
-using OBVERA.Core.Events;
 using OBVERA.Core.Messages;
-using OBVERA.Core.Helpers;
 using OBVERA.Core.Interfaces;
-using OBVERA.Core.Parsers;
 using OBVERA.LocalTools.Tags;
 using OBVERA.UserInterface;
 using OBVERA.UserInterface.ViewModels;
@@ -310,6 +307,29 @@ namespace OBVERA.Plugins.SongManager
 
         // -- Filter options --
 
+        [ObservableProperty] public partial bool FilterTuningStandard { get; set; }
+        [ObservableProperty] public partial bool FilterTuningDrop { get; set; }
+        [ObservableProperty] public partial bool FilterTuningAlternate { get; set; }
+        [ObservableProperty] public partial bool FilterTuningCustom { get; set; }
+        [ObservableProperty] public partial int MinRatingFilter { get; set; }
+        /// <summary>Null means no folder filter; an empty string is the dlc root itself.</summary>
+        [ObservableProperty] public partial string? FolderFilter { get; set; }
+        [ObservableProperty] public partial int IssueCount { get; set; }
+        [ObservableProperty] public partial int UpdateCount { get; set; }
+        [ObservableProperty] public partial bool OnlyMyCdlc { get; set; }
+        [ObservableProperty] public partial bool AdvancedSearch { get; set; }
+        [ObservableProperty] public partial bool ShowOutdatedOnly { get; set; }
+        [ObservableProperty] public partial bool FilterHasLeadOnly { get; set; }
+        [ObservableProperty] public partial bool FilterHasRhythmOnly { get; set; }
+        [ObservableProperty] public partial bool FilterHasBassOnly { get; set; }
+        [ObservableProperty] public partial bool FilterHasVocalsOnly { get; set; }
+        [ObservableProperty] public partial bool FilterSongsWithIssuesOnly { get; set; }
+        [ObservableProperty] public partial bool FilterSongPacksOnly { get; set; }
+        [ObservableProperty] public partial bool FilterDisabledOnly { get; set; }
+        [ObservableProperty] public partial bool FilterHideDisabled { get; set; }
+        [ObservableProperty] public partial bool FilterHideSongPacks { get; set; }
+        [ObservableProperty] public partial bool FilterHideSongsWithoutDD { get; set; }
+
         partial void OnFilterTuningStandardChanged(bool value) => ApplyFiltersAndRefresh();
         partial void OnFilterTuningDropChanged(bool value)     => ApplyFiltersAndRefresh();
         partial void OnFilterTuningAlternateChanged(bool value) => ApplyFiltersAndRefresh();
@@ -317,7 +337,7 @@ namespace OBVERA.Plugins.SongManager
         partial void OnPlayableFromChanged(TuningOption value) => ApplyFiltersAndRefresh();
         partial void OnMinRatingFilterChanged(int value) => ApplyFiltersAndRefresh();
 
-        partial void OnFolderFilterChanged(string value)
+        partial void OnFolderFilterChanged(string? value)
         {
             SyncFolderFilterChecks();
             ApplyFiltersAndRefresh();
@@ -394,51 +414,6 @@ namespace OBVERA.Plugins.SongManager
                 _logger?.Log(LogLevel.Warning, $"Couldn't save the details panel state: {ex.Message}");
             }
         }
-        // -- Commands --
-
-        /// <summary>Returns the artwork overlay to the library grid. Song Packs has no selection at top
-        /// level, so nothing changes there.</summary>
-        [RelayCommand]
-        private void HideAudioPlayer()
-        {
-            if (!IsAudioMode) return;
-
-            // Pressing play on another song after this restores the overlay, just as if
-            // leaving and coming back had done it: the gesture was gone now, the intent is not.
-            _keepOverlayAcrossNavigation = true;
-
-            AudioInfoText = "";
-            IsAudioMode = false;
-            // Leaving audio mode changes the bottom bar's margin, which is computed, so it has to
-            // be announced.
-            OnPropertyChanged(nameof(BottomProgressRightMargin));
-        }
-
-        /// <summary>Plays or pauses the highlighted CDLC from the overlay's own buttons.</summary>
-        [RelayCommand]
-        private async Task PlayPauseSelectedSong()
-        {
-            if (_host != null)
-                await _host.TogglePlayPauseAsync();
-        }
-
-
-
-        [RelayCommand]
-        private async Task ExportGridData(string value)
-        {
-            // An unknown value is ignored.
-            switch (value)
-            {
-                case "html":
-                    await ExportWindowToHtml();
-                    break;
-                case "csv":
-                    ExportToCsv();
-                    break;
-            }
-        }
-
         // Source of truth for the grid's current column layout. The viewmodel asks the view
         // through this instead of holding a reference.
         public Func<IReadOnlyList<DataGridColumnConfig>> CaptureColumnLayout { get; set; }
@@ -452,116 +427,5 @@ namespace OBVERA.Plugins.SongManager
         // under the outgoing view before a switch and, when a view is saved, under its name.
         public Func<string> CaptureColumnFilters { get; set; }
         public Action<string> RestoreColumnFilters { get; set; }
-
-        [RelayCommand]
-        private void ToggleColumnVisibility(string propertyName)
-        {
-            if (string.IsNullOrEmpty(propertyName)) return;
-            // The value names a public property of this view-model. Only bool properties are
-            // flipped; any other name is ignored.
-            var property = GetType().GetProperty(propertyName);
-            if (property is null || property.GetValue(this) is not bool current) return;
-            property.SetValue(this, !current);
-        }
-
-        /// <summary>Hides everything but what each preset promises to show (Default/Minimal/Everything).</summary>
-        [RelayCommand]
-        private void ApplyColumnPreset(string preset)
-        {
-            // Each listed column takes the visibility the preset gives it. Columns the preset
-            // doesn't list are left as they are.
-            foreach (var column in ColumnCatalog.ColumnsFor(preset))
-                ColumnGroups.ApplyOrDefault(this, column.PropertyName, column.DefaultVisible);
-        }
-
-        /// <summary>Fewer columns, wider songs: only the curated essentials stay visible.</summary>
-        [RelayCommand]
-        private void ResetColumnsToDefault()
-        {
-            // Columns marked always-visible are skipped and keep their state.
-            foreach (var column in ColumnCatalog.Columns)
-                if (!column.AlwaysVisible)
-                    ColumnGroups.ApplyOrDefault(this, column.PropertyName, column.DefaultVisible);
-        }
-
-        [RelayCommand]
-        private void ClearArrangementFilter()
-        {
-            FilterSongsHaveLead = false;
-            FilterSongsHaveRhythm = false;
-            FilterSongsHaveBass = false;
-            FilterSongsHaveVocals = false;
-        }
-
-
-        // =====================================================================
-        //  Filter bar
-        // =====================================================================
-
-        [RelayCommand]
-        private void SetMinRating(string value)
-        {
-            // A value that doesn't parse leaves the current minimum unchanged.
-            if (int.TryParse(value, out var rating))
-                MinRatingFilter = rating;
-        }
-
-        // ---- Tuning-flag filter (checkbox dropdown; OR across the checked options) ----
-
-        [RelayCommand]
-        private void ClearTuningFilter()
-        {
-            FilterTuningStandard = false;
-            FilterTuningDrop = false;
-            FilterTuningAlternate = false;
-            FilterTuningCustom = false;
-        }
-        // ---- Tag filter ----
-
-        /// <summary>Tag filter clear: back to "Any tags".</summary>
-        [RelayCommand]
-        private void ClearTagFilter()
-        {
-            FilterTags = [];
-            // The persisted filter is cleared along with the live one, so the next start has no
-            // tag filter.
-            _appSettings.SongManagerFilters.FilterTags = [];
-        }
-        [RelayCommand]
-        private void ClearFolderFilter()
-        {
-            // The suppress flag covers only the direct settings writes. Setting FolderFilter below
-            // triggers the one refresh that follows.
-            _suppressFilterRefresh = true;
-            _appSettings.SongManagerFilters.ScanSubfolders = false;
-            _appSettings.SongManagerFilters.FilterAdditionalPaths = [];
-            _additionalPathsAllChecked = false;
-            _suppressFilterRefresh = false;
-            FolderFilter = string.Empty;
-            ScanSubfolders = false;
-            SyncFolderFilterChecks();
-            // This refresh runs even if FolderFilter was already empty and its change handler
-            // didn't fire.
-            ApplyFiltersAndRefresh();
-        }
-        [RelayCommand]private void ReviewUpdates()
-        {
-            // "Keep checking" leaves the list open. Shut every other list first, so it
-            // opens where the button is rather than mid-screen.
-            IsTagListOpen = IsFilterListOpen = IsMissingArtworkListOpen =
-                IsMissingCleanArtworkListOpen = IsDetailPanelVisible = false;
-            DismissUpdateBanner();
-            // The list is opened after the banner is dismissed, so the banner is gone by the time
-            // the list appears.
-            IsUpdateListOpen = true;
-
-        }
-        [RelayCommand] private void DismissUpdateBanner()
-        {
-            // Remembered by tally, so a later scan that finds MORE updates brings the
-            // banner back. A saved flag would have suppressed it for good.
-            DismissedUpdateCount = _appSettings.SongsWithUpdateNumber;
-            OnPropertyChanged(nameof(IsUpdateBannerVisible));
-        }
     }
 }

@@ -12,11 +12,11 @@ namespace OBVERA.Plugins.SongManager
         IRecipient<SongUserDataChanged>, IPaletteCommandSource
     {
         /// <summary>
-        /// Returns the same instance when the value is unchanged, so callers can compare references
-        /// to detect no-op edits; otherwise the sort key is reset to the display value.
+        /// Returns the same instance when the value is unchanged or blank, so callers can compare
+        /// references to detect no-op edits; otherwise the sort key is reset to the display value.
         /// </summary>
-        internal static NameSortPair UpdateNameSortPair(NameSortPair old, string value) =>
-            old.Value == value ? old : new(value, value);
+        internal static NameSortPair EditedOrCurrent(NameSortPair old, string value) =>
+            string.IsNullOrWhiteSpace(value) || old.Value == value ? old : new(value, value);
 
         private sealed record MovedFile(string From, string To, List<Song> Rows);
 

@@ -33,56 +33,6 @@ internal partial class SongManagerViewModel : ViewModelBase,
     IRecipient<SongUserDataChanged>,
     IPaletteCommandSource
 {
-    private sealed partial class ed
-    {
-        public async Task CheckForUpdatesAfterScanAsync()
-        {
-            // Any failure in either lookup is logged as a warning and leaves the songs untagged;
-            // the scan itself is not affected.
-            try
-            {
-                var matches = useCatalog
-                    ? await library.MatchLibraryAsync(snapshot)
-                    : null;
-                CollectionComparisonResult? result = null;
-                if (checkCollection)
-                {
-                    agv.age._logger.Log(LogLevel.Information, "Checking for song updates after scan...");
-                    result = await agv.age._ignitionCollectionComparer.CompareAsync(snapshot);
-                    agv.age._logger.Log(LogLevel.Information,
-                        result.Outdated.Count > 0 ? $"Found {result.Outdated.Count} outdated song(s) in your collection." : "All songs are up to date.");
-                }
-
-                // Tags and the view are changed on the UI thread, after both lookups have finished
-                // off it, so bound collections are only touched from that thread.
-                await Dispatcher.UIThread.InvokeAsync(ApplyResults);
-
-                void ApplyResults()
-                {
-                    // A truncated comparison is not applied, so a partial result never tags songs;
-                    // only a complete comparison updates collection tags.
-                    if (result != null && !result.Truncated)
-                    {
-                        ApplyCollectionTags(snapshot, result);
-                    }
-
-                    if (matches != null)
-                    {
-                        var count = library.ApplyToSongs(matches);
-                        agv.age._logger.Log(LogLevel.Information, $"Ignition catalog: {count} song(s) have a newer version.");
-                    }
-
-                    agv.age.SongCollectionView.Refresh();
-                    agv.age.AfterRowDataChanged(false);
-                }
-            }
-            catch (Exception ex)
-            {
-                agv.age._logger.Log(LogLevel.Warning, "Post-scan update check failed: " + ex.Message);
-            }
-        }
-    }
-
     private sealed class SongKeyMatcher
     {
         public HashSet<string> keys = null!;
@@ -193,7 +143,7 @@ internal partial class SongManagerViewModel : ViewModelBase,
     }
 }
 
-internal sealed record TuningOption(string Name, short[] Offsets)
+internal sealed record TuningOption(string Name, short[]? Offsets)
 {
     /// <summary>
     /// The name is what list controls show for this option.

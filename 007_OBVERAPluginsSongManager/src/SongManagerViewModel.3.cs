@@ -1,20 +1,14 @@
 using Avalonia.Collections;
 using Avalonia.Controls;
-using OBVERA.Core.Abstractions;
 using OBVERA.Core.Entities;
-using OBVERA.Core.Extensions;
 using OBVERA.Core.Interfaces.Ui;
 using OBVERA.Core.Messages;
-using OBVERA.Core.Services;
 using OBVERA.Core.Utils;
-using OBVERA.LocalTools.User.Ui.Commands;
 using OBVERA.UserInterface;
 using OBVERA.UserInterface.Palette;
-using OBVERA.UserInterface.Theming;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using CommunityToolkit.Mvvm.Messaging;
-using DialogHost;
 
 namespace OBVERA.Plugins.SongManager;
 

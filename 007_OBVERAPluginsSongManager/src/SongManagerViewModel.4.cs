@@ -58,30 +58,42 @@ namespace OBVERA.Plugins.SongManager
         /// <summary>Markdown completeness report for the current song.</summary>
         [ObservableProperty] private string selectionInfo = string.Empty;
 
-        /// <summary>Toolbar text under Selection.</summary>
-        [ObservableProperty] private string selectionLabel = "No songs selected";
-
         public IList<IExportableData> ClickSelectedItems { get; set; } = new List<IExportableData>();
 
         /// <summary>Selection/highlight scope, for the bulk actions.</summary>
         [ObservableProperty] private bool bulkActionsActive = true;
 
-        [ObservableProperty] private string searchMatchText = string.Empty;
         [ObservableProperty]
         private string _searchedText = string.Empty;
 
         /// <summary>The "Filters" button label.</summary>
-        [ObservableProperty] private string filtersHeader = "Filters";
+        [ObservableProperty] private string filterButtonText = "More filters";
 
         [ObservableProperty] private bool searchControlsEnabled = true;
         [ObservableProperty] private bool refreshFilterControlsEnabled = true;
+        /// <summary>Gates the palette and the song keys; off while a scan runs.</summary>
+        [ObservableProperty] private bool menuStripEnabled = true;
+        [ObservableProperty] private bool selectAllEnabled = true;
+        [ObservableProperty] private bool isFilterPanelOpen;
+        [ObservableProperty] private bool songsMasterVisible;
+        [ObservableProperty] private bool isAudioPlayerVisible;
+        [ObservableProperty, NotifyPropertyChangedFor(nameof(IsEmptyOverlayVisible))] private bool isScanningVisible;
+
+        /// <summary>The dialog shown over the song list, and whether it is open.</summary>
+        [ObservableProperty] private bool isDialogOpen;
+        [ObservableProperty] private object? dialogContent;
+
+        /// <summary>The grid's sorted and filtered view of <see cref="SongCollection"/>.</summary>
+        public DataGridCollectionView SongCollectionView { get; private set; }
+
+        /// <summary>The audio player under the song list.</summary>
+        public AudioPlayerViewModel AudioPlayer => _audioPlayerViewModel;
         [ObservableProperty] private bool columnControlsEnabled = true;
         [ObservableProperty] private bool toggleControlsEnabled = true;
 
-        [ObservableProperty] private TuningOption selectedTuning = PlayableTuningOptions[0];
+        [ObservableProperty] private TuningOption playableFrom = PlayableTuningOptions[0];
 
         [ObservableProperty] private string toggleActionForUpdates = "Disable";
-        [ObservableProperty] private string emptyStateText = string.Empty;
         [ObservableProperty] private string viewScopeLabel = "All songs";
         [ObservableProperty] private IReadOnlyList<string> detectedRocksmithFolders = Array.Empty<string>();
 
@@ -157,6 +169,24 @@ namespace OBVERA.Plugins.SongManager
             _logger.Log(LogLevel.Debug, $"SongManager ctor: {SongCollection.Count} songs, ReplaceAll {replaceMs} ms, " +
                                         $"collection view {viewMs} ms, total {stopwatch.ElapsedMilliseconds} ms");
 
+            _ = OpenLibraryAsync();
+
+            // Runs last, after any scan has been started, so loading user data does not delay the
+            // first display.
+            StartUserDataLoad();
+        }
+
+        /// <summary>
+        /// Shows the library saved by the last scan, then decides whether the first-run panel or
+        /// a scan is needed.
+        /// </summary>
+        private async Task OpenLibraryAsync()
+        {
+            if (SongCollection.Count == 0)
+            {
+                await LoadFromSaveFileAsync();
+            }
+
             // A missing game folder takes priority: the first-run panel is shown instead of
             // scanning. An empty library triggers a scan, as does a cache written in an older data
             // format.
@@ -173,10 +203,6 @@ namespace OBVERA.Plugins.SongManager
                 _logger.Log(LogLevel.Information, "Song data format changed in this update; re-reading the library.");
                 PopulateSongManager(false);
             }
-
-            // Runs last, after any scan has been started, so loading user data does not delay the
-            // first display.
-            StartUserDataLoad();
         }
 
         /// <summary>
@@ -296,6 +322,8 @@ namespace OBVERA.Plugins.SongManager
             {
                 SearchControlsEnabled = enable;
                 RefreshFilterControlsEnabled = enable;
+                MenuStripEnabled = enable;
+                IsScanningVisible = !enable;
             };
 
             // On the UI thread the change applies at once; from a worker it is queued, so it may

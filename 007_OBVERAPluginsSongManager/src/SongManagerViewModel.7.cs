@@ -9,7 +9,6 @@ using OBVERA.Core.Entities;
 using OBVERA.Core.Interfaces;
 using OBVERA.Core.Interfaces.Ui;
 using OBVERA.Core.Messages;
-using OBVERA.Core.RocksmithTools;
 using OBVERA.Core.Utils;
 using OBVERA.LocalTools.FileOperations;
 using CommunityToolkit.Mvvm.ComponentModel;
@@ -235,6 +234,19 @@ internal partial class SongManagerViewModel : ViewModelBase, IExportableGrid, IL
         // "x.bak.psarc".
         return Directory.EnumerateFiles(folder, "*" + srcExt + "*").Count();
     }
+
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(BakHeader), nameof(HasBak))]
+    public partial int BakCount { get; set; }
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(CorHeader), nameof(HasCor))]
+    public partial int CorCount { get; set; }
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(MaxHeader), nameof(HasMax))]
+    public partial int MaxCount { get; set; }
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(OrgHeader), nameof(HasOrg))]
+    public partial int OrgCount { get; set; }
+
+    /// <summary>Deletes the backup folder once its archive is made.</summary>
+    [ObservableProperty]
+    public partial bool DeleteAfterArchiving { get; set; }
 
     public string BakHeader => $".bak ({BakCount})";
     public string CorHeader => $".cor ({CorCount})";

@@ -106,7 +106,7 @@ internal partial class SongManagerViewModel
         IReadOnlyList<string> found;
         try
         {
-            found = await Task.Run(() => SteamExtensions.DetectRocksmithFolders());
+            found = await Task.Run(() => DetectRocksmithFolders());
         }
         catch (Exception ex)
         {

@@ -419,7 +419,7 @@ internal partial class SongManagerViewModel : ViewModelBase, IExportableGrid, IL
         HideSongPacks = FilterHideSongPacks,
         HideSongsWithoutDD = FilterHideSongsWithoutDD,
         TuningFamilies = SelectedTuningFamilies(),
-        PlayableFromTuning = PlayableFrom?.Offsets.ToArray(),
+        PlayableFromTuning = PlayableFrom?.Offsets?.ToArray(),
         TagNames = _tagFilterNames.ToList(),
         MinRating = MinRatingFilter,
         Folder = FolderFilter,

@@ -3,6 +3,7 @@ namespace OBVERA.Plugins.SongManager;
 using System.Collections.Generic;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.Input;
+using CommunityToolkit.Mvvm.Messaging;
 using OBVERA.Core.Entities;
 using OBVERA.Core.Exceptions;
 using OBVERA.Core.Interfaces;

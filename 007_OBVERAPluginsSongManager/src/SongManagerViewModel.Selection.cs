@@ -74,69 +74,69 @@ internal partial class SongManagerViewModel
     {
         // The stop entry is offered whenever normalizing runs, even with nothing ticked.
         if (NormalizeAudioVolumeCommand.IsRunning)
-            yield return new PaletteCommand("Selected songs", "Stop normalizing volume", NormalizeAudioVolumeCancelCommand, keywords: "cancel lufs loudness audio");
+            yield return new PaletteCommand("Selected songs", "Stop normalizing volume", NormalizeAudioVolumeCancelCommand, Keywords: "cancel lufs loudness audio");
 
         // Per-song actions act on the ticked songs, so they are offered only when something is ticked.
         if (MenuStripEnabled && SelectedItems.OfType<Song>().Any())
         {
             yield return new PaletteCommand("Selected songs", "Run repairs…",
-                RunSelectedRepairsCommand, hint: "Uses the ticked repair options", keywords: "fix");
+                RunSelectedRepairsCommand, Hint: "Uses the ticked repair options", Keywords: "fix");
             yield return new PaletteCommand("Selected songs", "Normalize volume",
-                NormalizeAudioVolumeCommand, keywords: "lufs loudness audio");
+                NormalizeAudioVolumeCommand, Keywords: "lufs loudness audio");
             yield return new PaletteCommand("Selected songs", "Fix AppID",
                 FixAppIdCommand);
             yield return new PaletteCommand("Selected songs", "Edit song info…",
-                EditSongInformationCommand, shortcut: "Ctrl+E");
+                EditSongInformationCommand, Gesture: "Ctrl+E");
             yield return new PaletteCommand("Selected songs", "Edit arrangements…",
                 EditArrangementsCommand);
             yield return new PaletteCommand("Selected songs", "Enable / disable",
-                ToggleEnableDisableSongsCommand, shortcut: "Ctrl+D");
+                ToggleEnableDisableSongsCommand, Gesture: "Ctrl+D");
             yield return new PaletteCommand("Selected songs", "Move…",
                 MoveSongsCommand);
             yield return new PaletteCommand("Selected songs", "Copy…",
                 CopySongsCommand);
             yield return new PaletteCommand("Selected songs", "Back up",
                 HandleSongBackupCommand);
-            yield return new PaletteCommand("Selected songs", "Delete…", HandleSongDeleteCommand, shortcut: "Del");
+            yield return new PaletteCommand("Selected songs", "Delete…", HandleSongDeleteCommand, Gesture: "Del");
             yield return new PaletteCommand("Selected songs", "Show in File Explorer",
-                RevealInExplorerCommand, keywords: "folder open");
+                RevealInExplorerCommand, Keywords: "folder open");
             yield return new PaletteCommand("Selected songs", "View on Ignition",
                 ViewOnIgnitionCommand);
             yield return new PaletteCommand("Selected songs", "Check for update",
-                CheckSongUpdateCommand, keywords: "ignition version");
+                CheckSongUpdateCommand, Keywords: "ignition version");
         }
         // Tag and rating entries need only ticked songs and stay offered when MenuStripEnabled is
         // false.
         if (SelectedItems.OfType<Song>().Any())
         {
-            yield return new PaletteCommand("Selected songs", "Add tag…", OpenTagEditorCommand, shortcut: "Ctrl+T", keywords: "tags label");
-            yield return new PaletteCommand("Selected songs", "New tag…", NewTagForSelectedCommand, keywords: "tags create label");
+            yield return new PaletteCommand("Selected songs", "Add tag…", OpenTagEditorCommand, Gesture: "Ctrl+T", Keywords: "tags label");
+            yield return new PaletteCommand("Selected songs", "New tag…", NewTagForSelectedCommand, Keywords: "tags create label");
             // Counts down, so the list reads 5 stars first; the rating is passed to the command as
             // a string.
             for (int s = 5; s >= 1; s--)
-                yield return new PaletteCommand("Selected songs", s == 1 ? "Rate 1 star" : $"Rate {s} stars", RateSelectedCommand, parameter: s.ToString(), shortcut: "Alt+" + s, keywords: "rating rate stars");
-            yield return new PaletteCommand("Selected songs", "Clear rating", RateSelectedCommand, parameter: "0", shortcut: "Alt+0", keywords: "rating rate stars unrate");
+                yield return new PaletteCommand("Selected songs", s == 1 ? "Rate 1 star" : $"Rate {s} stars", RateSelectedCommand, Parameter: s.ToString(), Gesture: "Alt+" + s, Keywords: "rating rate stars");
+            yield return new PaletteCommand("Selected songs", "Clear rating", RateSelectedCommand, Parameter: "0", Gesture: "Alt+0", Keywords: "rating rate stars unrate");
         }
         if (MenuStripEnabled)
         {
-            yield return new PaletteCommand("Library", "Rescan", TriggerRescanCommand, shortcut: "F5");
-            yield return new PaletteCommand("Library", "Full rescan", FullRescanCommand, hint: "Re-reads every file", shortcut: "Shift+F5", keywords: "reparse");
-            yield return new PaletteCommand("Library", "Compare collection with Ignition", CompareCollectionCommand, keywords: "updates outdated");
+            yield return new PaletteCommand("Library", "Rescan", TriggerRescanCommand, Gesture: "F5");
+            yield return new PaletteCommand("Library", "Full rescan", FullRescanCommand, Hint: "Re-reads every file", Gesture: "Shift+F5", Keywords: "reparse");
+            yield return new PaletteCommand("Library", "Compare collection with Ignition", CompareCollectionCommand, Keywords: "updates outdated");
         }
         // Offered only when there are updates, with their count text as the hint.
         if (UpdateCount > 0)
-            yield return new PaletteCommand("Library", "Review updates on Ignition", ReviewUpdatesCommand, hint: UpdateBannerCountText, keywords: "outdated newer version");
-        yield return new PaletteCommand("Library", "Save as view…", SaveCurrentViewCommand, shortcut: "Ctrl+Shift+S", keywords: "saved filter preset");
-        yield return new PaletteCommand("Library", "View: All songs", ApplyAllSongsViewCommand, keywords: "saved view reset show everything");
+            yield return new PaletteCommand("Library", "Review updates on Ignition", ReviewUpdatesCommand, Hint: UpdateBannerCountText, Keywords: "outdated newer version");
+        yield return new PaletteCommand("Library", "Save as view…", SaveCurrentViewCommand, Gesture: "Ctrl+Shift+S", Keywords: "saved filter preset");
+        yield return new PaletteCommand("Library", "View: All songs", ApplyAllSongsViewCommand, Keywords: "saved view reset show everything");
         foreach (string name in SavedViewNames)
-            yield return new PaletteCommand("Library", "View: " + name, ApplySavedViewCommand, parameter: name, keywords: "saved view filter preset");
-        yield return new PaletteCommand("Library", "Manage tags…", ManageTagsCommand, keywords: "rename delete create tag");
-        yield return new PaletteCommand("Library", "Reload play stats", ReloadPlayStatsCommand, keywords: "mastery profile plays");
-        yield return new PaletteCommand("Library", "Select all", SelectAllSongsCommand, shortcut: "Ctrl+A");
+            yield return new PaletteCommand("Library", "View: " + name, ApplySavedViewCommand, Parameter: name, Keywords: "saved view filter preset");
+        yield return new PaletteCommand("Library", "Manage tags…", ManageTagsCommand, Keywords: "rename delete create tag");
+        yield return new PaletteCommand("Library", "Reload play stats", ReloadPlayStatsCommand, Keywords: "mastery profile plays");
+        yield return new PaletteCommand("Library", "Select all", SelectAllSongsCommand, Gesture: "Ctrl+A");
         yield return new PaletteCommand("Library", "Clear search", ClearSearchCommand);
         yield return new PaletteCommand("Library", "Clear filters", ClearAdvancedFiltersCommand);
-        yield return new PaletteCommand("Library", "Table options…", OpenTableOptionsCommand, keywords: "columns");
-        yield return new PaletteCommand("Library", "Tag theme designer…", OpenThemeDesignerCommand, keywords: "album art");
+        yield return new PaletteCommand("Library", "Table options…", OpenTableOptionsCommand, Keywords: "columns");
+        yield return new PaletteCommand("Library", "Tag theme designer…", OpenThemeDesignerCommand, Keywords: "album art");
     }
 
     public bool TryPaletteSearch(string text)

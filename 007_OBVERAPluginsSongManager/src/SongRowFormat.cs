@@ -21,7 +21,7 @@ internal static class SongRowFormat
     /// <summary>The quality issues named on their own chip; every other issue is counted on a
     /// shared chip.</summary>
     private static readonly SongIssueType[] NamedIssues =
-        [SongIssueType.OutOfSync, SongIssueType.MissingDesignerData, SongIssueType.OldToolkit];
+        [SongIssueType.AudioOutOfSync, SongIssueType.NoDynamicDifficulty, SongIssueType.OldToolkit];
 
     /// <summary>What the row's single status chip carries: its word, its tone, and its tooltip, or
     /// None when there is nothing to chip.</summary>
@@ -86,22 +86,22 @@ internal static class SongRowFormat
 
         if (issues.Count > 0)
         {
-            if (issues.Contains(SongIssueType.OutOfSync))
+            if (issues.Contains(SongIssueType.AudioOutOfSync))
             {
                 chips.Add(new SongStatus(
                     SongStatusKind.OutOfSync,
                     "Out of sync",
                     StatusTone.Danger,
-                    Tip([SongIssueType.OutOfSync])));
+                    Tip([SongIssueType.AudioOutOfSync])));
             }
 
-            if (issues.Contains(SongIssueType.MissingDesignerData))
+            if (issues.Contains(SongIssueType.NoDynamicDifficulty))
             {
                 chips.Add(new SongStatus(
                     SongStatusKind.NeedsDd,
                     "Needs DD",
                     StatusTone.Warning,
-                    Tip([SongIssueType.MissingDesignerData])));
+                    Tip([SongIssueType.NoDynamicDifficulty])));
             }
 
             if (issues.Contains(SongIssueType.OldToolkit))
@@ -129,9 +129,9 @@ internal static class SongRowFormat
 
         // Only once no issue is left does a repaired song show its chip.
         else if (song.RepairStatus is RepairStatus.Repaired
-            or RepairStatus.MusicRepaired
-            or RepairStatus.DesignerRepaired
-            or RepairStatus.ConvertedToLegacy)
+            or RepairStatus.RepairedDynamicDifficulty
+            or RepairStatus.RepairedMaxFive
+            or RepairStatus.RepairedDynamicDifficultyMaxFive)
         {
             chips.Add(new SongStatus(
                 SongStatusKind.Repaired, "Repaired", StatusTone.Success, "Repaired by OBVERA"));

@@ -12,3 +12,9 @@ internal readonly record struct SongStatus(
     /// <summary>No status: the row's Status chip stays empty.</summary>
     public static readonly SongStatus None = new(SongStatusKind.None, string.Empty, StatusTone.None, string.Empty);
 }
+
+/// <summary>Which status a row carries; None draws no chip.</summary>
+internal enum SongStatusKind { None, Update, Reported, OutOfSync, NeedsDd, OldToolkit, Issues, Repaired }
+
+/// <summary>The colour token pair a status chip is drawn with.</summary>
+internal enum StatusTone { None, Accent, Warning, Danger, Success }

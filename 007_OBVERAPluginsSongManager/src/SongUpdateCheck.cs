@@ -36,3 +36,6 @@ internal static class SongUpdateCheck
             : UpdateVerdict.NewerOnIgnition;
     }
 }
+
+/// <summary>The outcome of comparing a copy's version with Ignition's.</summary>
+internal enum UpdateVerdict { Unknown, UpToDate, NewerOnIgnition }

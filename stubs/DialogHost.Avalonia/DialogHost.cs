@@ -26,6 +26,10 @@ public class DialogHost : ContentControl
 
     private Border? _overlay;
 
+    // The content bound to DialogContent, shown while IsOpen is set from a binding, and its entry.
+    private object? _boundContent;
+    private TaskCompletionSource<object?>? _boundResult;
+
     public static readonly StyledProperty<string?> IdentifierProperty =
         AvaloniaProperty.Register<DialogHost, string?>(nameof(Identifier));
 
@@ -33,10 +37,11 @@ public class DialogHost : ContentControl
         AvaloniaProperty.Register<DialogHost, bool>(nameof(CloseOnClickAway));
 
     public static readonly DirectProperty<DialogHost, bool> IsOpenProperty =
-        AvaloniaProperty.RegisterDirect<DialogHost, bool>(nameof(IsOpen), o => o.IsOpen);
+        AvaloniaProperty.RegisterDirect<DialogHost, bool>(nameof(IsOpen), o => o.IsOpen, (o, v) => o.IsOpen = v,
+            defaultBindingMode: Avalonia.Data.BindingMode.TwoWay);
 
     public static readonly DirectProperty<DialogHost, object?> DialogContentProperty =
-        AvaloniaProperty.RegisterDirect<DialogHost, object?>(nameof(DialogContent), o => o.DialogContent);
+        AvaloniaProperty.RegisterDirect<DialogHost, object?>(nameof(DialogContent), o => o.DialogContent, (o, v) => o.DialogContent = v);
 
     static DialogHost()
     {
@@ -57,11 +62,39 @@ public class DialogHost : ContentControl
         set => SetValue(CloseOnClickAwayProperty, value);
     }
 
-    /// <summary>True while any dialog is open.</summary>
-    public bool IsOpen => _dialogs.Count > 0;
+    /// <summary>
+    /// True while any dialog is open. Setting it opens DialogContent as a dialog, or closes that
+    /// dialog again.
+    /// </summary>
+    public bool IsOpen
+    {
+        get => _dialogs.Count > 0;
+        set
+        {
+            if (value && _boundResult is null && _boundContent is not null)
+                _boundResult = OpenEntry(_boundContent);
+            else if (!value && _boundResult is { } bound)
+                CloseEntry(_dialogs.FindIndex(d => d.Result == bound), null);
+        }
+    }
 
-    /// <summary>The topmost open dialog's content; null when none is open.</summary>
-    public object? DialogContent => _dialogs.Count > 0 ? _dialogs[^1].Content : null;
+    /// <summary>
+    /// The topmost open dialog's content; null when none is open. Setting it gives the content
+    /// IsOpen shows, replacing it in place while it is open.
+    /// </summary>
+    public object? DialogContent
+    {
+        get => _dialogs.Count > 0 ? _dialogs[^1].Content : null;
+        set
+        {
+            _boundContent = value;
+            int index = _dialogs.FindIndex(d => d.Result == _boundResult);
+            if (_boundResult is null || index < 0 || value is null) return;
+            object? oldContent = DialogContent;
+            _dialogs[index] = (value, _boundResult);
+            RaisePropertyChanged(DialogContentProperty, oldContent, DialogContent);
+        }
+    }
 
     /// <summary>
     /// Shows <paramref name="content"/> on the host named <paramref name="dialogIdentifier"/> (with
@@ -90,7 +123,9 @@ public class DialogHost : ContentControl
         };
     }
 
-    private Task<object?> Open(object content)
+    private Task<object?> Open(object content) => OpenEntry(content).Task;
+
+    private TaskCompletionSource<object?> OpenEntry(object content)
     {
         var result = new TaskCompletionSource<object?>(TaskCreationOptions.RunContinuationsAsynchronously);
         bool wasOpen = IsOpen;
@@ -99,17 +134,25 @@ public class DialogHost : ContentControl
         RaisePropertyChanged(DialogContentProperty, oldContent, DialogContent);
         if (!wasOpen)
             RaisePropertyChanged(IsOpenProperty, false, true);
-        return result.Task;
+        return result;
     }
 
     private void CloseTop(object? parameter)
     {
         if (_dialogs.Count == 0)
             throw new InvalidOperationException("The DialogHost has no open dialog to close.");
+        CloseEntry(_dialogs.Count - 1, parameter);
+    }
 
-        var (content, result) = _dialogs[^1];
-        _dialogs.RemoveAt(_dialogs.Count - 1);
-        RaisePropertyChanged(DialogContentProperty, content, DialogContent);
+    private void CloseEntry(int index, object? parameter)
+    {
+        if (index < 0) return;
+        object? oldContent = DialogContent;
+        var (_, result) = _dialogs[index];
+        _dialogs.RemoveAt(index);
+        if (result == _boundResult)
+            _boundResult = null;
+        RaisePropertyChanged(DialogContentProperty, oldContent, DialogContent);
         if (!IsOpen)
             RaisePropertyChanged(IsOpenProperty, true, false);
         result.TrySetResult(parameter);
