@@ -1,0 +1,119 @@
+using Avalonia.Controls;
+using Avalonia.Threading;
+using CommunityToolkit.Mvvm.Messaging;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging.Abstractions;
+using OBVERA.Core;
+using OBVERA.Core.Entities;
+using OBVERA.Core.Interfaces;
+using OBVERA.Core.Utils;
+using OBVERA.LocalTools;
+using OBVERA.LocalTools.Audio;
+using OBVERA.LocalTools.DataGridExport;
+using OBVERA.LocalTools.FileOperations;
+using OBVERA.LocalTools.Ignition;
+using OBVERA.LocalTools.PsarcTools;
+using OBVERA.LocalTools.Tags;
+using OBVERA.Plugins.SongManager;
+using OBVERA.UserInterface;
+using OBVERA.UserInterface.ViewModels;
+using OBVERA.Tests.Core;
+
+namespace OBVERA.Tests.SongManager;
+
+/// <summary>
+/// The Song Manager page with the services it is built from, registered the way the program
+/// registers them, over a folder of its own: the game folder holding "dlc", and the saved library.
+/// </summary>
+internal sealed class SongManagerHost
+{
+    public string Root { get; }
+    public string SongsInfoPath { get; }
+    public AppSettings Settings { get; } = new();
+    public SharedData SharedData { get; }
+    private readonly ServiceProvider _services;
+
+    /// <param name="root">The folder to reuse, as a second start of the program does; a new one when null.</param>
+    /// <param name="songs">Songs already in the library when the page opens.</param>
+    /// <param name="gameFolderSet">Whether the settings name the game folder yet.</param>
+    public SongManagerHost(string? root = null, IEnumerable<Song>? songs = null, bool gameFolderSet = true)
+    {
+        Root = root ?? TestWorkFolder.NewFolder();
+        Directory.CreateDirectory(Path.Combine(Root, "dlc"));
+        SongsInfoPath = Path.Combine(Root, "songsInfo.json");
+        SharedData = new SharedData { SongsInfoPath = SongsInfoPath };
+        if (songs is not null) SharedData.ReplaceCollection(songs);
+        if (gameFolderSet) Settings.RsInstalledDir = Root;
+
+        var logger = new LoggingService(NullLoggerFactory.Instance);
+        var collection = new ServiceCollection();
+        collection.AddSingleton<ILoggingService>(logger);
+        collection.AddSingleton(Settings);
+        collection.AddSingleton(SharedData);
+        collection.AddSingleton<IMessenger>(new WeakReferenceMessenger());
+        collection.AddSingleton<IDialogService, DialogService>();
+        collection.AddSingleton<ZipUtilities>();
+        collection.AddSingleton<FileTools>();
+        collection.AddSingleton<PsarcExplorer>();
+        collection.AddSingleton<FileScanner>();
+        collection.AddSingleton<ObveraFolderValidator>();
+        collection.AddSingleton<FileArchivingService>();
+        collection.AddSingleton<ProgressAggregatorService>();
+        collection.AddSingleton<VgmstreamConverter>();
+        collection.AddSingleton<WemRewrap>();
+        collection.AddSingleton<MusicExtractor>();
+        collection.AddSingleton<AudioFacade>();
+        collection.AddSingleton<WaveformService>();
+        collection.AddSingleton<AudioPlayerViewModel>();
+        collection.AddSingleton<AudioSyncCheck>();
+        collection.AddSingleton<DataGridTools>();
+        collection.AddSingleton(_ => new IgnitionApiClient(new HttpClient(), () => string.Empty, logger));
+        collection.AddSingleton<IgnitionCollectionComparer>();
+        collection.AddSingleton(_ => new SongDetailPanelViewModel());
+        collection.AddSingleton<TagService>();
+        collection.AddSingleton(_ => new DataGridExport(Settings, null!));
+        collection.AddSingleton(_ => new SongUserDataStore(logger, Path.Combine(Root, "userdata.json")));
+        collection.AddSingleton<ProfileService>();
+        collection.AddSingleton<SongManagerViewModel>();
+        collection.AddTransient<SongManagerView>();
+        _services = collection.BuildServiceProvider();
+    }
+
+    /// <summary>The page's view model, built the first time it is asked for, as opening the page does.</summary>
+    public SongManagerViewModel ViewModel => _services.GetRequiredService<SongManagerViewModel>();
+
+    /// <summary>The page shown in a window, bound to its view model.</summary>
+    public SongManagerView ShowView()
+    {
+        var view = _services.GetRequiredService<SongManagerView>();
+        view.DataContext = ViewModel;
+        new Window { Content = view, Width = 1400, Height = 800 }.Show();
+        Dispatcher.UIThread.RunJobs();
+        return view;
+    }
+
+    /// <summary>A song of the library, as the scan records it.</summary>
+    public static Song NewSong(string title, int year, short[]? tuning = null, string enabled = "Yes") => new()
+    {
+        FilePath = Path.Combine(Path.GetTempPath(), title.ToLowerInvariant() + "_p.psarc"),
+        FileName = title.ToLowerInvariant() + "_p.psarc",
+        DlcKey = title,
+        Title = new(title, title),
+        ArtistName = new("Artist " + title, "Artist " + title),
+        AlbumName = new("Album", "Album"),
+        Year = year,
+        Enabled = enabled,
+        Arrangements = [new Arrangement { ArrangementName = "Lead", Tuning = "E Standard", TuningOffsets = tuning ?? new short[6] }],
+    };
+
+    /// <summary>Lets posted work run until <paramref name="done"/> holds, for at most 30 seconds.</summary>
+    public static async Task WaitUntil(Func<bool> done)
+    {
+        for (int i = 0; i < 1500 && !done(); i++)
+        {
+            Dispatcher.UIThread.RunJobs();
+            await Task.Delay(20);
+        }
+        Assert.True(done(), "Timed out waiting for the Song Manager.");
+    }
+}

@@ -1,0 +1,96 @@
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using OBVERA.Plugins.SongManager;
+using OBVERA.Tests.LocalTools.Tools;
+using static OBVERA.Tests.SongManager.SongManagerHost;
+
+namespace OBVERA.Tests.SongManager;
+
+public class SongManagerTests
+{
+    private static string[] Shown(SongManagerViewModel vm) => [.. vm.DisplayedSongs.Select(s => s.Title.Value).Order()];
+
+    [AvaloniaFact]
+    public async Task FirstRunFolderScansIntoTheGridAndTheNextStartShowsTheSavedLibrary()
+    {
+        var host = new SongManagerHost(gameFolderSet: false);
+        await new TestSong { DlcKey = "FirstSong", Title = "First" }.WriteAsync(Path.Combine(host.Root, "dlc", "first_p.psarc"));
+        await new TestSong { DlcKey = "SecondSong", Title = "Second" }.WriteAsync(Path.Combine(host.Root, "dlc", "second_p.psarc"));
+        var vm = host.ViewModel;
+        Assert.True(vm.NeedsRocksmithFolder);
+        await WaitUntil(() => !vm.IsDetectingFolder);
+
+        vm.DetectedFolders = [host.Root];
+        vm.UseDetectedFolderCommand.Execute(null);
+        await WaitUntil(() => vm.SongsMasterVisible);
+
+        Assert.Equal(host.Root, host.Settings.RsInstalledDir);
+        Assert.Equal(["First", "Second"], Shown(vm));
+        var next = new SongManagerHost(host.Root).ViewModel;
+        await WaitUntil(() => next.SongCollection.Count == 2);
+        Assert.False(next.IsScanningVisible);
+    }
+
+    [AvaloniaFact]
+    public void SearchNarrowsTheGridAndClearingRestoresIt()
+    {
+        var vm = new SongManagerHost(songs: [NewSong("Alpha", 1990), NewSong("Beta", 2005)]).ViewModel;
+
+        vm.SearchText = "beta";
+        vm.PerformSearchCommand.Execute(null);
+        Assert.Equal(["Beta"], Shown(vm));
+        Assert.Equal("1 match", vm.SearchMatchText);
+
+        vm.ClearSearchCommand.Execute(null);
+        Assert.Equal(["Alpha", "Beta"], Shown(vm));
+    }
+
+    [AvaloniaFact]
+    public void ASavedViewBringsBackItsFilterAndColumns()
+    {
+        var host = new SongManagerHost(songs: [NewSong("Alpha", 1990, enabled: "No"), NewSong("Beta", 2005)]);
+        var view = host.ShowView();
+        var vm = host.ViewModel;
+        var year = view.SongListMaster.Columns.Single(c => Equals(c.Header, "Year"));
+        vm.FilterHideDisabled = true;
+        vm.ToggleColumnVisibilityCommand.Execute("Year");
+        vm.SaveViewAs("Enabled only");
+
+        vm.ApplyAllSongsViewCommand.Execute(null);
+        vm.ToggleColumnVisibilityCommand.Execute("Year");
+        Assert.Equal(["Alpha", "Beta"], Shown(vm));
+        Assert.True(year.IsVisible);
+
+        vm.ApplySavedViewCommand.Execute("Enabled only");
+        Assert.Equal("Enabled only", vm.CurrentViewName);
+        Assert.True(vm.FilterHideDisabled);
+        Assert.Equal(["Beta"], Shown(vm));
+        Assert.False(year.IsVisible);
+    }
+
+    [AvaloniaFact]
+    public void AYearRangeFilterHidesTheRowsOutsideIt()
+    {
+        var host = new SongManagerHost(songs: [NewSong("Alpha", 1990), NewSong("Beta", 2005), NewSong("Gamma", 2012)]);
+        var grid = host.ShowView().SongListMaster;
+        var flyout = (RangeFilterFlyout)grid.Columns.Single(c => Equals(c.Header, "Year")).FilterFlyout!;
+
+        flyout.SetText("2000", "2010");
+        Assert.True(flyout.Apply());
+
+        Assert.Equal(["Beta"], Shown(host.ViewModel));
+    }
+
+    [AvaloniaFact]
+    public void PlayableFromOffLiftsTheTuningFilter()
+    {
+        var vm = new SongManagerHost(songs: [NewSong("Alpha", 1990), NewSong("Beta", 2005, tuning: [-2, 0, 0, 0, 0, 0])]).ViewModel;
+        vm.PlayableFrom = SongManagerViewModel.PlayableTuningOptions.Single(o => o.Name == "E Standard");
+        Assert.Equal(["Alpha"], Shown(vm));
+
+        vm.PlayableFrom = SongManagerViewModel.PlayableTuningOptions[0];
+
+        Assert.Equal(["Alpha", "Beta"], Shown(vm));
+        Assert.Equal("Tuning family", vm.TuningChipText);
+    }
+}
