@@ -141,7 +141,7 @@ namespace OBVERA.Plugins.SongManager
         // -- Saved views --
 
         [ObservableProperty]
-        public partial string CurrentViewName { get; set; }
+        public partial string CurrentViewName { get; set; } = AllSongsViewName;
 
         /// <summary>The tab strip: every saved view ("All songs" is built into the bar).</summary>
         public IReadOnlyList<string> SavedViewNames => _appSettings.SavedViews.Select(v => v.Name).ToList();
