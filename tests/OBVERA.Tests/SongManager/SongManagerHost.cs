@@ -25,13 +25,14 @@ namespace OBVERA.Tests.SongManager;
 /// The Song Manager page with the services it is built from, registered the way the program
 /// registers them, over a folder of its own: the game folder holding "dlc", and the saved library.
 /// </summary>
-internal sealed class SongManagerHost
+internal sealed class SongManagerHost : IDisposable
 {
     public string Root { get; }
     public string SongsInfoPath { get; }
     public AppSettings Settings { get; } = new();
     public SharedData SharedData { get; }
     private readonly ServiceProvider _services;
+    private Window? _window;
 
     /// <param name="root">The folder to reuse, as a second start of the program does; a new one when null.</param>
     /// <param name="songs">Songs already in the library when the page opens.</param>
@@ -87,10 +88,14 @@ internal sealed class SongManagerHost
     {
         var view = _services.GetRequiredService<SongManagerView>();
         view.DataContext = ViewModel;
-        new Window { Content = view, Width = 1400, Height = 800 }.Show();
+        _window = new Window { Content = view, Width = 1400, Height = 800 };
+        _window.Show();
         Dispatcher.UIThread.RunJobs();
         return view;
     }
+
+    /// <summary>Closes the page's window, so its dialog host leaves the tree.</summary>
+    public void Dispose() => _window?.Close();
 
     /// <summary>A song of the library, as the scan records it.</summary>
     public static Song NewSong(string title, int year, short[]? tuning = null, string enabled = "Yes") => new()

@@ -48,7 +48,7 @@ public class SongManagerTests
     [AvaloniaFact]
     public void ASavedViewBringsBackItsFilterAndColumns()
     {
-        var host = new SongManagerHost(songs: [NewSong("Alpha", 1990, enabled: "No"), NewSong("Beta", 2005)]);
+        using var host = new SongManagerHost(songs: [NewSong("Alpha", 1990, enabled: "No"), NewSong("Beta", 2005)]);
         var view = host.ShowView();
         var vm = host.ViewModel;
         var year = view.SongListMaster.Columns.Single(c => Equals(c.Header, "Year"));
@@ -71,7 +71,7 @@ public class SongManagerTests
     [AvaloniaFact]
     public void AYearRangeFilterHidesTheRowsOutsideIt()
     {
-        var host = new SongManagerHost(songs: [NewSong("Alpha", 1990), NewSong("Beta", 2005), NewSong("Gamma", 2012)]);
+        using var host = new SongManagerHost(songs: [NewSong("Alpha", 1990), NewSong("Beta", 2005), NewSong("Gamma", 2012)]);
         var grid = host.ShowView().SongListMaster;
         var flyout = (RangeFilterFlyout)grid.Columns.Single(c => Equals(c.Header, "Year")).FilterFlyout!;
 
