@@ -154,9 +154,11 @@ public partial class DuplicatesView : UserControl
 
         _appSettings.DataGridColumnConfigs[GridKey] = configs;
 
-        var sortedColumn = DuplicatesGrid.Columns.FirstOrDefault(c => c.SortDirection.HasValue);
+        // The grid keeps its sort in the collection view; the column is the one sorting by that path.
+        var sort = DuplicatesGrid.CollectionView?.SortDescriptions.FirstOrDefault();
+        var sortedColumn = sort is null ? null : DuplicatesGrid.Columns.FirstOrDefault(c => c.SortMemberPath == sort.PropertyPath);
         var header2 = sortedColumn?.Header?.ToString();
-        var dir = sortedColumn?.SortDirection == ListSortDirection.Descending ? "desc" : "asc";
+        var dir = sort?.Direction == ListSortDirection.Descending ? "desc" : "asc";
 
         // Example signature: "Title,True,0,180|...#Artist,asc"; with no sorted column it ends in
         // "#,".

@@ -479,7 +479,7 @@ internal partial class DuplicatesViewModel : ViewModelBase, IRecipient<SongsChan
         // Sent after SetIdle. Other views are told about the removal, while this view ignores its
         // own message by Source.
         if (moved.Count > 0)
-            _messenger.Send(new SongsChanged { Source = nameof(Duplicates), Kind = ChangeKind.SongsRemoved });
+            _messenger.Send(new SongsChanged { Source = nameof(Duplicates), Kind = ChangeKind.Deleted });
     }
 
     /// <summary>
@@ -580,7 +580,7 @@ internal partial class DuplicatesViewModel : ViewModelBase, IRecipient<SongsChan
         }
 
         if (deleted.Count > 0)
-            _messenger.Send(new SongsChanged { Source = nameof(Duplicates), Kind = ChangeKind.SongsRemoved });
+            _messenger.Send(new SongsChanged { Source = nameof(Duplicates), Kind = ChangeKind.Deleted });
     }
 
     /// <summary>
