@@ -154,9 +154,11 @@ public partial class DuplicatesView : UserControl
 
         _appSettings.DataGridColumnConfigs[GridKey] = configs;
 
-        // The grid keeps its sort in the collection view; the column is the one sorting by that path.
+        // The grid keeps its sort in the collection view; the column is the one sorting by that path
+        // (its SortMemberPath, else its binding's path).
         var sort = DuplicatesGrid.CollectionView?.SortDescriptions.FirstOrDefault();
-        var sortedColumn = sort is null ? null : DuplicatesGrid.Columns.FirstOrDefault(c => c.SortMemberPath == sort.PropertyPath);
+        var sortedColumn = sort is null ? null : DuplicatesGrid.Columns.FirstOrDefault(c => sort.PropertyPath ==
+            (string.IsNullOrEmpty(c.SortMemberPath) ? ((c as DataGridBoundColumn)?.Binding as Avalonia.Data.CompiledBinding)?.Path?.ToString() : c.SortMemberPath));
         var header2 = sortedColumn?.Header?.ToString();
         var dir = sort?.Direction == ListSortDirection.Descending ? "desc" : "asc";
 
