@@ -61,6 +61,7 @@ public class MainWindowTests
             Dispatcher.UIThread.RunJobs();
             var row = view.GetVisualDescendants().OfType<Button>().First(b => b.CommandParameter is PaletteRow);
             Assert.Same(shell.ExecutePaletteRowCommand, row.Command);
+            window.Content = null;
         }
         finally
         {
