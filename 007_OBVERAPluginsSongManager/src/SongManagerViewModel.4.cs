@@ -734,5 +734,16 @@ namespace OBVERA.Plugins.SongManager
         }
 
         #endregion ThemeDesigner
+
+        /// <summary>Opens the smart list dialog, which writes matching songs to a profile song list.</summary>
+        [RelayCommand]
+        public async Task OpenSmartList()
+        {
+            var vm = _serviceProvider.GetRequiredService<SmartListDialogViewModel>();
+            vm.OnCancel = () => IsDialogOpen = false;
+            DialogContent = vm;
+            IsDialogOpen = true;
+            await vm.InitializeAsync();
+        }
     }
 }

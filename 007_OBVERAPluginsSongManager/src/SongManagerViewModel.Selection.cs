@@ -137,6 +137,7 @@ internal partial class SongManagerViewModel
         yield return new PaletteCommand("Library", "Clear filters", ClearAdvancedFiltersCommand);
         yield return new PaletteCommand("Library", "Table options…", OpenTableOptionsCommand, Keywords: "columns");
         yield return new PaletteCommand("Library", "Tag theme designer…", OpenThemeDesignerCommand, Keywords: "album art");
+        yield return new PaletteCommand("Library", "Smart list…", OpenSmartListCommand, Keywords: "profile song list favorites");
     }
 
     public bool TryPaletteSearch(string text)

@@ -75,6 +75,8 @@ internal sealed class SongManagerHost : IDisposable
         collection.AddSingleton(_ => new DataGridExport(Settings, null!));
         collection.AddSingleton(_ => new SongUserDataStore(logger, Path.Combine(Root, "userdata.json")));
         collection.AddSingleton<ProfileService>();
+        collection.AddSingleton<ProfileSongListWriter>();
+        collection.AddTransient<SmartListDialogViewModel>();
         collection.AddSingleton<SongManagerViewModel>();
         collection.AddTransient<SongManagerView>();
         _services = collection.BuildServiceProvider();

@@ -2,6 +2,7 @@ using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using OBVERA.Plugins.SongManager;
 using OBVERA.Tests.LocalTools.Tools;
+using OBVERA.UserInterface.ViewModels;
 using static OBVERA.Tests.SongManager.SongManagerHost;
 
 namespace OBVERA.Tests.SongManager;
@@ -92,5 +93,19 @@ public class SongManagerTests
 
         Assert.Equal(["Alpha", "Beta"], Shown(vm));
         Assert.Equal("Tuning family", vm.TuningChipText);
+    }
+
+    [AvaloniaFact]
+    public async Task ThePaletteOpensTheSmartListDialog()
+    {
+        var vm = new SongManagerHost().ViewModel;
+        var entry = vm.GetPaletteCommands().Single(c => c.Label == "Smart list…");
+
+        entry.Command.Execute(entry.Parameter);
+        await WaitUntil(() => vm.IsDialogOpen);
+
+        var dialog = Assert.IsType<SmartListDialogViewModel>(vm.DialogContent);
+        dialog.CancelCommand.Execute(null);
+        Assert.False(vm.IsDialogOpen);
     }
 }
