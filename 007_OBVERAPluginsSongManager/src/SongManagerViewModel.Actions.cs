@@ -11,6 +11,7 @@ using OBVERA.Core.Messages;
 using OBVERA.Core.Utils;
 using OBVERA.LocalTools;
 using OBVERA.LocalTools.Audio;
+using OBVERA.LocalTools.DlcImageOperations;
 using OBVERA.LocalTools.FileOperations;
 using OBVERA.LocalTools.Ignition;
 using OBVERA.LocalTools.PsarcTools;
@@ -240,6 +241,28 @@ internal partial class SongManagerViewModel
                                $"Failed: {failed}";
 
         await _dialogService.ShowSimpleDialogAsync(resultMessage);
+    }
+
+    /// <summary>Draws the named tag theme onto the album art of each ticked song's package.</summary>
+    [RelayCommand]
+    public async Task TagAlbumArt(string theme)
+    {
+        var songs = await RequireSelectionAsync("tag");
+        if (songs == null) return;
+
+        var tagger = _serviceProvider.GetRequiredService<SongTagger>();
+        foreach (var song in songs)
+        {
+            try
+            {
+                await Task.Run(() => tagger.TagAsync(song, theme));
+            }
+            catch (Exception ex)
+            {
+                _logger.Log(LogLevel.Warning, $"Tagging {Path.GetFileName(song.FilePath)} failed: {ex.Message}");
+            }
+        }
+        SongCollectionView?.Refresh();
     }
 
     [RelayCommand]

@@ -1,8 +1,11 @@
+using OBVERA.Core;
 using OBVERA.Core.Entities;
+using OBVERA.LocalTools.DlcImageOperations;
 using OBVERA.Core.Messages;
 using OBVERA.UserInterface.Palette;
 using CommunityToolkit.Mvvm.Input;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using Avalonia.Threading;
 
@@ -104,6 +107,10 @@ internal partial class SongManagerViewModel
                 ViewOnIgnitionCommand);
             yield return new PaletteCommand("Selected songs", "Check for update",
                 CheckSongUpdateCommand, Keywords: "ignition version");
+            // One entry per theme the theme designer saved.
+            if (Directory.Exists(Constants.TaggerTemplatesFolder))
+                foreach (string dir in Directory.GetDirectories(Constants.TaggerTemplatesFolder).Where(d => File.Exists(Path.Combine(d, TaggerConstants.DefaultThemeFileName))))
+                    yield return new PaletteCommand("Selected songs", "Tag album art: " + Path.GetFileName(dir), TagAlbumArtCommand, Parameter: Path.GetFileName(dir), Keywords: "theme badge");
         }
         // Tag and rating entries need only ticked songs and stay offered when MenuStripEnabled is
         // false.

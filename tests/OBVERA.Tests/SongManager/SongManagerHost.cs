@@ -10,6 +10,7 @@ using OBVERA.Core.Utils;
 using OBVERA.LocalTools;
 using OBVERA.LocalTools.Audio;
 using OBVERA.LocalTools.DataGridExport;
+using OBVERA.LocalTools.DlcImageOperations;
 using OBVERA.LocalTools.FileOperations;
 using OBVERA.LocalTools.Ignition;
 using OBVERA.LocalTools.PsarcTools;
@@ -76,6 +77,7 @@ internal sealed class SongManagerHost : IDisposable
         collection.AddSingleton(_ => new SongUserDataStore(logger, Path.Combine(Root, "userdata.json")));
         collection.AddSingleton<ProfileService>();
         collection.AddSingleton<ProfileSongListWriter>();
+        collection.AddSingleton<SongTagger>();
         collection.AddTransient<SmartListDialogViewModel>();
         collection.AddSingleton<SongManagerViewModel>();
         collection.AddTransient<SongManagerView>();

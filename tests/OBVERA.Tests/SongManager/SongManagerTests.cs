@@ -1,6 +1,12 @@
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using OBVERA.Core;
+using OBVERA.Core.Entities;
+using OBVERA.LocalTools.DlcImageOperations;
 using OBVERA.Plugins.SongManager;
+using OBVERA.Tests.Core;
+using Rocksmith2014.Essentials;
+using SkiaSharp;
 using OBVERA.Tests.LocalTools.Tools;
 using OBVERA.UserInterface.ViewModels;
 using static OBVERA.Tests.SongManager.SongManagerHost;
@@ -107,5 +113,24 @@ public class SongManagerTests
         var dialog = Assert.IsType<SmartListDialogViewModel>(vm.DialogContent);
         dialog.CancelCommand.Execute(null);
         Assert.False(vm.IsDialogOpen);
+    }
+
+    [AvaloniaFact]
+    public async Task ThePaletteTagsTheSelectedSongsAlbumArtWithASavedTheme()
+    {
+        string theme = "test_" + Guid.NewGuid().ToString("N");
+        Directory.CreateDirectory(Path.Combine(Constants.TaggerTemplatesFolder, theme));
+        File.WriteAllText(Path.Combine(Constants.TaggerTemplatesFolder, theme, "Default.tagtheme"), "<OBVERATaggerTheme />");
+        var song = NewSong("Alpha", 1990);
+        song.FilePath = TestPackages.WriteEmpty(Path.Combine(TestWorkFolder.NewFolder(), "alpha_p.psarc"));
+        using (var art = ImageExtensions.CreateImage(64, 64, SKColors.Gray))
+        using (var dds = (MemoryStream)art.ToDds(64, 64))
+            await PsarcEditor.InjectEntry(song.FilePath, "gfxassets/album_art/album_alpha_64.dds", dds.ToArray());
+        var vm = new SongManagerHost(songs: [song]).ViewModel;
+        song.Selected = true;
+
+        var entry = vm.GetPaletteCommands().Single(c => c.Label == "Tag album art: " + theme);
+        entry.Command.Execute(entry.Parameter);
+        await WaitUntil(() => song.Tagged == SongTaggerStatus.True);
     }
 }
