@@ -167,14 +167,14 @@ internal partial class SongManagerViewModel
             // Back up the original PSARCs before normalizing.
             var backedUp = await Task.Run(() =>
                 PsarcBackupService.BackupSongs(songs, _appSettings.EnableBackups, _logger));
-            // Songs whose backup failed are counted so the summary can show them. The normalizer
-            // still receives the full song list.
+            // Songs whose backup failed are counted so the summary can show them, and are left
+            // unchanged: only the backed-up songs go to the normalizer.
             noBackup = songs.Count - backedUp.Count;
 
             // Cancelling through ct stops normalization early. The results then cover only the
             // songs reached, and the summary adds "(stopped)".
             results = await Task.Run(() =>
-                normalizer.NormalizeSongsAsync(songs, options, progress, ct));
+                normalizer.NormalizeSongsAsync(backedUp, options, progress, ct));
         }
         catch (RocksmithRunningException rre)
         {
