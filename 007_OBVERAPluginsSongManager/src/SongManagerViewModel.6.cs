@@ -319,15 +319,10 @@ internal partial class SongManagerViewModel : ViewModelBase, IExportableGrid, IL
 
     private async Task<bool> DeleteSelectedSongs(IProgress<FileOperationProgress> progress)
     {
-        var selection = await RequireSelectionAsync("delete");
-        if (selection is null)
-        {
-            return false;
-        }
-
         // File-level delete: deleting a file takes every song it holds with it.
-        // Pack files are skipped - never deleted.
-        var targets = selection;
+        // Pack files are skipped - never deleted. SelectionBackupDelete has already required a
+        // selection.
+        var targets = SelectedItems.Cast<Song>().ToList();
         if (targets.Count == 0)
         {
             return false;
