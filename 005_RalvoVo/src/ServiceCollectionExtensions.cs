@@ -125,7 +125,8 @@ internal static class ServiceCollectionExtensions
             sp.GetRequiredService<IgnitionApiClient>().GetAnnouncementsAsync,
             () => sp.GetRequiredService<IgnitionUserService>().IsLoggedIn,
             sp.GetRequiredService<AppSettings>(),
-            sp.GetService<ILoggingService>()));
+            sp.GetService<ILoggingService>(),
+            sp.GetRequiredService<IgnitionUserService>()));
         collection.AddSingleton<ToastService>();
         collection.AddSingleton<NotificationsViewModel>();
 

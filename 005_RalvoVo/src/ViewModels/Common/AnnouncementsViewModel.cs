@@ -67,12 +67,14 @@ internal sealed partial class AnnouncementsViewModel : ObservableObject
         System.Func<CancellationToken, Task<List<ObveraAnnouncement>>> fetch,
         System.Func<bool> isLoggedIn,
         AppSettings settings,
-        ILoggingService? logger = null)
+        ILoggingService? logger = null,
+        System.ComponentModel.INotifyPropertyChanged? user = null)
     {
         _fetch = fetch;
         _isLoggedIn = isLoggedIn;
         _dismissals = new AnnouncementDismissals(settings);
         _logger = logger;
+        if (user is not null) user.PropertyChanged += OnUserChanged;
     }
 
     /// <summary>
@@ -90,7 +92,7 @@ internal sealed partial class AnnouncementsViewModel : ObservableObject
     }
 
     /// <summary>
-    /// Nothing in this class subscribes this handler.
+    /// A sign-in or sign-out refreshes the announcements at once.
     /// </summary>
     private void OnUserChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
     {
