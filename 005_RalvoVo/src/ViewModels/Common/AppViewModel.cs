@@ -178,6 +178,9 @@ public partial class AppViewModel : ViewModelBase, IRecipient<ReturnToLoginReque
             }
         }
 
+        // A warm start trusts the stored session without the gate; its profile is loaded as the
+        // gate's sign-in loads it.
+        _ = ignitionUsers?.RefreshAsync();
         CreateMainWindow();
         ShowWindow();
     }
