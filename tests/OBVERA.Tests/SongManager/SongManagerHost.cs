@@ -29,7 +29,9 @@ internal sealed class SongManagerHost : IDisposable
     /// <param name="songs">Songs already in the library when the page opens.</param>
     /// <param name="gameFolderSet">Whether the settings name the game folder yet.</param>
     /// <param name="dialogs">Answers the page's dialogs in place of the window's dialog host.</param>
-    public SongManagerHost(string? root = null, IEnumerable<Song>? songs = null, bool gameFolderSet = true, IDialogService? dialogs = null)
+    /// <param name="services">Registrations that replace the program's own (a test's dialogs or messenger).</param>
+    public SongManagerHost(string? root = null, IEnumerable<Song>? songs = null, bool gameFolderSet = true,
+        IDialogService? dialogs = null, Action<IServiceCollection>? services = null)
     {
         Root = root ?? TestWorkFolder.NewFolder();
         Directory.CreateDirectory(Path.Combine(Root, "dlc"));
@@ -48,6 +50,7 @@ internal sealed class SongManagerHost : IDisposable
         if (dialogs is not null) collection.AddSingleton(dialogs);
         collection.AddSingleton<SongManagerViewModel>();
         collection.AddTransient<SongManagerView>();
+        services?.Invoke(collection);
         _services = collection.BuildServiceProvider();
     }
 
