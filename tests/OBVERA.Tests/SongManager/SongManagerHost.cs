@@ -28,7 +28,8 @@ internal sealed class SongManagerHost : IDisposable
     /// <param name="root">The folder to reuse, as a second start of the program does; a new one when null.</param>
     /// <param name="songs">Songs already in the library when the page opens.</param>
     /// <param name="gameFolderSet">Whether the settings name the game folder yet.</param>
-    public SongManagerHost(string? root = null, IEnumerable<Song>? songs = null, bool gameFolderSet = true)
+    /// <param name="services">Registrations that take the place of the program's, such as the answers to dialogs.</param>
+    public SongManagerHost(string? root = null, IEnumerable<Song>? songs = null, bool gameFolderSet = true, Action<IServiceCollection>? services = null)
     {
         Root = root ?? TestWorkFolder.NewFolder();
         Directory.CreateDirectory(Path.Combine(Root, "dlc"));
@@ -46,6 +47,7 @@ internal sealed class SongManagerHost : IDisposable
         collection.AddSingleton(sp => new SongUserDataStore(sp.GetRequiredService<ILoggingService>(), Path.Combine(Root, "userdata.json")));
         collection.AddSingleton<SongManagerViewModel>();
         collection.AddTransient<SongManagerView>();
+        services?.Invoke(collection);
         _services = collection.BuildServiceProvider();
     }
 
