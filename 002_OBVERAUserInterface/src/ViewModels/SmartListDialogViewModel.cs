@@ -74,7 +74,9 @@ public partial class SmartListDialogViewModel : ViewModelBase
     /// <summary>Tag names the tag rule can offer.</summary>
     public List<string> TagNames { get; private set; } = new();
 
-    [ObservableProperty] private SmartListTargetChoice? _selectedList;
+    [ObservableProperty]
+    [NotifyCanExecuteChangedFor(nameof(WriteCommand))]
+    private SmartListTargetChoice? _selectedList;
 
     [ObservableProperty] private SmartListProfileChoice? _selectedProfile;
 

@@ -174,7 +174,6 @@ public class SongTagRatingTests
         await WaitUntil(() => vm.DialogContent is SmartListDialogViewModel { SelectedProfile: not null });
         var dialog = (SmartListDialogViewModel)vm.DialogContent!;
         await dialog.StatsLoad;
-        dialog.SelectedList = dialog.Lists.Single(l => l.Name == "Song List 2");
         return dialog;
     }
 
@@ -187,6 +186,11 @@ public class SongTagRatingTests
         string profile = Path.Combine(host.Root, "77_prfldb");
         var dialog = await OpenSmartListAsync(host, profile);
 
+        // The Write button enables itself when the command says it can run now.
+        bool enabled = false;
+        dialog.WriteCommand.CanExecuteChanged += (_, _) => enabled = dialog.WriteCommand.CanExecute(null);
+        dialog.SelectedList = dialog.Lists.Single(l => l.Name == "Song List 2");
+        Assert.True(enabled);
         await dialog.WriteCommand.ExecuteAsync(null);
 
         Assert.Equal("Wrote 1 songs to Song List 2.", dialog.StatusText);
@@ -202,6 +206,7 @@ public class SongTagRatingTests
             s.AddSingleton(sp => new ProfileService(sp.GetRequiredService<ILoggingService>()) { IsGameRunning = () => true }));
         string profile = Path.Combine(host.Root, "77_prfldb");
         var dialog = await OpenSmartListAsync(host, profile);
+        dialog.SelectedList = dialog.Lists.Single(l => l.Name == "Song List 2");
 
         await dialog.WriteCommand.ExecuteAsync(null);
 
