@@ -342,6 +342,8 @@ partial class SongManagerViewModel : ViewModelBase, IExportableGrid, ILeavable, 
             ApplyUserData(fresh);
 
             Dictionary<string, int> index = IndexByPath(SongCollection);
+            // The highlighted row is swapped for its fresh copy too, so the highlight follows it.
+            string? currentPath = (SongCollectionView.CurrentItem as Song)?.FilePath;
             // Status text is held back while rows are swapped and updated once afterwards.
             _suppressStatusText = true;
             try
@@ -358,6 +360,8 @@ partial class SongManagerViewModel : ViewModelBase, IExportableGrid, ILeavable, 
                 _suppressStatusText = false;
             }
             SongCollectionView.Refresh();
+            if (fresh.FirstOrDefault(song => song.FilePath == currentPath) is { } current)
+                SongCollectionView.MoveCurrentTo(current);
             UpdateStatusText();
             UpdateChipCounts();
 

@@ -80,8 +80,9 @@ public partial class SongManagerView : UserControl, IClosableView
         }
         // Only an absolute width is kept for restoring, so a star or auto width never overwrites
         // the remembered pixel width. Without this, the collapse to zero below would leave nothing
-        // to restore when the panel reopens.
-        if (col2.Width.IsAbsolute)
+        // to restore when the panel reopens. The XAML's starting width of 0 is absolute too, so
+        // only a width the panel could have had (200 or more, as the layout save keeps) is taken.
+        if (col2.Width.IsAbsolute && col2.Width.Value >= 200)
             _detailPanelWidth = col2.Width;
         // MinWidth must drop to 0 before the width does, otherwise the 200 minimum would keep the
         // hidden column visible.

@@ -11,14 +11,19 @@ namespace OBVERA.Tests.SongManager;
 public class SongEditTests
 {
     /// <summary>The page over a game folder holding one package of its own, scanned and highlighted.</summary>
-    private static async Task<(SongManagerViewModel Vm, Song Song)> OneSong(TestSong package, string fileName)
+    /// <param name="others">More songs in the library, written before the scan.</param>
+    private static async Task<(SongManagerViewModel Vm, Song Song)> OneSong(TestSong package, string fileName, params TestSong[] others)
     {
         var host = new SongManagerHost();
-        await package.WriteAsync(Path.Combine(host.Root, "dlc", fileName));
+        string path = await package.WriteAsync(Path.Combine(host.Root, "dlc", fileName));
+        foreach (var other in others)
+            await other.WriteAsync(Path.Combine(host.Root, "dlc", other.DlcKey.ToLowerInvariant() + "_p.psarc"));
         var vm = host.ViewModel;
-        await WaitUntil(() => vm.SongCollection.Count == 1 && !vm.IsScanningVisible);
-        var song = vm.SongCollection[0];
+        await WaitUntil(() => vm.SongCollection.Count == 1 + others.Length && !vm.IsScanningVisible);
+        var song = vm.SongCollection.Single(s => s.FilePath == path);
+        // Highlighted in the grid, which makes it the collection view's current row.
         vm.ClickSelectedItems = [song];
+        vm.SongCollectionView!.MoveCurrentTo(song);
         return (vm, song);
     }
 
@@ -55,7 +60,8 @@ public class SongEditTests
     [AvaloniaFact]
     public async Task ChangingTheDlcKeyRebuildsThePackageUnderTheNewKey()
     {
-        var (vm, song) = await OneSong(new TestSong { DlcKey = "OldKey", AudioSeconds = 1 }, $"rekey{Guid.NewGuid():N}_p.psarc");
+        var (vm, song) = await OneSong(new TestSong { DlcKey = "OldKey", AudioSeconds = 1 }, $"rekey{Guid.NewGuid():N}_p.psarc",
+            new TestSong { DlcKey = "Before" }, new TestSong { DlcKey = "After" });
         var dialog = await OpenDialog<EditSongDialogViewModel>(vm, () => vm.EditSongInformationCommand.ExecuteAsync(null));
 
         dialog.DlcKey = "NewKey";
@@ -63,7 +69,8 @@ public class SongEditTests
 
         Assert.True(dialog.Error == "", dialog.Error);
         Assert.Equal("NewKey", (await Reread(song.FilePath)).DlcKey);
-        Assert.Equal("NewKey", vm.SongCollection.Single().DlcKey);
+        // The grid holds the re-read song, still highlighted.
+        Assert.Equal("NewKey", Assert.IsType<Song>(vm.SongCollectionView!.CurrentItem).DlcKey);
     }
 
     [AvaloniaFact]
@@ -85,6 +92,17 @@ public class SongEditTests
         Assert.Equal(("Clean", 2.0f), (onDisk.ToneBase, onDisk.ScrollSpeed!.Value));
         Assert.Equal(new short[] { -2, 0, 0, 0, 0, 0 }, onDisk.TuningOffsets);
         Assert.Equal(new short[] { -2, 0, 0, 0, 0, 0 }, vm.SongCollection.Single().Arrangements.Single().TuningOffsets);
+    }
+
+    [AvaloniaFact]
+    public void TheDetailPanelOpensAtItsDefaultWidth()
+    {
+        using var host = new SongManagerHost(songs: [NewSong("Alpha", 1990)]);
+        var view = host.ShowView();
+
+        host.ViewModel.ToggleDetailPanelCommand.Execute(null);
+
+        Assert.Equal(320, view.SongGridHost.ColumnDefinitions[2].Width.Value);
     }
 
     [AvaloniaFact]
