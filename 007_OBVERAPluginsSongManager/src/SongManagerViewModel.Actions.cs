@@ -102,6 +102,7 @@ internal partial class SongManagerViewModel
                         // that does not exist.
                         row.FilePath = newFilePath;
                         row.FileName = Path.GetFileName(newFilePath);
+                        row.Enabled = action == "Enabled" ? "Yes" : "No";
                     }
 
                     // The action string is only ever "Enabled" or "Disabled" here, since every

@@ -28,7 +28,8 @@ internal sealed class SongManagerHost : IDisposable
     /// <param name="root">The folder to reuse, as a second start of the program does; a new one when null.</param>
     /// <param name="songs">Songs already in the library when the page opens.</param>
     /// <param name="gameFolderSet">Whether the settings name the game folder yet.</param>
-    public SongManagerHost(string? root = null, IEnumerable<Song>? songs = null, bool gameFolderSet = true)
+    /// <param name="dialogs">Answers the page's dialogs in place of the program's dialog service, when given.</param>
+    public SongManagerHost(string? root = null, IEnumerable<Song>? songs = null, bool gameFolderSet = true, IDialogService? dialogs = null)
     {
         Root = root ?? TestWorkFolder.NewFolder();
         Directory.CreateDirectory(Path.Combine(Root, "dlc"));
@@ -44,6 +45,7 @@ internal sealed class SongManagerHost : IDisposable
         collection.AddSingleton(SharedData);
         collection.AddSingleton<IMessenger>(new WeakReferenceMessenger());
         collection.AddSingleton(sp => new SongUserDataStore(sp.GetRequiredService<ILoggingService>(), Path.Combine(Root, "userdata.json")));
+        if (dialogs is not null) collection.AddSingleton(dialogs);
         collection.AddSingleton<SongManagerViewModel>();
         collection.AddTransient<SongManagerView>();
         _services = collection.BuildServiceProvider();

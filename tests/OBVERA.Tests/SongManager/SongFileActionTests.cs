@@ -1,0 +1,250 @@
+using System.Reflection;
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using CommunityToolkit.Mvvm.Input;
+using OBVERA.Core;
+using OBVERA.Core.Interfaces;
+using OBVERA.Plugins.SongManager;
+using OBVERA.Tests.Core;
+using OBVERA.Tests.LocalTools.Tools;
+using static OBVERA.Tests.SongManager.SongManagerHost;
+
+namespace OBVERA.Tests.SongManager;
+
+/// <summary>The Song Manager's jobs on song files: enable/disable, delete, back up, move, copy, artist folders, backup archives.</summary>
+public class SongFileActionTests
+{
+    /// <summary>
+    /// Answers the page's dialogs: yes to each question, the queued folder to a folder picker, the
+    /// offered name to a name prompt; keeps the messages shown.
+    /// </summary>
+    public class Answers : DispatchProxy
+    {
+        internal readonly Queue<string> Folders = new();
+        internal readonly List<string> Messages = [];
+
+        protected override object? Invoke(MethodInfo? method, object?[]? args)
+        {
+            switch (method!.Name)
+            {
+                case nameof(IDialogService.ShowOpenFolderDialogAsync):
+                    return Task.FromResult(Folders.Dequeue());
+                case nameof(IDialogService.ShowTextInputDialog):
+                    return Task.FromResult((string?)args![1]);
+                case nameof(IDialogService.ShowSimpleDialogAsync):
+                    Messages.Add((string)args![0]!);
+                    return Task.CompletedTask;
+                default:
+                    return method.ReturnType == typeof(Task<bool>) ? Task.FromResult(true) : Task.CompletedTask;
+            }
+        }
+    }
+
+    private readonly IDialogService _dialogs = DispatchProxy.Create<IDialogService, Answers>();
+    private Answers Said => (Answers)(object)_dialogs;
+
+    /// <summary>The page over a dlc folder holding one package per title, scanned as the page does when its library is empty.</summary>
+    private async Task<SongManagerHost> Library(params string[] titles)
+    {
+        var host = new SongManagerHost(dialogs: _dialogs);
+        foreach (string title in titles)
+            await new TestSong { DlcKey = title + "Key", Title = title, Artist = "Band " + title }
+                .WriteAsync(Path.Combine(host.Root, "dlc", title.ToLowerInvariant() + "_p.psarc"));
+        var vm = host.ViewModel;
+        await WaitUntil(() => vm.SongCollection.Count == titles.Length && vm.MenuStripEnabled);
+        return host;
+    }
+
+    private static Task RunFromPalette(SongManagerViewModel vm, string label)
+    {
+        var entry = vm.GetPaletteCommands().Single(c => c.Label == label);
+        return ((IAsyncRelayCommand)entry.Command).ExecuteAsync(entry.Parameter);
+    }
+
+    private static string Dlc(SongManagerHost host, string name) => Path.Combine(host.Root, "dlc", name);
+
+    [AvaloniaFact]
+    public async Task EnableDisableRenamesTheFileAndTheRowShowsIt()
+    {
+        using var host = await Library("Alpha");
+        host.ShowView();
+        var vm = host.ViewModel;
+        var song = vm.SongCollection.Single();
+        song.Selected = true;
+        vm.UpdateStatusText();
+        Assert.Equal("Disable", vm.ToggleSelectionText);
+
+        await RunFromPalette(vm, "Enable / disable");
+
+        Assert.True(File.Exists(Dlc(host, "alpha_p.disabled.psarc")));
+        Assert.False(File.Exists(Dlc(host, "alpha_p.psarc")));
+        Assert.Equal(Dlc(host, "alpha_p.disabled.psarc"), song.FilePath);
+        Assert.Equal("No", song.Enabled);
+        Assert.Equal("Enable", vm.ToggleSelectionText);
+
+        await RunFromPalette(vm, "Enable / disable");
+
+        Assert.True(File.Exists(Dlc(host, "alpha_p.psarc")));
+        Assert.Equal("Yes", song.Enabled);
+    }
+
+    [AvaloniaFact]
+    public async Task DeleteRemovesTheFileAndItsRow()
+    {
+        var host = await Library("Alpha", "Beta");
+        var vm = host.ViewModel;
+        vm.SongCollection.Single(s => s.Title.Value == "Alpha").Selected = true;
+
+        await RunFromPalette(vm, "Delete…");
+
+        Assert.False(File.Exists(Dlc(host, "alpha_p.psarc")));
+        Assert.Equal(["Beta"], vm.SongCollection.Select(s => s.Title.Value));
+        Assert.Equal(["Beta"], host.SharedData.ReadCollection(c => c.Select(s => s.Title.Value).ToList()));
+    }
+
+    [AvaloniaFact]
+    public async Task BackUpCopiesTheFileIntoTheBackupsFolder()
+    {
+        var host = await Library("Backupsong");
+        var vm = host.ViewModel;
+        vm.SongCollection.Single().Selected = true;
+
+        await RunFromPalette(vm, "Back up");
+
+        Assert.Equal(File.ReadAllBytes(Dlc(host, "backupsong_p.psarc")),
+            File.ReadAllBytes(Path.Combine(Constants.BackupsFolder, "backupsong_p.psarc")));
+        Assert.False(vm.SongCollection.Single().Selected);
+    }
+
+    [AvaloniaFact]
+    public async Task MoveTakesTheSongOutAndUndoBringsItBack()
+    {
+        var host = await Library("Alpha", "Beta");
+        var vm = host.ViewModel;
+        string elsewhere = TestWorkFolder.NewFolder();
+        Said.Folders.Enqueue(elsewhere);
+        vm.SongCollection.Single(s => s.Title.Value == "Alpha").Selected = true;
+
+        await RunFromPalette(vm, "Move…");
+
+        Assert.True(File.Exists(Path.Combine(elsewhere, "alpha_p.psarc")));
+        Assert.False(File.Exists(Dlc(host, "alpha_p.psarc")));
+        Assert.Equal(["Beta"], vm.SongCollection.Select(s => s.Title.Value));
+        Assert.Equal("Undo move", vm.NoticeActionText);
+
+        await vm.RunNoticeActionCommand.ExecuteAsync(null);
+        await WaitUntil(() => vm.SongCollection.Count == 2 && vm.MenuStripEnabled);
+
+        Assert.True(File.Exists(Dlc(host, "alpha_p.psarc")));
+        Assert.False(File.Exists(Path.Combine(elsewhere, "alpha_p.psarc")));
+        Assert.Equal(Dlc(host, "alpha_p.psarc"), vm.SongCollection.Single(s => s.Title.Value == "Alpha").FilePath);
+    }
+
+    [AvaloniaFact]
+    public async Task CopyLeavesTheSongAndWritesACopy()
+    {
+        var host = await Library("Alpha");
+        var vm = host.ViewModel;
+        string elsewhere = TestWorkFolder.NewFolder();
+        Said.Folders.Enqueue(elsewhere);
+        vm.SongCollection.Single().Selected = true;
+
+        await RunFromPalette(vm, "Copy…");
+
+        Assert.Equal(File.ReadAllBytes(Dlc(host, "alpha_p.psarc")), File.ReadAllBytes(Path.Combine(elsewhere, "alpha_p.psarc")));
+        Assert.Single(vm.SongCollection);
+        Assert.Equal("1 copied, 0 skipped (already exist), 0 failed", vm.NoticeText);
+    }
+
+    [AvaloniaFact]
+    public async Task OrganizeMovesSongsIntoArtistFoldersAndRestoreBringsThemBack()
+    {
+        var host = await Library("Alpha");
+        var vm = host.ViewModel;
+        string organized = Path.Combine(host.Root, "dlc", "Band Alpha", "BandAlpha_Alpha_v1_p.psarc");
+        Said.Folders.Enqueue(Path.Combine(host.Root, "dlc"));
+        vm.SongCollection.Single().Selected = true;
+
+        await vm.OrganizeSongsIntoSubfoldersCommand.ExecuteAsync(null);
+        await WaitUntil(() => vm.SongCollection.SingleOrDefault()?.FilePath == organized && vm.MenuStripEnabled);
+
+        Assert.True(File.Exists(organized));
+        Assert.False(File.Exists(Dlc(host, "alpha_p.psarc")));
+
+        vm.SongCollection.Single().Selected = true;
+        await vm.UndoOrganizeSongsIntoSubfoldersCommand.ExecuteAsync(null);
+        await WaitUntil(() => vm.SongCollection.SingleOrDefault()?.FilePath == Dlc(host, "BandAlpha_Alpha_v1_p.psarc") && vm.MenuStripEnabled);
+
+        Assert.False(Directory.Exists(Path.Combine(host.Root, "dlc", "Band Alpha")));
+    }
+
+    [AvaloniaFact]
+    public async Task OrganizeRefusesAFolderOutsideDlc()
+    {
+        var host = await Library("Alpha");
+        var vm = host.ViewModel;
+        Said.Folders.Enqueue(TestWorkFolder.NewFolder());
+        vm.SongCollection.Single().Selected = true;
+
+        await vm.OrganizeSongsIntoSubfoldersCommand.ExecuteAsync(null);
+
+        Assert.StartsWith("Pick the 'dlc' folder or a folder inside it.", Assert.Single(Said.Messages));
+        Assert.True(File.Exists(Dlc(host, "alpha_p.psarc")));
+        Assert.Equal("", host.Settings.OrganizeArtistFoldersRoot);
+    }
+
+    [AvaloniaFact]
+    public async Task ABackupIsCountedWhenTheBackupsMenuOpensAndRestoresOverTheSong()
+    {
+        using var host = await Library("Restoreme");
+        var view = host.ShowView();
+        var vm = host.ViewModel;
+        string corFolder = Constants.ExtensionToFolder[".cor"];
+        if (Directory.Exists(corFolder)) Directory.Delete(corFolder, true);
+        Directory.CreateDirectory(corFolder);
+        byte[] backup = File.ReadAllBytes(Dlc(host, "restoreme_p.psarc"));
+        File.WriteAllBytes(Path.Combine(corFolder, "restoreme_p.cor.psarc"), backup);
+        File.WriteAllBytes(Dlc(host, "restoreme_p.psarc"), [1, 2, 3]);
+        var repairs = (MenuFlyout)view.RepairsButton.Flyout!;
+        repairs.ShowAt(view.RepairsButton);
+        var backups = repairs.Items.OfType<MenuItem>().Single(m => Equals(m.Header, "Backups"));
+
+        backups.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(MenuItem.SubmenuOpenedEvent));
+        await WaitUntil(() => vm.CorCount == 1);
+        var cor = backups.Items.OfType<MenuItem>().Single(m => Equals(m.Header, ".cor (1)"));
+        var restore = cor.Items.OfType<MenuItem>().Single(m => Equals(m.Header, "Restore…"));
+        Assert.True(restore.IsEnabled);
+        await ((IAsyncRelayCommand)restore.Command!).ExecuteAsync(restore.CommandParameter);
+
+        Assert.Equal(backup, File.ReadAllBytes(Dlc(host, "restoreme_p.psarc")));
+    }
+
+    [AvaloniaFact]
+    public async Task ArchivingZipsTheBackupsAndDeletesTheirFolder()
+    {
+        var vm = new SongManagerHost(dialogs: _dialogs).ViewModel;
+        string corFolder = Constants.ExtensionToFolder[".cor"];
+        Directory.CreateDirectory(corFolder);
+        File.WriteAllBytes(Path.Combine(corFolder, "song_p.cor.psarc"), [1, 2, 3]);
+        string[] zipsBefore = Directory.GetFiles(Path.GetDirectoryName(corFolder)!, "*.zip");
+        vm.DeleteAfterArchiving = true;
+
+        await vm.ArchiveBackupCommand.ExecuteAsync(".cor");
+
+        string zip = Assert.Single(Directory.GetFiles(Path.GetDirectoryName(corFolder)!, "*.zip").Except(zipsBefore));
+        Assert.EndsWith(".cor.zip", zip);
+        Assert.False(Directory.Exists(corFolder));
+    }
+
+    [AvaloniaFact]
+    public async Task NothingSelectedAsksForASelectionAndLeavesTheFiles()
+    {
+        var host = await Library("Alpha");
+        var vm = host.ViewModel;
+
+        await vm.ToggleEnableDisableSongsCommand.ExecuteAsync(null);
+
+        Assert.StartsWith("Nothing selected.", Assert.Single(Said.Messages));
+        Assert.True(File.Exists(Dlc(host, "alpha_p.psarc")));
+    }
+}
