@@ -138,6 +138,8 @@ internal partial class SongManagerViewModel
         {
             RebuildSongList();
         }
+        // The selection bar's Enable/Disable text follows the ticked rows' new state.
+        UpdateStatusText();
 
         // Tell the other tabs the song files changed.
         _messenger.Send(new SongsChanged { Source = "SongManager" });

@@ -66,8 +66,7 @@ public class SongFileActionTests
     [AvaloniaFact]
     public async Task EnableDisableRenamesTheFileAndTheRowShowsIt()
     {
-        using var host = await Library("Alpha");
-        host.ShowView();
+        var host = await Library("Alpha");
         var vm = host.ViewModel;
         var song = vm.SongCollection.Single();
         song.Selected = true;
