@@ -221,14 +221,20 @@ public class SongFileActionTests
     [AvaloniaFact]
     public async Task ArchivingZipsTheBackupsAndDeletesTheirFolder()
     {
-        var vm = new SongManagerHost(dialogs: _dialogs).ViewModel;
+        using var host = new SongManagerHost(dialogs: _dialogs);
+        var view = host.ShowView();
         string corFolder = Constants.ExtensionToFolder[".cor"];
         Directory.CreateDirectory(corFolder);
         File.WriteAllBytes(Path.Combine(corFolder, "song_p.cor.psarc"), [1, 2, 3]);
         string[] zipsBefore = Directory.GetFiles(Path.GetDirectoryName(corFolder)!, "*.zip");
-        vm.DeleteAfterArchiving = true;
+        var repairs = (MenuFlyout)view.RepairsButton.Flyout!;
+        repairs.ShowAt(view.RepairsButton);
+        var backups = repairs.Items.OfType<MenuItem>().Single(m => Equals(m.Header, "Backups"));
+        backups.Items.OfType<MenuItem>().Single(m => Equals(m.Header, "Delete after archiving")).IsChecked = true;
+        var archive = backups.Items.OfType<MenuItem>().Single(m => Equals(m.Header, host.ViewModel.CorHeader))
+            .Items.OfType<MenuItem>().Single(m => Equals(m.Header, "Archive…"));
 
-        await vm.ArchiveBackupCommand.ExecuteAsync(".cor");
+        await ((IAsyncRelayCommand)archive.Command!).ExecuteAsync(archive.CommandParameter);
 
         string zip = Assert.Single(Directory.GetFiles(Path.GetDirectoryName(corFolder)!, "*.zip").Except(zipsBefore));
         Assert.EndsWith(".cor.zip", zip);
