@@ -102,6 +102,7 @@ internal partial class SongManagerViewModel
                         // that does not exist.
                         row.FilePath = newFilePath;
                         row.FileName = Path.GetFileName(newFilePath);
+                        row.Enabled = action == "Enabled" ? "Yes" : "No";
                     }
 
                     // The action string is only ever "Enabled" or "Disabled" here, since every
@@ -137,6 +138,8 @@ internal partial class SongManagerViewModel
         {
             RebuildSongList();
         }
+        // The selection bar's Enable/Disable text follows the ticked rows' new state.
+        UpdateStatusText();
 
         // Tell the other tabs the song files changed.
         _messenger.Send(new SongsChanged { Source = "SongManager" });
