@@ -89,3 +89,30 @@ public class MainViewModelTests
         Assert.False(shell.IsPaletteOpen);
     }
 }
+
+[Collection("Work folder files")]
+public class RsFolderNoticeTests
+{
+    [AvaloniaFact]
+    public async Task AFolderChosenFromTheNoticeBarAsksThePagesToRescan()
+    {
+        var root = OBVERA.Tests.Core.TestWorkFolder.NewFolder();
+        Directory.CreateDirectory(Path.Combine(root, "dlc"));
+        var (dialogs, answers) = OBVERA.Tests.Settings.Dialogs.Create();
+        answers.Folders.Enqueue(root);
+        var messenger = new WeakReferenceMessenger();
+        int rescans = 0;
+        messenger.Register<SongsRescanRequested>(this, (_, _) => rescans++);
+        var settings = new AppSettings();
+        var logger = new LoggingService(NullLoggerFactory.Instance);
+        var toasts = new ToastService(settings);
+        var notifications = new NotificationsViewModel(settings, toasts, null!, null);
+        _ = new MainViewModel([], new ServiceCollection().BuildServiceProvider(), settings, notifications, toasts, messenger, logger,
+            validator: new OBVERA.LocalTools.SettingsValidator(logger, dialogs, settings));
+
+        await ((IAsyncRelayCommand)notifications.ChooseRsFolderCommand!).ExecuteAsync(null);
+
+        Assert.Equal(root, settings.RsInstalledDir);
+        Assert.Equal(1, rescans);
+    }
+}

@@ -180,8 +180,10 @@ internal sealed partial class MainViewModel : ViewModelBase, IPaletteCommandSour
     private async Task StartUpAsync()
     {
         if (Settings.FolderMonitoringEnabled) _services.GetRequiredService<FolderMonitorService>().StartMonitoring();
+        var folder = Settings.RsInstalledDir;
         if (_startup != null)
             await _startup.RunAsync();
+        RescanIfFolderChanged(folder);
         ShowRsFolderProblem();
         if (Settings.EnableAutoUpdate || ReleasePolicy.ForceAutoUpdate)
             await CheckForUpdatesAsync();
@@ -201,9 +203,18 @@ internal sealed partial class MainViewModel : ViewModelBase, IPaletteCommandSour
 
     private async Task ChooseRsFolderAsync()
     {
+        var folder = Settings.RsInstalledDir;
         if (_validator != null)
             await _validator.ValidateRsDir();
+        RescanIfFolderChanged(folder);
         ShowRsFolderProblem();
+    }
+
+    // A folder picked here is new to the pages, as one picked in Settings is, so they rescan.
+    private void RescanIfFolderChanged(string before)
+    {
+        if (Settings.RsInstalledDir != before)
+            _messenger.Send(new SongsRescanRequested { Source = "Startup" });
     }
 
     // ── Updates ───────────────────────────────────────────────────────────
