@@ -58,6 +58,17 @@ public class SongEditTests
     }
 
     [AvaloniaFact]
+    public async Task RescanSelectedRereadsAPackageChangedOnDisk()
+    {
+        var (vm, song) = await OneSong(new TestSong { DlcKey = "Rescan", Title = "Before" }, $"rescan{Guid.NewGuid():N}_p.psarc");
+        await new TestSong { DlcKey = "Rescan", Title = "After" }.WriteAsync(song.FilePath);
+
+        await vm.RescanSelectedSongsCommand.ExecuteAsync(null);
+
+        Assert.Equal("After", Assert.Single(vm.SongCollectionView!.Cast<Song>()).Title.Value);
+    }
+
+    [AvaloniaFact]
     public async Task ChangingTheDlcKeyRebuildsThePackageUnderTheNewKey()
     {
         var (vm, song) = await OneSong(new TestSong { DlcKey = "OldKey", AudioSeconds = 1 }, $"rekey{Guid.NewGuid():N}_p.psarc",
