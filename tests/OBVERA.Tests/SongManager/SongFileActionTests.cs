@@ -79,7 +79,7 @@ public class SongFileActionTests
         Assert.False(File.Exists(Dlc(host, "alpha_p.psarc")));
         Assert.Equal(Dlc(host, "alpha_p.disabled.psarc"), song.FilePath);
         Assert.Equal("No", song.Enabled);
-        Assert.Equal("Enable", vm.ToggleSelectionText);
+        await WaitUntil(() => vm.ToggleSelectionText == "Enable");
 
         await RunFromPalette(vm, "Enable / disable");
 
