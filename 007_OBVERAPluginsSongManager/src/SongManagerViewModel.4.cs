@@ -624,6 +624,9 @@ namespace OBVERA.Plugins.SongManager
             // still in place.
             IsDialogOpen = false;
             SongCollectionView?.Refresh();
+            // The new values can move the row; the edited song stays the highlighted one.
+            if (SongCollection.FirstOrDefault(s => s.FilePath == song.FilePath) is { } edited)
+                SongCollectionView?.MoveCurrentTo(edited);
         }
 
         #endregion SongInformation

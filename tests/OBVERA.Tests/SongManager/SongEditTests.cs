@@ -8,6 +8,7 @@ using static OBVERA.Tests.SongManager.SongManagerHost;
 
 namespace OBVERA.Tests.SongManager;
 
+[Collection("Work folder files")]
 public class SongEditTests
 {
     /// <summary>The page over a game folder holding one package of its own, scanned and highlighted.</summary>

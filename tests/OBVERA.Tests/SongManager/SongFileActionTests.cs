@@ -12,6 +12,7 @@ using static OBVERA.Tests.SongManager.SongManagerHost;
 namespace OBVERA.Tests.SongManager;
 
 /// <summary>The Song Manager's jobs on song files: enable/disable, delete, back up, move, copy, artist folders, backup archives.</summary>
+[Collection("Work folder files")]
 public class SongFileActionTests
 {
     /// <summary>

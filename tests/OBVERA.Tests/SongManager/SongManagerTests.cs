@@ -13,6 +13,7 @@ using static OBVERA.Tests.SongManager.SongManagerHost;
 
 namespace OBVERA.Tests.SongManager;
 
+[Collection("Work folder files")]
 public class SongManagerTests
 {
     private static string[] Shown(SongManagerViewModel vm) => [.. vm.DisplayedSongs.Select(s => s.Title.Value).Order()];

@@ -23,6 +23,7 @@ using static OBVERA.Tests.SongManager.SongManagerHost;
 
 namespace OBVERA.Tests.SongManager;
 
+[Collection("Work folder files")]
 public class SongTagRatingTests
 {
     private const string LeadId = "0A1B2C3D000000000000000000000001";
