@@ -98,7 +98,7 @@ public class RsFolderNoticeTests
     {
         var root = OBVERA.Tests.Core.TestWorkFolder.NewFolder();
         Directory.CreateDirectory(Path.Combine(root, "dlc"));
-        var (dialogs, answers) = OBVERA.Tests.Settings.Dialogs.Create();
+        var (dialogs, answers) = Dialogs.Create();
         answers.Folders.Enqueue(root);
         var messenger = new WeakReferenceMessenger();
         int rescans = 0;

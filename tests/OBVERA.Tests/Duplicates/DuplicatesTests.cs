@@ -1,4 +1,3 @@
-using System.Reflection;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.Messaging;
@@ -16,25 +15,10 @@ namespace OBVERA.Tests.Duplicates;
 
 public class DuplicatesTests
 {
-    /// <summary>Answers every question with yes and keeps the notices it was shown.</summary>
-    public class Dialogs : DispatchProxy
-    {
-        internal readonly List<string> Notices = [];
-
-        protected override object? Invoke(MethodInfo? method, object?[]? args)
-        {
-            if (method!.Name == nameof(IDialogService.ShowSimpleDialogAsync))
-                Notices.Add((string)args![0]!);
-            return method.ReturnType == typeof(Task<bool>) ? Task.FromResult(true)
-                : method.ReturnType == typeof(Task) ? Task.CompletedTask
-                : null;
-        }
-    }
-
     private readonly ToolServices _services = new();
     private readonly string _dlc = TestWorkFolder.NewFolder();
-    private readonly IDialogService _dialogs = DispatchProxy.Create<IDialogService, Dialogs>();
-    private List<string> Notices => ((Dialogs)(object)_dialogs).Notices;
+    private readonly (IDialogService Service, Dialogs Answers) _dialogs = Dialogs.Create();
+    private List<string> Notices => _dialogs.Answers.Messages;
 
     /// <summary>
     /// The library: copies of one song from 2020 and 2024, when asked a song pack holding it from
@@ -54,7 +38,7 @@ public class DuplicatesTests
         Dispatcher.UIThread.RunJobs();
         _services.SharedData.ReplaceCollection(songs);
 
-        return new DuplicatesViewModel(_services.Logger, _services.Settings, _services.SharedData, _dialogs,
+        return new DuplicatesViewModel(_services.Logger, _services.Settings, _services.SharedData, _dialogs.Service,
             new DuplicateDetectionService(), _services.Messenger)
         { DuplicatesFolder = Path.Combine(_dlc, "Duplicates") };
     }

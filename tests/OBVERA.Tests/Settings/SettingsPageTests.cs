@@ -1,4 +1,3 @@
-using System.Reflection;
 using Avalonia.Headless.XUnit;
 using CommunityToolkit.Mvvm.Messaging;
 using Microsoft.Extensions.Logging.Abstractions;
@@ -16,36 +15,6 @@ namespace OBVERA.Tests.Settings;
 /// <summary>These tests write the work folder's own settings, song list and storage folders, so they run alone.</summary>
 [CollectionDefinition("Work folder files", DisableParallelization = true)]
 public class WorkFolderFiles;
-
-/// <summary>Answers every dialog: yes to each question, the queued folders to folder pickers; keeps the messages shown.</summary>
-public class Dialogs : DispatchProxy
-{
-    public Queue<string> Folders { get; } = new();
-    public List<string> Messages { get; } = [];
-
-    public static (IDialogService Service, Dialogs Answers) Create()
-    {
-        var service = Create<IDialogService, Dialogs>();
-        return (service, (Dialogs)(object)service);
-    }
-
-    protected override object? Invoke(MethodInfo? method, object?[]? args)
-    {
-        switch (method!.Name)
-        {
-            case nameof(IDialogService.ShowOpenFolderDialogAsync):
-                return Task.FromResult(Folders.Dequeue());
-            case nameof(IDialogService.ShowYesNoDialogAsync):
-            case nameof(IDialogService.ShowConfirmDialogAsync):
-                return Task.FromResult(true);
-            case nameof(IDialogService.ShowSimpleDialogAsync):
-                Messages.Add((string)args![0]!);
-                return Task.CompletedTask;
-            default:
-                return Task.CompletedTask;
-        }
-    }
-}
 
 [Collection("Work folder files")]
 public class SettingsPageTests : IDisposable

@@ -1,4 +1,3 @@
-using System.Reflection;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using CommunityToolkit.Mvvm.Input;
@@ -15,39 +14,13 @@ namespace OBVERA.Tests.SongManager;
 [Collection("Work folder files")]
 public class SongFileActionTests
 {
-    /// <summary>
-    /// Answers the page's dialogs: yes to each question, the queued folder to a folder picker, the
-    /// offered name to a name prompt; keeps the messages shown.
-    /// </summary>
-    public class Answers : DispatchProxy
-    {
-        internal readonly Queue<string> Folders = new();
-        internal readonly List<string> Messages = [];
-
-        protected override object? Invoke(MethodInfo? method, object?[]? args)
-        {
-            switch (method!.Name)
-            {
-                case nameof(IDialogService.ShowOpenFolderDialogAsync):
-                    return Task.FromResult(Folders.Dequeue());
-                case nameof(IDialogService.ShowTextInputDialog):
-                    return Task.FromResult((string?)args![1]);
-                case nameof(IDialogService.ShowSimpleDialogAsync):
-                    Messages.Add((string)args![0]!);
-                    return Task.CompletedTask;
-                default:
-                    return method.ReturnType == typeof(Task<bool>) ? Task.FromResult(true) : Task.CompletedTask;
-            }
-        }
-    }
-
-    private readonly IDialogService _dialogs = DispatchProxy.Create<IDialogService, Answers>();
-    private Answers Said => (Answers)(object)_dialogs;
+    private readonly (IDialogService Service, Dialogs Answers) _dialogs = Dialogs.Create();
+    private Dialogs Said => _dialogs.Answers;
 
     /// <summary>The page over a dlc folder holding one package per title, scanned as the page does when its library is empty.</summary>
     private async Task<SongManagerHost> Library(params string[] titles)
     {
-        var host = new SongManagerHost(dialogs: _dialogs);
+        var host = new SongManagerHost(dialogs: _dialogs.Service);
         foreach (string title in titles)
             await new TestSong { DlcKey = title + "Key", Title = title, Artist = "Band " + title }
                 .WriteAsync(Path.Combine(host.Root, "dlc", title.ToLowerInvariant() + "_p.psarc"));
@@ -222,7 +195,7 @@ public class SongFileActionTests
     [AvaloniaFact]
     public async Task ArchivingZipsTheBackupsAndDeletesTheirFolder()
     {
-        using var host = new SongManagerHost(dialogs: _dialogs);
+        using var host = new SongManagerHost(dialogs: _dialogs.Service);
         var view = host.ShowView();
         string corFolder = Constants.ExtensionToFolder[".cor"];
         Directory.CreateDirectory(corFolder);

@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.Reflection;
 using System.Text;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
@@ -27,23 +26,8 @@ namespace OBVERA.Tests.SongManager;
 [Collection("Work folder files")]
 public class SongRepairTests
 {
-    /// <summary>Answers yes, names a typed preset "Mine" and keeps the notices it was shown.</summary>
-    public class Dialogs : DispatchProxy
-    {
-        internal readonly List<string> Notices = [];
-
-        protected override object? Invoke(MethodInfo? method, object?[]? args)
-        {
-            if (method!.Name == nameof(IDialogService.ShowSimpleDialogAsync))
-                Notices.Add((string)args![0]!);
-            return method.ReturnType == typeof(Task<bool>) ? Task.FromResult(true)
-                : method.ReturnType == typeof(Task<string?>) ? Task.FromResult<string?>("Mine")
-                : Task.CompletedTask;
-        }
-    }
-
-    private readonly IDialogService _dialogs = DispatchProxy.Create<IDialogService, Dialogs>();
-    private List<string> Notices => ((Dialogs)(object)_dialogs).Notices;
+    private readonly (IDialogService Service, Dialogs Answers) _dialogs = Dialogs.Create();
+    private List<string> Notices => _dialogs.Answers.Messages;
 
     /// <summary>The page over a library of one package, written into its dlc folder and parsed.</summary>
     private async Task<(SongManagerHost Host, Song Song)> Library(TestSong package, bool selected = true)
@@ -53,7 +37,7 @@ public class SongRepairTests
         string path = await package.WriteAsync(Path.Combine(root, "dlc", package.DlcKey.ToLowerInvariant() + "_p.psarc"));
         var song = (await new ToolServices().Explorer.ParseFile(path))!.Single();
         song.Selected = selected;
-        return (new SongManagerHost(root, [song], dialogs: _dialogs), song);
+        return (new SongManagerHost(root, [song], dialogs: _dialogs.Service), song);
     }
 
     private static Song Row(SongManagerViewModel vm) => vm.SongCollection.Single();
@@ -126,6 +110,7 @@ public class SongRepairTests
             return presets.Items.OfType<MenuItem>().Single(m => Equals(m.Header, header));
         }
         var save = Item("Save ticked repairs as preset...");
+        _dialogs.Answers.Names.Enqueue("Mine");
         await ((CommunityToolkit.Mvvm.Input.IAsyncRelayCommand)save.Command!).ExecuteAsync(save.CommandParameter);
         options.FixVolume = false;
         options.AdjustScrollSpeed = false;
