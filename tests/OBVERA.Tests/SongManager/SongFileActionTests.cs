@@ -1,6 +1,7 @@
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using CommunityToolkit.Mvvm.Input;
+using Microsoft.Extensions.DependencyInjection;
 using OBVERA.Core;
 using OBVERA.Core.Interfaces;
 using OBVERA.Plugins.SongManager;
@@ -20,7 +21,7 @@ public class SongFileActionTests
     /// <summary>The page over a dlc folder holding one package per title, scanned as the page does when its library is empty.</summary>
     private async Task<SongManagerHost> Library(params string[] titles)
     {
-        var host = new SongManagerHost(dialogs: _dialogs.Service);
+        var host = new SongManagerHost(services: s => s.AddSingleton(_dialogs.Service));
         foreach (string title in titles)
             await new TestSong { DlcKey = title + "Key", Title = title, Artist = "Band " + title }
                 .WriteAsync(Path.Combine(host.Root, "dlc", title.ToLowerInvariant() + "_p.psarc"));
@@ -195,7 +196,7 @@ public class SongFileActionTests
     [AvaloniaFact]
     public async Task ArchivingZipsTheBackupsAndDeletesTheirFolder()
     {
-        using var host = new SongManagerHost(dialogs: _dialogs.Service);
+        using var host = new SongManagerHost(services: s => s.AddSingleton(_dialogs.Service));
         var view = host.ShowView();
         string corFolder = Constants.ExtensionToFolder[".cor"];
         Directory.CreateDirectory(corFolder);

@@ -28,10 +28,9 @@ internal sealed class SongManagerHost : IDisposable
     /// <param name="root">The folder to reuse, as a second start of the program does; a new one when null.</param>
     /// <param name="songs">Songs already in the library when the page opens.</param>
     /// <param name="gameFolderSet">Whether the settings name the game folder yet.</param>
-    /// <param name="dialogs">Answers the page's dialogs in place of the window's dialog host.</param>
     /// <param name="services">Registrations that replace the program's own (a test's dialogs or messenger).</param>
     public SongManagerHost(string? root = null, IEnumerable<Song>? songs = null, bool gameFolderSet = true,
-        IDialogService? dialogs = null, Action<IServiceCollection>? services = null)
+        Action<IServiceCollection>? services = null)
     {
         Root = root ?? TestWorkFolder.NewFolder();
         Directory.CreateDirectory(Path.Combine(Root, "dlc"));
@@ -47,7 +46,6 @@ internal sealed class SongManagerHost : IDisposable
         collection.AddSingleton(SharedData);
         collection.AddSingleton<IMessenger>(new WeakReferenceMessenger());
         collection.AddSingleton(sp => new SongUserDataStore(sp.GetRequiredService<ILoggingService>(), Path.Combine(Root, "userdata.json")));
-        if (dialogs is not null) collection.AddSingleton(dialogs);
         collection.AddSingleton<SongManagerViewModel>();
         collection.AddTransient<SongManagerView>();
         services?.Invoke(collection);

@@ -37,7 +37,7 @@ public class SongRepairTests
         string path = await package.WriteAsync(Path.Combine(root, "dlc", package.DlcKey.ToLowerInvariant() + "_p.psarc"));
         var song = (await new ToolServices().Explorer.ParseFile(path))!.Single();
         song.Selected = selected;
-        return (new SongManagerHost(root, [song], dialogs: _dialogs.Service), song);
+        return (new SongManagerHost(root, [song], services: s => s.AddSingleton(_dialogs.Service)), song);
     }
 
     private static Song Row(SongManagerViewModel vm) => vm.SongCollection.Single();
