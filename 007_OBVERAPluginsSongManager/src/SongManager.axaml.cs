@@ -319,9 +319,6 @@ partial class SongManagerViewModel : ViewModelBase, IExportableGrid, ILeavable, 
 
         if (fresh.Count == 0) return 0;
 
-        // The highlighted row is swapped for its fresh copy too, so the highlight follows it. Its
-        // path is taken before the shared collection changes, which moves the grid's current row.
-        string? currentPath = (SongCollectionView.CurrentItem as Song)?.FilePath;
         _sharedData.WriteCollection(collection =>
         {
             Dictionary<string, int> index = IndexByPath(collection);
@@ -345,6 +342,8 @@ partial class SongManagerViewModel : ViewModelBase, IExportableGrid, ILeavable, 
             ApplyUserData(fresh);
 
             Dictionary<string, int> index = IndexByPath(SongCollection);
+            // The highlighted row is swapped for its fresh copy too, so the highlight follows it.
+            string? currentPath = (SongCollectionView.CurrentItem as Song)?.FilePath;
             // Status text is held back while rows are swapped and updated once afterwards.
             _suppressStatusText = true;
             try

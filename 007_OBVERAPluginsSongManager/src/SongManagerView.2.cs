@@ -26,9 +26,6 @@ namespace OBVERA.Plugins.SongManager
             return panel;
         }
 
-        private static readonly Avalonia.Media.Geometry StarGeometry =
-            Avalonia.Media.StreamGeometry.Parse("M12 3l2.7 5.6 6.1.9-4.4 4.3 1 6.1L12 17l-5.4 2.9 1-6.1-4.4-4.3 6.1-.9z");
-
         private Border CreateStar(string tag, string fillPath)
         {
             var star = new Border();
@@ -38,7 +35,7 @@ namespace OBVERA.Plugins.SongManager
             // the path inside it; the tag string tells the handler which star was hit.
             star.AddHandler(InputElement.PointerPressedEvent, OnStarPressed, RoutingStrategies.Direct | RoutingStrategies.Bubble);
 
-            var shape = new Avalonia.Controls.Shapes.Path { Data = StarGeometry, Stretch = Avalonia.Media.Stretch.Uniform };
+            var shape = new Avalonia.Controls.Shapes.Path { Data = OBVERA.UserInterface.Controls.SongDetailPanelView.StarGeometry, Stretch = Avalonia.Media.Stretch.Uniform };
             shape.Bind(Shape.FillProperty, new Binding(fillPath));
             star.Child = shape;
             return star;

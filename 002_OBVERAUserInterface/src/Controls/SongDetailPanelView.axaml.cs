@@ -22,6 +22,9 @@ namespace OBVERA.UserInterface.Controls
             InitializeComponent();
         }
 
+        /// <summary>The rating star, also drawn by the song grid's rating cells.</summary>
+        public static readonly Geometry StarGeometry = StreamGeometry.Parse("M12 3l2.7 5.6 6.1.9-4.4 4.3 1 6.1L12 17l-5.4 2.9 1-6.1-4.4-4.3 6.1-.9z");
+
         private void AddResources()
         {
             Resources["IssueSeverityToBrushConverter"] = new IssueSeverityToBrushConverter();
@@ -38,7 +41,7 @@ namespace OBVERA.UserInterface.Controls
             Resources["AccentTealBrush"] = new SolidColorBrush { Color = Color.FromUInt32(0xFF2E5A78) };
             Resources["AccentRedBrush"] = new SolidColorBrush { Color = Color.FromUInt32(0xFF4A2E36) };
 
-            Resources["StarGeometry"] = StreamGeometry.Parse("M12 3l2.7 5.6 6.1.9-4.4 4.3 1 6.1L12 17l-5.4 2.9 1-6.1-4.4-4.3 6.1-.9z");
+            Resources["StarGeometry"] = StarGeometry;
 
             // A FuncTemplate builds a new StackPanel for each items control that uses it, spaced 8
             // pixels apart.

@@ -53,8 +53,9 @@ public class SongEditTests
         var onDisk = await Reread(song.FilePath);
         Assert.Equal(("New Title", "New Artist", 1999), (onDisk.Title.Value, onDisk.ArtistName.Value, onDisk.Year));
         Assert.True(File.Exists(Path.Combine(Constants.RemasteredOrgFolder, Path.GetFileNameWithoutExtension(song.FilePath) + ".org.psarc")));
-        // The grid shows the collection view's rows, refreshed from the written package.
-        await WaitUntil(() => Assert.Single(vm.SongCollectionView!.Cast<Song>()) is { Title.Value: "New Title", ArtistName.Value: "New Artist", Year: 1999 });
+        // The grid shows the collection view's rows.
+        var row = Assert.Single(vm.SongCollectionView!.Cast<Song>());
+        Assert.Equal(("New Title", "New Artist", 1999), (row.Title.Value, row.ArtistName.Value, row.Year));
     }
 
     [AvaloniaFact]

@@ -54,7 +54,7 @@ public class SongFileActionTests
         Assert.False(File.Exists(Dlc(host, "alpha_p.psarc")));
         Assert.Equal(Dlc(host, "alpha_p.disabled.psarc"), song.FilePath);
         Assert.Equal("No", song.Enabled);
-        await WaitUntil(() => vm.ToggleSelectionText == "Enable");
+        Assert.Equal("Enable", vm.ToggleSelectionText);
 
         await RunFromPalette(vm, "Enable / disable");
 

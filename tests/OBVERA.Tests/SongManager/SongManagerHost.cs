@@ -89,13 +89,11 @@ internal sealed class SongManagerHost : IDisposable
     /// <summary>Lets posted work run until <paramref name="done"/> holds, for at most 30 seconds.</summary>
     public static async Task WaitUntil(Func<bool> done)
     {
-        for (int i = 0; i < 1500; i++)
+        for (int i = 0; i < 1500 && !done(); i++)
         {
-            // Posted work runs before each look, so a scan's queued "scanning" state is seen with its first songs.
             Dispatcher.UIThread.RunJobs();
-            if (done()) return;
             await Task.Delay(20);
         }
-        Assert.Fail("Timed out waiting for the Song Manager.");
+        Assert.True(done(), "Timed out waiting for the Song Manager.");
     }
 }
