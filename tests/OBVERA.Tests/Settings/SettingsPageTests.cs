@@ -1,5 +1,6 @@
 using Avalonia.Headless.XUnit;
 using CommunityToolkit.Mvvm.Messaging;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
 using OBVERA.Core;
 using OBVERA.Core.Interfaces;
@@ -9,6 +10,8 @@ using OBVERA.LocalTools.Migration;
 using OBVERA.LocalTools.Storage;
 using OBVERA.Plugins.Settings;
 using OBVERA.Tests.Core;
+using RalvoVo.Services;
+using RalvoVo.ViewModels.Common;
 
 namespace OBVERA.Tests.Settings;
 
@@ -81,6 +84,23 @@ public class SettingsPageTests : IDisposable
         Assert.False(saved.FirstRun);
         Assert.Equal(settings.RsInstalledDir, saved.RsInstalledDir);
         Assert.DoesNotContain(saved.UiState.Keys, k => k.StartsWith("Notifications."));
+    }
+
+    [AvaloniaFact]
+    public void ShowOpensTheMainWindowsActivityLogEveryTime()
+    {
+        var settings = Load();
+        var toasts = new ToastService(settings);
+        var shell = new MainViewModel([], new ServiceCollection().BuildServiceProvider(), settings,
+            new NotificationsViewModel(settings, toasts, null!, null), toasts, new WeakReferenceMessenger(), _logger);
+        var page = Page(settings);
+
+        page.OpenActivityLogCommand.Execute(null);
+        Assert.True(shell.IsLogOpen);
+
+        shell.ToggleLogCommand.Execute(null);
+        page.OpenActivityLogCommand.Execute(null);
+        Assert.True(shell.IsLogOpen);
     }
 
     [AvaloniaFact]

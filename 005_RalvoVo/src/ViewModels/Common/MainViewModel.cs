@@ -83,6 +83,14 @@ internal sealed partial class MainViewModel : ViewModelBase, IPaletteCommandSour
         logger.LogReceived += (level, message) => Dispatcher.UIThread.Post(() => AddLogEntry(level, message));
         logger.LogCleared += () => Dispatcher.UIThread.Post(LogEntries.Clear);
 
+        // Settings' "Show" asks for the activity log; the request is cleared so the next one is seen.
+        settings.PropertyChanged += (_, e) =>
+        {
+            if (e.PropertyName != nameof(AppSettings.ShowLogWindow) || !settings.ShowLogWindow) return;
+            settings.ShowLogWindow = false;
+            IsLogOpen = true;
+        };
+
         messenger.Register<NavigateToPluginRequested>(this);
         messenger.Register<CheckForUpdatesRequested>(this);
         messenger.Register<StatusMessageRequested>(this);
