@@ -21,10 +21,11 @@ public class DataGridDistinctValueFilterFlyout : Flyout
         {
             MaxHeight = 320,
             MinWidth = 200,
-            ItemTemplate = new FuncDataTemplate<Option>((option, _) =>
+            // A container let go when Fill() sets the items again is handed no option.
+            ItemTemplate = new FuncDataTemplate<Option?>((option, _) =>
             {
-                var box = new CheckBox { Content = option.Text, IsChecked = option.IsChecked };
-                box.IsCheckedChanged += (_, _) => option.IsChecked = box.IsChecked == true;
+                var box = new CheckBox { Content = option?.Text, IsChecked = option?.IsChecked };
+                box.IsCheckedChanged += (_, _) => option?.IsChecked = box.IsChecked == true;
                 return box;
             }),
         };

@@ -1,4 +1,5 @@
 using Avalonia.Controls;
+using Avalonia.Markup.Xaml.Styling;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.Messaging;
 using Microsoft.Extensions.DependencyInjection;
@@ -58,12 +59,13 @@ internal sealed class SongManagerHost : IDisposable
     /// <summary>The page's view model, built the first time it is asked for, as opening the page does.</summary>
     public SongManagerViewModel ViewModel => _services.GetRequiredService<SongManagerViewModel>();
 
-    /// <summary>The page shown in a window, bound to its view model.</summary>
+    /// <summary>The page shown in a window, bound to its view model, its grid built with the grid theme.</summary>
     public SongManagerView ShowView()
     {
         var view = _services.GetRequiredService<SongManagerView>();
         view.DataContext = ViewModel;
-        _window = new Window { Content = view, Width = 1400, Height = 800 };
+        var gridTheme = new StyleInclude(new Uri("avares://OBVERA.Tests")) { Source = new Uri("avares://Avalonia.Controls.DataGrid/Themes/Fluent.xaml") };
+        _window = new Window { Styles = { gridTheme }, Content = view, Width = 1400, Height = 800 };
         _window.Show();
         Dispatcher.UIThread.RunJobs();
         return view;

@@ -1,5 +1,7 @@
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
+using Avalonia.VisualTree;
 using OBVERA.Core;
 using OBVERA.Core.Entities;
 using OBVERA.LocalTools.DlcImageOperations;
@@ -87,6 +89,29 @@ public class SongManagerTests
         Assert.True(flyout.Apply());
 
         Assert.Equal(["Beta"], Shown(host.ViewModel));
+    }
+
+    [AvaloniaFact]
+    public void TheAuthorChecklistOpensAgainAndItsTicksFilterTheRows()
+    {
+        var alpha = NewSong("Alpha", 1990);
+        alpha.PackageAuthor = "Ann";
+        var beta = NewSong("Beta", 2005);
+        beta.PackageAuthor = "Bob";
+        using var host = new SongManagerHost(songs: [alpha, beta]);
+        var grid = host.ShowView().SongListMaster;
+        var filterButton = grid.GetVisualDescendants().OfType<DataGridColumnHeader>().Single(h => Equals(h.Content, "Author"))
+            .GetVisualDescendants().OfType<Button>().Single();
+        var flyout = (Flyout)grid.Columns.Single(c => Equals(c.Header, "Author")).FilterFlyout!;
+
+        filterButton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        flyout.Hide();
+        filterButton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        var list = ((Control)flyout.Content!).GetVisualDescendants();
+        list.OfType<CheckBox>().Single(b => Equals(b.Content, "Bob")).IsChecked = false;
+        list.OfType<Button>().Single(b => Equals(b.Content, "OK")).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+        Assert.Equal(["Alpha"], Shown(host.ViewModel));
     }
 
     [AvaloniaFact]
