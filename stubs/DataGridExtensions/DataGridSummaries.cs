@@ -3,6 +3,7 @@
 using System.Collections;
 using System.Collections.ObjectModel;
 using System.Collections.Specialized;
+using System.ComponentModel;
 using System.Globalization;
 using Avalonia.Controls.Primitives;
 using Avalonia.Layout;
@@ -49,7 +50,7 @@ internal static class DataGridSummaries
 
 /// <summary>
 /// The footer row: one text per column with summaries, placed under that column's header and
-/// worked out again whenever the view's rows change.
+/// worked out again whenever the view's rows, or a value of one of them, change.
 /// </summary>
 internal sealed class DataGridSummaryRow : Panel
 {
@@ -58,6 +59,7 @@ internal sealed class DataGridSummaryRow : Panel
     private readonly Dictionary<DataGridColumn, TextBlock> _cells = new();
     private readonly Dictionary<DataGridColumn, Rect> _places = new();
     private INotifyCollectionChanged? _view;
+    private List<INotifyPropertyChanged> _rows = new();
     private bool _pending;
 
     private DataGridSummaryRow(DataGrid grid, Panel headers)
@@ -98,6 +100,7 @@ internal sealed class DataGridSummaryRow : Panel
         LayoutUpdated -= OnLayoutUpdated;
         if (_view is not null) _view.CollectionChanged -= OnRowsChanged;
         _view = null;
+        WatchRows(Array.Empty<object>());
     }
 
     private void OnGridPropertyChanged(object? sender, AvaloniaPropertyChangedEventArgs e)
@@ -116,6 +119,16 @@ internal sealed class DataGridSummaryRow : Panel
 
     private void OnRowsChanged(object? sender, NotifyCollectionChangedEventArgs e) => Schedule();
 
+    private void OnRowValueChanged(object? sender, PropertyChangedEventArgs e) => Schedule();
+
+    // The summed rows are watched, so an edited value (a new rating) shows in the sums.
+    private void WatchRows(IEnumerable rows)
+    {
+        foreach (var row in _rows) row.PropertyChanged -= OnRowValueChanged;
+        _rows = rows.OfType<INotifyPropertyChanged>().ToList();
+        foreach (var row in _rows) row.PropertyChanged += OnRowValueChanged;
+    }
+
     // Row changes often come in bursts (a scan adds songs one by one), so the sums run once after them.
     private void Schedule()
     {
@@ -131,6 +144,7 @@ internal sealed class DataGridSummaryRow : Panel
         _cells.Clear();
         _places.Clear();
         IEnumerable rows = (IEnumerable?)_grid.CollectionView ?? Array.Empty<object>();
+        WatchRows(rows);
         foreach (var column in _grid.Columns.Where(DataGridSummaries.Has))
         {
             var texts = DataGridSummaries.Get(column)

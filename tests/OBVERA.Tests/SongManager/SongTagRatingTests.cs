@@ -103,6 +103,8 @@ public class SongTagRatingTests
         var alpha = vm.SongCollection.Single(s => s.Title.Value == "Alpha");
 
         SelectInGrid(view, alpha).KeyPress(Key.D4, RawInputModifiers.Alt, PhysicalKey.Digit4, "4");
+        // The footer's rating average follows the new rating.
+        await WaitUntil(() => view.SongListMaster.GetVisualDescendants().OfType<TextBlock>().Any(t => t.Text == "Avg 4.0 ★"));
         await vm.LeaveTab();
 
         Assert.Equal(4, alpha.Rating);
