@@ -53,6 +53,8 @@ public class DataGridTools(AppSettings appSettings)
             }
             else
             {
+                // A config saved before its column named the value it shows takes today's name.
+                existingColumnSettings.PropertyName = PropertyNameOf(column, existingColumnSettings.Header);
                 // Width semantics: 0 = auto (unspecified), < 10 = ignore (invalid), >= 10 = apply.
                 if (existingColumnSettings.Width >= 10.0)
                     column.Width = new DataGridLength(existingColumnSettings.Width);
@@ -112,25 +114,26 @@ public class DataGridTools(AppSettings appSettings)
         if (string.IsNullOrEmpty(header))
             return null;
 
-        // The name prefers the binding path, then a template column's string Tag, then the header.
-        var name = column switch
-        {
-			DataGridBoundColumn boundColumn => ExtractBindingPath(boundColumn),
-            DataGridTemplateColumn templateColumn => templateColumn.Tag as string ?? header,
-            _ => header
-        };
-
-        // If that somehow still fails to determine a column name, fall back to header.
-        if (string.IsNullOrEmpty(name))
-            name = header;
-		
         return new DataGridColumnConfig
         {
             Header = header,
             IsVisible = !HiddenByDefault.Contains(header),
-            PropertyName = name,
+            PropertyName = PropertyNameOf(column, header),
             DisplayIndex = ordinalIndex,
         };
+    }
+
+    // The name prefers the column's string Tag, then a bound column's binding path, then the header.
+    private static string PropertyNameOf(DataGridColumn column, string header)
+    {
+        var name = column.Tag as string ?? column switch
+        {
+			DataGridBoundColumn boundColumn => ExtractBindingPath(boundColumn),
+            _ => header
+        };
+
+        // If that somehow still fails to determine a column name, fall back to header.
+        return string.IsNullOrEmpty(name) ? header : name;
     }
 
     // Extracts the binding path as a string, for comparison purposes.

@@ -23,7 +23,7 @@ internal static class SongGridSummaries
                 "ArrangementsInitials" => songs => $"{songs.Sum(s => s.Arrangements.Count):N0} arrangements",
                 "MasteryPeak" => AverageMastery,
                 "Rating" => AverageRating,
-                "IssuesSummary" => songs => $"{songs.Count(s => s.ActiveIssueCount > 0):N0} with issues",
+                "ActiveIssueCount" => songs => $"{songs.Count(s => s.ActiveIssueCount > 0):N0} with issues",
                 _ => null
             };
 

@@ -1,6 +1,5 @@
 using OBVERA.Core.DataGrid;
 using OBVERA.Core.Interfaces;
-using System.Reflection;
 
 namespace OBVERA.LocalTools.DataGridExport;
 
@@ -23,9 +22,16 @@ public abstract class ExportStrategy
     protected static IEnumerable<string> GetValueByPropertyName(List<DataGridColumnConfig> visibleColumns, object row)
     {
         return visibleColumns.Select(col =>
-            row.GetType().GetProperty(col.PropertyName)?.GetValue(row)?.ToString() ?? string.Empty
+            GetValue(row, col.PropertyName)?.ToString() ?? string.Empty
         );
     }
+
+    /// <summary>
+    /// The value at a property name or a dotted path such as "AlbumName.Value"; null where a step
+    /// is missing or null.
+    /// </summary>
+    private static object? GetValue(object row, string path) =>
+        path.Split('.').Aggregate<string, object?>(row, (value, name) => value?.GetType().GetProperty(name)?.GetValue(value));
 
     /// <summary>
     /// Yields one dictionary per item keyed by property name, in column order; missing or null
@@ -38,8 +44,7 @@ public abstract class ExportStrategy
             var dict = new Dictionary<string, object>();
             foreach (var col in visibleColumns)
             {
-                PropertyInfo? propInfo = item.GetType().GetProperty(col.PropertyName);
-                dict[col.PropertyName] = propInfo?.GetValue(item) ?? "";
+                dict[col.PropertyName] = GetValue(item, col.PropertyName) ?? "";
             }
             yield return dict;
         }

@@ -218,10 +218,14 @@ public class SongTagRatingTests
     }
 
     [AvaloniaFact]
-    public async Task EachExportFormatInTheColumnsMenuWritesItsFile()
+    public async Task EachExportFormatInTheColumnsMenuWritesItsFileWithTheGridsValues()
     {
         var dialogs = DispatchProxy.Create<IDialogService, DataGridExportTests.Answering>();
-        using var host = new SongManagerHost(songs: [NewSong("Alpha", 1990), NewSong("Beta", 2005)],
+        // The grid shows Alpha's author and, in Status, its two issues ("Needs DD" and "+1").
+        var alpha = NewSong("Alpha", 1990);
+        alpha.PackageAuthor = "Charter";
+        alpha.QualityIssues = [SongIssueType.NoDynamicDifficulty, SongIssueType.MissingShowlights];
+        using var host = new SongManagerHost(songs: [alpha, NewSong("Beta", 2005)],
             services: s => s.AddSingleton(dialogs));
         var view = host.ShowView();
         view.SongListMaster.SelectedItem = null;
@@ -240,7 +244,11 @@ public class SongTagRatingTests
             await WaitUntil(() => File.Exists(path) && new FileInfo(path).Length > 0);
             Assert.Contains("Alpha", File.ReadAllText(path));
             Assert.Contains("Beta", File.ReadAllText(path));
+            Assert.Contains("Charter", File.ReadAllText(path));
         }
         menu.Hide();
+        var csv = File.ReadAllLines(Path.Combine(folder, "grid.csv")).Skip(1).Select(l => l.Split(';')).ToList();
+        var row = csv.Single(r => r.Contains("Charter"));
+        Assert.Equal("2", row[Array.IndexOf(csv[0], "Status")]);
     }
 }
