@@ -204,6 +204,12 @@ partial class SongManagerViewModel : ViewModelBase, IExportableGrid, ILeavable, 
                 await Dispatcher.UIThread.InvokeAsync(() => SongCollection.Clear());
                 _messenger.Send(new SongsChanged { Source = "SongManager" });
             }
+            else
+            {
+                // A quick scan starts the grid from the shared library, so a song another page
+                // removed from it doesn't come back from the grid's older list.
+                await Dispatcher.UIThread.InvokeAsync(() => SongCollection.ReplaceAll(existingSnapshot));
+            }
 
             try
             {

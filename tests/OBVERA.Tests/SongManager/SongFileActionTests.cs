@@ -1,9 +1,11 @@
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using CommunityToolkit.Mvvm.Input;
+using CommunityToolkit.Mvvm.Messaging;
 using Microsoft.Extensions.DependencyInjection;
 using OBVERA.Core;
 using OBVERA.Core.Interfaces;
+using OBVERA.Core.Messages;
 using OBVERA.Plugins.SongManager;
 using OBVERA.Tests.Core;
 using OBVERA.Tests.LocalTools.Tools;
@@ -88,6 +90,26 @@ public class SongFileActionTests
         Assert.Equal(File.ReadAllBytes(Dlc(host, "backupsong_p.psarc")),
             File.ReadAllBytes(Path.Combine(Constants.BackupsFolder, "backupsong_p.psarc")));
         Assert.False(vm.SongCollection.Single().Selected);
+    }
+
+    [AvaloniaFact]
+    public async Task ASongAnotherPageDeletedIsGoneAfterThePagesNextScan()
+    {
+        var host = await Library("Alpha", "Beta");
+        var vm = host.ViewModel;
+        // The first scan has saved and shown the library.
+        await WaitUntil(() => vm.SongsMasterVisible);
+        var alpha = host.SharedData.ReadCollection(c => c.Single(s => s.Title.Value == "Alpha"));
+        // What the Duplicates page's Delete does: the file goes, the song leaves the library, the pages are told.
+        File.Delete(alpha.FilePath);
+        host.SharedData.WriteCollection(c => c.Remove(alpha));
+        host.Services.GetRequiredService<IMessenger>().Send(new SongsChanged { Source = "Duplicates", Kind = ChangeKind.Deleted });
+
+        await vm.ActivateAsync();
+        await WaitUntil(() => vm.MenuStripEnabled && !File.ReadAllText(host.SongsInfoPath).Contains("alpha_p.psarc"));
+
+        Assert.Equal(["Beta"], vm.SongCollection.Select(s => s.Title.Value));
+        Assert.Equal(["Beta"], host.SharedData.ReadCollection(c => c.Select(s => s.Title.Value).ToList()));
     }
 
     [AvaloniaFact]
