@@ -437,8 +437,8 @@ partial class SongManagerViewModel : ViewModelBase, IExportableGrid, ILeavable, 
             {
                 if (!await Rescan(fullRescan)) return;
 
-                // A queued rerun sets a reload flag and saves only; otherwise the scan saves and
-                // reloads from the file straight away.
+                // A queued rerun sets a reload flag and saves only; otherwise the scan saves,
+                // reloads from the file straight away and checks for song updates.
                 if (_scanGate.RerunQueued)
                 {
                     _needsReload = true;
@@ -450,6 +450,7 @@ partial class SongManagerViewModel : ViewModelBase, IExportableGrid, ILeavable, 
                     // reload would read the previous list.
                     await SaveSongCollectionToFile();
                     await LoadFromSaveFileAsync();
+                    _ = CheckForUpdatesAfterScanAsync();
                 }
             }
             catch (Exception ex)

@@ -19,6 +19,7 @@ using OBVERA.UserInterface.Palette;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using CommunityToolkit.Mvvm.Messaging;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 
 namespace OBVERA.Plugins.SongManager;
@@ -33,6 +34,66 @@ internal partial class SongManagerViewModel : ViewModelBase,
     IRecipient<SongUserDataChanged>,
     IPaletteCommandSource
 {
+    /// <summary>
+    /// After a scan: marks the songs the synced Ignition catalog has newer, and, when asked to and
+    /// signed in, tags each song with its place in the user's Ignition collection.
+    /// </summary>
+    private async Task CheckForUpdatesAfterScanAsync()
+    {
+        var library = _serviceProvider.GetRequiredService<IgnitionLibraryService>();
+        bool useCatalog = library.Catalog.HasMirror;
+        bool checkCollection = _appSettings.CheckForUpdateOnScan && _serviceProvider.GetRequiredService<IgnitionUserService>().IsLoggedIn;
+        if (!useCatalog && !checkCollection) return;
+        List<Song> snapshot = _sharedData.ReadCollection(c => c.ToList());
+
+        // Any failure in either lookup is logged as a warning and leaves the songs untagged;
+        // the scan itself is not affected.
+        try
+        {
+            var matches = useCatalog
+                ? await library.MatchLibraryAsync(snapshot)
+                : null;
+            CollectionComparisonResult? result = null;
+            if (checkCollection)
+            {
+                _logger.Log(LogLevel.Information, "Checking for song updates after scan...");
+                result = await _ignitionCollectionComparer.CompareAsync(snapshot);
+                _logger.Log(LogLevel.Information,
+                    result.Outdated.Count > 0 ? $"Found {result.Outdated.Count} outdated song(s) in your collection." : "All songs are up to date.");
+            }
+
+            // Tags and the view are changed on the UI thread, after both lookups have finished
+            // off it, so bound collections are only touched from that thread.
+            await Dispatcher.UIThread.InvokeAsync(ApplyResults);
+
+            // The scan saved before this check; a scan running now saves the file itself.
+            if (!_scanGate.IsRunning) await SaveSongCollectionToFile();
+
+            void ApplyResults()
+            {
+                // A truncated comparison is not applied, so a partial result never tags songs;
+                // only a complete comparison updates collection tags.
+                if (result != null && !result.Truncated)
+                {
+                    ApplyCollectionTags(snapshot, result);
+                }
+
+                if (matches != null)
+                {
+                    var count = library.ApplyToSongs(matches);
+                    _logger.Log(LogLevel.Information, $"Ignition catalog: {count} song(s) have a newer version.");
+                }
+
+                SongCollectionView.Refresh();
+                AfterRowDataChanged(false);
+            }
+        }
+        catch (Exception ex)
+        {
+            _logger.Log(LogLevel.Warning, "Post-scan update check failed: " + ex.Message);
+        }
+    }
+
     private sealed class SongKeyMatcher
     {
         public HashSet<string> keys = null!;

@@ -6,8 +6,11 @@ using Microsoft.Extensions.DependencyInjection;
 using OBVERA.Core.Entities;
 using OBVERA.Core.Interfaces;
 using OBVERA.Core.Messages;
+using OBVERA.LocalTools.Ignition;
 using OBVERA.Plugins.SongManager;
+using OBVERA.Tests.Core;
 using OBVERA.Tests.Ignition;
+using OBVERA.Tests.LocalTools.Tools;
 using OBVERA.UserInterface.ViewModels;
 
 namespace OBVERA.Tests.SongManager;
@@ -55,6 +58,24 @@ public class SongIgnitionTests
 
         Assert.Equal(2, song.IgnitionId);
         Assert.StartsWith("Marrow Kings - Crown of Ash: Ignition has v1.2, you have v1.0.", Assert.Single(dialogs));
+    }
+
+    [AvaloniaFact]
+    public async Task AScanFlagsASongTheSyncedCatalogueHasNewerAndSavesTheFlag()
+    {
+        await using var standIn = await StandIn.StartAsync(StandIn.Catalogue(Rows));
+        // The catalogue mirror is kept in the page's own folder, out of the other tests' way.
+        string root = TestWorkFolder.NewFolder();
+        var host = new SongManagerHost(root, services: s => s.AddSingleton(_ => standIn.Catalog(root)));
+        await host.Services.GetRequiredService<IgnitionLibraryService>().Catalog.SyncAsync();
+        await new TestSong { DlcKey = "CrownOfAsh", Artist = "Marrow Kings", Title = "Crown of Ash", Author = "charter", Version = "1.0" }
+            .WriteAsync(Path.Combine(host.Root, "dlc", "crown_p.psarc"));
+
+        var page = host.ViewModel;
+        await SongManagerHost.WaitUntil(() => page.UpdateCount == 1 && File.ReadAllText(host.SongsInfoPath).Contains("\"UpdateAvailable\":true"));
+
+        Assert.Equal("1.2", page.SongCollection.Single().LatestIgnitionVersion);
+        Assert.True(page.IsUpdateBannerVisible);
     }
 
     [AvaloniaFact]
