@@ -113,6 +113,7 @@ internal partial class SongManagerViewModel : ViewModelBase,
         Library
     }
 
+    [RelayCommand]
     private async Task BackupSongLibraryAsync()
     {
         // The library survey runs off the UI thread; an empty library ends here before any folder
@@ -179,6 +180,7 @@ internal partial class SongManagerViewModel : ViewModelBase,
         }
     }
 
+    [RelayCommand]
     private async Task CleanDlcFolderAsync()
     {
         // An empty list of leftover files ends here with a message, so the move is never started

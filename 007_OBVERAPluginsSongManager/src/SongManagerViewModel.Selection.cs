@@ -129,6 +129,8 @@ internal partial class SongManagerViewModel
             yield return new PaletteCommand("Library", "Rescan", TriggerRescanCommand, Gesture: "F5");
             yield return new PaletteCommand("Library", "Full rescan", FullRescanCommand, Hint: "Re-reads every file", Gesture: "Shift+F5", Keywords: "reparse");
             yield return new PaletteCommand("Library", "Compare collection with Ignition", CompareCollectionCommand, Keywords: "updates outdated");
+            yield return new PaletteCommand("Library", "Back up song library…", BackupSongLibraryCommand, Keywords: "backup copy dlc");
+            yield return new PaletteCommand("Library", "Clean 'dlc' folder…", CleanDlcFolderCommand, Keywords: "leftover bak cor max org dup");
         }
         // Offered only when there are updates, with their count text as the hint.
         if (UpdateCount > 0)

@@ -113,6 +113,21 @@ public class SongFileActionTests
     }
 
     [AvaloniaFact]
+    public async Task LibraryBackupCopiesThePackagesIntoTheChosenFolder()
+    {
+        var host = await Library("Alpha", "Beta");
+        string chosen = TestWorkFolder.NewFolder();
+        Said.Folders.Enqueue(chosen);
+
+        await RunFromPalette(host.ViewModel, "Back up song library…");
+
+        string backup = Assert.Single(Directory.GetDirectories(chosen));
+        Assert.StartsWith("OBVERA Library Backup ", Path.GetFileName(backup));
+        Assert.Equal(File.ReadAllBytes(Dlc(host, "alpha_p.psarc")), File.ReadAllBytes(Path.Combine(backup, "alpha_p.psarc")));
+        Assert.Equal(File.ReadAllBytes(Dlc(host, "beta_p.psarc")), File.ReadAllBytes(Path.Combine(backup, "beta_p.psarc")));
+    }
+
+    [AvaloniaFact]
     public async Task MoveTakesTheSongOutAndUndoBringsItBack()
     {
         var host = await Library("Alpha", "Beta");
