@@ -433,6 +433,7 @@ partial class SongManagerViewModel : ViewModelBase, IExportableGrid, ILeavable, 
 
         _ = Task.Run(async () =>
         {
+            bool checkForUpdates = false;
             try
             {
                 if (!await Rescan(fullRescan)) return;
@@ -450,7 +451,7 @@ partial class SongManagerViewModel : ViewModelBase, IExportableGrid, ILeavable, 
                     // reload would read the previous list.
                     await SaveSongCollectionToFile();
                     await LoadFromSaveFileAsync();
-                    _ = CheckForUpdatesAfterScanAsync();
+                    checkForUpdates = true;
                 }
             }
             catch (Exception ex)
@@ -474,6 +475,8 @@ partial class SongManagerViewModel : ViewModelBase, IExportableGrid, ILeavable, 
                         _progressService.CurrentFile = string.Empty;
                         _progressService.Detail = string.Empty;
                     });
+                    // Started once the scan has ended, so the check's save isn't taken for a scan's.
+                    if (checkForUpdates) _ = CheckForUpdatesAfterScanAsync();
                 }
                 else if (_scanCancelled)
                 {
