@@ -61,8 +61,15 @@ public sealed class DownloadRepairPageTests : IDisposable
     public async Task APackageDroppedInTheWatchedFolderIsRepairedAndFiledByTheTemplate()
     {
         _page.SubfolderTemplate = "<author>/{title}";
+        // IsMonitoring reads true before the monitor makes its watchers, so the drop waits until the
+        // monitor logs that the downloads folder's watcher is raising events.
+        var watching = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        _services.Logger.LogReceived += (_, message) =>
+        {
+            if (message == $"Started watching folder: {_downloads}") watching.TrySetResult();
+        };
         _page.IsWatching = true;
-        await Until(() => _monitor.IsMonitoring);
+        await watching.Task.WaitAsync(TimeSpan.FromSeconds(60));
 
         // Built beside the folder, then moved in whole, as a browser finishes a download.
         string built = await new TestSong { AudioSeconds = 1 }.WriteAsync(Path.Combine(_work, "dropped_p.psarc"));
