@@ -20,7 +20,7 @@ public class SongEditTests
         foreach (var other in others)
             await other.WriteAsync(Path.Combine(host.Root, "dlc", other.DlcKey.ToLowerInvariant() + "_p.psarc"));
         var vm = host.ViewModel;
-        await WaitUntil(() => vm.SongCollection.Count == 1 + others.Length && !vm.IsScanningVisible);
+        await WaitUntil(() => vm.SongCollection.Count == 1 + others.Length && ScanEnded(vm));
         var song = vm.SongCollection.Single(s => s.FilePath == path);
         // Highlighted in the grid, which makes it the collection view's current row.
         vm.ClickSelectedItems = [song];

@@ -28,7 +28,7 @@ public class SongFileActionTests
             await new TestSong { DlcKey = title + "Key", Title = title, Artist = "Band " + title }
                 .WriteAsync(Path.Combine(host.Root, "dlc", title.ToLowerInvariant() + "_p.psarc"));
         var vm = host.ViewModel;
-        await WaitUntil(() => vm.SongCollection.Count == titles.Length && vm.MenuStripEnabled);
+        await WaitUntil(() => vm.SongCollection.Count == titles.Length && vm.MenuStripEnabled && ScanEnded(vm));
         return host;
     }
 

@@ -1,3 +1,4 @@
+using System.Reflection;
 using Avalonia.Controls;
 using Avalonia.Markup.Xaml.Styling;
 using Avalonia.Threading;
@@ -87,6 +88,13 @@ internal sealed class SongManagerHost : IDisposable
         Enabled = enabled,
         Arrangements = [new Arrangement { ArrangementName = "Lead", Tuning = "E Standard", TuningOffsets = tuning ?? new short[6] }],
     };
+
+    /// <summary>
+    /// True once the page's scan has ended, its save and reload included. The scanning overlay goes
+    /// before that reload replaces the rows, so a test acting in between loses its highlighted row.
+    /// </summary>
+    public static bool ScanEnded(SongManagerViewModel vm) => !((ScanGate)typeof(SongManagerViewModel)
+        .GetField("_scanGate", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(vm)!).IsRunning;
 
     /// <summary>Lets posted work run until <paramref name="done"/> holds, for at most 30 seconds.</summary>
     public static async Task WaitUntil(Func<bool> done)
