@@ -61,9 +61,10 @@ public class DataGridTools(AppSettings appSettings)
                 else if (existingColumnSettings.Width == 0)
                     column.Width = DataGridLength.Auto;
 
-                // A saved index is applied unchecked on load, unlike the range check in the change
-                // handler below.
-                column.DisplayIndex = existingColumnSettings.DisplayIndex;
+                // A saved index is range-checked on load, like the change handler below.
+                if (existingColumnSettings.DisplayIndex >= 0 &&
+                    existingColumnSettings.DisplayIndex < dataGrid.Columns.Count)
+                    column.DisplayIndex = existingColumnSettings.DisplayIndex;
                 column.IsVisible = existingColumnSettings.IsVisible;
             }
 
