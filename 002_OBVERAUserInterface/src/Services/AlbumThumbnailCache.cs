@@ -102,8 +102,11 @@ public static class AlbumThumbnailCache
             }
         }
 
-        // Load removes its own entry when done, so a failed load is retried on the next request.
-        return InFlight.GetOrAdd(key, k => Load(k, psarcPath));
+        // The entry is removed once the load completes, so a failed load is retried on the next request.
+        var task = InFlight.GetOrAdd(key, k => Load(k, psarcPath));
+        _ = task.ContinueWith(t => InFlight.TryRemove(new KeyValuePair<string, Task<Bitmap?>>(key, t)),
+            TaskScheduler.Default);
+        return task;
     }
 
     private static async Task<Bitmap?> Load(string key, string psarcPath)
