@@ -45,6 +45,7 @@ public sealed class SongIgnitionActions : ISongIgnitionActions
     private DateTime _loadedAt;
     private DateTime _failedAt = DateTime.MinValue;
     private Task<IgnitionFavoriteIds?>? _loading;
+    private int _generation;
 
     private void Forget()
     {
@@ -52,6 +53,8 @@ public sealed class SongIgnitionActions : ISongIgnitionActions
         {
             _saved = null;
             _loved = null;
+            _loading = null;
+            _generation++;
             // Clearing the failure time lets the next lookup fetch at once instead of waiting out
             // the failure window.
             _failedAt = DateTime.MinValue;
@@ -87,13 +90,17 @@ public sealed class SongIgnitionActions : ISongIgnitionActions
     /// </summary>
     private async Task<IgnitionFavoriteIds?> LoadAsync()
     {
+        // Runs synchronously under the caller's lock up to the first await.
+        var generation = _generation;
         try
         {
             var result = await api.GetFavoritesAsync().ConfigureAwait(false);
             if (result == null)
             {
                 // A null result counts as a failure and leaves any earlier cached sets in place.
-                lock (_sync) _failedAt = DateTime.UtcNow;
+                lock (_sync)
+                    if (generation == _generation)
+                        _failedAt = DateTime.UtcNow;
                 return null;
             }
 
@@ -102,6 +109,8 @@ public sealed class SongIgnitionActions : ISongIgnitionActions
 
             lock (_sync)
             {
+                if (generation != _generation)
+                    return null;
                 _saved = saved;
                 _loved = loved;
                 _loadedAt = DateTime.UtcNow;
@@ -114,7 +123,8 @@ public sealed class SongIgnitionActions : ISongIgnitionActions
             // Always clears the pending task, even when the fetch throws, so a later lookup can
             // start a new one.
             lock (_sync)
-                _loading = null;
+                if (generation == _generation)
+                    _loading = null;
         }
     }
 
