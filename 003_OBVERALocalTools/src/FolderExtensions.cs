@@ -69,7 +69,7 @@ namespace OBVERA.LocalTools
                     // Something inside is still in use. Delete the files one by one,
                     // then retry.
                     foreach (var file in Directory
-                        .EnumerateFiles(dirPath, "*", SearchOption.AllDirectories)
+                        .EnumerateFiles(dirPath, "*", includeSubDirs ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly)
                         .ToList())
                     {
                         // Folders are left for the next Directory.Delete pass; this only clears
