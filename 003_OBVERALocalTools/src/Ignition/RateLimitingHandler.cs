@@ -28,44 +28,43 @@ public sealed class RateLimitingHandler : DelegatingHandler
         await _semaphore.WaitAsync(cancellationToken);
         try
         {
-            TimeSpan delay;
-
-            lock (_lock)
+            while (true)
             {
-                var now = DateTime.UtcNow;
+                TimeSpan delay;
 
-                // Remove timestamps outside the window
-                while (_requestTimestamps.Count > 0 && now - _requestTimestamps.Peek() > _window)
+                lock (_lock)
                 {
-                    _requestTimestamps.Dequeue();
+                    var now = DateTime.UtcNow;
+
+                    // Remove timestamps outside the window
+                    while (_requestTimestamps.Count > 0 && now - _requestTimestamps.Peek() > _window)
+                    {
+                        _requestTimestamps.Dequeue();
+                    }
+
+                    // With the defaults, a 31st request within 60 s waits until the oldest one is 60 s
+                    // old, plus a 50 ms margin.
+                    if (_requestTimestamps.Count >= _maxRequests)
+                    {
+                        // Wait until the oldest request falls outside the window
+                        var oldest = _requestTimestamps.Peek();
+                        // The check and the enqueue run under the same lock, and woken requests
+                        // check the count again, so only those that fit in the window proceed.
+                        delay = _window - (now - oldest) + TimeSpan.FromMilliseconds(50);
+                    }
+                    else
+                    {
+                        // The timestamp marks when the request is sent, not when it entered, so time spent
+                        // delaying does not count against the window.
+                        _requestTimestamps.Enqueue(now);
+                        break;
+                    }
                 }
 
-                // With the defaults, a 31st request within 60 s waits until the oldest one is 60 s
-                // old, plus a 50 ms margin.
-                if (_requestTimestamps.Count >= _maxRequests)
+                if (delay > TimeSpan.Zero)
                 {
-                    // Wait until the oldest request falls outside the window
-                    var oldest = _requestTimestamps.Peek();
-                    // The check and the enqueue run under separate locks, so requests woken at the
-                    // same moment can each pass the count check before any of them enqueues.
-                    delay = _window - (now - oldest) + TimeSpan.FromMilliseconds(50);
+                    await Task.Delay(delay, cancellationToken);
                 }
-                else
-                {
-                    delay = TimeSpan.Zero;
-                }
-            }
-
-            if (delay > TimeSpan.Zero)
-            {
-                await Task.Delay(delay, cancellationToken);
-            }
-
-            lock (_lock)
-            {
-                // The timestamp marks when the request is sent, not when it entered, so time spent
-                // delaying does not count against the window.
-                _requestTimestamps.Enqueue(DateTime.UtcNow);
             }
 
             return await base.SendAsync(request, cancellationToken);
