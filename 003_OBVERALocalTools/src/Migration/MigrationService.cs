@@ -23,6 +23,11 @@ public class MigrationService
     private const string DuplicatesDir = "Duplicates";
     private const string ProfileBackupsDir = "ProfileBackups";
 
+    // Full path of the folder being moved into, so the walk does not descend into it when it
+    // sits inside the legacy folder.
+    [ThreadStatic]
+    private static string? _moveDestinationRoot;
+
     public MigrationService(ILoggingService logger)
     {
         _logger = logger;
@@ -365,7 +370,9 @@ public class MigrationService
             }
 
             // Counters are passed by ref so one running total covers the whole recursive walk.
+            _moveDestinationRoot = Path.GetFullPath(newPath).TrimEnd(Path.DirectorySeparatorChar);
             MoveDirectoryMerge(oldPath, newPath, ref moved, ref duplicates, ref failed);
+            _moveDestinationRoot = null;
 
             // Deletes only directories left empty; any file that failed to move keeps its folder
             // and the root in place.
@@ -418,6 +425,11 @@ public class MigrationService
 
         foreach (var subdir in Directory.EnumerateDirectories(sourceDir))
         {
+            if (_moveDestinationRoot != null
+                && Path.GetFullPath(subdir).TrimEnd(Path.DirectorySeparatorChar)
+                    .Equals(_moveDestinationRoot, StringComparison.OrdinalIgnoreCase))
+                continue;
+
             var destSub = Path.Combine(destDir, Path.GetFileName(subdir));
             MoveDirectoryMerge(subdir, destSub, ref moved, ref duplicates, ref failed);
         }
