@@ -461,12 +461,9 @@ public class TagService
         // Normaliza para clasificar tunings comunes
         var normalized = tuning.ToLowerInvariant();
 
-        // Any "standard" that is not Eb, Drop or "d " counts as E Standard, so "C Standard" is
-        // classed as E Standard.
-        if (normalized.Contains("e standard") || normalized == "e" ||
-            normalized.Contains("standard") && !normalized.Contains("eb") &&
-            !normalized.Contains("e♭") &&
-            !normalized.Contains("d ") && !normalized.Contains("drop"))
+        // Only "E Standard", a bare "e" or a bare "standard" count as E Standard, so "C Standard"
+        // is not classed as E Standard.
+        if (normalized.Contains("e standard") || normalized == "e" || normalized == "standard")
         {
             return ("sys:tuning:standard", "E Standard");
         }
