@@ -573,8 +573,11 @@ namespace RalvoVo.ViewModels.Common
             }
             finally
             {
-                _signInCts = null;
-                IsBusy = false;
+                if (_signInCts == cts)
+                {
+                    _signInCts = null;
+                    IsBusy = false;
+                }
             }
         }
 
