@@ -223,7 +223,16 @@ partial class SongManagerViewModel : ViewModelBase, IExportableGrid, ILeavable, 
             {
                 // A cancel restores the snapshot only on a full rescan; a quick rescan never
                 // cleared anything. No save follows because false is returned.
-                if (fullRescan) _sharedData.WriteCollection(c => RestoreCollection(c, existingSnapshot));
+                if (fullRescan)
+                {
+                    _sharedData.WriteCollection(c => RestoreCollection(c, existingSnapshot));
+                    await Dispatcher.UIThread.InvokeAsync(() =>
+                    {
+                        if (!string.IsNullOrEmpty(SearchText)) SearchCdlc(SearchText, force: true);
+                        else RebuildSongList(clearSearchBox: false, force: true);
+                    });
+                    _messenger.Send(new SongsChanged { Source = "SongManager" });
+                }
                 _scanCancelled = true;
                 _logger.Log(LogLevel.Information, "Scan stopped.");
                 return false;
