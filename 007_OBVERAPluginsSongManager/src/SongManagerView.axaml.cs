@@ -41,7 +41,7 @@ namespace OBVERA.Plugins.SongManager
             // element included, is SongListMaster itself and not some other grid.
             bool isGridFocus = ancestor != null && ancestor.FindAncestorOfType<Avalonia.Controls.DataGrid>(true) == SongListMaster;
             bool spaceEnterOK =
-                isGridFocus && focused is not ToggleButton
+                isGridFocus && !inTextInput && focused is not ToggleButton
                 && focused is not Button;
 
             // Delete, edit, enable/disable and full rescan only run while the menu strip is
