@@ -113,11 +113,11 @@ internal partial class SongManagerViewModel : ViewModelBase, IExportableGrid, IL
     /// </summary>
     private bool IsInScanRoot(string folder)
     {
-        var target = Path.GetFullPath(folder);
+        var target = Path.TrimEndingDirectorySeparator(Path.GetFullPath(folder));
         return new[] { _appSettings.Rs2DlcFolder }
             .Concat(_appSettings.AdditionalDlcDirectories ?? new ObservableCollection<string>())
             .Where(r => !string.IsNullOrWhiteSpace(r))
-            .Select(r => Path.GetFullPath(r))
+            .Select(r => Path.TrimEndingDirectorySeparator(Path.GetFullPath(r)))
             .Any(root => target.Equals(root, StringComparison.OrdinalIgnoreCase)
                 || target.StartsWith(root.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar,
                     StringComparison.OrdinalIgnoreCase));
