@@ -230,16 +230,14 @@ namespace OBVERA.Core.Utils
             if (!File.Exists(foldersVdf))
                 return new List<string>();
 
-            // Matches a line that opens with one tab and a quoted number, then takes the last
-            // quoted string on that line. It picks up the quoted path from the "path" entries in
-            // library lists. Lines nested deeper or written with spaces are skipped.
-            var pathRegex = new Regex(@"^\t""\d+"".*""([^""]*)""");
+            // Takes the path of each library numbered from 1: the quoted value on its line in the
+            // flat list, or its "path" entry in the nested list. Library 0 is the Steam folder
+            // itself, which callers check on their own.
+            var pathRegex = new Regex(@"^\t""[1-9]\d*""(?:\s*\{[^{}]*?""path"")?\s+""([^""]*)""", RegexOptions.Multiline);
             var libraries = new List<string>();
-            string[] lines = File.ReadAllLines(foldersVdf);
-            foreach (string line in lines)
+            foreach (Match match in pathRegex.Matches(File.ReadAllText(foldersVdf)))
             {
-                Match match = pathRegex.Match(line);
-                if (match.Success && !string.IsNullOrEmpty(match.Groups[1].Value))
+                if (!string.IsNullOrEmpty(match.Groups[1].Value))
                     libraries.Add(match.Groups[1].Value);
             }
             return libraries;
@@ -272,7 +270,7 @@ namespace OBVERA.Core.Utils
 
         private static string GetMacSteamPath()
         {
-            string home = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
+            string home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
             string foldersVdf = Path.Combine(home, "Library", "Application Support", "Steam", "steamapps", "libraryfolders.vdf");
             if (!File.Exists(foldersVdf))
             {
