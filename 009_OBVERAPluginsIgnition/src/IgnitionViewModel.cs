@@ -375,6 +375,7 @@ internal partial class IgnitionViewModel : ViewModelBase, IActivatable
     partial void OnIsLoadingChanged(bool value)
     {
         OnPropertyChanged(nameof(NoUpdates));
+        OnPropertyChanged(nameof(ShowNoUpdates));
         OnPropertyChanged(nameof(ShowSavedFailed));
     }
 
