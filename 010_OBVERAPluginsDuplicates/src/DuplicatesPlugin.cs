@@ -193,7 +193,8 @@ public partial class DuplicatesViewModel : ObservableRecipient, IRecipient<Songs
                           select new DuplicateFlatGroup(files))
                              .OrderByDescending(f => f.Song.FileDate)
                              .ThenByDescending(f => f.Song.ArrangementVersion
-                                 ?? f.Song.Version.GetValueOrDefault())))));
+                                 ?? f.Song.Version.GetValueOrDefault()))))
+                    .Where(d => d.FlatGroups.Count > 0));
 
             // The view groups rows by song name for display.
             DuplicateCollectionView = new DataGridCollectionView(DuplicateCollection);
