@@ -1,6 +1,7 @@
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
 using IgnitionServer;
 using OBVERA.Core;
 using OBVERA.Plugins.Ignition;
@@ -48,6 +49,26 @@ public class IgnitionPageTests
         Dispatcher.UIThread.RunJobs();
         var tabs = ((IgnitionView)window.Content).FindControl<ItemsControl>("TabStrip")!;
         Assert.Equal(5, tabs.ItemCount);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task AnUpToDateLibrarySaysSoOnceTheRefreshEnds()
+    {
+        await using var standIn = await StandIn.StartAsync(StandIn.Catalogue((1, "Marrow Kings", "Bone Orchard", "3.0")));
+        await standIn.SignInAsync();
+        standIn.Get<SharedData>().ReplaceCollection([StandIn.Song("Marrow Kings", "Bone Orchard", "3.0")]);
+        var page = (IgnitionViewModel)standIn.Get(new IgnitionPlugin().ViewModelType);
+        var window = new Window { Content = new IgnitionView { DataContext = page } };
+        window.Show();
+
+        await page.RefreshCommand.ExecuteAsync(null);
+        Dispatcher.UIThread.RunJobs();
+
+        Assert.Empty(page.Updates);
+        var empty = window.GetVisualDescendants().OfType<TextBlock>()
+            .Single(t => t.Text == "Everything in your library is up to date.");
+        Assert.True(empty.IsVisible);
         window.Close();
     }
 }
