@@ -64,4 +64,20 @@ public class MigrationTests : IDisposable
         Assert.Equal("backup", File.ReadAllText(Path.Combine(work, "Backups", "song_p.bak.psarc")));
         Assert.False(Directory.Exists(old));
     }
+
+    [Fact]
+    public async Task AWorkFolderInsideTheOldFolderIsNotMovedIntoItself()
+    {
+        string old = Directory.CreateDirectory(Path.Combine(_root, "OBVERA")).FullName;
+        string work = Directory.CreateDirectory(Path.Combine(old, "OBVERA2")).FullName;
+        File.WriteAllText(Path.Combine(old, "notes.txt"), "stray");
+        File.WriteAllText(Path.Combine(work, "songsInfo.json"), "[]");
+        var migration = new MigrationService(new LoggingService(NullLoggerFactory.Instance));
+
+        var moved = await migration.MoveWorkFolderAsync(old, work);
+
+        Assert.Equal((1, 0), (moved.FilesMoved, moved.Failed));
+        Assert.Equal("stray", File.ReadAllText(Path.Combine(work, "notes.txt")));
+        Assert.Equal("[]", File.ReadAllText(Path.Combine(work, "songsInfo.json")));
+    }
 }
