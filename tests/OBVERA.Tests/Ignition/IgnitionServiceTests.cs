@@ -151,6 +151,24 @@ public class IgnitionServiceTests
     }
 
     [Fact]
+    public async Task RequestsThatWaitTogetherStillKeepToTheLimit()
+    {
+        await using var standIn = await StandIn.StartAsync(StandIn.Catalogue(Rows));
+        using var http = StandIn.Client(new RateLimitingHandler(maxRequests: 2, windowSeconds: 2), TimeSpan.FromSeconds(30),
+            IgnitionSite.At("https://ignition4.example/api/v1/"));
+        var clock = Stopwatch.StartNew();
+
+        // One request now and one a second later fill the window; of two sent together after them,
+        // only one fits once the first leaves it, the other waits for the second to leave as well.
+        (await http.GetAsync("cdlcs?q=")).EnsureSuccessStatusCode();
+        await Task.Delay(TimeSpan.FromSeconds(1));
+        (await http.GetAsync("cdlcs?q=")).EnsureSuccessStatusCode();
+        await Task.WhenAll(Enumerable.Range(0, 2).Select(async _ => (await http.GetAsync("cdlcs?q=")).EnsureSuccessStatusCode()));
+
+        Assert.True(clock.Elapsed >= TimeSpan.FromSeconds(3), $"four requests took {clock.Elapsed}");
+    }
+
+    [Fact]
     public async Task AnAttemptThatHangsTimesOutAsATransientFailure()
     {
         // A server that accepts the connection and never answers.
