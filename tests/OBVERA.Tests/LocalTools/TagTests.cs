@@ -37,6 +37,21 @@ public class TagTests
     }
 
     [Fact]
+    public void AStandardTuningOtherThanEIsNotTaggedEStandard()
+    {
+        var song = new Song
+        {
+            DlcKey = "LowSong",
+            FileName = "lowsong_p.psarc",
+            Arrangements = [new Arrangement { ArrangementName = "Lead", Tuning = "C Standard" }],
+        };
+
+        new TagService(Log).ApplyTagsDisplayToSong(song);
+
+        Assert.Equal("PC, CDLC, Enabled, Custom Tuning, No DD", song.TagsDisplay);
+    }
+
+    [Fact]
     public async Task RatingAndNotesAreSavedAndFollowTheFileWhenMovedOrDisabled()
     {
         string path = Path.Combine(TestWorkFolder.NewFolder(), "songUserData.json");
