@@ -1,6 +1,7 @@
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
+using Avalonia.Threading;
 using Avalonia.VisualTree;
 using OBVERA.Core;
 using OBVERA.Core.Entities;
@@ -9,6 +10,7 @@ using OBVERA.Plugins.SongManager;
 using OBVERA.Tests.Core;
 using Rocksmith2014.Essentials;
 using SkiaSharp;
+using System.Reflection;
 using OBVERA.Tests.LocalTools.Tools;
 using OBVERA.UserInterface.ViewModels;
 using static OBVERA.Tests.SongManager.SongManagerHost;
@@ -39,6 +41,26 @@ public class SongManagerTests
         var next = new SongManagerHost(host.Root).ViewModel;
         await WaitUntil(() => next.SongCollection.Count == 2);
         Assert.False(next.IsScanningVisible);
+    }
+
+    [AvaloniaFact]
+    public async Task ACancelledFullRescanShowsTheLibraryAgain()
+    {
+        var host = new SongManagerHost();
+        await new TestSong { DlcKey = "FirstSong", Title = "First" }.WriteAsync(Path.Combine(host.Root, "dlc", "first_p.psarc"));
+        await new TestSong { DlcKey = "SecondSong", Title = "Second" }.WriteAsync(Path.Combine(host.Root, "dlc", "second_p.psarc"));
+        var vm = host.ViewModel;
+        await WaitUntil(() => vm.SongCollection.Count == 2 && ScanEnded(vm));
+        var scanCts = typeof(SongManagerViewModel).GetField("_scanCts", BindingFlags.Instance | BindingFlags.NonPublic)!;
+
+        vm.FullRescanCommand.Execute(null);
+        // The rescan empties the grid, then waits for the UI thread before it reads a file: Cancel is pressed then.
+        while (vm.SongCollection.Count > 0) Dispatcher.UIThread.RunJobs();
+        Assert.True(SpinWait.SpinUntil(() => scanCts.GetValue(vm) != null, 30_000));
+        vm.CancelScanCommand.Execute(null);
+        await WaitUntil(() => ScanEnded(vm));
+
+        Assert.Equal(["First", "Second"], Shown(vm));
     }
 
     [AvaloniaFact]
