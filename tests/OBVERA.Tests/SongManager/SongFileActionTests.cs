@@ -152,6 +152,23 @@ public class SongFileActionTests
     }
 
     [AvaloniaFact]
+    public async Task MovingIntoAnotherSongFolderKeepsTheSongInTheLibrary()
+    {
+        var host = await Library("Alpha", "Beta");
+        var vm = host.ViewModel;
+        string extra = TestWorkFolder.NewFolder();
+        host.Settings.AdditionalDlcDirectories.Add(extra + Path.DirectorySeparatorChar);
+        Said.Folders.Enqueue(extra);
+        vm.SongCollection.Single(s => s.Title.Value == "Alpha").Selected = true;
+
+        await RunFromPalette(vm, "Move…");
+        await WaitUntil(() => vm.MenuStripEnabled && ScanEnded(vm));
+
+        Assert.Equal(Path.Combine(extra, "alpha_p.psarc"), vm.SongCollection.Single(s => s.Title.Value == "Alpha").FilePath);
+        Assert.Equal(2, host.SharedData.ReadCollection(c => c.Count));
+    }
+
+    [AvaloniaFact]
     public async Task CopyLeavesTheSongAndWritesACopy()
     {
         var host = await Library("Alpha");
