@@ -39,8 +39,7 @@ namespace OBVERA.Core.Utils
 
             if (RuntimeInformation.IsOSPlatform(OSPlatform.OSX))
             {
-                // Builds the macOS Steam root from the MyDocuments special folder.
-                string home = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
+                string home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
                 string macSteamRoot = System.IO.Path.Combine(home, "Library", "Application Support", "Steam");
                 if (!Directory.Exists(macSteamRoot))
                     return string.Empty;
@@ -279,13 +278,11 @@ namespace OBVERA.Core.Utils
                     return string.Empty;
             }
 
-            var pathRegex = new Regex(@"^\t""\d+"".*""([^""]*)""");
+            var pathRegex = new Regex(@"^\t""\d+""(?:\s*\{[^{}]*?""path"")?\s+""([^""]*)""", RegexOptions.Multiline);
             var libraries = new List<string>();
-            string[] lines = File.ReadAllLines(foldersVdf);
-            foreach (string line in lines)
+            foreach (Match match in pathRegex.Matches(File.ReadAllText(foldersVdf)))
             {
-                Match match = pathRegex.Match(line);
-                if (match.Success && !string.IsNullOrEmpty(match.Groups[1].Value))
+                if (!string.IsNullOrEmpty(match.Groups[1].Value))
                     libraries.Add(match.Groups[1].Value);
             }
 
