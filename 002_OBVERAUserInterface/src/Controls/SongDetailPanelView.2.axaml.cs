@@ -19,7 +19,7 @@ namespace OBVERA.UserInterface.Controls;
 
 public partial class SongDetailPanelView : UserControl
 {
-    private partial class ds
+    private partial class TemplateBuilder
     {
         public static object Build_13(IServiceProvider a)
         {

@@ -13,7 +13,7 @@ namespace OBVERA.UserInterface.Controls {
     
     public partial class SongDetailPanelView : UserControl {
         
-        private partial class ds {
+        private partial class TemplateBuilder {
             
             /// <summary>
             /// Builds the chip button for one song issue, with a flyout holding its details.
