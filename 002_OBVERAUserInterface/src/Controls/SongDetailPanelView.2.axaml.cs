@@ -21,7 +21,7 @@ public partial class SongDetailPanelView : UserControl
 {
     private partial class TemplateBuilder
     {
-        public static object Build_13(IServiceProvider a)
+        public static object BuildArrangementCard(IServiceProvider a)
         {
             // The root provider supplies the owning view, which is needed for FindResource lookups
             // and as the tap handler target.

@@ -20,7 +20,7 @@ namespace OBVERA.UserInterface.Controls {
             /// </summary>
             /// <param name="serviceProvider">Service provider used to resolve static resources.</param>
             /// <returns>The chip button.</returns>
-            public static object Build_19(System.IServiceProvider serviceProvider) {
+            public static object BuildIssueChip(System.IServiceProvider serviceProvider) {
                 // The converter is resolved once and shared by the chip dot, the flyout dot and
                 // the severity label, so all three always show the same severity colour.
                 var severityToBrush = (IValueConverter)new StaticResourceExtension("IssueSeverityToBrushConverter").ProvideValue(serviceProvider);

@@ -50,10 +50,10 @@ namespace OBVERA.UserInterface.Controls
             // The item templates come from the builders, each handed this view as its root.
             var services = new TemplateServices(this);
             Resources["TagWrapPanel"] = new FuncTemplate<Panel?>(() => (Panel)TagOptionViewBuilder.BuildTagWrapPanel(services));
-            Resources["ArrangementCardTemplate"] = new FuncDataTemplate<ArrangementCard>((_, _) => (Control)TemplateBuilder.Build_13(services));
+            Resources["ArrangementCardTemplate"] = new FuncDataTemplate<ArrangementCard>((_, _) => (Control)TemplateBuilder.BuildArrangementCard(services));
             Resources["TagChipTemplate"] = new FuncDataTemplate<string>((_, _) => (Control)TagOptionViewBuilder.BuildTagChip(services));
             Resources["TagOptionTemplate"] = new FuncDataTemplate<TagOption>((_, _) => (Control)TagOptionViewBuilder.BuildTagOptionButton(services));
-            Resources["IssueChipTemplate"] = new FuncDataTemplate<SongIssueInfo>((_, _) => (Control)TemplateBuilder.Build_19(services));
+            Resources["IssueChipTemplate"] = new FuncDataTemplate<SongIssueInfo>((_, _) => (Control)TemplateBuilder.BuildIssueChip(services));
         }
 
         /// <summary>
