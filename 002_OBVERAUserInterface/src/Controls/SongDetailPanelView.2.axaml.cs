@@ -21,11 +21,11 @@ public partial class SongDetailPanelView : UserControl
 {
     private partial class TemplateBuilder
     {
-        public static object BuildArrangementCard(IServiceProvider a)
+        public static object BuildArrangementCard(IServiceProvider serviceProvider)
         {
             // The root provider supplies the owning view, which is needed for FindResource lookups
             // and as the tap handler target.
-            var rootProvider = (IRootObjectProvider)a.GetService(typeof(IRootObjectProvider))!;
+            var rootProvider = (IRootObjectProvider)serviceProvider.GetService(typeof(IRootObjectProvider))!;
             var view = (SongDetailPanelView)rootProvider.RootObject;
 
             var card = new Border
@@ -183,7 +183,7 @@ public partial class SongDetailPanelView : UserControl
             details.Bind(Visual.IsVisibleProperty, CardBinding(nameof(ArrangementCard.IsExpanded)));
             // Each detail row builds its template from the same service provider, so every row
             // resolves the same root view for its resources and handlers.
-            details.ItemTemplate = new FuncDataTemplate<ArrangementDetailRow>((_, _) => (Control)TagOptionViewBuilder.BuildDetailRow(a));
+            details.ItemTemplate = new FuncDataTemplate<ArrangementDetailRow>((_, _) => (Control)TagOptionViewBuilder.BuildDetailRow(serviceProvider));
 
             return card;
         }
