@@ -414,7 +414,7 @@ public class RepairTools
 
                     var finalSng = sng;
                     MemoryStream? newData = null;
-                    (double Chords, double Riffs, double Solo) songDiffs = (0, 0, 0);
+                    (double Easy, double Medium, double Hard) songDiffs = (0, 0, 0);
                     // Steps are collected in `pending` so that an outer failure can discard the
                     // partial "Applied" entries of this SNG before they reach the result.
                     var pending = new List<RepairStepResult>();
@@ -574,9 +574,9 @@ public class RepairTools
                         DnaChords: DnaTime(finalSng, 3),
                         DnaRiffs: DnaTime(finalSng, 2),
                         DnaSolo: DnaTime(finalSng, 1),
-                        SongDiffEasy: songDiffs.Chords,
-                        SongDiffMedium: songDiffs.Riffs,
-                        SongDiffHard: songDiffs.Solo);
+                        SongDiffEasy: songDiffs.Easy,
+                        SongDiffMedium: songDiffs.Medium,
+                        SongDiffHard: songDiffs.Hard);
                     // Plans are keyed by SNG base name for the arrangement manifests, and by
                     // PersistentID for the header. Both lookups are needed in
                     // ApplyManifestMetadata.
@@ -1192,7 +1192,7 @@ public class RepairTools
 
     /// <summary>Easy, medium and hard song difficulty from the arrangement's
     /// techniques and the SNG note counts, rounded to 9 digits.</summary>
-    private static (double Chords, double Riffs, double Solo) ComputeSongDifficulties(
+    private static (double Easy, double Medium, double Hard) ComputeSongDifficulties(
         Rocksmith2014.XML.ArrangementProperties ap, SNG sng)
     {
         // Sums technique weights into cvalue. A sum of 5 or less is raised by 4. Slides weigh 4 on
