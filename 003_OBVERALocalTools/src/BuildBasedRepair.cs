@@ -287,9 +287,9 @@ public sealed class BuildBasedRepair
 
             // Project records are immutable, so each edit builds a new project that copies every
             // other field.
-            DLCProject project2 = WithArrangements(project, arrangements);
+            DLCProject editedProject = WithArrangements(project, arrangements);
             if (newDlcKey != null)
-                project2 = WithDlcKey(project2, newDlcKey);
+                editedProject = WithDlcKey(editedProject, newDlcKey);
 
             // Remove existing DD before the build when overwriting is requested, so the
             // generator starts from flat arrangements.
@@ -298,16 +298,16 @@ public sealed class BuildBasedRepair
             // instrumental has one level, so ddMissing equals ddTotal and the generator sees flat
             // arrangements.
             if (options is { AddDynamicDifficulty: true, OverwriteDynamicDifficulty: true })
-                ddFlattened = await FlattenExistingDd(project2);
+                ddFlattened = await FlattenExistingDd(editedProject);
 
             // The bend fix edits the imported XML files in the temp directory, so the builder
             // picks up the change without any project edit.
             if (options.FixArrangements)
-                FixMissingBends(project2);
+                FixMissingBends(editedProject);
 
             // This is counted after the fix and flatten steps have rewritten the XML files, so it
             // reflects what the builder will actually receive.
-            var (ddMissing, ddTotal) = ArrangementsWithoutDd(project2);
+            var (ddMissing, ddTotal) = ArrangementsWithoutDd(editedProject);
             bool ddGenerated = options.AddDynamicDifficulty && (ddFlattened || ddMissing > 0);
 
             // The builder needs an author string; fall back to empty when the project has none.
@@ -336,7 +336,7 @@ public sealed class BuildBasedRepair
             logger.Log(" - Building remastered CDLC (import->build)");
             var buildTask = PackageBuilder.buildPackages(
                 PackageBuilder.TargetPathType.NewWithoutPlatformOrExtension(outputBaseNoExt),
-                buildConfig, project2);
+                buildConfig, editedProject);
             await FSharpAsync.StartAsTask(
                 buildTask, FSharpOption<TaskCreationOptions>.None,
                 FSharpOption<CancellationToken>.Some(ct));
