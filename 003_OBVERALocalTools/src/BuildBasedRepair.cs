@@ -22,6 +22,7 @@ using OBVERA.Core.Entities;
 using OBVERA.Core.Exceptions;
 using OBVERA.Core.Interfaces;
 using OBVERA.LocalTools.FileOperations;
+using OBVERA.LocalTools.Inbox;
 
 namespace OBVERA.LocalTools;
 
@@ -74,7 +75,7 @@ public sealed class BuildBasedRepair
         string dir = Path.GetDirectoryName(srcFilePath) ?? Directory.GetCurrentDirectory();
         // The temporary output sits next to the source because File.Replace needs both files on
         // the same volume. The GUID keeps concurrent runs from colliding.
-        string outBase = Path.Combine(dir, "__cfsmbuild_" + Guid.NewGuid().ToString("N"));
+        string outBase = Path.Combine(dir, DownloadsInboxService.BuildTempPrefix + Guid.NewGuid().ToString("N"));
         BuildOutcome outcome;
         // Engine-level fallbacks return null so the orchestrator retries with the legacy
         // in-place pipeline. Cancellation keeps surfacing so the UI's cancel button works.
@@ -220,7 +221,7 @@ public sealed class BuildBasedRepair
         // option stays at its default.
         RepairOptions options = new() { PreserveStats = true, FixAppId = false };
         string dir = Path.GetDirectoryName(srcFilePath) ?? Directory.GetCurrentDirectory();
-        string outBase = Path.Combine(dir, "__cfsmbuild_" + Guid.NewGuid().ToString("N"));
+        string outBase = Path.Combine(dir, DownloadsInboxService.BuildTempPrefix + Guid.NewGuid().ToString("N"));
         BuildOutcome outcome;
         try
         {

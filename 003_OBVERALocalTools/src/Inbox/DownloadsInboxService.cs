@@ -24,7 +24,7 @@ namespace OBVERA.LocalTools.Inbox;
 /// </summary>
 public sealed partial class DownloadsInboxService : IDisposable
 {
-    const string BuildTempPrefix = "__cfsmbuild_";
+    internal const string BuildTempPrefix = "__cfsmbuild_";
 
     public ObservableCollection<InboxItem> Items { get; } = new();
 
