@@ -160,9 +160,7 @@ public class ToolkitVersionWriter
             lines.Add($"Package Comment: {string.Join(" ", comments)}");
 
         // Lines are joined with "\n" without a trailing newline or BOM, whatever the input used.
-        var outputBytes = new MemoryStream(Encoding.UTF8.GetBytes(string.Join("\n", lines)));
-
-        return outputBytes;
+        return new MemoryStream(Encoding.UTF8.GetBytes(string.Join("\n", lines)));
     }
 
     // Split a run of comment tokens into individual "(...)" tokens by counting nested parentheses
