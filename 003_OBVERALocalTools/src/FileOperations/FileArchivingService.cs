@@ -175,9 +175,9 @@ public class FileArchivingService(
             }
 
             // Overwrites the live file; an empty result means nothing was restored.
-            bool flag = FileExtensions.CopyFile(srcFilePath, destFile, true, false);
+            bool copied = FileExtensions.CopyFile(srcFilePath, destFile, true, false);
 
-            if (flag)
+            if (copied)
             {
                 _logger.Log($" - Successfully restored file: {Path.GetFileName(srcFilePath)}");
                 return destFile;
