@@ -185,8 +185,7 @@ public class FileArchivingService(
             else
             {
                 _logger.LogError($" - Could not restore file: {Path.GetFileName(srcFilePath)}");
-                destFile = string.Empty;
-                return destFile;
+                return string.Empty;
             }
         }
         catch (Exception ex)
