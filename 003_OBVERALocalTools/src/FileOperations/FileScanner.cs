@@ -282,9 +282,9 @@ namespace OBVERA.LocalTools.FileOperations
                             //  Only the rows a parse may replace. None when there are none.
                             List<Song>? existing = null;
 
-                            if (songLookupByFile.TryGetValue(filePath, out var existing0) && existing0.Count > 0)
+                            if (songLookupByFile.TryGetValue(filePath, out var cachedRows) && cachedRows.Count > 0)
                             {
-                                existing = existing0;
+                                existing = cachedRows;
                                 var meta   = MetadataFor(filePath);
                                 // Only the first row is compared, so all rows of one file are
                                 // expected to carry the same size and date. The date must match
@@ -407,12 +407,12 @@ namespace OBVERA.LocalTools.FileOperations
                                     //  cannot restore.
                                     foreach (var song in tempSongs)
                                     {
-                                        // existing0 is null when the file had no cached rows, and
+                                        // cachedRows is null when the file had no cached rows, and
                                         // then every song counts as new. Matching by DLC key comes
                                         // first; failing that, any row of the same file supplies
                                         // the state.
-                                        var knownState = existing0?.FirstOrDefault(c => c.DlcKey == song.DlcKey)
-                                                         ?? existing0?.FirstOrDefault(c => string.Equals(c.FilePath, song.FilePath, StringComparison.OrdinalIgnoreCase));
+                                        var knownState = cachedRows?.FirstOrDefault(c => c.DlcKey == song.DlcKey)
+                                                         ?? cachedRows?.FirstOrDefault(c => string.Equals(c.FilePath, song.FilePath, StringComparison.OrdinalIgnoreCase));
                                         // The first date added is kept across re-parses. A cached
                                         // row without one falls back to its file date, and a new
                                         // song takes the current time.
@@ -444,7 +444,7 @@ namespace OBVERA.LocalTools.FileOperations
                                     progressReport.IncrementProcessed(1);
 
                                     //  Cached rows not yet in the list are added to it.
-                                    var notPresent = existing0?
+                                    var notPresent = cachedRows?
                                         .Where(c => !present.Contains(c))
                                         .ToList();
 
