@@ -8,11 +8,11 @@ public static class SerialExtensions
 {
     public static T DeserializeXml<T>(this Stream stream)
     {
-        XmlSerializer sml = new(typeof(T));
+        XmlSerializer serializer = new(typeof(T));
         using XmlReader reader = SafeReader(stream);
         // A document whose root deserializes to null is returned as null despite the non-null
         // return type.
-        return (T)sml.Deserialize(reader)!;
+        return (T)serializer.Deserialize(reader)!;
     }
 
     /// <summary>
@@ -20,9 +20,9 @@ public static class SerialExtensions
     /// </summary>
     public static T DeserializeXml<T>(this Stream stream, Type[] types)
     {
-        XmlSerializer sml = new(typeof(T), types);
+        XmlSerializer serializer = new(typeof(T), types);
         using XmlReader reader = SafeReader(stream);
-        return (T)sml.Deserialize(reader)!;
+        return (T)serializer.Deserialize(reader)!;
     }
 
     /// <summary>
