@@ -97,7 +97,7 @@ public partial class SmartListDialogViewModel : ViewModelBase
     [NotifyCanExecuteChangedFor(nameof(WriteCommand))]
     private bool _isBusy;
 
-    public int MaxLimit => 500;
+    public int MaxLimit => SmartListRules.MaxSongsPerList;
 
     /// <summary>
     /// The write button, with the number of songs it is about to write.
