@@ -82,7 +82,7 @@ public partial class SmartListDialogViewModel : ViewModelBase
 
     [ObservableProperty] private int _orderIndex;
 
-    [ObservableProperty] private decimal? _limit = 30;
+    [ObservableProperty] private decimal? _limit = SmartListRules.DefaultLimit;
 
     [ObservableProperty] private int _matchCount;
 
@@ -126,7 +126,7 @@ public partial class SmartListDialogViewModel : ViewModelBase
     public async Task InitializeAsync(
         IEnumerable<SmartRule>? rules = null,
         SmartListOrder order = SmartListOrder.LeastRecentlyPlayed,
-        int limit = 30,
+        int limit = SmartListRules.DefaultLimit,
         ProfileListType? list = null,
         string? profilePath = null)
     {
@@ -294,7 +294,7 @@ public partial class SmartListDialogViewModel : ViewModelBase
             TagsOf,
             order);
         // An empty limit box falls back to 30, the same default InitializeAsync uses.
-        var limit = (int)(Limit ?? 30);
+        var limit = (int)(Limit ?? SmartListRules.DefaultLimit);
         _selected = SmartListRules.Take(SmartListRules.Order(matches, order, Random), limit);
 
         MatchCount = matches.Count;
