@@ -2,6 +2,7 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
+using OBVERA.Core;
 
 namespace OBVERA.LocalTools.Plugins;
 
@@ -76,7 +77,7 @@ public static class PluginSignature
     /// <summary>Which files the signature covers: everything but the signature itself, the manifest and the removal marker.</summary>
     public static bool IsCovered(string fileName) =>
     !fileName.Equals(FileName, StringComparison.OrdinalIgnoreCase)
-    && !fileName.Equals("manifest.json", StringComparison.OrdinalIgnoreCase)
+    && !fileName.Equals(Constants.PluginManifestFile, StringComparison.OrdinalIgnoreCase)
     && !fileName.Equals(".uninstall", StringComparison.OrdinalIgnoreCase);
 
     /// <summary>True when the folder on disk still matches its signature. A subfolder fails this, as does any covered file the signature doesn't list.</summary>
