@@ -78,7 +78,7 @@ public static class PluginSignature
     public static bool IsCovered(string fileName) =>
     !fileName.Equals(FileName, StringComparison.OrdinalIgnoreCase)
     && !fileName.Equals(Constants.PluginManifestFile, StringComparison.OrdinalIgnoreCase)
-    && !fileName.Equals(".uninstall", StringComparison.OrdinalIgnoreCase);
+    && !fileName.Equals(PluginStore.UninstallMarker, StringComparison.OrdinalIgnoreCase);
 
     /// <summary>True when the folder on disk still matches its signature. A subfolder fails this, as does any covered file the signature doesn't list.</summary>
     public static PluginSignatureResult VerifyFolder(string folder, string expectedId, IReadOnlyList<string>? keys = null)

@@ -15,7 +15,7 @@ public static class PluginStore
 {
     private const string PendingFolderName = ".pending";
     private const string StagingPrefix = ".installing-";
-    private const string UninstallMarker = ".uninstall";
+    internal const string UninstallMarker = ".uninstall";
 
     private static readonly JsonSerializerOptions JsonOptions = new()
     {
