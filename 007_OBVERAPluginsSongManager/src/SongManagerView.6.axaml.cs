@@ -109,12 +109,12 @@ public partial class SongManagerView
 
             container.Bind(ContentControl.ContentProperty, CreateRowInfoBinding());
             container.ContentTemplate =
-                new FuncDataTemplate<SongRowInfo>((_, _) => (Control)Build_21(serviceProvider));
+                new FuncDataTemplate<SongRowInfo>((_, _) => (Control)BuildPlayCountText(serviceProvider));
 
             return container;
         }
 
-        public static object Build_21(IServiceProvider serviceProvider)
+        public static object BuildPlayCountText(IServiceProvider serviceProvider)
         {
             var textBlock = new TextBlock();
             textBlock.Bind(TextBlock.TextProperty, RowBinding("PlayCountText"));
