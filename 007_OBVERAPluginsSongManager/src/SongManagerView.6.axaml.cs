@@ -12,7 +12,7 @@ public partial class SongManagerView
 {
     private sealed partial class SongManagerXamlBuilders
     {
-        public static object BuildSongManagerLayout(IServiceProvider serviceProvider)
+        public static object BuildMasteryContent(IServiceProvider serviceProvider)
         {
             // A Panel stacks its children in the same space, so the details block and the "Not
             // played yet" hint overlap; each has its own visibility binding.
