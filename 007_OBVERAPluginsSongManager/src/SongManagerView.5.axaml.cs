@@ -83,7 +83,7 @@ public partial class SongManagerView : UserControl, IClosableView
         return badge;
     }
 
-    private static Control CreateSongRowInfoCell()
+    private static Control CreateMasteryCell()
     {
         var cell = new ContentControl
         {

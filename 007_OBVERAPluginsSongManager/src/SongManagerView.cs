@@ -349,7 +349,7 @@ namespace OBVERA.Plugins.SongManager
                 ItemTemplate = new FuncDataTemplate<Arrangement>((_, _) => BuildArrangementBadge()),
             },
             "Tuning" => CreateTuningBadge,
-            "Mastery" => CreateSongRowInfoCell,
+            "Mastery" => CreateMasteryCell,
             "Last Played" => () => (Control)SongManagerXamlBuilders.BuildRowContainer(null!),
             "Rating" => () => RowInfoCell(CreateRatingCell),
             "Status" => () => (Control)SongManagerXamlBuilders.BuildRowHost(null!),
