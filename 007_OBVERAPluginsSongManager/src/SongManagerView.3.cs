@@ -21,7 +21,7 @@ namespace OBVERA.Plugins.SongManager
         /// </summary>
         private sealed partial class SongManagerXamlBuilders
         {
-            public static object BuildRowHost(IServiceProvider serviceProvider)
+            public static object BuildStatusCell(IServiceProvider serviceProvider)
             {
                 var host = new ContentControl
                 {

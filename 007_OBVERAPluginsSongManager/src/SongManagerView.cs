@@ -352,7 +352,7 @@ namespace OBVERA.Plugins.SongManager
             "Mastery" => CreateMasteryCell,
             "Last Played" => () => (Control)SongManagerXamlBuilders.BuildRowContainer(null!),
             "Rating" => () => RowInfoCell(CreateRatingCell),
-            "Status" => () => (Control)SongManagerXamlBuilders.BuildRowHost(null!),
+            "Status" => () => (Control)SongManagerXamlBuilders.BuildStatusCell(null!),
             "Tags" => CreateTagsCell,
             "Play count" => () => (Control)SongManagerXamlBuilders.BuildCompactRowContainer(null!),
             _ => null,
