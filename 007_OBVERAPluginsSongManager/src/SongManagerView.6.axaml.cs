@@ -70,7 +70,7 @@ public partial class SongManagerView
             return root;
         }
 
-        public static object BuildRowContainer(IServiceProvider serviceProvider)
+        public static object BuildLastPlayedCell(IServiceProvider serviceProvider)
         {
             var container = new ContentControl
             {
@@ -82,12 +82,12 @@ public partial class SongManagerView
             // Only content of type SongRowInfo matches this template; each match builds a new text
             // block.
             container.ContentTemplate =
-                new FuncDataTemplate<SongRowInfo>((_, _) => (Control)BuildRowTextBlock(serviceProvider));
+                new FuncDataTemplate<SongRowInfo>((_, _) => (Control)BuildLastPlayedText(serviceProvider));
 
             return container;
         }
 
-        public static object BuildRowTextBlock(IServiceProvider serviceProvider)
+        public static object BuildLastPlayedText(IServiceProvider serviceProvider)
         {
             var textBlock = new TextBlock();
 
@@ -99,7 +99,7 @@ public partial class SongManagerView
             return textBlock;
         }
 
-        public static object BuildCompactRowContainer(IServiceProvider serviceProvider)
+        public static object BuildPlayCountCell(IServiceProvider serviceProvider)
         {
             var container = new ContentControl
             {

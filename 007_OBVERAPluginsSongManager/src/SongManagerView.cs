@@ -350,11 +350,11 @@ namespace OBVERA.Plugins.SongManager
             },
             "Tuning" => CreateTuningBadge,
             "Mastery" => CreateMasteryCell,
-            "Last Played" => () => (Control)SongManagerXamlBuilders.BuildRowContainer(null!),
+            "Last Played" => () => (Control)SongManagerXamlBuilders.BuildLastPlayedCell(null!),
             "Rating" => () => RowInfoCell(CreateRatingCell),
             "Status" => () => (Control)SongManagerXamlBuilders.BuildStatusCell(null!),
             "Tags" => CreateTagsCell,
-            "Play count" => () => (Control)SongManagerXamlBuilders.BuildCompactRowContainer(null!),
+            "Play count" => () => (Control)SongManagerXamlBuilders.BuildPlayCountCell(null!),
             _ => null,
         };
 
