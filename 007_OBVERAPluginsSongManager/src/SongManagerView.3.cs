@@ -19,7 +19,7 @@ namespace OBVERA.Plugins.SongManager
         /// Code-built cell templates for song rows. Each cell hosts a ContentControl whose content
         /// is converted from the row item, and a typed template renders that result.
         /// </summary>
-        private sealed partial class SongManagerXamlBuilders
+        private sealed partial class RowCellBuilders
         {
             public static object BuildStatusCell(IServiceProvider serviceProvider)
             {

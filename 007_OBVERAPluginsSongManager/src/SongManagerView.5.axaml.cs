@@ -110,7 +110,7 @@ public partial class SongManagerView : UserControl, IClosableView
 
         // The template builds its view with a fresh call each time; the (_, _) ignores the data
         // and namescope, and the SongRowInfo comes in through the DataContext.
-        cell.ContentTemplate = new FuncDataTemplate<SongRowInfo>((_, _) => (Control)SongManagerXamlBuilders.BuildMasteryContent(null!));
+        cell.ContentTemplate = new FuncDataTemplate<SongRowInfo>((_, _) => (Control)RowCellBuilders.BuildMasteryContent(null!));
 
         return cell;
     }

@@ -10,7 +10,7 @@ namespace OBVERA.Plugins.SongManager;
 
 public partial class SongManagerView
 {
-    private sealed partial class SongManagerXamlBuilders
+    private sealed partial class RowCellBuilders
     {
         public static object BuildMasteryContent(IServiceProvider serviceProvider)
         {

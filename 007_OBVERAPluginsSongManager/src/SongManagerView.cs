@@ -338,7 +338,7 @@ namespace OBVERA.Plugins.SongManager
             SongGridLayout.TitleColumn => () => new StackPanel
             {
                 VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center,
-                Children = { (Control)SongManagerXamlBuilders.BuildTitleRow(null!), (Control)SongManagerXamlBuilders.BuildSubtitleRow(null!) },
+                Children = { (Control)RowCellBuilders.BuildTitleRow(null!), (Control)RowCellBuilders.BuildSubtitleRow(null!) },
             },
             "Arrangements" => () => new ItemsControl
             {
@@ -350,11 +350,11 @@ namespace OBVERA.Plugins.SongManager
             },
             "Tuning" => CreateTuningBadge,
             "Mastery" => CreateMasteryCell,
-            "Last Played" => () => (Control)SongManagerXamlBuilders.BuildLastPlayedCell(null!),
+            "Last Played" => () => (Control)RowCellBuilders.BuildLastPlayedCell(null!),
             "Rating" => () => RowInfoCell(CreateRatingCell),
-            "Status" => () => (Control)SongManagerXamlBuilders.BuildStatusCell(null!),
+            "Status" => () => (Control)RowCellBuilders.BuildStatusCell(null!),
             "Tags" => CreateTagsCell,
-            "Play count" => () => (Control)SongManagerXamlBuilders.BuildPlayCountCell(null!),
+            "Play count" => () => (Control)RowCellBuilders.BuildPlayCountCell(null!),
             _ => null,
         };
 
@@ -363,7 +363,7 @@ namespace OBVERA.Plugins.SongManager
         {
             Margin = new Thickness(8, 0),
             VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center,
-            [!ContentControl.ContentProperty] = SongManagerXamlBuilders.CreateRowInfoBinding(),
+            [!ContentControl.ContentProperty] = RowCellBuilders.CreateRowInfoBinding(),
             ContentTemplate = new FuncDataTemplate<SongRowInfo>((_, _) => build()),
         };
 
