@@ -369,7 +369,7 @@ namespace OBVERA.Plugins.SongManager
             }
 
             PresetLayoutRequested?.Invoke(name);
-            _appSettings.SaveSettingsToFile(CurrentDgv, false);
+            _appSettings.SaveSettingsToFile(GridKey, false);
         }
 
         /// <summary>
@@ -387,10 +387,10 @@ namespace OBVERA.Plugins.SongManager
             }
             else
             {
-                _dataGridTools.ResetColumnsToDefaults(CurrentDgv);
+                _dataGridTools.ResetColumnsToDefaults(GridKey);
             }
 
-            _appSettings.SaveSettingsToFile(CurrentDgv, false);
+            _appSettings.SaveSettingsToFile(GridKey, false);
         }
 
         #region Export data
@@ -419,7 +419,7 @@ namespace OBVERA.Plugins.SongManager
         /// </summary>
         public void ChangeCurrentDataGridName()
         {
-            _appSettings.CurrentDataGrid = CurrentDgv;
+            _appSettings.CurrentDataGrid = GridKey;
         }
 
         public IList<IExportableData> SelectedItems
@@ -462,7 +462,7 @@ namespace OBVERA.Plugins.SongManager
         {
             if (_needsReload)
             {
-                _appSettings.SaveSettingsToFile(CurrentDgv, false);
+                _appSettings.SaveSettingsToFile(GridKey, false);
             }
         }
 

@@ -33,7 +33,7 @@ internal partial class SongManagerViewModel : ViewModelBase, IRecipient<SongsCha
     [RelayCommand]
     public void OpenTableOptions()
     {
-        var configs = _appSettings.DataGridColumnConfigs.GetValueOrDefault(CurrentDgv);
+        var configs = _appSettings.DataGridColumnConfigs.GetValueOrDefault(GridKey);
 
         // Without saved column configs for this grid there is nothing to edit, so no dialog is
         // shown.
@@ -43,7 +43,7 @@ internal partial class SongManagerViewModel : ViewModelBase, IRecipient<SongsCha
         }
 
         var dialog = _serviceProvider.GetRequiredService<TableOptionsDialogViewModel>();
-        dialog.LoadColumns(configs, CurrentDgv);
+        dialog.LoadColumns(configs, GridKey);
         dialog.IsVisibleByDefault = header => SongGridLayout.VisibleByDefault.Contains(header);
         // ColumnSpec only carries header and property, with 0 for the third argument, so only the
         // header order from Defaults is used here.
@@ -66,7 +66,7 @@ internal partial class SongManagerViewModel : ViewModelBase, IRecipient<SongsCha
                 }
             }
 
-            _appSettings.SaveSettingsToFile(CurrentDgv);
+            _appSettings.SaveSettingsToFile(GridKey);
             IsDialogOpen = false;
         };
 

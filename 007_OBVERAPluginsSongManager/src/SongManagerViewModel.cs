@@ -42,7 +42,7 @@ internal partial class SongManagerViewModel : ViewModelBase, IExportableGrid, IL
     private bool _syncingTagChecks;
     private bool _syncingFolderChecks;
 
-    private const string CurrentDgv = "dgSongsMaster";
+    private const string GridKey = "dgSongsMaster";
 
     private readonly ILoggingService _logger;
     private readonly AppSettings _appSettings;
