@@ -71,23 +71,23 @@ public partial class SongManagerView : UserControl, IClosableView
 
     private void UpdateDetailPanelColumn(bool panelVisible)
     {
-        var col2 = SongGridHost.ColumnDefinitions[2];
+        var detailPanelColumn = SongGridHost.ColumnDefinitions[2];
         if (panelVisible)
         {
-            col2.MinWidth = 200;
-            col2.Width = _detailPanelWidth;
+            detailPanelColumn.MinWidth = 200;
+            detailPanelColumn.Width = _detailPanelWidth;
             return;
         }
         // Only an absolute width is kept for restoring, so a star or auto width never overwrites
         // the remembered pixel width. Without this, the collapse to zero below would leave nothing
         // to restore when the panel reopens. The XAML's starting width of 0 is absolute too, so
         // only a width the panel could have had (200 or more, as the layout save keeps) is taken.
-        if (col2.Width.IsAbsolute && col2.Width.Value >= 200)
-            _detailPanelWidth = col2.Width;
+        if (detailPanelColumn.Width.IsAbsolute && detailPanelColumn.Width.Value >= 200)
+            _detailPanelWidth = detailPanelColumn.Width;
         // MinWidth must drop to 0 before the width does, otherwise the 200 minimum would keep the
         // hidden column visible.
-        col2.MinWidth = 0;
-        col2.Width = new GridLength(0);
+        detailPanelColumn.MinWidth = 0;
+        detailPanelColumn.Width = new GridLength(0);
     }
 
     private string GetDlcFolder() => _appSettings.Rs2DlcFolder;
