@@ -86,8 +86,8 @@ namespace OBVERA.Plugins.SongManager
                 SongListMaster.RowTheme = dgRowTheme;
             }
 
-            if (Application.Current is Application app2 &&
-                app2.TryFindResource(typeof(DataGridCell), out var cellResource) &&
+            if (Application.Current is Application application &&
+                application.TryFindResource(typeof(DataGridCell), out var cellResource) &&
                 cellResource is ControlTheme dgCellTheme)
             {
                 SongListMaster.CellTheme = dgCellTheme;
