@@ -176,7 +176,7 @@ internal partial class SongManagerViewModel : ViewModelBase, IExportableGrid, IL
     {
         var api = assembly.GetCustomAttribute<ObveraPluginApiAttribute>();
         // A missing attribute makes this null, and the comparison with null is false.
-        return api?.Version >= 5;
+        return api?.Version >= AddToSetlistApi;
     }
 
     [RelayCommand]
