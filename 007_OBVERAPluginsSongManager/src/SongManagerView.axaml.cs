@@ -200,7 +200,7 @@ namespace OBVERA.Plugins.SongManager
             }
             // Written as a whole number in invariant culture so the value reads back the same
             // under any locale, for example 287.6 becomes "288".
-            _appSettings.UiState["SongManager.DetailPanelWidth"] =
+            _appSettings.UiState[SongManagerViewModel.DetailPanelWidthKey] =
                 _detailPanelWidth.Value.ToString("0", CultureInfo.InvariantCulture);
 
             // Save the sort direction of the collection view's first sort description.

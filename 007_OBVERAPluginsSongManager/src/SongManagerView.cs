@@ -69,7 +69,7 @@ namespace OBVERA.Plugins.SongManager
                     column.CellTemplate = new FuncDataTemplate<Song>((_, _) => build());
 
             // Restore persisted detail-panel width
-            if (_appSettings.UiState.TryGetValue("SongManager.DetailPanelWidth", out var widthStr) &&
+            if (_appSettings.UiState.TryGetValue(SongManagerViewModel.DetailPanelWidthKey, out var widthStr) &&
                 double.TryParse(widthStr, NumberStyles.Float, CultureInfo.InvariantCulture, out double savedWidth) &&
                 savedWidth >= 200 && savedWidth <= 800)
             {
