@@ -591,7 +591,7 @@ namespace OBVERA.Plugins.SongManager
             {
                 Header = "All songs",
                 ToggleType = MenuItemToggleType.Radio,
-                IsChecked = vm.CurrentViewName == "All songs",
+                IsChecked = vm.CurrentViewName == SongManagerViewModel.AllSongsViewName,
                 Command = vm.ApplyAllSongsViewCommand,
             });
             foreach (var name in names)
