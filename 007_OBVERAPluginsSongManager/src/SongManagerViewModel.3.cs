@@ -19,7 +19,7 @@ internal partial class SongManagerViewModel : ViewModelBase, IExportableGrid, IL
 
     /// <summary>
     /// Hides the update banner until the update count changes from the value stored here;
-    /// visibility is presumably computed from UpdateCount versus DismissedUpdateCount.
+    /// IsUpdateBannerVisible compares UpdateCount with DismissedUpdateCount.
     /// </summary>
     [RelayCommand]
     private void DismissUpdateBanner()
