@@ -69,7 +69,7 @@ namespace OBVERA.Plugins.SongManager
                     column.CellTemplate = new FuncDataTemplate<Song>((_, _) => build());
 
             // Restore persisted detail-panel width
-            if (_appSettings.UiState.TryGetValue("SongManager.DetailPanelWidth", out var widthStr) &&
+            if (_appSettings.UiState.TryGetValue(SongManagerViewModel.DetailPanelWidthKey, out var widthStr) &&
                 double.TryParse(widthStr, NumberStyles.Float, CultureInfo.InvariantCulture, out double savedWidth) &&
                 savedWidth >= 200 && savedWidth <= 800)
             {
@@ -86,8 +86,8 @@ namespace OBVERA.Plugins.SongManager
                 SongListMaster.RowTheme = dgRowTheme;
             }
 
-            if (Application.Current is Application app2 &&
-                app2.TryFindResource(typeof(DataGridCell), out var cellResource) &&
+            if (Application.Current is Application application &&
+                application.TryFindResource(typeof(DataGridCell), out var cellResource) &&
                 cellResource is ControlTheme dgCellTheme)
             {
                 SongListMaster.CellTheme = dgCellTheme;
@@ -338,7 +338,7 @@ namespace OBVERA.Plugins.SongManager
             SongGridLayout.TitleColumn => () => new StackPanel
             {
                 VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center,
-                Children = { (Control)SongManagerXamlBuilders.BuildTitleRow(null!), (Control)SongManagerXamlBuilders.BuildSubtitleRow(null!) },
+                Children = { (Control)RowCellBuilders.BuildTitleRow(null!), (Control)RowCellBuilders.BuildSubtitleRow(null!) },
             },
             "Arrangements" => () => new ItemsControl
             {
@@ -349,12 +349,12 @@ namespace OBVERA.Plugins.SongManager
                 ItemTemplate = new FuncDataTemplate<Arrangement>((_, _) => BuildArrangementBadge()),
             },
             "Tuning" => CreateTuningBadge,
-            "Mastery" => CreateSongRowInfoCell,
-            "Last Played" => () => (Control)SongManagerXamlBuilders.BuildRowContainer(null!),
+            "Mastery" => CreateMasteryCell,
+            "Last Played" => () => (Control)RowCellBuilders.BuildLastPlayedCell(null!),
             "Rating" => () => RowInfoCell(CreateRatingCell),
-            "Status" => () => (Control)SongManagerXamlBuilders.BuildRowHost(null!),
+            "Status" => () => (Control)RowCellBuilders.BuildStatusCell(null!),
             "Tags" => CreateTagsCell,
-            "Play count" => () => (Control)SongManagerXamlBuilders.BuildCompactRowContainer(null!),
+            "Play count" => () => (Control)RowCellBuilders.BuildPlayCountCell(null!),
             _ => null,
         };
 
@@ -363,7 +363,7 @@ namespace OBVERA.Plugins.SongManager
         {
             Margin = new Thickness(8, 0),
             VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center,
-            [!ContentControl.ContentProperty] = SongManagerXamlBuilders.CreateRowInfoBinding(),
+            [!ContentControl.ContentProperty] = RowCellBuilders.CreateRowInfoBinding(),
             ContentTemplate = new FuncDataTemplate<SongRowInfo>((_, _) => build()),
         };
 

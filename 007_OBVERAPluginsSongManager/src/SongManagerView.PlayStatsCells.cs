@@ -10,9 +10,9 @@ namespace OBVERA.Plugins.SongManager;
 
 public partial class SongManagerView
 {
-    private sealed partial class SongManagerXamlBuilders
+    private sealed partial class RowCellBuilders
     {
-        public static object BuildSongManagerLayout(IServiceProvider serviceProvider)
+        public static object BuildMasteryContent(IServiceProvider serviceProvider)
         {
             // A Panel stacks its children in the same space, so the details block and the "Not
             // played yet" hint overlap; each has its own visibility binding.
@@ -70,7 +70,7 @@ public partial class SongManagerView
             return root;
         }
 
-        public static object BuildRowContainer(IServiceProvider serviceProvider)
+        public static object BuildLastPlayedCell(IServiceProvider serviceProvider)
         {
             var container = new ContentControl
             {
@@ -82,12 +82,12 @@ public partial class SongManagerView
             // Only content of type SongRowInfo matches this template; each match builds a new text
             // block.
             container.ContentTemplate =
-                new FuncDataTemplate<SongRowInfo>((_, _) => (Control)BuildRowTextBlock(serviceProvider));
+                new FuncDataTemplate<SongRowInfo>((_, _) => (Control)BuildLastPlayedText(serviceProvider));
 
             return container;
         }
 
-        public static object BuildRowTextBlock(IServiceProvider serviceProvider)
+        public static object BuildLastPlayedText(IServiceProvider serviceProvider)
         {
             var textBlock = new TextBlock();
 
@@ -99,7 +99,7 @@ public partial class SongManagerView
             return textBlock;
         }
 
-        public static object BuildCompactRowContainer(IServiceProvider serviceProvider)
+        public static object BuildPlayCountCell(IServiceProvider serviceProvider)
         {
             var container = new ContentControl
             {
@@ -109,12 +109,12 @@ public partial class SongManagerView
 
             container.Bind(ContentControl.ContentProperty, CreateRowInfoBinding());
             container.ContentTemplate =
-                new FuncDataTemplate<SongRowInfo>((_, _) => (Control)Build_21(serviceProvider));
+                new FuncDataTemplate<SongRowInfo>((_, _) => (Control)BuildPlayCountText(serviceProvider));
 
             return container;
         }
 
-        public static object Build_21(IServiceProvider serviceProvider)
+        public static object BuildPlayCountText(IServiceProvider serviceProvider)
         {
             var textBlock = new TextBlock();
             textBlock.Bind(TextBlock.TextProperty, RowBinding("PlayCountText"));
