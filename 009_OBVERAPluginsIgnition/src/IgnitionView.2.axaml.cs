@@ -8,11 +8,11 @@ using System;
 namespace OBVERA.Plugins.Ignition;
 public partial class IgnitionView : UserControl
 {
-    private static readonly FuncDataTemplate<LocalRow> LocalTitleTemplate = new((_, _) => (Control)w.Build_5(null));
-    private static readonly FuncDataTemplate<UpdateRow> UpdateChipTemplate = new((_, _) => (Control)w.Build_6(null));
-    private static readonly FuncDataTemplate<UpdateRow> UpdateActionsTemplate = new((_, _) => (Control)w.Build_7(null));
+    private static readonly FuncDataTemplate<LocalRow> LocalTitleTemplate = new((_, _) => (Control)CellBuilders.Build_5(null));
+    private static readonly FuncDataTemplate<UpdateRow> UpdateChipTemplate = new((_, _) => (Control)CellBuilders.Build_6(null));
+    private static readonly FuncDataTemplate<UpdateRow> UpdateActionsTemplate = new((_, _) => (Control)CellBuilders.Build_7(null));
 
-    private partial class w {
+    private partial class CellBuilders {
         /// <summary>
         /// Row templates bind to the song item, so commands live on the view model; this walks up
         /// to the nearest UserControl and reads them off its DataContext.
