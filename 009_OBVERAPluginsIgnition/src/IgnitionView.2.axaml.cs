@@ -8,9 +8,9 @@ using System;
 namespace OBVERA.Plugins.Ignition;
 public partial class IgnitionView : UserControl
 {
-    private static readonly FuncDataTemplate<LocalRow> LocalTitleTemplate = new((_, _) => (Control)CellBuilders.Build_5(null));
-    private static readonly FuncDataTemplate<UpdateRow> UpdateChipTemplate = new((_, _) => (Control)CellBuilders.Build_6(null));
-    private static readonly FuncDataTemplate<UpdateRow> UpdateActionsTemplate = new((_, _) => (Control)CellBuilders.Build_7(null));
+    private static readonly FuncDataTemplate<LocalRow> LocalTitleTemplate = new((_, _) => (Control)CellBuilders.BuildLocalTitleCell(null));
+    private static readonly FuncDataTemplate<UpdateRow> UpdateChipTemplate = new((_, _) => (Control)CellBuilders.BuildUpdateChipCell(null));
+    private static readonly FuncDataTemplate<UpdateRow> UpdateActionsTemplate = new((_, _) => (Control)CellBuilders.BuildUpdateActionsCell(null));
 
     private partial class CellBuilders {
         /// <summary>
@@ -32,7 +32,7 @@ public partial class IgnitionView : UserControl
         /// Template for the title and charter column; both lines trim with an ellipsis rather than
         /// wrap.
         /// </summary>
-        public static object Build_5(IServiceProvider c)
+        public static object BuildLocalTitleCell(IServiceProvider c)
         {
             var panel = new StackPanel
             {
@@ -63,7 +63,7 @@ public partial class IgnitionView : UserControl
             return panel;
         }
 
-        public static object Build_6(IServiceProvider c)
+        public static object BuildUpdateChipCell(IServiceProvider c)
         {
             var panel = new Panel
             {
@@ -105,7 +105,7 @@ public partial class IgnitionView : UserControl
         /// <summary>
         /// Right-aligned action buttons for one row.
         /// </summary>
-        public static object Build_7(IServiceProvider c)
+        public static object BuildUpdateActionsCell(IServiceProvider c)
         {
             var panel = new StackPanel
             {
