@@ -32,7 +32,7 @@ public partial class IgnitionView : UserControl
         /// Template for the title and charter column; both lines trim with an ellipsis rather than
         /// wrap.
         /// </summary>
-        public static object BuildLocalTitleCell(IServiceProvider c)
+        public static object BuildLocalTitleCell(IServiceProvider serviceProvider)
         {
             var panel = new StackPanel
             {
@@ -63,7 +63,7 @@ public partial class IgnitionView : UserControl
             return panel;
         }
 
-        public static object BuildUpdateChipCell(IServiceProvider c)
+        public static object BuildUpdateChipCell(IServiceProvider serviceProvider)
         {
             var panel = new Panel
             {
@@ -105,7 +105,7 @@ public partial class IgnitionView : UserControl
         /// <summary>
         /// Right-aligned action buttons for one row.
         /// </summary>
-        public static object BuildUpdateActionsCell(IServiceProvider c)
+        public static object BuildUpdateActionsCell(IServiceProvider serviceProvider)
         {
             var panel = new StackPanel
             {
