@@ -74,8 +74,8 @@ public partial class IgnitionView : UserControl
 
             var chip = new Border();
             chip.Classes.Add("chip");
-            // Both class bindings may apply at once; styling decides which wins if IsIdMatch and
-            // IsExactMatch are both true.
+            // Both class bindings may apply at once; styling decides which wins if IsById and
+            // IsExact are both true.
             chip.BindClass("id", new Binding("IsById"), null);
             chip.BindClass("exact", new Binding("IsExact"), null);
             // The chip and the confirm button share one spot and are toggled by IsFuzzy in
