@@ -159,12 +159,12 @@ public partial class DuplicatesView : UserControl
         var sort = DuplicatesGrid.CollectionView?.SortDescriptions.FirstOrDefault();
         var sortedColumn = sort is null ? null : DuplicatesGrid.Columns.FirstOrDefault(c => sort.PropertyPath ==
             (string.IsNullOrEmpty(c.SortMemberPath) ? ((c as DataGridBoundColumn)?.Binding as Avalonia.Data.CompiledBinding)?.Path?.ToString() : c.SortMemberPath));
-        var header2 = sortedColumn?.Header?.ToString();
+        var sortHeader = sortedColumn?.Header?.ToString();
         var dir = sort?.Direction == ListSortDirection.Descending ? "desc" : "asc";
 
         // Example signature: "Title,True,0,180|...#Artist,asc"; with no sorted column it ends in
         // "#,".
-        var signature = string.Join("|", configs.Select(c => $"{c.Header},{c.IsVisible},{c.DisplayIndex},{c.Width}")) + "#" + header2 + "," + (sortedColumn != null ? dir : "");
+        var signature = string.Join("|", configs.Select(c => $"{c.Header},{c.IsVisible},{c.DisplayIndex},{c.Width}")) + "#" + sortHeader + "," + (sortedColumn != null ? dir : "");
         if (signature == _lastSavedLayout) return;
         _lastSavedLayout = signature;
 
@@ -172,7 +172,7 @@ public partial class DuplicatesView : UserControl
         // unsorted.
         if (sortedColumn is not null)
         {
-            _appSettings.UiState[SortColumnKey] = header2 ?? "";
+            _appSettings.UiState[SortColumnKey] = sortHeader ?? "";
             _appSettings.UiState[SortDirectionKey] = dir;
         }
         else
