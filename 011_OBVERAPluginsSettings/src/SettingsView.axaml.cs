@@ -25,7 +25,7 @@ namespace OBVERA.Plugins.Settings
             InitializeComponent();
             // Rows are TemplatedControls: without their theme they draw nothing.
             Resources[typeof(SettingRow)] = CreateSettingRowTheme();
-            // The item templates are built in code (SettingsView.2/.3, Settings.cs).
+            // The item templates are built in code (SettingsView.RowThemeAndNavItem, .ListTemplates and .PluginSections).
             NavList.ItemTemplate = new FuncDataTemplate<SettingsNavItem>((_, _) => CreateNavItem());
             NotificationList.ItemTemplate = NotificationKindTemplate;
             InstalledPluginList.ItemTemplate = InstalledPluginTemplate;
