@@ -1467,12 +1467,12 @@ internal partial class SettingsViewModel : ViewModelBase, ILeavable, IActivatabl
 
     public bool PauseWhileRocksmith
     {
-        get => NotificationPreferences.Get(AppSettings!, "Notifications.PauseWhileRocksmith", true);
+        get => NotificationPreferences.Get(AppSettings!, NotificationPreferences.PauseWhileRocksmithKey, NotificationPreferences.PauseWhileRocksmithDefault);
         set
         {
             // Writing the value it already has does nothing, so there is no needless save.
             if (PauseWhileRocksmith == value) return;
-            NotificationPreferences.Set(AppSettings!, "Notifications.PauseWhileRocksmith", value);
+            NotificationPreferences.Set(AppSettings!, NotificationPreferences.PauseWhileRocksmithKey, value);
             OnPropertyChanged(nameof(PauseWhileRocksmith));
             RequestSave();
         }
