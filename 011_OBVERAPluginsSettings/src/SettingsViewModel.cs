@@ -219,7 +219,7 @@ internal partial class SettingsViewModel : ViewModelBase, ILeavable, IActivatabl
         {
             NavItems.Add(new SettingsNavItem("h-plugins", "Plugins", true));
             foreach (var section in PluginSections)
-                NavItems.Add(new SettingsNavItem("plugin:" + section.PluginLabel, section.Title, false));
+                NavItems.Add(new SettingsNavItem(SettingsSections.PluginPrefix + section.PluginLabel, section.Title, false));
         }
         SelectSection("general");
 
