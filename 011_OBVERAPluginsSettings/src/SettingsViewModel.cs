@@ -178,7 +178,7 @@ internal partial class SettingsViewModel : ViewModelBase, ILeavable, IActivatabl
     public SettingsViewModel()
     {
         foreach (var item in SettingsSections.BuiltIn()) NavItems.Add(item);
-        SelectSection("general");
+        SelectSection(SettingsSections.General);
     }
 
     public SettingsViewModel(ILoggingService logger, D3DValidator d3dValidator, AppSettings appSettings, IDialogService dialogService,
@@ -221,7 +221,7 @@ internal partial class SettingsViewModel : ViewModelBase, ILeavable, IActivatabl
             foreach (var section in PluginSections)
                 NavItems.Add(new SettingsNavItem(SettingsSections.PluginPrefix + section.PluginLabel, section.Title, false));
         }
-        SelectSection("general");
+        SelectSection(SettingsSections.General);
 
         // The backing field is set directly, so no change notification is raised during
         // construction. Login state here means a stored token exists.
@@ -325,7 +325,7 @@ internal partial class SettingsViewModel : ViewModelBase, ILeavable, IActivatabl
         return saved;
     }
     [ObservableProperty]
-    private string _selectedSectionId = "general";
+    private string _selectedSectionId = SettingsSections.General;
 
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(IsSearching))]
