@@ -562,13 +562,13 @@ internal partial class InboxViewModel : ViewModelBase, IActivatable
 
     public string TemplateHint => "Tokens: <artist> <title> <album> <year> <author> <version>. Use / for a subfolder. Empty files straight into dlc.";
 
-    private InboxSettings S => _settings.Inbox;
-    private RepairOptions Preset => S.RepairPreset;
+    private InboxSettings InboxSettings => _settings.Inbox;
+    private RepairOptions Preset => InboxSettings.RepairPreset;
 
     public bool RepairOnArrival
     {
-        get => S.RepairOnArrival;
-        set => Apply(S.RepairOnArrival, value, v => S.RepairOnArrival = v);
+        get => InboxSettings.RepairOnArrival;
+        set => Apply(InboxSettings.RepairOnArrival, value, v => InboxSettings.RepairOnArrival = v);
     }
 
     public bool AddDd
@@ -642,18 +642,18 @@ internal partial class InboxViewModel : ViewModelBase, IActivatable
 
     public bool VolumeFixToolkitOnly
     {
-        get => S.VolumeFixToolkitOnly;
-        set => Apply(S.VolumeFixToolkitOnly, value, v => S.VolumeFixToolkitOnly = v);
+        get => InboxSettings.VolumeFixToolkitOnly;
+        set => Apply(InboxSettings.VolumeFixToolkitOnly, value, v => InboxSettings.VolumeFixToolkitOnly = v);
     }
 
     public int OlderVersionIndex
     {
-        get => (int)S.OlderVersionRule;
+        get => (int)InboxSettings.OlderVersionRule;
         set
         {
             // A selector with nothing chosen reports -1, and that must not become a rule.
             if (value < 0) return;
-            Apply((int)S.OlderVersionRule, value, v => S.OlderVersionRule = (InboxOlderVersionRule)v);
+            Apply((int)InboxSettings.OlderVersionRule, value, v => InboxSettings.OlderVersionRule = (InboxOlderVersionRule)v);
         }
     }
 
@@ -667,16 +667,16 @@ internal partial class InboxViewModel : ViewModelBase, IActivatable
 
     public string SubfolderTemplate
     {
-        get => S.SubfolderTemplate;
+        get => InboxSettings.SubfolderTemplate;
         // Null from the text box is stored as empty, which files straight into dlc, as the hint
         // says.
-        set => Apply(S.SubfolderTemplate, value ?? string.Empty, v => S.SubfolderTemplate = v);
+        set => Apply(InboxSettings.SubfolderTemplate, value ?? string.Empty, v => InboxSettings.SubfolderTemplate = v);
     }
 
     public bool QuarantineUnreadable
     {
-        get => S.QuarantineUnreadable;
-        set => Apply(S.QuarantineUnreadable, value, v => S.QuarantineUnreadable = v);
+        get => InboxSettings.QuarantineUnreadable;
+        set => Apply(InboxSettings.QuarantineUnreadable, value, v => InboxSettings.QuarantineUnreadable = v);
     }
 
     private void Apply<T>(T current, T value, Action<T> set, [CallerMemberName] string? name = null)
