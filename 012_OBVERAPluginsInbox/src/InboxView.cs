@@ -197,8 +197,8 @@ public partial class InboxView : UserControl
 		BindResource(noFolder, TextBlock.ForegroundProperty, "TextMuted");
 
 		Button chooseFolder = new Button { Content = "Choose folder", Classes = { "link" } };
-		// Commands and values bind by name to the DataContext, presumably the view model passed
-		// in; a misspelled path fails without a compile error.
+		// Commands and values bind by name to the DataContext, the InboxViewModel the view locator
+		// sets; a misspelled path fails without a compile error.
 		chooseFolder.Bind(Button.CommandProperty, new Binding("ChooseFolderCommand"));
 		ToolTip.SetTip(chooseFolder, "Pick the folder your browser saves downloads to");
 
