@@ -5,11 +5,11 @@ namespace OBVERA.Plugins.Inbox;
 public partial class InboxView : UserControl
 {
     /// <summary>
-    /// Code-behind for the inbox screen; layout comes from the paired markup.
+    /// The inbox screen; it has no markup, InitializeComponent in InboxView.cs builds the layout.
     /// </summary>
     public InboxView()
     {
-        // Must run first so named controls from markup exist before use.
+        // Must run first so the controls it builds exist before use.
         InitializeComponent();
     }
 }
