@@ -1,6 +1,7 @@
 using System.IO;
 using OBVERA.Core.Interfaces;
 using Microsoft.Extensions.Logging;
+using RalvoVo.ViewModels.Common;
 
 namespace RalvoVo.Services;
 
@@ -95,11 +96,11 @@ internal sealed class LegacyExeRedirect
 
         // Pass through the user's own arguments, with the restart switch first
         // and never twice.
-        var quoted = args.Where(a => a != "--obvera-restart").Select(a => a.Contains(' ') ? $"\"{a}\"" : a);
+        var quoted = args.Where(a => a != AppViewModel.RestartArgument).Select(a => a.Contains(' ') ? $"\"{a}\"" : a);
         // The relaunch always goes to the new exe beside this one, even when shortcuts now point
         // to the folder above. For example, arguments ["--obvera-restart", "my song"] become:
         // --obvera-restart "my song".
-        StartProcess(target, string.Join(' ', new[] { "--obvera-restart" }.Concat(quoted)));
+        StartProcess(target, string.Join(' ', new[] { AppViewModel.RestartArgument }.Concat(quoted)));
         return true;
     }
 
