@@ -3,6 +3,7 @@ using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Threading;
 using OBVERA.Core.Interfaces;
 using RalvoVo.Services;
+using RalvoVo.ViewModels.Common;
 using System;
 using System.Diagnostics;
 using System.IO;
@@ -75,10 +76,10 @@ public class App : Application
 
             // Mark the launch as a restart and pass the original arguments on.
             var start = new ProcessStartInfo(exe) { UseShellExecute = false };
-            start.ArgumentList.Add("--obvera-restart");
+            start.ArgumentList.Add(AppViewModel.RestartArgument);
             // The marker is dropped from the incoming arguments and added once in front, so it
             // appears exactly once however often the launch is chained.
-            foreach (string arg in args.Where(a => a != "--obvera-restart"))
+            foreach (string arg in args.Where(a => a != AppViewModel.RestartArgument))
                 start.ArgumentList.Add(arg);
             // Start failures are swallowed, so the launcher always reaches shutdown.
             Process.Start(start);
