@@ -63,7 +63,7 @@ public class App : Application
     [MethodImpl(MethodImplOptions.NoInlining)]
     private static bool Redirect(string[] args) =>
         OperatingSystem.IsWindows()
-        && new LegacyExeRedirect(new WindowsShortcutStore(), (ILoggingService?)null).TryRedirect(Environment.ProcessPath, args);
+        && new LegacyExeRedirect(new WindowsShortcutStore(), null).TryRedirect(Environment.ProcessPath, args);
 
     private static void StartNewExe(string[] args)
     {
