@@ -16,7 +16,7 @@ public class Dialogs : DispatchProxy
     public static (IDialogService Service, Dialogs Answers) Create()
     {
         var service = Create<IDialogService, Dialogs>();
-        return (service, (Dialogs)(object)service);
+        return (service, (Dialogs)service);
     }
 
     protected override object? Invoke(MethodInfo? method, object?[]? args)
