@@ -5,7 +5,7 @@ using Avalonia.Metadata;
 namespace OBVERA.Plugins.Settings;
 
 /// <summary>
-/// A single shared settings row (plugins-tab-redesign.md §3): left title + help stack,
+/// A single shared settings row: left title + help stack,
 /// free action slot on the right, optional full-width detail under it. Every toggle, toolbar and
 /// inline-editing area on the page is one of these.
 /// </summary>

@@ -6,7 +6,7 @@ namespace OBVERA.Plugins.Settings;
 
 /// <summary>
 /// Debounce + flush for the plugins tab's inline text editors (download monitoring,
-/// plugin&nbsp;settings, shared ignition cookies; plugins-tab-redesign.md §1): every change calls
+/// plugin&nbsp;settings, shared ignition cookies): every change calls
 /// <see cref="Request"/>; the save runs once after the delay of quiet, and
 /// <see cref="Flush"/> writes immediately when a focused field loses focus so a value is never
 /// lost.

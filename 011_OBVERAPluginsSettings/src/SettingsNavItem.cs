@@ -2,7 +2,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 
 namespace OBVERA.Plugins.Settings;
 
-/// <summary>One row in the settings left list: a section header or a selectable section (§2).</summary>
+/// <summary>One row in the settings left list: a section header or a selectable section.</summary>
 /// <remarks>
 /// Id strings and plugin prefix live in <see cref="SettingsSections"/>.
 /// </remarks>

@@ -4,7 +4,7 @@ using System.Linq;
 namespace OBVERA.Plugins.Settings;
 
 /// <summary>
-/// Settings-page search matching (plugins-tab-redesign.md §3): every space-separated word of the
+/// Settings-page search matching: every space-separated word of the
 /// query must appear somewhere in the row/section text, case-insensitively; an empty or blank
 /// query matches everything.
 /// </summary>

@@ -14,11 +14,11 @@ internal static class SettingsSections
     public const string Notifications = "notifications";
     /// <summary>Application updates + plugin catalog refresh and version.</summary>
     public const string Updates = "updates";
-    /// <summary>Rocksmith install location + the three working folders (§C.2: "Rocksmith and folders").</summary>
+    /// <summary>Rocksmith install location + the three working folders ("Rocksmith and folders").</summary>
     public const string Folders = "folders";
     /// <summary>Download monitoring: On/Off, folder + interval inline editing.</summary>
     public const string Downloads = "downloads";
-    /// <summary>Tool paths + Extra tools (§C.2: "Tools and paths").</summary>
+    /// <summary>Tool paths + Extra tools ("Tools and paths").</summary>
     public const string Tools = "tools";
     /// <summary>Ignition cookies (plugin credentials; precondition for working update-status checks).</summary>
     public const string Account = "account";
@@ -33,7 +33,7 @@ internal static class SettingsSections
     /// <summary>Per-plugin settings section prefix; the full id is <c>$"{PluginPrefix}{Id}"</c>.</summary>
     public const string PluginPrefix = "plugin:";
 
-    /// <summary>Flattened one-level nav (§C.2): group headers followed by their sections.</summary>
+    /// <summary>Flattened one-level nav: group headers followed by their sections.</summary>
     public static IEnumerable<SettingsNavItem> BuiltIn()
     {
         // Header ids use an "h-" prefix so they can never collide with the section constants or
