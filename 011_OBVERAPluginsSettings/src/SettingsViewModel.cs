@@ -178,7 +178,7 @@ internal partial class SettingsViewModel : ViewModelBase, ILeavable, IActivatabl
     public SettingsViewModel()
     {
         foreach (var item in SettingsSections.BuiltIn()) NavItems.Add(item);
-        SelectSection("general");
+        SelectSection(SettingsSections.General);
     }
 
     public SettingsViewModel(ILoggingService logger, D3DValidator d3dValidator, AppSettings appSettings, IDialogService dialogService,
@@ -219,9 +219,9 @@ internal partial class SettingsViewModel : ViewModelBase, ILeavable, IActivatabl
         {
             NavItems.Add(new SettingsNavItem("h-plugins", "Plugins", true));
             foreach (var section in PluginSections)
-                NavItems.Add(new SettingsNavItem("plugin:" + section.PluginLabel, section.Title, false));
+                NavItems.Add(new SettingsNavItem(SettingsSections.PluginPrefix + section.PluginLabel, section.Title, false));
         }
-        SelectSection("general");
+        SelectSection(SettingsSections.General);
 
         // The backing field is set directly, so no change notification is raised during
         // construction. Login state here means a stored token exists.
@@ -325,7 +325,7 @@ internal partial class SettingsViewModel : ViewModelBase, ILeavable, IActivatabl
         return saved;
     }
     [ObservableProperty]
-    private string _selectedSectionId = "general";
+    private string _selectedSectionId = SettingsSections.General;
 
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(IsSearching))]
@@ -1467,12 +1467,12 @@ internal partial class SettingsViewModel : ViewModelBase, ILeavable, IActivatabl
 
     public bool PauseWhileRocksmith
     {
-        get => NotificationPreferences.Get(AppSettings!, "Notifications.PauseWhileRocksmith", true);
+        get => NotificationPreferences.Get(AppSettings!, NotificationPreferences.PauseWhileRocksmithKey, NotificationPreferences.PauseWhileRocksmithDefault);
         set
         {
             // Writing the value it already has does nothing, so there is no needless save.
             if (PauseWhileRocksmith == value) return;
-            NotificationPreferences.Set(AppSettings!, "Notifications.PauseWhileRocksmith", value);
+            NotificationPreferences.Set(AppSettings!, NotificationPreferences.PauseWhileRocksmithKey, value);
             OnPropertyChanged(nameof(PauseWhileRocksmith));
             RequestSave();
         }

@@ -8,11 +8,11 @@ using System;
 namespace OBVERA.Plugins.Ignition;
 public partial class IgnitionView : UserControl
 {
-    private static readonly FuncDataTemplate<LocalRow> LocalTitleTemplate = new((_, _) => (Control)w.Build_5(null));
-    private static readonly FuncDataTemplate<UpdateRow> UpdateChipTemplate = new((_, _) => (Control)w.Build_6(null));
-    private static readonly FuncDataTemplate<UpdateRow> UpdateActionsTemplate = new((_, _) => (Control)w.Build_7(null));
+    private static readonly FuncDataTemplate<LocalRow> LocalTitleTemplate = new((_, _) => (Control)CellBuilders.BuildLocalTitleCell(null));
+    private static readonly FuncDataTemplate<UpdateRow> UpdateChipTemplate = new((_, _) => (Control)CellBuilders.BuildUpdateChipCell(null));
+    private static readonly FuncDataTemplate<UpdateRow> UpdateActionsTemplate = new((_, _) => (Control)CellBuilders.BuildUpdateActionsCell(null));
 
-    private partial class w {
+    private partial class CellBuilders {
         /// <summary>
         /// Row templates bind to the song item, so commands live on the view model; this walks up
         /// to the nearest UserControl and reads them off its DataContext.
@@ -32,7 +32,7 @@ public partial class IgnitionView : UserControl
         /// Template for the title and charter column; both lines trim with an ellipsis rather than
         /// wrap.
         /// </summary>
-        public static object Build_5(IServiceProvider c)
+        public static object BuildLocalTitleCell(IServiceProvider serviceProvider)
         {
             var panel = new StackPanel
             {
@@ -63,7 +63,7 @@ public partial class IgnitionView : UserControl
             return panel;
         }
 
-        public static object Build_6(IServiceProvider c)
+        public static object BuildUpdateChipCell(IServiceProvider serviceProvider)
         {
             var panel = new Panel
             {
@@ -74,8 +74,8 @@ public partial class IgnitionView : UserControl
 
             var chip = new Border();
             chip.Classes.Add("chip");
-            // Both class bindings may apply at once; styling decides which wins if IsIdMatch and
-            // IsExactMatch are both true.
+            // Both class bindings may apply at once; styling decides which wins if IsById and
+            // IsExact are both true.
             chip.BindClass("id", new Binding("IsById"), null);
             chip.BindClass("exact", new Binding("IsExact"), null);
             // The chip and the confirm button share one spot and are toggled by IsFuzzy in
@@ -105,7 +105,7 @@ public partial class IgnitionView : UserControl
         /// <summary>
         /// Right-aligned action buttons for one row.
         /// </summary>
-        public static object Build_7(IServiceProvider c)
+        public static object BuildUpdateActionsCell(IServiceProvider serviceProvider)
         {
             var panel = new StackPanel
             {
