@@ -10,21 +10,21 @@ namespace Comparison {
     /// </summary>
     internal static class DLCProjectComparer {
         internal static int CompareMetadataTail(global::Rocksmith2014.DLCProject.DLCProject @this, global::Rocksmith2014.DLCProject.DLCProject obj, global::Microsoft.FSharp.Core.Unit unitVar) {
-            int num = global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<global::System.TimeSpan>>(global::Microsoft.FSharp.Core.LanguagePrimitives.GenericComparer, @this.nz, obj.nz);
+            int num = global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<global::System.TimeSpan>>(global::Microsoft.FSharp.Core.LanguagePrimitives.GenericComparer, @this.audioPreviewStartTime, obj.audioPreviewStartTime);
             if (num < 0) {
                 return num;
             }
             if (num > 0) {
                 return num;
             }
-            int num2 = global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<short>>(global::Microsoft.FSharp.Core.LanguagePrimitives.GenericComparer, @this.oa, obj.oa);
+            int num2 = global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<short>>(global::Microsoft.FSharp.Core.LanguagePrimitives.GenericComparer, @this.pitchShift, obj.pitchShift);
             if (num2 < 0) {
                 return num2;
             }
             if (num2 > 0) {
                 return num2;
             }
-            int num3 = global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Collections.FSharpSet<string>>(global::Microsoft.FSharp.Core.LanguagePrimitives.GenericComparer, @this.ob, obj.ob);
+            int num3 = global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Collections.FSharpSet<string>>(global::Microsoft.FSharp.Core.LanguagePrimitives.GenericComparer, @this.ignoredIssues, obj.ignoredIssues);
             if (num3 < 0) {
                 return num3;
             }
@@ -33,8 +33,8 @@ namespace Comparison {
             }
             int num4;
             global::System.Collections.IComparer comparer = global::Microsoft.FSharp.Core.LanguagePrimitives.GenericComparer;
-            global::Microsoft.FSharp.Collections.FSharpList<global::Rocksmith2014.DLCProject.Arrangement> fSharpList = @this.oc;
-            global::Microsoft.FSharp.Collections.FSharpList<global::Rocksmith2014.DLCProject.Arrangement> obj2 = obj.oc;
+            global::Microsoft.FSharp.Collections.FSharpList<global::Rocksmith2014.DLCProject.Arrangement> fSharpList = @this.arrangements;
+            global::Microsoft.FSharp.Collections.FSharpList<global::Rocksmith2014.DLCProject.Arrangement> obj2 = obj.arrangements;
             // Lists compare element by element. If one list is a prefix of the other, the shorter
             // list sorts first.
             num4 = fSharpList.CompareTo((object)obj2, comparer);
@@ -45,9 +45,9 @@ namespace Comparison {
                 return num4;
             }
             comparer = global::Microsoft.FSharp.Core.LanguagePrimitives.GenericComparer;
-            global::Microsoft.FSharp.Collections.FSharpList<global::Rocksmith2014.Common.Manifest.Tone> fSharpList2 = @this.od;
-            global::Microsoft.FSharp.Collections.FSharpList<global::Rocksmith2014.Common.Manifest.Tone> obj3 = obj.od;
-            // od is the last tie-breaker, so its result decides the order when every earlier field
+            global::Microsoft.FSharp.Collections.FSharpList<global::Rocksmith2014.Common.Manifest.Tone> fSharpList2 = @this.tones;
+            global::Microsoft.FSharp.Collections.FSharpList<global::Rocksmith2014.Common.Manifest.Tone> obj3 = obj.tones;
+            // tones is the last tie-breaker, so its result decides the order when every earlier field
             // is equal.
             return fSharpList2.CompareTo((object)obj3, comparer);
         }
@@ -55,7 +55,7 @@ namespace Comparison {
             int num;
             global::System.Collections.IComparer comparer = global::Microsoft.FSharp.Core.LanguagePrimitives.GenericComparer;
             // The comparer set on the line above is not used by this ordinal string comparison.
-            num = string.CompareOrdinal(@this.nv, obj.nv);
+            num = string.CompareOrdinal(@this.albumArtFile, obj.albumArtFile);
             if (num < 0) {
                 return num;
             }
@@ -64,8 +64,8 @@ namespace Comparison {
             }
             comparer = global::Microsoft.FSharp.Core.LanguagePrimitives.GenericComparer;
             int num2;
-            global::Rocksmith2014.Common.AudioFile audioFile = @this.nw;
-            global::Rocksmith2014.Common.AudioFile obj2 = obj.nw;
+            global::Rocksmith2014.Common.AudioFile audioFile = @this.audioFile;
+            global::Rocksmith2014.Common.AudioFile obj2 = obj.audioFile;
             num2 = audioFile.CompareTo((object)obj2, comparer);
             if (num2 < 0) {
                 return num2;
@@ -73,7 +73,7 @@ namespace Comparison {
             if (num2 > 0) {
                 return num2;
             }
-            int num3 = global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<global::System.TimeSpan>>(global::Microsoft.FSharp.Core.LanguagePrimitives.GenericComparer, @this.nx, obj.nx);
+            int num3 = global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<global::System.TimeSpan>>(global::Microsoft.FSharp.Core.LanguagePrimitives.GenericComparer, @this.audioFileLength, obj.audioFileLength);
             if (num3 < 0) {
                 return num3;
             }
@@ -81,8 +81,8 @@ namespace Comparison {
                 return num3;
             }
             comparer = global::Microsoft.FSharp.Core.LanguagePrimitives.GenericComparer;
-            audioFile = @this.ny;
-            obj2 = obj.ny;
+            audioFile = @this.audioPreviewFile;
+            obj2 = obj.audioPreviewFile;
             int num4 = audioFile.CompareTo((object)obj2, comparer);
             if (num4 < 0) {
                 return num4;
@@ -93,7 +93,7 @@ namespace Comparison {
             return CompareMetadataTail(@this, obj, null);
         }
         internal static int CompareSortKeys(global::Rocksmith2014.DLCProject.DLCProject @this, global::Rocksmith2014.DLCProject.DLCProject obj, global::Microsoft.FSharp.Core.Unit unitVar) {
-            int num = global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<string>>(global::Microsoft.FSharp.Core.LanguagePrimitives.GenericComparer, @this.nq, obj.nq);
+            int num = global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<string>>(global::Microsoft.FSharp.Core.LanguagePrimitives.GenericComparer, @this.japaneseTitle, obj.japaneseTitle);
             if (num < 0) {
                 return num;
             }
@@ -102,8 +102,8 @@ namespace Comparison {
             }
             int num2;
             global::System.Collections.IComparer comparer = global::Microsoft.FSharp.Core.LanguagePrimitives.GenericComparer;
-            global::Rocksmith2014.DLCProject.SortableString sortableString = @this.nr;
-            global::Rocksmith2014.DLCProject.SortableString obj2 = obj.nr;
+            global::Rocksmith2014.DLCProject.SortableString sortableString = @this.title;
+            global::Rocksmith2014.DLCProject.SortableString obj2 = obj.title;
             num2 = sortableString.CompareTo((object)obj2, comparer);
             if (num2 < 0) {
                 return num2;
@@ -112,8 +112,8 @@ namespace Comparison {
                 return num2;
             }
             comparer = global::Microsoft.FSharp.Core.LanguagePrimitives.GenericComparer;
-            sortableString = @this.nt;
-            obj2 = obj.nt;
+            sortableString = @this.albumName;
+            obj2 = obj.albumName;
             int num3 = sortableString.CompareTo((object)obj2, comparer);
             if (num3 < 0) {
                 return num3;
@@ -123,8 +123,8 @@ namespace Comparison {
             }
             comparer = global::Microsoft.FSharp.Core.LanguagePrimitives.GenericComparer;
             int num4;
-            int num5 = @this.nu;
-            int num6 = obj.nu;
+            int num5 = @this.year;
+            int num6 = obj.year;
             // This yields exactly -1, 0 or 1, and avoids the overflow that num5 - num6 could cause
             // near the int limits.
             num4 = ((num5 > num6) ? 1 : 0) - ((num5 < num6) ? 1 : 0);
@@ -137,11 +137,11 @@ namespace Comparison {
             return CompareAudioFields(@this, obj, null);
         }
         /// <summary>
-        /// This is the entry point of the comparison chain, with field order nm, nn, no, np. A None
+        /// This is the entry point of the comparison chain, with field order author, dlcKey, artistName, japaneseArtistName. A None
         /// option sorts before Some.
         /// </summary>
         internal static int CompareTitleKeys(global::Rocksmith2014.DLCProject.DLCProject @this, global::Rocksmith2014.DLCProject.DLCProject obj, global::Microsoft.FSharp.Core.Unit unitVar) {
-            int num = global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<string>>(global::Microsoft.FSharp.Core.LanguagePrimitives.GenericComparer, @this.nm, obj.nm);
+            int num = global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<string>>(global::Microsoft.FSharp.Core.LanguagePrimitives.GenericComparer, @this.author, obj.author);
             if (num < 0) {
                 return num;
             }
@@ -150,8 +150,8 @@ namespace Comparison {
             }
             int num2;
             global::System.Collections.IComparer comparer = global::Microsoft.FSharp.Core.LanguagePrimitives.GenericComparer;
-            // nn is compared ordinally, so the result is culture-independent and case-sensitive.
-            num2 = string.CompareOrdinal(@this.nn, obj.nn);
+            // dlcKey is compared ordinally, so the result is culture-independent and case-sensitive.
+            num2 = string.CompareOrdinal(@this.dlcKey, obj.dlcKey);
             if (num2 < 0) {
                 return num2;
             }
@@ -160,8 +160,8 @@ namespace Comparison {
             }
             comparer = global::Microsoft.FSharp.Core.LanguagePrimitives.GenericComparer;
             int num3;
-            global::Rocksmith2014.DLCProject.SortableString sortableString = @this.no;
-            global::Rocksmith2014.DLCProject.SortableString obj2 = obj.no;
+            global::Rocksmith2014.DLCProject.SortableString sortableString = @this.artistName;
+            global::Rocksmith2014.DLCProject.SortableString obj2 = obj.artistName;
             num3 = sortableString.CompareTo((object)obj2, comparer);
             if (num3 < 0) {
                 return num3;
@@ -169,7 +169,7 @@ namespace Comparison {
             if (num3 > 0) {
                 return num3;
             }
-            int num4 = global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<string>>(global::Microsoft.FSharp.Core.LanguagePrimitives.GenericComparer, @this.np, obj.np);
+            int num4 = global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<string>>(global::Microsoft.FSharp.Core.LanguagePrimitives.GenericComparer, @this.japaneseArtistName, obj.japaneseArtistName);
             if (num4 < 0) {
                 return num4;
             }
@@ -183,21 +183,21 @@ namespace Comparison {
         /// list comparison.
         /// </summary>
         internal static int CompareMetadataTailWithComparer(global::System.Collections.IComparer comp, global::Rocksmith2014.DLCProject.DLCProject @this, global::Rocksmith2014.DLCProject.DLCProject objTemp, global::Microsoft.FSharp.Core.Unit unitVar) {
-            int num = global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<global::System.TimeSpan>>(comp, @this.nz, objTemp.nz);
+            int num = global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<global::System.TimeSpan>>(comp, @this.audioPreviewStartTime, objTemp.audioPreviewStartTime);
             if (num < 0) {
                 return num;
             }
             if (num > 0) {
                 return num;
             }
-            int num2 = global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<short>>(comp, @this.oa, objTemp.oa);
+            int num2 = global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<short>>(comp, @this.pitchShift, objTemp.pitchShift);
             if (num2 < 0) {
                 return num2;
             }
             if (num2 > 0) {
                 return num2;
             }
-            int num3 = global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Collections.FSharpSet<string>>(comp, @this.ob, objTemp.ob);
+            int num3 = global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Collections.FSharpSet<string>>(comp, @this.ignoredIssues, objTemp.ignoredIssues);
             if (num3 < 0) {
                 return num3;
             }
@@ -205,8 +205,8 @@ namespace Comparison {
                 return num3;
             }
             int num4;
-            global::Microsoft.FSharp.Collections.FSharpList<global::Rocksmith2014.DLCProject.Arrangement> fSharpList = @this.oc;
-            global::Microsoft.FSharp.Collections.FSharpList<global::Rocksmith2014.DLCProject.Arrangement> obj = objTemp.oc;
+            global::Microsoft.FSharp.Collections.FSharpList<global::Rocksmith2014.DLCProject.Arrangement> fSharpList = @this.arrangements;
+            global::Microsoft.FSharp.Collections.FSharpList<global::Rocksmith2014.DLCProject.Arrangement> obj = objTemp.arrangements;
             num4 = fSharpList.CompareTo((object)obj, comp);
             if (num4 < 0) {
                 return num4;
@@ -214,12 +214,12 @@ namespace Comparison {
             if (num4 > 0) {
                 return num4;
             }
-            global::Microsoft.FSharp.Collections.FSharpList<global::Rocksmith2014.Common.Manifest.Tone> fSharpList2 = @this.od;
-            global::Microsoft.FSharp.Collections.FSharpList<global::Rocksmith2014.Common.Manifest.Tone> obj2 = objTemp.od;
+            global::Microsoft.FSharp.Collections.FSharpList<global::Rocksmith2014.Common.Manifest.Tone> fSharpList2 = @this.tones;
+            global::Microsoft.FSharp.Collections.FSharpList<global::Rocksmith2014.Common.Manifest.Tone> obj2 = objTemp.tones;
             return fSharpList2.CompareTo((object)obj2, comp);
         }
         internal static int CompareAudioFieldsWithComparer(global::System.Collections.IComparer comp, global::Rocksmith2014.DLCProject.DLCProject @this, global::Rocksmith2014.DLCProject.DLCProject objTemp, global::Microsoft.FSharp.Core.Unit unitVar) {
-            int num = string.CompareOrdinal(@this.nv, objTemp.nv);
+            int num = string.CompareOrdinal(@this.albumArtFile, objTemp.albumArtFile);
             if (num < 0) {
                 return num;
             }
@@ -227,8 +227,8 @@ namespace Comparison {
                 return num;
             }
             int num2;
-            global::Rocksmith2014.Common.AudioFile audioFile = @this.nw;
-            global::Rocksmith2014.Common.AudioFile obj = objTemp.nw;
+            global::Rocksmith2014.Common.AudioFile audioFile = @this.audioFile;
+            global::Rocksmith2014.Common.AudioFile obj = objTemp.audioFile;
             num2 = audioFile.CompareTo((object)obj, comp);
             if (num2 < 0) {
                 return num2;
@@ -236,15 +236,15 @@ namespace Comparison {
             if (num2 > 0) {
                 return num2;
             }
-            int num3 = global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<global::System.TimeSpan>>(comp, @this.nx, objTemp.nx);
+            int num3 = global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<global::System.TimeSpan>>(comp, @this.audioFileLength, objTemp.audioFileLength);
             if (num3 < 0) {
                 return num3;
             }
             if (num3 > 0) {
                 return num3;
             }
-            audioFile = @this.ny;
-            obj = objTemp.ny;
+            audioFile = @this.audioPreviewFile;
+            obj = objTemp.audioPreviewFile;
             int num4 = audioFile.CompareTo((object)obj, comp);
             if (num4 < 0) {
                 return num4;
@@ -255,7 +255,7 @@ namespace Comparison {
             return CompareMetadataTailWithComparer(comp, @this, objTemp, null);
         }
         internal static int CompareSortKeysWithComparer(global::System.Collections.IComparer comp, global::Rocksmith2014.DLCProject.DLCProject @this, global::Rocksmith2014.DLCProject.DLCProject objTemp, global::Microsoft.FSharp.Core.Unit unitVar) {
-            int num = global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<string>>(comp, @this.nq, objTemp.nq);
+            int num = global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<string>>(comp, @this.japaneseTitle, objTemp.japaneseTitle);
             if (num < 0) {
                 return num;
             }
@@ -263,8 +263,8 @@ namespace Comparison {
                 return num;
             }
             int num2;
-            global::Rocksmith2014.DLCProject.SortableString sortableString = @this.nr;
-            global::Rocksmith2014.DLCProject.SortableString obj = objTemp.nr;
+            global::Rocksmith2014.DLCProject.SortableString sortableString = @this.title;
+            global::Rocksmith2014.DLCProject.SortableString obj = objTemp.title;
             num2 = sortableString.CompareTo((object)obj, comp);
             if (num2 < 0) {
                 return num2;
@@ -272,8 +272,8 @@ namespace Comparison {
             if (num2 > 0) {
                 return num2;
             }
-            sortableString = @this.nt;
-            obj = objTemp.nt;
+            sortableString = @this.albumName;
+            obj = objTemp.albumName;
             int num3 = sortableString.CompareTo((object)obj, comp);
             if (num3 < 0) {
                 return num3;
@@ -282,8 +282,8 @@ namespace Comparison {
                 return num3;
             }
             int num4;
-            int num5 = @this.nu;
-            int num6 = objTemp.nu;
+            int num5 = @this.year;
+            int num6 = objTemp.year;
             num4 = ((num5 > num6) ? 1 : 0) - ((num5 < num6) ? 1 : 0);
             if (num4 < 0) {
                 return num4;
@@ -294,14 +294,14 @@ namespace Comparison {
             return CompareAudioFieldsWithComparer(comp, @this, objTemp, null);
         }
         internal static int CompareTitleKeysWithComparer(global::System.Collections.IComparer comp, global::Rocksmith2014.DLCProject.DLCProject @this, global::Rocksmith2014.DLCProject.DLCProject objTemp, global::Microsoft.FSharp.Core.Unit unitVar) {
-            int num = global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<string>>(comp, @this.nm, objTemp.nm);
+            int num = global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<string>>(comp, @this.author, objTemp.author);
             if (num < 0) {
                 return num;
             }
             if (num > 0) {
                 return num;
             }
-            int num2 = string.CompareOrdinal(@this.nn, objTemp.nn);
+            int num2 = string.CompareOrdinal(@this.dlcKey, objTemp.dlcKey);
             if (num2 < 0) {
                 return num2;
             }
@@ -309,8 +309,8 @@ namespace Comparison {
                 return num2;
             }
             int num3;
-            global::Rocksmith2014.DLCProject.SortableString sortableString = @this.no;
-            global::Rocksmith2014.DLCProject.SortableString obj = objTemp.no;
+            global::Rocksmith2014.DLCProject.SortableString sortableString = @this.artistName;
+            global::Rocksmith2014.DLCProject.SortableString obj = objTemp.artistName;
             num3 = sortableString.CompareTo((object)obj, comp);
             if (num3 < 0) {
                 return num3;
@@ -318,7 +318,7 @@ namespace Comparison {
             if (num3 > 0) {
                 return num3;
             }
-            int num4 = global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<string>>(comp, @this.np, objTemp.np);
+            int num4 = global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<string>>(comp, @this.japaneseArtistName, objTemp.japaneseArtistName);
             if (num4 < 0) {
                 return num4;
             }
@@ -330,24 +330,24 @@ namespace Comparison {
         /// <summary>
         /// Combines every field, from the last one to the first, into a single hash using the same
         /// seed constant and shift-mix step. The fields used are the same ones that comparison and
-        /// equality look at, plus nl. Records that compare equal must hash equal, so any field
+        /// equality look at, plus version. Records that compare equal must hash equal, so any field
         /// added to equality also has to be added here.
         /// </summary>
         internal static int ComputeHash(global::System.Collections.IEqualityComparer comp, global::Rocksmith2014.DLCProject.DLCProject @this, global::Microsoft.FSharp.Core.Unit unitVar) {
             int num = 0;
             // Each step works as seed + fieldHash + (num << 6) + (num >> 2). The int arithmetic is
             // allowed to wrap, so an overflow never throws.
-            num = -1640531527 + (@this.od.GetHashCode(comp) + ((num << 6) + (num >> 2)));
-            num = -1640531527 + (@this.oc.GetHashCode(comp) + ((num << 6) + (num >> 2)));
-            num = -1640531527 + (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<global::Microsoft.FSharp.Collections.FSharpSet<string>>(comp, @this.ob) + ((num << 6) + (num >> 2)));
-            num = -1640531527 + (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<short>>(comp, @this.oa) + ((num << 6) + (num >> 2)));
-            num = -1640531527 + (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<global::System.TimeSpan>>(comp, @this.nz) + ((num << 6) + (num >> 2)));
-            num = -1640531527 + (@this.ny.GetHashCode(comp) + ((num << 6) + (num >> 2)));
-            num = -1640531527 + (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<global::System.TimeSpan>>(comp, @this.nx) + ((num << 6) + (num >> 2)));
-            num = -1640531527 + (@this.nw.GetHashCode(comp) + ((num << 6) + (num >> 2)));
+            num = -1640531527 + (@this.tones.GetHashCode(comp) + ((num << 6) + (num >> 2)));
+            num = -1640531527 + (@this.arrangements.GetHashCode(comp) + ((num << 6) + (num >> 2)));
+            num = -1640531527 + (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<global::Microsoft.FSharp.Collections.FSharpSet<string>>(comp, @this.ignoredIssues) + ((num << 6) + (num >> 2)));
+            num = -1640531527 + (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<short>>(comp, @this.pitchShift) + ((num << 6) + (num >> 2)));
+            num = -1640531527 + (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<global::System.TimeSpan>>(comp, @this.audioPreviewStartTime) + ((num << 6) + (num >> 2)));
+            num = -1640531527 + (@this.audioPreviewFile.GetHashCode(comp) + ((num << 6) + (num >> 2)));
+            num = -1640531527 + (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<global::System.TimeSpan>>(comp, @this.audioFileLength) + ((num << 6) + (num >> 2)));
+            num = -1640531527 + (@this.audioFile.GetHashCode(comp) + ((num << 6) + (num >> 2)));
             // A null string hashes to 0 here instead of throwing.
             int num2 = -1640531527;
-            string text = @this.nv;
+            string text = @this.albumArtFile;
             int num3;
             if (text == null) {
                 num3 = 0;
@@ -356,14 +356,14 @@ namespace Comparison {
                 num3 = ((object)obj).GetHashCode();
             }
             num = num2 + (num3 + ((num << 6) + (num >> 2)));
-            num = -1640531527 + (@this.nu + ((num << 6) + (num >> 2)));
-            num = -1640531527 + (@this.nt.GetHashCode(comp) + ((num << 6) + (num >> 2)));
-            num = -1640531527 + (@this.nr.GetHashCode(comp) + ((num << 6) + (num >> 2)));
-            num = -1640531527 + (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<string>>(comp, @this.nq) + ((num << 6) + (num >> 2)));
-            num = -1640531527 + (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<string>>(comp, @this.np) + ((num << 6) + (num >> 2)));
-            num = -1640531527 + (@this.no.GetHashCode(comp) + ((num << 6) + (num >> 2)));
+            num = -1640531527 + (@this.year + ((num << 6) + (num >> 2)));
+            num = -1640531527 + (@this.albumName.GetHashCode(comp) + ((num << 6) + (num >> 2)));
+            num = -1640531527 + (@this.title.GetHashCode(comp) + ((num << 6) + (num >> 2)));
+            num = -1640531527 + (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<string>>(comp, @this.japaneseTitle) + ((num << 6) + (num >> 2)));
+            num = -1640531527 + (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<string>>(comp, @this.japaneseArtistName) + ((num << 6) + (num >> 2)));
+            num = -1640531527 + (@this.artistName.GetHashCode(comp) + ((num << 6) + (num >> 2)));
             int num4 = -1640531527;
-            text = @this.nn;
+            text = @this.dlcKey;
             int num5;
             if (text == null) {
                 num5 = 0;
@@ -372,11 +372,11 @@ namespace Comparison {
                 num5 = ((object)obj).GetHashCode();
             }
             num = num4 + (num5 + ((num << 6) + (num >> 2)));
-            // nm and nl are the final inputs to the hash. nl has no counterpart in the comparison
-            // chain that starts at nm, so it can only affect this hash.
-            num = -1640531527 + (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<string>>(comp, @this.nm) + ((num << 6) + (num >> 2)));
+            // author and version are the final inputs to the hash. version has no counterpart in the comparison
+            // chain that starts at author, so it can only affect this hash.
+            num = -1640531527 + (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<string>>(comp, @this.author) + ((num << 6) + (num >> 2)));
             int num6 = -1640531527;
-            text = @this.nl;
+            text = @this.version;
             int num7;
             if (text == null) {
                 num7 = 0;
@@ -393,21 +393,21 @@ namespace Comparison {
         /// the first difference.
         /// </summary>
         internal static bool EqualsAudioFieldsWithComparer(global::Rocksmith2014.DLCProject.DLCProject @this, global::Rocksmith2014.DLCProject.DLCProject obj, global::System.Collections.IEqualityComparer comp, global::Microsoft.FSharp.Core.Unit unitVar) {
-            global::Rocksmith2014.Common.AudioFile audioFile = @this.nw;
-            global::Rocksmith2014.Common.AudioFile obj2 = obj.nw;
+            global::Rocksmith2014.Common.AudioFile audioFile = @this.audioFile;
+            global::Rocksmith2014.Common.AudioFile obj2 = obj.audioFile;
             if (audioFile.Equals((object)obj2, comp)) {
-                if (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<global::System.TimeSpan>>(comp, @this.nx, obj.nx)) {
-                    audioFile = @this.ny;
-                    obj2 = obj.ny;
+                if (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<global::System.TimeSpan>>(comp, @this.audioFileLength, obj.audioFileLength)) {
+                    audioFile = @this.audioPreviewFile;
+                    obj2 = obj.audioPreviewFile;
                     if (audioFile.Equals((object)obj2, comp)) {
-                        if (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<global::System.TimeSpan>>(comp, @this.nz, obj.nz)) {
-                            if (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<short>>(comp, @this.oa, obj.oa)) {
-                                if (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<global::Microsoft.FSharp.Collections.FSharpSet<string>>(comp, @this.ob, obj.ob)) {
-                                    global::Microsoft.FSharp.Collections.FSharpList<global::Rocksmith2014.DLCProject.Arrangement> fSharpList = @this.oc;
-                                    global::Microsoft.FSharp.Collections.FSharpList<global::Rocksmith2014.DLCProject.Arrangement> obj3 = obj.oc;
+                        if (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<global::System.TimeSpan>>(comp, @this.audioPreviewStartTime, obj.audioPreviewStartTime)) {
+                            if (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<short>>(comp, @this.pitchShift, obj.pitchShift)) {
+                                if (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<global::Microsoft.FSharp.Collections.FSharpSet<string>>(comp, @this.ignoredIssues, obj.ignoredIssues)) {
+                                    global::Microsoft.FSharp.Collections.FSharpList<global::Rocksmith2014.DLCProject.Arrangement> fSharpList = @this.arrangements;
+                                    global::Microsoft.FSharp.Collections.FSharpList<global::Rocksmith2014.DLCProject.Arrangement> obj3 = obj.arrangements;
                                     if (fSharpList.Equals((object)obj3, comp)) {
-                                        global::Microsoft.FSharp.Collections.FSharpList<global::Rocksmith2014.Common.Manifest.Tone> fSharpList2 = @this.od;
-                                        global::Microsoft.FSharp.Collections.FSharpList<global::Rocksmith2014.Common.Manifest.Tone> obj4 = obj.od;
+                                        global::Microsoft.FSharp.Collections.FSharpList<global::Rocksmith2014.Common.Manifest.Tone> fSharpList2 = @this.tones;
+                                        global::Microsoft.FSharp.Collections.FSharpList<global::Rocksmith2014.Common.Manifest.Tone> obj4 = obj.tones;
                                         return fSharpList2.Equals((object)obj4, comp);
                                     }
                                     return false;
@@ -425,26 +425,26 @@ namespace Comparison {
             return false;
         }
         /// <summary>
-        /// Checks fields from nn through nv, then moves on to the audio fields. nm is not checked
+        /// Checks fields from dlcKey through albumArtFile, then moves on to the audio fields. author is not checked
         /// by this method or by EqualsAudioFieldsWithComparer.
         /// </summary>
         internal static bool EqualsSortKeysWithComparer(global::Rocksmith2014.DLCProject.DLCProject @this, global::Rocksmith2014.DLCProject.DLCProject obj, global::System.Collections.IEqualityComparer comp, global::Microsoft.FSharp.Core.Unit unitVar) {
             // string.Equals treats two nulls as equal and returns false when only one side is
             // null.
-            if (string.Equals(@this.nn, obj.nn)) {
-                global::Rocksmith2014.DLCProject.SortableString sortableString = @this.no;
-                global::Rocksmith2014.DLCProject.SortableString obj2 = obj.no;
+            if (string.Equals(@this.dlcKey, obj.dlcKey)) {
+                global::Rocksmith2014.DLCProject.SortableString sortableString = @this.artistName;
+                global::Rocksmith2014.DLCProject.SortableString obj2 = obj.artistName;
                 if (sortableString.Equals(obj2, comp)) {
-                    if (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<string>>(comp, @this.np, obj.np)) {
-                        if (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<string>>(comp, @this.nq, obj.nq)) {
-                            sortableString = @this.nr;
-                            obj2 = obj.nr;
+                    if (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<string>>(comp, @this.japaneseArtistName, obj.japaneseArtistName)) {
+                        if (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<string>>(comp, @this.japaneseTitle, obj.japaneseTitle)) {
+                            sortableString = @this.title;
+                            obj2 = obj.title;
                             if (sortableString.Equals(obj2, comp)) {
-                                sortableString = @this.nt;
-                                obj2 = obj.nt;
+                                sortableString = @this.albumName;
+                                obj2 = obj.albumName;
                                 if (sortableString.Equals(obj2, comp)) {
-                                    if (@this.nu == obj.nu) {
-                                        if (string.Equals(@this.nv, obj.nv)) {
+                                    if (@this.year == obj.year) {
+                                        if (string.Equals(@this.albumArtFile, obj.albumArtFile)) {
                                             return EqualsAudioFieldsWithComparer(@this, obj, comp, unitVar);
                                         }
                                         return false;
@@ -464,22 +464,22 @@ namespace Comparison {
             return false;
         }
         /// <summary>
-        /// Structural equality begins at nu and covers only the fields from nu through od. The
+        /// Structural equality begins at year and covers only the fields from year through tones. The
         /// earlier title and sort fields are not checked here.
         /// </summary>
         internal static bool EqualsStructural(global::Rocksmith2014.DLCProject.DLCProject @this, global::Rocksmith2014.DLCProject.DLCProject obj, global::Microsoft.FSharp.Core.Unit unitVar) {
-            if (@this.nu == obj.nu) {
-                if (string.Equals(@this.nv, obj.nv)) {
-                    if (@this.nw.Equals((object)obj.nw)) {
+            if (@this.year == obj.year) {
+                if (string.Equals(@this.albumArtFile, obj.albumArtFile)) {
+                    if (@this.audioFile.Equals((object)obj.audioFile)) {
                         // The ER form of equality follows F# rules, under which NaN equals NaN
                         // inside nested values.
-                        if (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<global::System.TimeSpan>>(@this.nx, obj.nx)) {
-                            if (@this.ny.Equals((object)obj.ny)) {
-                                if (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<global::System.TimeSpan>>(@this.nz, obj.nz)) {
-                                    if (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<short>>(@this.oa, obj.oa)) {
-                                        if (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<global::Microsoft.FSharp.Collections.FSharpSet<string>>(@this.ob, obj.ob)) {
-                                            if (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<global::Microsoft.FSharp.Collections.FSharpList<global::Rocksmith2014.DLCProject.Arrangement>>(@this.oc, obj.oc)) {
-                                                return global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<global::Microsoft.FSharp.Collections.FSharpList<global::Rocksmith2014.Common.Manifest.Tone>>(@this.od, obj.od);
+                        if (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<global::System.TimeSpan>>(@this.audioFileLength, obj.audioFileLength)) {
+                            if (@this.audioPreviewFile.Equals((object)obj.audioPreviewFile)) {
+                                if (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<global::System.TimeSpan>>(@this.audioPreviewStartTime, obj.audioPreviewStartTime)) {
+                                    if (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<short>>(@this.pitchShift, obj.pitchShift)) {
+                                        if (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<global::Microsoft.FSharp.Collections.FSharpSet<string>>(@this.ignoredIssues, obj.ignoredIssues)) {
+                                            if (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<global::Microsoft.FSharp.Collections.FSharpList<global::Rocksmith2014.DLCProject.Arrangement>>(@this.arrangements, obj.arrangements)) {
+                                                return global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<global::Microsoft.FSharp.Collections.FSharpList<global::Rocksmith2014.Common.Manifest.Tone>>(@this.tones, obj.tones);
                                             }
                                             return false;
                                         }

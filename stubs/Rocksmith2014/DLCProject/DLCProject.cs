@@ -1,5 +1,5 @@
 // Stand-in for Rocksmith2014.DLCProject: a song project. Its data lives in the internal fields
-// nl..od, which the comparison code in DLCProject.fs.cs reads.
+// version..tones, which the comparison code in DLCProject.fs.cs reads.
 using Microsoft.FSharp.Collections;
 using Microsoft.FSharp.Core;
 using Rocksmith2014.Common;
@@ -9,24 +9,24 @@ namespace Rocksmith2014.DLCProject;
 
 public sealed class DLCProject
 {
-    internal string nl;
-    internal FSharpOption<string> nm;
-    internal string nn;
-    internal SortableString no;
-    internal FSharpOption<string> np;
-    internal FSharpOption<string> nq;
-    internal SortableString nr;
-    internal SortableString nt;
-    internal int nu;
-    internal string nv;
-    internal AudioFile nw;
-    internal FSharpOption<TimeSpan> nx;
-    internal AudioFile ny;
-    internal FSharpOption<TimeSpan> nz;
-    internal FSharpOption<short> oa;
-    internal FSharpSet<string> ob;
-    internal FSharpList<Arrangement> oc;
-    internal FSharpList<Tone> od;
+    internal string version;
+    internal FSharpOption<string> author;
+    internal string dlcKey;
+    internal SortableString artistName;
+    internal FSharpOption<string> japaneseArtistName;
+    internal FSharpOption<string> japaneseTitle;
+    internal SortableString title;
+    internal SortableString albumName;
+    internal int year;
+    internal string albumArtFile;
+    internal AudioFile audioFile;
+    internal FSharpOption<TimeSpan> audioFileLength;
+    internal AudioFile audioPreviewFile;
+    internal FSharpOption<TimeSpan> audioPreviewStartTime;
+    internal FSharpOption<short> pitchShift;
+    internal FSharpSet<string> ignoredIssues;
+    internal FSharpList<Arrangement> arrangements;
+    internal FSharpList<Tone> tones;
 
     public DLCProject(
         string version, FSharpOption<string> author, string dlcKey, SortableString artistName,
@@ -36,42 +36,42 @@ public sealed class DLCProject
         FSharpOption<TimeSpan> audioPreviewStartTime, FSharpOption<short> pitchShift,
         FSharpSet<string> ignoredIssues, FSharpList<Arrangement> arrangements, FSharpList<Tone> tones)
     {
-        nl = version;
-        nm = author;
-        nn = dlcKey;
-        no = artistName;
-        np = japaneseArtistName;
-        nq = japaneseTitle;
-        nr = title;
-        nt = albumName;
-        nu = year;
-        nv = albumArtFile;
-        nw = audioFile;
-        nx = audioFileLength;
-        ny = audioPreviewFile;
-        nz = audioPreviewStartTime;
-        oa = pitchShift;
-        ob = ignoredIssues;
-        oc = arrangements;
-        od = tones;
+        this.version = version;
+        this.author = author;
+        this.dlcKey = dlcKey;
+        this.artistName = artistName;
+        this.japaneseArtistName = japaneseArtistName;
+        this.japaneseTitle = japaneseTitle;
+        this.title = title;
+        this.albumName = albumName;
+        this.year = year;
+        this.albumArtFile = albumArtFile;
+        this.audioFile = audioFile;
+        this.audioFileLength = audioFileLength;
+        this.audioPreviewFile = audioPreviewFile;
+        this.audioPreviewStartTime = audioPreviewStartTime;
+        this.pitchShift = pitchShift;
+        this.ignoredIssues = ignoredIssues;
+        this.arrangements = arrangements;
+        this.tones = tones;
     }
 
-    public string Version => nl;
-    public FSharpOption<string> Author => nm;
-    public string DLCKey => nn;
-    public SortableString ArtistName => no;
-    public FSharpOption<string> JapaneseArtistName => np;
-    public FSharpOption<string> JapaneseTitle => nq;
-    public SortableString Title => nr;
-    public SortableString AlbumName => nt;
-    public int Year => nu;
-    public string AlbumArtFile => nv;
-    public AudioFile AudioFile => nw;
-    public FSharpOption<TimeSpan> AudioFileLength => nx;
-    public AudioFile AudioPreviewFile => ny;
-    public FSharpOption<TimeSpan> AudioPreviewStartTime => nz;
-    public FSharpOption<short> PitchShift => oa;
-    public FSharpSet<string> IgnoredIssues => ob;
-    public FSharpList<Arrangement> Arrangements => oc;
-    public FSharpList<Tone> Tones => od;
+    public string Version => version;
+    public FSharpOption<string> Author => author;
+    public string DLCKey => dlcKey;
+    public SortableString ArtistName => artistName;
+    public FSharpOption<string> JapaneseArtistName => japaneseArtistName;
+    public FSharpOption<string> JapaneseTitle => japaneseTitle;
+    public SortableString Title => title;
+    public SortableString AlbumName => albumName;
+    public int Year => year;
+    public string AlbumArtFile => albumArtFile;
+    public AudioFile AudioFile => audioFile;
+    public FSharpOption<TimeSpan> AudioFileLength => audioFileLength;
+    public AudioFile AudioPreviewFile => audioPreviewFile;
+    public FSharpOption<TimeSpan> AudioPreviewStartTime => audioPreviewStartTime;
+    public FSharpOption<short> PitchShift => pitchShift;
+    public FSharpSet<string> IgnoredIssues => ignoredIssues;
+    public FSharpList<Arrangement> Arrangements => arrangements;
+    public FSharpList<Tone> Tones => tones;
 }
