@@ -37,7 +37,7 @@ namespace Comparison {
             global::Microsoft.FSharp.Collections.FSharpList<global::Rocksmith2014.DLCProject.Arrangement> obj2 = obj.arrangements;
             // Lists compare element by element. If one list is a prefix of the other, the shorter
             // list sorts first.
-            num4 = fSharpList.CompareTo((object)obj2, comparer);
+            num4 = fSharpList.CompareTo(obj2, comparer);
             if (num4 < 0) {
                 return num4;
             }
@@ -49,7 +49,7 @@ namespace Comparison {
             global::Microsoft.FSharp.Collections.FSharpList<global::Rocksmith2014.Common.Manifest.Tone> obj3 = obj.tones;
             // tones is the last tie-breaker, so its result decides the order when every earlier field
             // is equal.
-            return fSharpList2.CompareTo((object)obj3, comparer);
+            return fSharpList2.CompareTo(obj3, comparer);
         }
         internal static int CompareAudioFields(global::Rocksmith2014.DLCProject.DLCProject @this, global::Rocksmith2014.DLCProject.DLCProject obj, global::Microsoft.FSharp.Core.Unit unitVar) {
             int num;
@@ -66,7 +66,7 @@ namespace Comparison {
             int num2;
             global::Rocksmith2014.Common.AudioFile audioFile = @this.audioFile;
             global::Rocksmith2014.Common.AudioFile obj2 = obj.audioFile;
-            num2 = audioFile.CompareTo((object)obj2, comparer);
+            num2 = audioFile.CompareTo(obj2, comparer);
             if (num2 < 0) {
                 return num2;
             }
@@ -83,7 +83,7 @@ namespace Comparison {
             comparer = global::Microsoft.FSharp.Core.LanguagePrimitives.GenericComparer;
             audioFile = @this.audioPreviewFile;
             obj2 = obj.audioPreviewFile;
-            int num4 = audioFile.CompareTo((object)obj2, comparer);
+            int num4 = audioFile.CompareTo(obj2, comparer);
             if (num4 < 0) {
                 return num4;
             }
@@ -104,7 +104,7 @@ namespace Comparison {
             global::System.Collections.IComparer comparer = global::Microsoft.FSharp.Core.LanguagePrimitives.GenericComparer;
             global::Rocksmith2014.DLCProject.SortableString sortableString = @this.title;
             global::Rocksmith2014.DLCProject.SortableString obj2 = obj.title;
-            num2 = sortableString.CompareTo((object)obj2, comparer);
+            num2 = sortableString.CompareTo(obj2, comparer);
             if (num2 < 0) {
                 return num2;
             }
@@ -114,7 +114,7 @@ namespace Comparison {
             comparer = global::Microsoft.FSharp.Core.LanguagePrimitives.GenericComparer;
             sortableString = @this.albumName;
             obj2 = obj.albumName;
-            int num3 = sortableString.CompareTo((object)obj2, comparer);
+            int num3 = sortableString.CompareTo(obj2, comparer);
             if (num3 < 0) {
                 return num3;
             }
@@ -162,7 +162,7 @@ namespace Comparison {
             int num3;
             global::Rocksmith2014.DLCProject.SortableString sortableString = @this.artistName;
             global::Rocksmith2014.DLCProject.SortableString obj2 = obj.artistName;
-            num3 = sortableString.CompareTo((object)obj2, comparer);
+            num3 = sortableString.CompareTo(obj2, comparer);
             if (num3 < 0) {
                 return num3;
             }
@@ -207,7 +207,7 @@ namespace Comparison {
             int num4;
             global::Microsoft.FSharp.Collections.FSharpList<global::Rocksmith2014.DLCProject.Arrangement> fSharpList = @this.arrangements;
             global::Microsoft.FSharp.Collections.FSharpList<global::Rocksmith2014.DLCProject.Arrangement> obj = objTemp.arrangements;
-            num4 = fSharpList.CompareTo((object)obj, comp);
+            num4 = fSharpList.CompareTo(obj, comp);
             if (num4 < 0) {
                 return num4;
             }
@@ -216,7 +216,7 @@ namespace Comparison {
             }
             global::Microsoft.FSharp.Collections.FSharpList<global::Rocksmith2014.Common.Manifest.Tone> fSharpList2 = @this.tones;
             global::Microsoft.FSharp.Collections.FSharpList<global::Rocksmith2014.Common.Manifest.Tone> obj2 = objTemp.tones;
-            return fSharpList2.CompareTo((object)obj2, comp);
+            return fSharpList2.CompareTo(obj2, comp);
         }
         internal static int CompareAudioFieldsWithComparer(global::System.Collections.IComparer comp, global::Rocksmith2014.DLCProject.DLCProject @this, global::Rocksmith2014.DLCProject.DLCProject objTemp, global::Microsoft.FSharp.Core.Unit unitVar) {
             int num = string.CompareOrdinal(@this.albumArtFile, objTemp.albumArtFile);
@@ -229,7 +229,7 @@ namespace Comparison {
             int num2;
             global::Rocksmith2014.Common.AudioFile audioFile = @this.audioFile;
             global::Rocksmith2014.Common.AudioFile obj = objTemp.audioFile;
-            num2 = audioFile.CompareTo((object)obj, comp);
+            num2 = audioFile.CompareTo(obj, comp);
             if (num2 < 0) {
                 return num2;
             }
@@ -245,7 +245,7 @@ namespace Comparison {
             }
             audioFile = @this.audioPreviewFile;
             obj = objTemp.audioPreviewFile;
-            int num4 = audioFile.CompareTo((object)obj, comp);
+            int num4 = audioFile.CompareTo(obj, comp);
             if (num4 < 0) {
                 return num4;
             }
@@ -265,7 +265,7 @@ namespace Comparison {
             int num2;
             global::Rocksmith2014.DLCProject.SortableString sortableString = @this.title;
             global::Rocksmith2014.DLCProject.SortableString obj = objTemp.title;
-            num2 = sortableString.CompareTo((object)obj, comp);
+            num2 = sortableString.CompareTo(obj, comp);
             if (num2 < 0) {
                 return num2;
             }
@@ -274,7 +274,7 @@ namespace Comparison {
             }
             sortableString = @this.albumName;
             obj = objTemp.albumName;
-            int num3 = sortableString.CompareTo((object)obj, comp);
+            int num3 = sortableString.CompareTo(obj, comp);
             if (num3 < 0) {
                 return num3;
             }
@@ -311,7 +311,7 @@ namespace Comparison {
             int num3;
             global::Rocksmith2014.DLCProject.SortableString sortableString = @this.artistName;
             global::Rocksmith2014.DLCProject.SortableString obj = objTemp.artistName;
-            num3 = sortableString.CompareTo((object)obj, comp);
+            num3 = sortableString.CompareTo(obj, comp);
             if (num3 < 0) {
                 return num3;
             }
@@ -395,11 +395,11 @@ namespace Comparison {
         internal static bool EqualsAudioFieldsWithComparer(global::Rocksmith2014.DLCProject.DLCProject @this, global::Rocksmith2014.DLCProject.DLCProject obj, global::System.Collections.IEqualityComparer comp, global::Microsoft.FSharp.Core.Unit unitVar) {
             global::Rocksmith2014.Common.AudioFile audioFile = @this.audioFile;
             global::Rocksmith2014.Common.AudioFile obj2 = obj.audioFile;
-            if (audioFile.Equals((object)obj2, comp)) {
+            if (audioFile.Equals(obj2, comp)) {
                 if (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<global::System.TimeSpan>>(comp, @this.audioFileLength, obj.audioFileLength)) {
                     audioFile = @this.audioPreviewFile;
                     obj2 = obj.audioPreviewFile;
-                    if (audioFile.Equals((object)obj2, comp)) {
+                    if (audioFile.Equals(obj2, comp)) {
                         if (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<global::System.TimeSpan>>(comp, @this.audioPreviewStartTime, obj.audioPreviewStartTime)) {
                             if (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<short>>(comp, @this.pitchShift, obj.pitchShift)) {
                                 if (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<global::Microsoft.FSharp.Collections.FSharpSet<string>>(comp, @this.ignoredIssues, obj.ignoredIssues)) {
@@ -470,11 +470,11 @@ namespace Comparison {
         internal static bool EqualsStructural(global::Rocksmith2014.DLCProject.DLCProject @this, global::Rocksmith2014.DLCProject.DLCProject obj, global::Microsoft.FSharp.Core.Unit unitVar) {
             if (@this.year == obj.year) {
                 if (string.Equals(@this.albumArtFile, obj.albumArtFile)) {
-                    if (@this.audioFile.Equals((object)obj.audioFile)) {
+                    if (@this.audioFile.Equals(obj.audioFile)) {
                         // The ER form of equality follows F# rules, under which NaN equals NaN
                         // inside nested values.
                         if (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<global::System.TimeSpan>>(@this.audioFileLength, obj.audioFileLength)) {
-                            if (@this.audioPreviewFile.Equals((object)obj.audioPreviewFile)) {
+                            if (@this.audioPreviewFile.Equals(obj.audioPreviewFile)) {
                                 if (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<global::System.TimeSpan>>(@this.audioPreviewStartTime, obj.audioPreviewStartTime)) {
                                     if (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<short>>(@this.pitchShift, obj.pitchShift)) {
                                         if (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<global::Microsoft.FSharp.Collections.FSharpSet<string>>(@this.ignoredIssues, obj.ignoredIssues)) {
