@@ -33,11 +33,9 @@ namespace Comparison {
             }
             int num4;
             global::System.Collections.IComparer comparer = global::Microsoft.FSharp.Core.LanguagePrimitives.GenericComparer;
-            global::Microsoft.FSharp.Collections.FSharpList<global::Rocksmith2014.DLCProject.Arrangement> fSharpList = @this.arrangements;
-            global::Microsoft.FSharp.Collections.FSharpList<global::Rocksmith2014.DLCProject.Arrangement> obj2 = obj.arrangements;
             // Lists compare element by element. If one list is a prefix of the other, the shorter
             // list sorts first.
-            num4 = fSharpList.CompareTo(obj2, comparer);
+            num4 = @this.arrangements.CompareTo(obj.arrangements, comparer);
             if (num4 < 0) {
                 return num4;
             }
@@ -45,11 +43,9 @@ namespace Comparison {
                 return num4;
             }
             comparer = global::Microsoft.FSharp.Core.LanguagePrimitives.GenericComparer;
-            global::Microsoft.FSharp.Collections.FSharpList<global::Rocksmith2014.Common.Manifest.Tone> fSharpList2 = @this.tones;
-            global::Microsoft.FSharp.Collections.FSharpList<global::Rocksmith2014.Common.Manifest.Tone> obj3 = obj.tones;
             // tones is the last tie-breaker, so its result decides the order when every earlier field
             // is equal.
-            return fSharpList2.CompareTo(obj3, comparer);
+            return @this.tones.CompareTo(obj.tones, comparer);
         }
         internal static int CompareAudioFields(global::Rocksmith2014.DLCProject.DLCProject @this, global::Rocksmith2014.DLCProject.DLCProject obj, global::Microsoft.FSharp.Core.Unit unitVar) {
             int num;
@@ -64,9 +60,7 @@ namespace Comparison {
             }
             comparer = global::Microsoft.FSharp.Core.LanguagePrimitives.GenericComparer;
             int num2;
-            global::Rocksmith2014.Common.AudioFile audioFile = @this.audioFile;
-            global::Rocksmith2014.Common.AudioFile obj2 = obj.audioFile;
-            num2 = audioFile.CompareTo(obj2, comparer);
+            num2 = @this.audioFile.CompareTo(obj.audioFile, comparer);
             if (num2 < 0) {
                 return num2;
             }
@@ -81,9 +75,7 @@ namespace Comparison {
                 return num3;
             }
             comparer = global::Microsoft.FSharp.Core.LanguagePrimitives.GenericComparer;
-            audioFile = @this.audioPreviewFile;
-            obj2 = obj.audioPreviewFile;
-            int num4 = audioFile.CompareTo(obj2, comparer);
+            int num4 = @this.audioPreviewFile.CompareTo(obj.audioPreviewFile, comparer);
             if (num4 < 0) {
                 return num4;
             }
@@ -102,9 +94,7 @@ namespace Comparison {
             }
             int num2;
             global::System.Collections.IComparer comparer = global::Microsoft.FSharp.Core.LanguagePrimitives.GenericComparer;
-            global::Rocksmith2014.DLCProject.SortableString sortableString = @this.title;
-            global::Rocksmith2014.DLCProject.SortableString obj2 = obj.title;
-            num2 = sortableString.CompareTo(obj2, comparer);
+            num2 = @this.title.CompareTo(obj.title, comparer);
             if (num2 < 0) {
                 return num2;
             }
@@ -112,9 +102,7 @@ namespace Comparison {
                 return num2;
             }
             comparer = global::Microsoft.FSharp.Core.LanguagePrimitives.GenericComparer;
-            sortableString = @this.albumName;
-            obj2 = obj.albumName;
-            int num3 = sortableString.CompareTo(obj2, comparer);
+            int num3 = @this.albumName.CompareTo(obj.albumName, comparer);
             if (num3 < 0) {
                 return num3;
             }
@@ -160,9 +148,7 @@ namespace Comparison {
             }
             comparer = global::Microsoft.FSharp.Core.LanguagePrimitives.GenericComparer;
             int num3;
-            global::Rocksmith2014.DLCProject.SortableString sortableString = @this.artistName;
-            global::Rocksmith2014.DLCProject.SortableString obj2 = obj.artistName;
-            num3 = sortableString.CompareTo(obj2, comparer);
+            num3 = @this.artistName.CompareTo(obj.artistName, comparer);
             if (num3 < 0) {
                 return num3;
             }
@@ -205,18 +191,14 @@ namespace Comparison {
                 return num3;
             }
             int num4;
-            global::Microsoft.FSharp.Collections.FSharpList<global::Rocksmith2014.DLCProject.Arrangement> fSharpList = @this.arrangements;
-            global::Microsoft.FSharp.Collections.FSharpList<global::Rocksmith2014.DLCProject.Arrangement> obj = objTemp.arrangements;
-            num4 = fSharpList.CompareTo(obj, comp);
+            num4 = @this.arrangements.CompareTo(objTemp.arrangements, comp);
             if (num4 < 0) {
                 return num4;
             }
             if (num4 > 0) {
                 return num4;
             }
-            global::Microsoft.FSharp.Collections.FSharpList<global::Rocksmith2014.Common.Manifest.Tone> fSharpList2 = @this.tones;
-            global::Microsoft.FSharp.Collections.FSharpList<global::Rocksmith2014.Common.Manifest.Tone> obj2 = objTemp.tones;
-            return fSharpList2.CompareTo(obj2, comp);
+            return @this.tones.CompareTo(objTemp.tones, comp);
         }
         internal static int CompareAudioFieldsWithComparer(global::System.Collections.IComparer comp, global::Rocksmith2014.DLCProject.DLCProject @this, global::Rocksmith2014.DLCProject.DLCProject objTemp, global::Microsoft.FSharp.Core.Unit unitVar) {
             int num = string.CompareOrdinal(@this.albumArtFile, objTemp.albumArtFile);
@@ -227,9 +209,7 @@ namespace Comparison {
                 return num;
             }
             int num2;
-            global::Rocksmith2014.Common.AudioFile audioFile = @this.audioFile;
-            global::Rocksmith2014.Common.AudioFile obj = objTemp.audioFile;
-            num2 = audioFile.CompareTo(obj, comp);
+            num2 = @this.audioFile.CompareTo(objTemp.audioFile, comp);
             if (num2 < 0) {
                 return num2;
             }
@@ -243,9 +223,7 @@ namespace Comparison {
             if (num3 > 0) {
                 return num3;
             }
-            audioFile = @this.audioPreviewFile;
-            obj = objTemp.audioPreviewFile;
-            int num4 = audioFile.CompareTo(obj, comp);
+            int num4 = @this.audioPreviewFile.CompareTo(objTemp.audioPreviewFile, comp);
             if (num4 < 0) {
                 return num4;
             }
@@ -263,18 +241,14 @@ namespace Comparison {
                 return num;
             }
             int num2;
-            global::Rocksmith2014.DLCProject.SortableString sortableString = @this.title;
-            global::Rocksmith2014.DLCProject.SortableString obj = objTemp.title;
-            num2 = sortableString.CompareTo(obj, comp);
+            num2 = @this.title.CompareTo(objTemp.title, comp);
             if (num2 < 0) {
                 return num2;
             }
             if (num2 > 0) {
                 return num2;
             }
-            sortableString = @this.albumName;
-            obj = objTemp.albumName;
-            int num3 = sortableString.CompareTo(obj, comp);
+            int num3 = @this.albumName.CompareTo(objTemp.albumName, comp);
             if (num3 < 0) {
                 return num3;
             }
@@ -309,9 +283,7 @@ namespace Comparison {
                 return num2;
             }
             int num3;
-            global::Rocksmith2014.DLCProject.SortableString sortableString = @this.artistName;
-            global::Rocksmith2014.DLCProject.SortableString obj = objTemp.artistName;
-            num3 = sortableString.CompareTo(obj, comp);
+            num3 = @this.artistName.CompareTo(objTemp.artistName, comp);
             if (num3 < 0) {
                 return num3;
             }
@@ -393,22 +365,14 @@ namespace Comparison {
         /// the first difference.
         /// </summary>
         internal static bool EqualsAudioFieldsWithComparer(global::Rocksmith2014.DLCProject.DLCProject @this, global::Rocksmith2014.DLCProject.DLCProject obj, global::System.Collections.IEqualityComparer comp, global::Microsoft.FSharp.Core.Unit unitVar) {
-            global::Rocksmith2014.Common.AudioFile audioFile = @this.audioFile;
-            global::Rocksmith2014.Common.AudioFile obj2 = obj.audioFile;
-            if (audioFile.Equals(obj2, comp)) {
+            if (@this.audioFile.Equals(obj.audioFile, comp)) {
                 if (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<global::System.TimeSpan>>(comp, @this.audioFileLength, obj.audioFileLength)) {
-                    audioFile = @this.audioPreviewFile;
-                    obj2 = obj.audioPreviewFile;
-                    if (audioFile.Equals(obj2, comp)) {
+                    if (@this.audioPreviewFile.Equals(obj.audioPreviewFile, comp)) {
                         if (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<global::System.TimeSpan>>(comp, @this.audioPreviewStartTime, obj.audioPreviewStartTime)) {
                             if (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<short>>(comp, @this.pitchShift, obj.pitchShift)) {
                                 if (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<global::Microsoft.FSharp.Collections.FSharpSet<string>>(comp, @this.ignoredIssues, obj.ignoredIssues)) {
-                                    global::Microsoft.FSharp.Collections.FSharpList<global::Rocksmith2014.DLCProject.Arrangement> fSharpList = @this.arrangements;
-                                    global::Microsoft.FSharp.Collections.FSharpList<global::Rocksmith2014.DLCProject.Arrangement> obj3 = obj.arrangements;
-                                    if (fSharpList.Equals((object)obj3, comp)) {
-                                        global::Microsoft.FSharp.Collections.FSharpList<global::Rocksmith2014.Common.Manifest.Tone> fSharpList2 = @this.tones;
-                                        global::Microsoft.FSharp.Collections.FSharpList<global::Rocksmith2014.Common.Manifest.Tone> obj4 = obj.tones;
-                                        return fSharpList2.Equals((object)obj4, comp);
+                                    if (@this.arrangements.Equals((object)obj.arrangements, comp)) {
+                                        return @this.tones.Equals((object)obj.tones, comp);
                                     }
                                     return false;
                                 }
@@ -432,17 +396,11 @@ namespace Comparison {
             // string.Equals treats two nulls as equal and returns false when only one side is
             // null.
             if (string.Equals(@this.dlcKey, obj.dlcKey)) {
-                global::Rocksmith2014.DLCProject.SortableString sortableString = @this.artistName;
-                global::Rocksmith2014.DLCProject.SortableString obj2 = obj.artistName;
-                if (sortableString.Equals(obj2, comp)) {
+                if (@this.artistName.Equals(obj.artistName, comp)) {
                     if (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<string>>(comp, @this.japaneseArtistName, obj.japaneseArtistName)) {
                         if (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<string>>(comp, @this.japaneseTitle, obj.japaneseTitle)) {
-                            sortableString = @this.title;
-                            obj2 = obj.title;
-                            if (sortableString.Equals(obj2, comp)) {
-                                sortableString = @this.albumName;
-                                obj2 = obj.albumName;
-                                if (sortableString.Equals(obj2, comp)) {
+                            if (@this.title.Equals(obj.title, comp)) {
+                                if (@this.albumName.Equals(obj.albumName, comp)) {
                                     if (@this.year == obj.year) {
                                         if (string.Equals(@this.albumArtFile, obj.albumArtFile)) {
                                             return EqualsAudioFieldsWithComparer(@this, obj, comp, unitVar);
