@@ -42,15 +42,12 @@ namespace Comparison {
             if (num4 > 0) {
                 return num4;
             }
-            comparer = global::Microsoft.FSharp.Core.LanguagePrimitives.GenericComparer;
             // tones is the last tie-breaker, so its result decides the order when every earlier field
             // is equal.
             return @this.tones.CompareTo(obj.tones, comparer);
         }
         internal static int CompareAudioFields(global::Rocksmith2014.DLCProject.DLCProject @this, global::Rocksmith2014.DLCProject.DLCProject obj, global::Microsoft.FSharp.Core.Unit unitVar) {
             int num;
-            global::System.Collections.IComparer comparer = global::Microsoft.FSharp.Core.LanguagePrimitives.GenericComparer;
-            // The comparer set on the line above is not used by this ordinal string comparison.
             num = string.CompareOrdinal(@this.albumArtFile, obj.albumArtFile);
             if (num < 0) {
                 return num;
@@ -58,7 +55,7 @@ namespace Comparison {
             if (num > 0) {
                 return num;
             }
-            comparer = global::Microsoft.FSharp.Core.LanguagePrimitives.GenericComparer;
+            global::System.Collections.IComparer comparer = global::Microsoft.FSharp.Core.LanguagePrimitives.GenericComparer;
             int num2;
             num2 = @this.audioFile.CompareTo(obj.audioFile, comparer);
             if (num2 < 0) {
@@ -74,7 +71,6 @@ namespace Comparison {
             if (num3 > 0) {
                 return num3;
             }
-            comparer = global::Microsoft.FSharp.Core.LanguagePrimitives.GenericComparer;
             int num4 = @this.audioPreviewFile.CompareTo(obj.audioPreviewFile, comparer);
             if (num4 < 0) {
                 return num4;
@@ -101,7 +97,6 @@ namespace Comparison {
             if (num2 > 0) {
                 return num2;
             }
-            comparer = global::Microsoft.FSharp.Core.LanguagePrimitives.GenericComparer;
             int num3 = @this.albumName.CompareTo(obj.albumName, comparer);
             if (num3 < 0) {
                 return num3;
@@ -109,7 +104,6 @@ namespace Comparison {
             if (num3 > 0) {
                 return num3;
             }
-            comparer = global::Microsoft.FSharp.Core.LanguagePrimitives.GenericComparer;
             int num4;
             int num5 = @this.year;
             int num6 = obj.year;
@@ -137,7 +131,6 @@ namespace Comparison {
                 return num;
             }
             int num2;
-            global::System.Collections.IComparer comparer = global::Microsoft.FSharp.Core.LanguagePrimitives.GenericComparer;
             // dlcKey is compared ordinally, so the result is culture-independent and case-sensitive.
             num2 = string.CompareOrdinal(@this.dlcKey, obj.dlcKey);
             if (num2 < 0) {
@@ -146,7 +139,7 @@ namespace Comparison {
             if (num2 > 0) {
                 return num2;
             }
-            comparer = global::Microsoft.FSharp.Core.LanguagePrimitives.GenericComparer;
+            global::System.Collections.IComparer comparer = global::Microsoft.FSharp.Core.LanguagePrimitives.GenericComparer;
             int num3;
             num3 = @this.artistName.CompareTo(obj.artistName, comparer);
             if (num3 < 0) {
