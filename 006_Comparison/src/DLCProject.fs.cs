@@ -10,111 +10,106 @@ namespace Comparison {
     /// </summary>
     internal static class DLCProjectComparer {
         internal static int CompareMetadataTail(global::Rocksmith2014.DLCProject.DLCProject @this, global::Rocksmith2014.DLCProject.DLCProject obj, global::Microsoft.FSharp.Core.Unit unitVar) {
-            int num = global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<global::System.TimeSpan>>(global::Microsoft.FSharp.Core.LanguagePrimitives.GenericComparer, @this.audioPreviewStartTime, obj.audioPreviewStartTime);
-            if (num < 0) {
-                return num;
+            int byAudioPreviewStartTime = global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<global::System.TimeSpan>>(global::Microsoft.FSharp.Core.LanguagePrimitives.GenericComparer, @this.audioPreviewStartTime, obj.audioPreviewStartTime);
+            if (byAudioPreviewStartTime < 0) {
+                return byAudioPreviewStartTime;
             }
-            if (num > 0) {
-                return num;
+            if (byAudioPreviewStartTime > 0) {
+                return byAudioPreviewStartTime;
             }
-            int num2 = global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<short>>(global::Microsoft.FSharp.Core.LanguagePrimitives.GenericComparer, @this.pitchShift, obj.pitchShift);
-            if (num2 < 0) {
-                return num2;
+            int byPitchShift = global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<short>>(global::Microsoft.FSharp.Core.LanguagePrimitives.GenericComparer, @this.pitchShift, obj.pitchShift);
+            if (byPitchShift < 0) {
+                return byPitchShift;
             }
-            if (num2 > 0) {
-                return num2;
+            if (byPitchShift > 0) {
+                return byPitchShift;
             }
-            int num3 = global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Collections.FSharpSet<string>>(global::Microsoft.FSharp.Core.LanguagePrimitives.GenericComparer, @this.ignoredIssues, obj.ignoredIssues);
-            if (num3 < 0) {
-                return num3;
+            int byIgnoredIssues = global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Collections.FSharpSet<string>>(global::Microsoft.FSharp.Core.LanguagePrimitives.GenericComparer, @this.ignoredIssues, obj.ignoredIssues);
+            if (byIgnoredIssues < 0) {
+                return byIgnoredIssues;
             }
-            if (num3 > 0) {
-                return num3;
+            if (byIgnoredIssues > 0) {
+                return byIgnoredIssues;
             }
-            int num4;
             global::System.Collections.IComparer comparer = global::Microsoft.FSharp.Core.LanguagePrimitives.GenericComparer;
             // Lists compare element by element. If one list is a prefix of the other, the shorter
             // list sorts first.
-            num4 = @this.arrangements.CompareTo(obj.arrangements, comparer);
-            if (num4 < 0) {
-                return num4;
+            int byArrangements = @this.arrangements.CompareTo(obj.arrangements, comparer);
+            if (byArrangements < 0) {
+                return byArrangements;
             }
-            if (num4 > 0) {
-                return num4;
+            if (byArrangements > 0) {
+                return byArrangements;
             }
             // tones is the last tie-breaker, so its result decides the order when every earlier field
             // is equal.
             return @this.tones.CompareTo(obj.tones, comparer);
         }
         internal static int CompareAudioFields(global::Rocksmith2014.DLCProject.DLCProject @this, global::Rocksmith2014.DLCProject.DLCProject obj, global::Microsoft.FSharp.Core.Unit unitVar) {
-            int num;
-            num = string.CompareOrdinal(@this.albumArtFile, obj.albumArtFile);
-            if (num < 0) {
-                return num;
+            int byAlbumArtFile = string.CompareOrdinal(@this.albumArtFile, obj.albumArtFile);
+            if (byAlbumArtFile < 0) {
+                return byAlbumArtFile;
             }
-            if (num > 0) {
-                return num;
+            if (byAlbumArtFile > 0) {
+                return byAlbumArtFile;
             }
             global::System.Collections.IComparer comparer = global::Microsoft.FSharp.Core.LanguagePrimitives.GenericComparer;
-            int num2;
-            num2 = @this.audioFile.CompareTo(obj.audioFile, comparer);
-            if (num2 < 0) {
-                return num2;
+            int byAudioFile = @this.audioFile.CompareTo(obj.audioFile, comparer);
+            if (byAudioFile < 0) {
+                return byAudioFile;
             }
-            if (num2 > 0) {
-                return num2;
+            if (byAudioFile > 0) {
+                return byAudioFile;
             }
-            int num3 = global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<global::System.TimeSpan>>(global::Microsoft.FSharp.Core.LanguagePrimitives.GenericComparer, @this.audioFileLength, obj.audioFileLength);
-            if (num3 < 0) {
-                return num3;
+            int byAudioFileLength = global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<global::System.TimeSpan>>(global::Microsoft.FSharp.Core.LanguagePrimitives.GenericComparer, @this.audioFileLength, obj.audioFileLength);
+            if (byAudioFileLength < 0) {
+                return byAudioFileLength;
             }
-            if (num3 > 0) {
-                return num3;
+            if (byAudioFileLength > 0) {
+                return byAudioFileLength;
             }
-            int num4 = @this.audioPreviewFile.CompareTo(obj.audioPreviewFile, comparer);
-            if (num4 < 0) {
-                return num4;
+            int byAudioPreviewFile = @this.audioPreviewFile.CompareTo(obj.audioPreviewFile, comparer);
+            if (byAudioPreviewFile < 0) {
+                return byAudioPreviewFile;
             }
-            if (num4 > 0) {
-                return num4;
+            if (byAudioPreviewFile > 0) {
+                return byAudioPreviewFile;
             }
             return CompareMetadataTail(@this, obj, null);
         }
         internal static int CompareSortKeys(global::Rocksmith2014.DLCProject.DLCProject @this, global::Rocksmith2014.DLCProject.DLCProject obj, global::Microsoft.FSharp.Core.Unit unitVar) {
-            int num = global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<string>>(global::Microsoft.FSharp.Core.LanguagePrimitives.GenericComparer, @this.japaneseTitle, obj.japaneseTitle);
-            if (num < 0) {
-                return num;
+            int byJapaneseTitle = global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<string>>(global::Microsoft.FSharp.Core.LanguagePrimitives.GenericComparer, @this.japaneseTitle, obj.japaneseTitle);
+            if (byJapaneseTitle < 0) {
+                return byJapaneseTitle;
             }
-            if (num > 0) {
-                return num;
+            if (byJapaneseTitle > 0) {
+                return byJapaneseTitle;
             }
-            int num2;
             global::System.Collections.IComparer comparer = global::Microsoft.FSharp.Core.LanguagePrimitives.GenericComparer;
-            num2 = @this.title.CompareTo(obj.title, comparer);
-            if (num2 < 0) {
-                return num2;
+            int byTitle = @this.title.CompareTo(obj.title, comparer);
+            if (byTitle < 0) {
+                return byTitle;
             }
-            if (num2 > 0) {
-                return num2;
+            if (byTitle > 0) {
+                return byTitle;
             }
-            int num3 = @this.albumName.CompareTo(obj.albumName, comparer);
-            if (num3 < 0) {
-                return num3;
+            int byAlbumName = @this.albumName.CompareTo(obj.albumName, comparer);
+            if (byAlbumName < 0) {
+                return byAlbumName;
             }
-            if (num3 > 0) {
-                return num3;
+            if (byAlbumName > 0) {
+                return byAlbumName;
             }
-            int num4;
-            int num5 = @this.year;
-            int num6 = obj.year;
-            // This yields exactly -1, 0 or 1, and avoids the overflow that num5 - num6 could cause
+            int year = @this.year;
+            int otherYear = obj.year;
+            // This yields exactly -1, 0 or 1, and avoids the overflow that year - otherYear could cause
             // near the int limits.
-            num4 = ((num5 > num6) ? 1 : 0) - ((num5 < num6) ? 1 : 0);
-            if (num4 < 0) {
-                return num4;
+            int byYear = ((year > otherYear) ? 1 : 0) - ((year < otherYear) ? 1 : 0);
+            if (byYear < 0) {
+                return byYear;
             }
-            if (num4 > 0) {
-                return num4;
+            if (byYear > 0) {
+                return byYear;
             }
             return CompareAudioFields(@this, obj, null);
         }
@@ -123,37 +118,35 @@ namespace Comparison {
         /// option sorts before Some.
         /// </summary>
         internal static int CompareTitleKeys(global::Rocksmith2014.DLCProject.DLCProject @this, global::Rocksmith2014.DLCProject.DLCProject obj, global::Microsoft.FSharp.Core.Unit unitVar) {
-            int num = global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<string>>(global::Microsoft.FSharp.Core.LanguagePrimitives.GenericComparer, @this.author, obj.author);
-            if (num < 0) {
-                return num;
+            int byAuthor = global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<string>>(global::Microsoft.FSharp.Core.LanguagePrimitives.GenericComparer, @this.author, obj.author);
+            if (byAuthor < 0) {
+                return byAuthor;
             }
-            if (num > 0) {
-                return num;
+            if (byAuthor > 0) {
+                return byAuthor;
             }
-            int num2;
             // dlcKey is compared ordinally, so the result is culture-independent and case-sensitive.
-            num2 = string.CompareOrdinal(@this.dlcKey, obj.dlcKey);
-            if (num2 < 0) {
-                return num2;
+            int byDlcKey = string.CompareOrdinal(@this.dlcKey, obj.dlcKey);
+            if (byDlcKey < 0) {
+                return byDlcKey;
             }
-            if (num2 > 0) {
-                return num2;
+            if (byDlcKey > 0) {
+                return byDlcKey;
             }
             global::System.Collections.IComparer comparer = global::Microsoft.FSharp.Core.LanguagePrimitives.GenericComparer;
-            int num3;
-            num3 = @this.artistName.CompareTo(obj.artistName, comparer);
-            if (num3 < 0) {
-                return num3;
+            int byArtistName = @this.artistName.CompareTo(obj.artistName, comparer);
+            if (byArtistName < 0) {
+                return byArtistName;
             }
-            if (num3 > 0) {
-                return num3;
+            if (byArtistName > 0) {
+                return byArtistName;
             }
-            int num4 = global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<string>>(global::Microsoft.FSharp.Core.LanguagePrimitives.GenericComparer, @this.japaneseArtistName, obj.japaneseArtistName);
-            if (num4 < 0) {
-                return num4;
+            int byJapaneseArtistName = global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<string>>(global::Microsoft.FSharp.Core.LanguagePrimitives.GenericComparer, @this.japaneseArtistName, obj.japaneseArtistName);
+            if (byJapaneseArtistName < 0) {
+                return byJapaneseArtistName;
             }
-            if (num4 > 0) {
-                return num4;
+            if (byJapaneseArtistName > 0) {
+                return byJapaneseArtistName;
             }
             return CompareSortKeys(@this, obj, null);
         }
@@ -162,133 +155,128 @@ namespace Comparison {
         /// list comparison.
         /// </summary>
         internal static int CompareMetadataTailWithComparer(global::System.Collections.IComparer comp, global::Rocksmith2014.DLCProject.DLCProject @this, global::Rocksmith2014.DLCProject.DLCProject objTemp, global::Microsoft.FSharp.Core.Unit unitVar) {
-            int num = global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<global::System.TimeSpan>>(comp, @this.audioPreviewStartTime, objTemp.audioPreviewStartTime);
-            if (num < 0) {
-                return num;
+            int byAudioPreviewStartTime = global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<global::System.TimeSpan>>(comp, @this.audioPreviewStartTime, objTemp.audioPreviewStartTime);
+            if (byAudioPreviewStartTime < 0) {
+                return byAudioPreviewStartTime;
             }
-            if (num > 0) {
-                return num;
+            if (byAudioPreviewStartTime > 0) {
+                return byAudioPreviewStartTime;
             }
-            int num2 = global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<short>>(comp, @this.pitchShift, objTemp.pitchShift);
-            if (num2 < 0) {
-                return num2;
+            int byPitchShift = global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<short>>(comp, @this.pitchShift, objTemp.pitchShift);
+            if (byPitchShift < 0) {
+                return byPitchShift;
             }
-            if (num2 > 0) {
-                return num2;
+            if (byPitchShift > 0) {
+                return byPitchShift;
             }
-            int num3 = global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Collections.FSharpSet<string>>(comp, @this.ignoredIssues, objTemp.ignoredIssues);
-            if (num3 < 0) {
-                return num3;
+            int byIgnoredIssues = global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Collections.FSharpSet<string>>(comp, @this.ignoredIssues, objTemp.ignoredIssues);
+            if (byIgnoredIssues < 0) {
+                return byIgnoredIssues;
             }
-            if (num3 > 0) {
-                return num3;
+            if (byIgnoredIssues > 0) {
+                return byIgnoredIssues;
             }
-            int num4;
-            num4 = @this.arrangements.CompareTo(objTemp.arrangements, comp);
-            if (num4 < 0) {
-                return num4;
+            int byArrangements = @this.arrangements.CompareTo(objTemp.arrangements, comp);
+            if (byArrangements < 0) {
+                return byArrangements;
             }
-            if (num4 > 0) {
-                return num4;
+            if (byArrangements > 0) {
+                return byArrangements;
             }
             return @this.tones.CompareTo(objTemp.tones, comp);
         }
         internal static int CompareAudioFieldsWithComparer(global::System.Collections.IComparer comp, global::Rocksmith2014.DLCProject.DLCProject @this, global::Rocksmith2014.DLCProject.DLCProject objTemp, global::Microsoft.FSharp.Core.Unit unitVar) {
-            int num = string.CompareOrdinal(@this.albumArtFile, objTemp.albumArtFile);
-            if (num < 0) {
-                return num;
+            int byAlbumArtFile = string.CompareOrdinal(@this.albumArtFile, objTemp.albumArtFile);
+            if (byAlbumArtFile < 0) {
+                return byAlbumArtFile;
             }
-            if (num > 0) {
-                return num;
+            if (byAlbumArtFile > 0) {
+                return byAlbumArtFile;
             }
-            int num2;
-            num2 = @this.audioFile.CompareTo(objTemp.audioFile, comp);
-            if (num2 < 0) {
-                return num2;
+            int byAudioFile = @this.audioFile.CompareTo(objTemp.audioFile, comp);
+            if (byAudioFile < 0) {
+                return byAudioFile;
             }
-            if (num2 > 0) {
-                return num2;
+            if (byAudioFile > 0) {
+                return byAudioFile;
             }
-            int num3 = global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<global::System.TimeSpan>>(comp, @this.audioFileLength, objTemp.audioFileLength);
-            if (num3 < 0) {
-                return num3;
+            int byAudioFileLength = global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<global::System.TimeSpan>>(comp, @this.audioFileLength, objTemp.audioFileLength);
+            if (byAudioFileLength < 0) {
+                return byAudioFileLength;
             }
-            if (num3 > 0) {
-                return num3;
+            if (byAudioFileLength > 0) {
+                return byAudioFileLength;
             }
-            int num4 = @this.audioPreviewFile.CompareTo(objTemp.audioPreviewFile, comp);
-            if (num4 < 0) {
-                return num4;
+            int byAudioPreviewFile = @this.audioPreviewFile.CompareTo(objTemp.audioPreviewFile, comp);
+            if (byAudioPreviewFile < 0) {
+                return byAudioPreviewFile;
             }
-            if (num4 > 0) {
-                return num4;
+            if (byAudioPreviewFile > 0) {
+                return byAudioPreviewFile;
             }
             return CompareMetadataTailWithComparer(comp, @this, objTemp, null);
         }
         internal static int CompareSortKeysWithComparer(global::System.Collections.IComparer comp, global::Rocksmith2014.DLCProject.DLCProject @this, global::Rocksmith2014.DLCProject.DLCProject objTemp, global::Microsoft.FSharp.Core.Unit unitVar) {
-            int num = global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<string>>(comp, @this.japaneseTitle, objTemp.japaneseTitle);
-            if (num < 0) {
-                return num;
+            int byJapaneseTitle = global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<string>>(comp, @this.japaneseTitle, objTemp.japaneseTitle);
+            if (byJapaneseTitle < 0) {
+                return byJapaneseTitle;
             }
-            if (num > 0) {
-                return num;
+            if (byJapaneseTitle > 0) {
+                return byJapaneseTitle;
             }
-            int num2;
-            num2 = @this.title.CompareTo(objTemp.title, comp);
-            if (num2 < 0) {
-                return num2;
+            int byTitle = @this.title.CompareTo(objTemp.title, comp);
+            if (byTitle < 0) {
+                return byTitle;
             }
-            if (num2 > 0) {
-                return num2;
+            if (byTitle > 0) {
+                return byTitle;
             }
-            int num3 = @this.albumName.CompareTo(objTemp.albumName, comp);
-            if (num3 < 0) {
-                return num3;
+            int byAlbumName = @this.albumName.CompareTo(objTemp.albumName, comp);
+            if (byAlbumName < 0) {
+                return byAlbumName;
             }
-            if (num3 > 0) {
-                return num3;
+            if (byAlbumName > 0) {
+                return byAlbumName;
             }
-            int num4;
-            int num5 = @this.year;
-            int num6 = objTemp.year;
-            num4 = ((num5 > num6) ? 1 : 0) - ((num5 < num6) ? 1 : 0);
-            if (num4 < 0) {
-                return num4;
+            int year = @this.year;
+            int otherYear = objTemp.year;
+            int byYear = ((year > otherYear) ? 1 : 0) - ((year < otherYear) ? 1 : 0);
+            if (byYear < 0) {
+                return byYear;
             }
-            if (num4 > 0) {
-                return num4;
+            if (byYear > 0) {
+                return byYear;
             }
             return CompareAudioFieldsWithComparer(comp, @this, objTemp, null);
         }
         internal static int CompareTitleKeysWithComparer(global::System.Collections.IComparer comp, global::Rocksmith2014.DLCProject.DLCProject @this, global::Rocksmith2014.DLCProject.DLCProject objTemp, global::Microsoft.FSharp.Core.Unit unitVar) {
-            int num = global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<string>>(comp, @this.author, objTemp.author);
-            if (num < 0) {
-                return num;
+            int byAuthor = global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<string>>(comp, @this.author, objTemp.author);
+            if (byAuthor < 0) {
+                return byAuthor;
             }
-            if (num > 0) {
-                return num;
+            if (byAuthor > 0) {
+                return byAuthor;
             }
-            int num2 = string.CompareOrdinal(@this.dlcKey, objTemp.dlcKey);
-            if (num2 < 0) {
-                return num2;
+            int byDlcKey = string.CompareOrdinal(@this.dlcKey, objTemp.dlcKey);
+            if (byDlcKey < 0) {
+                return byDlcKey;
             }
-            if (num2 > 0) {
-                return num2;
+            if (byDlcKey > 0) {
+                return byDlcKey;
             }
-            int num3;
-            num3 = @this.artistName.CompareTo(objTemp.artistName, comp);
-            if (num3 < 0) {
-                return num3;
+            int byArtistName = @this.artistName.CompareTo(objTemp.artistName, comp);
+            if (byArtistName < 0) {
+                return byArtistName;
             }
-            if (num3 > 0) {
-                return num3;
+            if (byArtistName > 0) {
+                return byArtistName;
             }
-            int num4 = global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<string>>(comp, @this.japaneseArtistName, objTemp.japaneseArtistName);
-            if (num4 < 0) {
-                return num4;
+            int byJapaneseArtistName = global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<string>>(comp, @this.japaneseArtistName, objTemp.japaneseArtistName);
+            if (byJapaneseArtistName < 0) {
+                return byJapaneseArtistName;
             }
-            if (num4 > 0) {
-                return num4;
+            if (byJapaneseArtistName > 0) {
+                return byJapaneseArtistName;
             }
             return CompareSortKeysWithComparer(comp, @this, objTemp, null);
         }
