@@ -299,45 +299,39 @@ namespace Comparison {
             num = -1640531527 + (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<global::System.TimeSpan>>(comp, @this.audioFileLength) + ((num << 6) + (num >> 2)));
             num = -1640531527 + (@this.audioFile.GetHashCode(comp) + ((num << 6) + (num >> 2)));
             // A null string hashes to 0 here instead of throwing.
-            int num2 = -1640531527;
             string text = @this.albumArtFile;
             int num3;
             if (text == null) {
                 num3 = 0;
             } else {
-                object obj = text;
-                num3 = ((object)obj).GetHashCode();
+                num3 = text.GetHashCode();
             }
-            num = num2 + (num3 + ((num << 6) + (num >> 2)));
+            num = -1640531527 + (num3 + ((num << 6) + (num >> 2)));
             num = -1640531527 + (@this.year + ((num << 6) + (num >> 2)));
             num = -1640531527 + (@this.albumName.GetHashCode(comp) + ((num << 6) + (num >> 2)));
             num = -1640531527 + (@this.title.GetHashCode(comp) + ((num << 6) + (num >> 2)));
             num = -1640531527 + (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<string>>(comp, @this.japaneseTitle) + ((num << 6) + (num >> 2)));
             num = -1640531527 + (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<string>>(comp, @this.japaneseArtistName) + ((num << 6) + (num >> 2)));
             num = -1640531527 + (@this.artistName.GetHashCode(comp) + ((num << 6) + (num >> 2)));
-            int num4 = -1640531527;
             text = @this.dlcKey;
             int num5;
             if (text == null) {
                 num5 = 0;
             } else {
-                object obj = text;
-                num5 = ((object)obj).GetHashCode();
+                num5 = text.GetHashCode();
             }
-            num = num4 + (num5 + ((num << 6) + (num >> 2)));
+            num = -1640531527 + (num5 + ((num << 6) + (num >> 2)));
             // author and version are the final inputs to the hash. version has no counterpart in the comparison
             // chain that starts at author, so it can only affect this hash.
             num = -1640531527 + (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<string>>(comp, @this.author) + ((num << 6) + (num >> 2)));
-            int num6 = -1640531527;
             text = @this.version;
             int num7;
             if (text == null) {
                 num7 = 0;
             } else {
-                object obj = text;
-                num7 = ((object)obj).GetHashCode();
+                num7 = text.GetHashCode();
             }
-            num = num6 + (num7 + ((num << 6) + (num >> 2)));
+            num = -1640531527 + (num7 + ((num << 6) + (num >> 2)));
             return num;
         }
         /// <summary>
