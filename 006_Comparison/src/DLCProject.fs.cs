@@ -287,52 +287,50 @@ namespace Comparison {
         /// added to equality also has to be added here.
         /// </summary>
         internal static int ComputeHash(global::System.Collections.IEqualityComparer comp, global::Rocksmith2014.DLCProject.DLCProject @this, global::Microsoft.FSharp.Core.Unit unitVar) {
-            int num = 0;
-            // Each step works as seed + fieldHash + (num << 6) + (num >> 2). The int arithmetic is
+            int hash = 0;
+            // Each step works as seed + fieldHash + (hash << 6) + (hash >> 2). The int arithmetic is
             // allowed to wrap, so an overflow never throws.
-            num = -1640531527 + (@this.tones.GetHashCode(comp) + ((num << 6) + (num >> 2)));
-            num = -1640531527 + (@this.arrangements.GetHashCode(comp) + ((num << 6) + (num >> 2)));
-            num = -1640531527 + (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<global::Microsoft.FSharp.Collections.FSharpSet<string>>(comp, @this.ignoredIssues) + ((num << 6) + (num >> 2)));
-            num = -1640531527 + (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<short>>(comp, @this.pitchShift) + ((num << 6) + (num >> 2)));
-            num = -1640531527 + (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<global::System.TimeSpan>>(comp, @this.audioPreviewStartTime) + ((num << 6) + (num >> 2)));
-            num = -1640531527 + (@this.audioPreviewFile.GetHashCode(comp) + ((num << 6) + (num >> 2)));
-            num = -1640531527 + (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<global::System.TimeSpan>>(comp, @this.audioFileLength) + ((num << 6) + (num >> 2)));
-            num = -1640531527 + (@this.audioFile.GetHashCode(comp) + ((num << 6) + (num >> 2)));
+            hash = -1640531527 + (@this.tones.GetHashCode(comp) + ((hash << 6) + (hash >> 2)));
+            hash = -1640531527 + (@this.arrangements.GetHashCode(comp) + ((hash << 6) + (hash >> 2)));
+            hash = -1640531527 + (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<global::Microsoft.FSharp.Collections.FSharpSet<string>>(comp, @this.ignoredIssues) + ((hash << 6) + (hash >> 2)));
+            hash = -1640531527 + (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<short>>(comp, @this.pitchShift) + ((hash << 6) + (hash >> 2)));
+            hash = -1640531527 + (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<global::System.TimeSpan>>(comp, @this.audioPreviewStartTime) + ((hash << 6) + (hash >> 2)));
+            hash = -1640531527 + (@this.audioPreviewFile.GetHashCode(comp) + ((hash << 6) + (hash >> 2)));
+            hash = -1640531527 + (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<global::System.TimeSpan>>(comp, @this.audioFileLength) + ((hash << 6) + (hash >> 2)));
+            hash = -1640531527 + (@this.audioFile.GetHashCode(comp) + ((hash << 6) + (hash >> 2)));
             // A null string hashes to 0 here instead of throwing.
             string text = @this.albumArtFile;
-            int num3;
+            int fieldHash;
             if (text == null) {
-                num3 = 0;
+                fieldHash = 0;
             } else {
-                num3 = text.GetHashCode();
+                fieldHash = text.GetHashCode();
             }
-            num = -1640531527 + (num3 + ((num << 6) + (num >> 2)));
-            num = -1640531527 + (@this.year + ((num << 6) + (num >> 2)));
-            num = -1640531527 + (@this.albumName.GetHashCode(comp) + ((num << 6) + (num >> 2)));
-            num = -1640531527 + (@this.title.GetHashCode(comp) + ((num << 6) + (num >> 2)));
-            num = -1640531527 + (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<string>>(comp, @this.japaneseTitle) + ((num << 6) + (num >> 2)));
-            num = -1640531527 + (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<string>>(comp, @this.japaneseArtistName) + ((num << 6) + (num >> 2)));
-            num = -1640531527 + (@this.artistName.GetHashCode(comp) + ((num << 6) + (num >> 2)));
+            hash = -1640531527 + (fieldHash + ((hash << 6) + (hash >> 2)));
+            hash = -1640531527 + (@this.year + ((hash << 6) + (hash >> 2)));
+            hash = -1640531527 + (@this.albumName.GetHashCode(comp) + ((hash << 6) + (hash >> 2)));
+            hash = -1640531527 + (@this.title.GetHashCode(comp) + ((hash << 6) + (hash >> 2)));
+            hash = -1640531527 + (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<string>>(comp, @this.japaneseTitle) + ((hash << 6) + (hash >> 2)));
+            hash = -1640531527 + (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<string>>(comp, @this.japaneseArtistName) + ((hash << 6) + (hash >> 2)));
+            hash = -1640531527 + (@this.artistName.GetHashCode(comp) + ((hash << 6) + (hash >> 2)));
             text = @this.dlcKey;
-            int num5;
             if (text == null) {
-                num5 = 0;
+                fieldHash = 0;
             } else {
-                num5 = text.GetHashCode();
+                fieldHash = text.GetHashCode();
             }
-            num = -1640531527 + (num5 + ((num << 6) + (num >> 2)));
+            hash = -1640531527 + (fieldHash + ((hash << 6) + (hash >> 2)));
             // author and version are the final inputs to the hash. version has no counterpart in the comparison
             // chain that starts at author, so it can only affect this hash.
-            num = -1640531527 + (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<string>>(comp, @this.author) + ((num << 6) + (num >> 2)));
+            hash = -1640531527 + (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<string>>(comp, @this.author) + ((hash << 6) + (hash >> 2)));
             text = @this.version;
-            int num7;
             if (text == null) {
-                num7 = 0;
+                fieldHash = 0;
             } else {
-                num7 = text.GetHashCode();
+                fieldHash = text.GetHashCode();
             }
-            num = -1640531527 + (num7 + ((num << 6) + (num >> 2)));
-            return num;
+            hash = -1640531527 + (fieldHash + ((hash << 6) + (hash >> 2)));
+            return hash;
         }
         /// <summary>
         /// This is the second half of the equality chain, reached only after the sort-key fields
