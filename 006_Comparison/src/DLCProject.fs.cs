@@ -9,22 +9,22 @@ namespace Comparison {
     /// same order, or the two kinds of ordering will disagree.
     /// </summary>
     internal static class DLCProjectComparer {
-        internal static int CompareMetadataTail(global::Rocksmith2014.DLCProject.DLCProject @this, global::Rocksmith2014.DLCProject.DLCProject obj, global::Microsoft.FSharp.Core.Unit unitVar) {
-            int byAudioPreviewStartTime = global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<global::System.TimeSpan>>(global::Microsoft.FSharp.Core.LanguagePrimitives.GenericComparer, @this.audioPreviewStartTime, obj.audioPreviewStartTime);
+        internal static int CompareMetadataTail(global::Rocksmith2014.DLCProject.DLCProject @this, global::Rocksmith2014.DLCProject.DLCProject other, global::Microsoft.FSharp.Core.Unit unitVar) {
+            int byAudioPreviewStartTime = global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<global::System.TimeSpan>>(global::Microsoft.FSharp.Core.LanguagePrimitives.GenericComparer, @this.audioPreviewStartTime, other.audioPreviewStartTime);
             if (byAudioPreviewStartTime < 0) {
                 return byAudioPreviewStartTime;
             }
             if (byAudioPreviewStartTime > 0) {
                 return byAudioPreviewStartTime;
             }
-            int byPitchShift = global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<short>>(global::Microsoft.FSharp.Core.LanguagePrimitives.GenericComparer, @this.pitchShift, obj.pitchShift);
+            int byPitchShift = global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<short>>(global::Microsoft.FSharp.Core.LanguagePrimitives.GenericComparer, @this.pitchShift, other.pitchShift);
             if (byPitchShift < 0) {
                 return byPitchShift;
             }
             if (byPitchShift > 0) {
                 return byPitchShift;
             }
-            int byIgnoredIssues = global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Collections.FSharpSet<string>>(global::Microsoft.FSharp.Core.LanguagePrimitives.GenericComparer, @this.ignoredIssues, obj.ignoredIssues);
+            int byIgnoredIssues = global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Collections.FSharpSet<string>>(global::Microsoft.FSharp.Core.LanguagePrimitives.GenericComparer, @this.ignoredIssues, other.ignoredIssues);
             if (byIgnoredIssues < 0) {
                 return byIgnoredIssues;
             }
@@ -34,7 +34,7 @@ namespace Comparison {
             global::System.Collections.IComparer comparer = global::Microsoft.FSharp.Core.LanguagePrimitives.GenericComparer;
             // Lists compare element by element. If one list is a prefix of the other, the shorter
             // list sorts first.
-            int byArrangements = @this.arrangements.CompareTo(obj.arrangements, comparer);
+            int byArrangements = @this.arrangements.CompareTo(other.arrangements, comparer);
             if (byArrangements < 0) {
                 return byArrangements;
             }
@@ -43,10 +43,10 @@ namespace Comparison {
             }
             // tones is the last tie-breaker, so its result decides the order when every earlier field
             // is equal.
-            return @this.tones.CompareTo(obj.tones, comparer);
+            return @this.tones.CompareTo(other.tones, comparer);
         }
-        internal static int CompareAudioFields(global::Rocksmith2014.DLCProject.DLCProject @this, global::Rocksmith2014.DLCProject.DLCProject obj, global::Microsoft.FSharp.Core.Unit unitVar) {
-            int byAlbumArtFile = string.CompareOrdinal(@this.albumArtFile, obj.albumArtFile);
+        internal static int CompareAudioFields(global::Rocksmith2014.DLCProject.DLCProject @this, global::Rocksmith2014.DLCProject.DLCProject other, global::Microsoft.FSharp.Core.Unit unitVar) {
+            int byAlbumArtFile = string.CompareOrdinal(@this.albumArtFile, other.albumArtFile);
             if (byAlbumArtFile < 0) {
                 return byAlbumArtFile;
             }
@@ -54,31 +54,31 @@ namespace Comparison {
                 return byAlbumArtFile;
             }
             global::System.Collections.IComparer comparer = global::Microsoft.FSharp.Core.LanguagePrimitives.GenericComparer;
-            int byAudioFile = @this.audioFile.CompareTo(obj.audioFile, comparer);
+            int byAudioFile = @this.audioFile.CompareTo(other.audioFile, comparer);
             if (byAudioFile < 0) {
                 return byAudioFile;
             }
             if (byAudioFile > 0) {
                 return byAudioFile;
             }
-            int byAudioFileLength = global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<global::System.TimeSpan>>(global::Microsoft.FSharp.Core.LanguagePrimitives.GenericComparer, @this.audioFileLength, obj.audioFileLength);
+            int byAudioFileLength = global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<global::System.TimeSpan>>(global::Microsoft.FSharp.Core.LanguagePrimitives.GenericComparer, @this.audioFileLength, other.audioFileLength);
             if (byAudioFileLength < 0) {
                 return byAudioFileLength;
             }
             if (byAudioFileLength > 0) {
                 return byAudioFileLength;
             }
-            int byAudioPreviewFile = @this.audioPreviewFile.CompareTo(obj.audioPreviewFile, comparer);
+            int byAudioPreviewFile = @this.audioPreviewFile.CompareTo(other.audioPreviewFile, comparer);
             if (byAudioPreviewFile < 0) {
                 return byAudioPreviewFile;
             }
             if (byAudioPreviewFile > 0) {
                 return byAudioPreviewFile;
             }
-            return CompareMetadataTail(@this, obj, null);
+            return CompareMetadataTail(@this, other, null);
         }
-        internal static int CompareSortKeys(global::Rocksmith2014.DLCProject.DLCProject @this, global::Rocksmith2014.DLCProject.DLCProject obj, global::Microsoft.FSharp.Core.Unit unitVar) {
-            int byJapaneseTitle = global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<string>>(global::Microsoft.FSharp.Core.LanguagePrimitives.GenericComparer, @this.japaneseTitle, obj.japaneseTitle);
+        internal static int CompareSortKeys(global::Rocksmith2014.DLCProject.DLCProject @this, global::Rocksmith2014.DLCProject.DLCProject other, global::Microsoft.FSharp.Core.Unit unitVar) {
+            int byJapaneseTitle = global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<string>>(global::Microsoft.FSharp.Core.LanguagePrimitives.GenericComparer, @this.japaneseTitle, other.japaneseTitle);
             if (byJapaneseTitle < 0) {
                 return byJapaneseTitle;
             }
@@ -86,14 +86,14 @@ namespace Comparison {
                 return byJapaneseTitle;
             }
             global::System.Collections.IComparer comparer = global::Microsoft.FSharp.Core.LanguagePrimitives.GenericComparer;
-            int byTitle = @this.title.CompareTo(obj.title, comparer);
+            int byTitle = @this.title.CompareTo(other.title, comparer);
             if (byTitle < 0) {
                 return byTitle;
             }
             if (byTitle > 0) {
                 return byTitle;
             }
-            int byAlbumName = @this.albumName.CompareTo(obj.albumName, comparer);
+            int byAlbumName = @this.albumName.CompareTo(other.albumName, comparer);
             if (byAlbumName < 0) {
                 return byAlbumName;
             }
@@ -101,7 +101,7 @@ namespace Comparison {
                 return byAlbumName;
             }
             int year = @this.year;
-            int otherYear = obj.year;
+            int otherYear = other.year;
             // This yields exactly -1, 0 or 1, and avoids the overflow that year - otherYear could cause
             // near the int limits.
             int byYear = ((year > otherYear) ? 1 : 0) - ((year < otherYear) ? 1 : 0);
@@ -111,14 +111,14 @@ namespace Comparison {
             if (byYear > 0) {
                 return byYear;
             }
-            return CompareAudioFields(@this, obj, null);
+            return CompareAudioFields(@this, other, null);
         }
         /// <summary>
         /// This is the entry point of the comparison chain, with field order author, dlcKey, artistName, japaneseArtistName. A None
         /// option sorts before Some.
         /// </summary>
-        internal static int CompareTitleKeys(global::Rocksmith2014.DLCProject.DLCProject @this, global::Rocksmith2014.DLCProject.DLCProject obj, global::Microsoft.FSharp.Core.Unit unitVar) {
-            int byAuthor = global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<string>>(global::Microsoft.FSharp.Core.LanguagePrimitives.GenericComparer, @this.author, obj.author);
+        internal static int CompareTitleKeys(global::Rocksmith2014.DLCProject.DLCProject @this, global::Rocksmith2014.DLCProject.DLCProject other, global::Microsoft.FSharp.Core.Unit unitVar) {
+            int byAuthor = global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<string>>(global::Microsoft.FSharp.Core.LanguagePrimitives.GenericComparer, @this.author, other.author);
             if (byAuthor < 0) {
                 return byAuthor;
             }
@@ -126,7 +126,7 @@ namespace Comparison {
                 return byAuthor;
             }
             // dlcKey is compared ordinally, so the result is culture-independent and case-sensitive.
-            int byDlcKey = string.CompareOrdinal(@this.dlcKey, obj.dlcKey);
+            int byDlcKey = string.CompareOrdinal(@this.dlcKey, other.dlcKey);
             if (byDlcKey < 0) {
                 return byDlcKey;
             }
@@ -134,104 +134,104 @@ namespace Comparison {
                 return byDlcKey;
             }
             global::System.Collections.IComparer comparer = global::Microsoft.FSharp.Core.LanguagePrimitives.GenericComparer;
-            int byArtistName = @this.artistName.CompareTo(obj.artistName, comparer);
+            int byArtistName = @this.artistName.CompareTo(other.artistName, comparer);
             if (byArtistName < 0) {
                 return byArtistName;
             }
             if (byArtistName > 0) {
                 return byArtistName;
             }
-            int byJapaneseArtistName = global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<string>>(global::Microsoft.FSharp.Core.LanguagePrimitives.GenericComparer, @this.japaneseArtistName, obj.japaneseArtistName);
+            int byJapaneseArtistName = global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<string>>(global::Microsoft.FSharp.Core.LanguagePrimitives.GenericComparer, @this.japaneseArtistName, other.japaneseArtistName);
             if (byJapaneseArtistName < 0) {
                 return byJapaneseArtistName;
             }
             if (byJapaneseArtistName > 0) {
                 return byJapaneseArtistName;
             }
-            return CompareSortKeys(@this, obj, null);
+            return CompareSortKeys(@this, other, null);
         }
         /// <summary>
         /// The comparer passed in as comp is forwarded unchanged to every nested option, set and
         /// list comparison.
         /// </summary>
-        internal static int CompareMetadataTailWithComparer(global::System.Collections.IComparer comp, global::Rocksmith2014.DLCProject.DLCProject @this, global::Rocksmith2014.DLCProject.DLCProject objTemp, global::Microsoft.FSharp.Core.Unit unitVar) {
-            int byAudioPreviewStartTime = global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<global::System.TimeSpan>>(comp, @this.audioPreviewStartTime, objTemp.audioPreviewStartTime);
+        internal static int CompareMetadataTailWithComparer(global::System.Collections.IComparer comp, global::Rocksmith2014.DLCProject.DLCProject @this, global::Rocksmith2014.DLCProject.DLCProject other, global::Microsoft.FSharp.Core.Unit unitVar) {
+            int byAudioPreviewStartTime = global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<global::System.TimeSpan>>(comp, @this.audioPreviewStartTime, other.audioPreviewStartTime);
             if (byAudioPreviewStartTime < 0) {
                 return byAudioPreviewStartTime;
             }
             if (byAudioPreviewStartTime > 0) {
                 return byAudioPreviewStartTime;
             }
-            int byPitchShift = global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<short>>(comp, @this.pitchShift, objTemp.pitchShift);
+            int byPitchShift = global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<short>>(comp, @this.pitchShift, other.pitchShift);
             if (byPitchShift < 0) {
                 return byPitchShift;
             }
             if (byPitchShift > 0) {
                 return byPitchShift;
             }
-            int byIgnoredIssues = global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Collections.FSharpSet<string>>(comp, @this.ignoredIssues, objTemp.ignoredIssues);
+            int byIgnoredIssues = global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Collections.FSharpSet<string>>(comp, @this.ignoredIssues, other.ignoredIssues);
             if (byIgnoredIssues < 0) {
                 return byIgnoredIssues;
             }
             if (byIgnoredIssues > 0) {
                 return byIgnoredIssues;
             }
-            int byArrangements = @this.arrangements.CompareTo(objTemp.arrangements, comp);
+            int byArrangements = @this.arrangements.CompareTo(other.arrangements, comp);
             if (byArrangements < 0) {
                 return byArrangements;
             }
             if (byArrangements > 0) {
                 return byArrangements;
             }
-            return @this.tones.CompareTo(objTemp.tones, comp);
+            return @this.tones.CompareTo(other.tones, comp);
         }
-        internal static int CompareAudioFieldsWithComparer(global::System.Collections.IComparer comp, global::Rocksmith2014.DLCProject.DLCProject @this, global::Rocksmith2014.DLCProject.DLCProject objTemp, global::Microsoft.FSharp.Core.Unit unitVar) {
-            int byAlbumArtFile = string.CompareOrdinal(@this.albumArtFile, objTemp.albumArtFile);
+        internal static int CompareAudioFieldsWithComparer(global::System.Collections.IComparer comp, global::Rocksmith2014.DLCProject.DLCProject @this, global::Rocksmith2014.DLCProject.DLCProject other, global::Microsoft.FSharp.Core.Unit unitVar) {
+            int byAlbumArtFile = string.CompareOrdinal(@this.albumArtFile, other.albumArtFile);
             if (byAlbumArtFile < 0) {
                 return byAlbumArtFile;
             }
             if (byAlbumArtFile > 0) {
                 return byAlbumArtFile;
             }
-            int byAudioFile = @this.audioFile.CompareTo(objTemp.audioFile, comp);
+            int byAudioFile = @this.audioFile.CompareTo(other.audioFile, comp);
             if (byAudioFile < 0) {
                 return byAudioFile;
             }
             if (byAudioFile > 0) {
                 return byAudioFile;
             }
-            int byAudioFileLength = global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<global::System.TimeSpan>>(comp, @this.audioFileLength, objTemp.audioFileLength);
+            int byAudioFileLength = global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<global::System.TimeSpan>>(comp, @this.audioFileLength, other.audioFileLength);
             if (byAudioFileLength < 0) {
                 return byAudioFileLength;
             }
             if (byAudioFileLength > 0) {
                 return byAudioFileLength;
             }
-            int byAudioPreviewFile = @this.audioPreviewFile.CompareTo(objTemp.audioPreviewFile, comp);
+            int byAudioPreviewFile = @this.audioPreviewFile.CompareTo(other.audioPreviewFile, comp);
             if (byAudioPreviewFile < 0) {
                 return byAudioPreviewFile;
             }
             if (byAudioPreviewFile > 0) {
                 return byAudioPreviewFile;
             }
-            return CompareMetadataTailWithComparer(comp, @this, objTemp, null);
+            return CompareMetadataTailWithComparer(comp, @this, other, null);
         }
-        internal static int CompareSortKeysWithComparer(global::System.Collections.IComparer comp, global::Rocksmith2014.DLCProject.DLCProject @this, global::Rocksmith2014.DLCProject.DLCProject objTemp, global::Microsoft.FSharp.Core.Unit unitVar) {
-            int byJapaneseTitle = global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<string>>(comp, @this.japaneseTitle, objTemp.japaneseTitle);
+        internal static int CompareSortKeysWithComparer(global::System.Collections.IComparer comp, global::Rocksmith2014.DLCProject.DLCProject @this, global::Rocksmith2014.DLCProject.DLCProject other, global::Microsoft.FSharp.Core.Unit unitVar) {
+            int byJapaneseTitle = global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<string>>(comp, @this.japaneseTitle, other.japaneseTitle);
             if (byJapaneseTitle < 0) {
                 return byJapaneseTitle;
             }
             if (byJapaneseTitle > 0) {
                 return byJapaneseTitle;
             }
-            int byTitle = @this.title.CompareTo(objTemp.title, comp);
+            int byTitle = @this.title.CompareTo(other.title, comp);
             if (byTitle < 0) {
                 return byTitle;
             }
             if (byTitle > 0) {
                 return byTitle;
             }
-            int byAlbumName = @this.albumName.CompareTo(objTemp.albumName, comp);
+            int byAlbumName = @this.albumName.CompareTo(other.albumName, comp);
             if (byAlbumName < 0) {
                 return byAlbumName;
             }
@@ -239,7 +239,7 @@ namespace Comparison {
                 return byAlbumName;
             }
             int year = @this.year;
-            int otherYear = objTemp.year;
+            int otherYear = other.year;
             int byYear = ((year > otherYear) ? 1 : 0) - ((year < otherYear) ? 1 : 0);
             if (byYear < 0) {
                 return byYear;
@@ -247,38 +247,38 @@ namespace Comparison {
             if (byYear > 0) {
                 return byYear;
             }
-            return CompareAudioFieldsWithComparer(comp, @this, objTemp, null);
+            return CompareAudioFieldsWithComparer(comp, @this, other, null);
         }
-        internal static int CompareTitleKeysWithComparer(global::System.Collections.IComparer comp, global::Rocksmith2014.DLCProject.DLCProject @this, global::Rocksmith2014.DLCProject.DLCProject objTemp, global::Microsoft.FSharp.Core.Unit unitVar) {
-            int byAuthor = global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<string>>(comp, @this.author, objTemp.author);
+        internal static int CompareTitleKeysWithComparer(global::System.Collections.IComparer comp, global::Rocksmith2014.DLCProject.DLCProject @this, global::Rocksmith2014.DLCProject.DLCProject other, global::Microsoft.FSharp.Core.Unit unitVar) {
+            int byAuthor = global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<string>>(comp, @this.author, other.author);
             if (byAuthor < 0) {
                 return byAuthor;
             }
             if (byAuthor > 0) {
                 return byAuthor;
             }
-            int byDlcKey = string.CompareOrdinal(@this.dlcKey, objTemp.dlcKey);
+            int byDlcKey = string.CompareOrdinal(@this.dlcKey, other.dlcKey);
             if (byDlcKey < 0) {
                 return byDlcKey;
             }
             if (byDlcKey > 0) {
                 return byDlcKey;
             }
-            int byArtistName = @this.artistName.CompareTo(objTemp.artistName, comp);
+            int byArtistName = @this.artistName.CompareTo(other.artistName, comp);
             if (byArtistName < 0) {
                 return byArtistName;
             }
             if (byArtistName > 0) {
                 return byArtistName;
             }
-            int byJapaneseArtistName = global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<string>>(comp, @this.japaneseArtistName, objTemp.japaneseArtistName);
+            int byJapaneseArtistName = global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<string>>(comp, @this.japaneseArtistName, other.japaneseArtistName);
             if (byJapaneseArtistName < 0) {
                 return byJapaneseArtistName;
             }
             if (byJapaneseArtistName > 0) {
                 return byJapaneseArtistName;
             }
-            return CompareSortKeysWithComparer(comp, @this, objTemp, null);
+            return CompareSortKeysWithComparer(comp, @this, other, null);
         }
         /// <summary>
         /// Combines every field, from the last one to the first, into a single hash using the same
@@ -337,15 +337,15 @@ namespace Comparison {
         /// have matched. It checks the audio fields first and then the metadata lists, stopping at
         /// the first difference.
         /// </summary>
-        internal static bool EqualsAudioFieldsWithComparer(global::Rocksmith2014.DLCProject.DLCProject @this, global::Rocksmith2014.DLCProject.DLCProject obj, global::System.Collections.IEqualityComparer comp, global::Microsoft.FSharp.Core.Unit unitVar) {
-            if (@this.audioFile.Equals(obj.audioFile, comp)) {
-                if (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<global::System.TimeSpan>>(comp, @this.audioFileLength, obj.audioFileLength)) {
-                    if (@this.audioPreviewFile.Equals(obj.audioPreviewFile, comp)) {
-                        if (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<global::System.TimeSpan>>(comp, @this.audioPreviewStartTime, obj.audioPreviewStartTime)) {
-                            if (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<short>>(comp, @this.pitchShift, obj.pitchShift)) {
-                                if (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<global::Microsoft.FSharp.Collections.FSharpSet<string>>(comp, @this.ignoredIssues, obj.ignoredIssues)) {
-                                    if (@this.arrangements.Equals((object)obj.arrangements, comp)) {
-                                        return @this.tones.Equals((object)obj.tones, comp);
+        internal static bool EqualsAudioFieldsWithComparer(global::Rocksmith2014.DLCProject.DLCProject @this, global::Rocksmith2014.DLCProject.DLCProject other, global::System.Collections.IEqualityComparer comp, global::Microsoft.FSharp.Core.Unit unitVar) {
+            if (@this.audioFile.Equals(other.audioFile, comp)) {
+                if (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<global::System.TimeSpan>>(comp, @this.audioFileLength, other.audioFileLength)) {
+                    if (@this.audioPreviewFile.Equals(other.audioPreviewFile, comp)) {
+                        if (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<global::System.TimeSpan>>(comp, @this.audioPreviewStartTime, other.audioPreviewStartTime)) {
+                            if (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<short>>(comp, @this.pitchShift, other.pitchShift)) {
+                                if (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<global::Microsoft.FSharp.Collections.FSharpSet<string>>(comp, @this.ignoredIssues, other.ignoredIssues)) {
+                                    if (@this.arrangements.Equals((object)other.arrangements, comp)) {
+                                        return @this.tones.Equals((object)other.tones, comp);
                                     }
                                     return false;
                                 }
@@ -365,18 +365,18 @@ namespace Comparison {
         /// Checks fields from dlcKey through albumArtFile, then moves on to the audio fields. author is not checked
         /// by this method or by EqualsAudioFieldsWithComparer.
         /// </summary>
-        internal static bool EqualsSortKeysWithComparer(global::Rocksmith2014.DLCProject.DLCProject @this, global::Rocksmith2014.DLCProject.DLCProject obj, global::System.Collections.IEqualityComparer comp, global::Microsoft.FSharp.Core.Unit unitVar) {
+        internal static bool EqualsSortKeysWithComparer(global::Rocksmith2014.DLCProject.DLCProject @this, global::Rocksmith2014.DLCProject.DLCProject other, global::System.Collections.IEqualityComparer comp, global::Microsoft.FSharp.Core.Unit unitVar) {
             // string.Equals treats two nulls as equal and returns false when only one side is
             // null.
-            if (string.Equals(@this.dlcKey, obj.dlcKey)) {
-                if (@this.artistName.Equals(obj.artistName, comp)) {
-                    if (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<string>>(comp, @this.japaneseArtistName, obj.japaneseArtistName)) {
-                        if (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<string>>(comp, @this.japaneseTitle, obj.japaneseTitle)) {
-                            if (@this.title.Equals(obj.title, comp)) {
-                                if (@this.albumName.Equals(obj.albumName, comp)) {
-                                    if (@this.year == obj.year) {
-                                        if (string.Equals(@this.albumArtFile, obj.albumArtFile)) {
-                                            return EqualsAudioFieldsWithComparer(@this, obj, comp, unitVar);
+            if (string.Equals(@this.dlcKey, other.dlcKey)) {
+                if (@this.artistName.Equals(other.artistName, comp)) {
+                    if (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<string>>(comp, @this.japaneseArtistName, other.japaneseArtistName)) {
+                        if (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<string>>(comp, @this.japaneseTitle, other.japaneseTitle)) {
+                            if (@this.title.Equals(other.title, comp)) {
+                                if (@this.albumName.Equals(other.albumName, comp)) {
+                                    if (@this.year == other.year) {
+                                        if (string.Equals(@this.albumArtFile, other.albumArtFile)) {
+                                            return EqualsAudioFieldsWithComparer(@this, other, comp, unitVar);
                                         }
                                         return false;
                                     }
@@ -398,19 +398,19 @@ namespace Comparison {
         /// Structural equality begins at year and covers only the fields from year through tones. The
         /// earlier title and sort fields are not checked here.
         /// </summary>
-        internal static bool EqualsStructural(global::Rocksmith2014.DLCProject.DLCProject @this, global::Rocksmith2014.DLCProject.DLCProject obj, global::Microsoft.FSharp.Core.Unit unitVar) {
-            if (@this.year == obj.year) {
-                if (string.Equals(@this.albumArtFile, obj.albumArtFile)) {
-                    if (@this.audioFile.Equals(obj.audioFile)) {
+        internal static bool EqualsStructural(global::Rocksmith2014.DLCProject.DLCProject @this, global::Rocksmith2014.DLCProject.DLCProject other, global::Microsoft.FSharp.Core.Unit unitVar) {
+            if (@this.year == other.year) {
+                if (string.Equals(@this.albumArtFile, other.albumArtFile)) {
+                    if (@this.audioFile.Equals(other.audioFile)) {
                         // The ER form of equality follows F# rules, under which NaN equals NaN
                         // inside nested values.
-                        if (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<global::System.TimeSpan>>(@this.audioFileLength, obj.audioFileLength)) {
-                            if (@this.audioPreviewFile.Equals(obj.audioPreviewFile)) {
-                                if (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<global::System.TimeSpan>>(@this.audioPreviewStartTime, obj.audioPreviewStartTime)) {
-                                    if (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<short>>(@this.pitchShift, obj.pitchShift)) {
-                                        if (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<global::Microsoft.FSharp.Collections.FSharpSet<string>>(@this.ignoredIssues, obj.ignoredIssues)) {
-                                            if (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<global::Microsoft.FSharp.Collections.FSharpList<global::Rocksmith2014.DLCProject.Arrangement>>(@this.arrangements, obj.arrangements)) {
-                                                return global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<global::Microsoft.FSharp.Collections.FSharpList<global::Rocksmith2014.Common.Manifest.Tone>>(@this.tones, obj.tones);
+                        if (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<global::System.TimeSpan>>(@this.audioFileLength, other.audioFileLength)) {
+                            if (@this.audioPreviewFile.Equals(other.audioPreviewFile)) {
+                                if (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<global::System.TimeSpan>>(@this.audioPreviewStartTime, other.audioPreviewStartTime)) {
+                                    if (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<short>>(@this.pitchShift, other.pitchShift)) {
+                                        if (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<global::Microsoft.FSharp.Collections.FSharpSet<string>>(@this.ignoredIssues, other.ignoredIssues)) {
+                                            if (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<global::Microsoft.FSharp.Collections.FSharpList<global::Rocksmith2014.DLCProject.Arrangement>>(@this.arrangements, other.arrangements)) {
+                                                return global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<global::Microsoft.FSharp.Collections.FSharpList<global::Rocksmith2014.Common.Manifest.Tone>>(@this.tones, other.tones);
                                             }
                                             return false;
                                         }
