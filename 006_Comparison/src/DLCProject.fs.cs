@@ -479,7 +479,7 @@ namespace Rocksmith2014.DLCProject {
             // at least 5 characters. For example, a 3-character key gets 2 random letters
             // appended, while a key of 5 or more characters is returned unchanged. Because of that
             // padding, two calls with the same short inputs can return different keys.
-            return (text.Length < 5) ? (text + global::Rocksmith2014.DLCProject.DLCKey.randomChars(5 - text.Length)) : text;
+            return (text.Length < MinimumLength) ? (text + global::Rocksmith2014.DLCProject.DLCKey.randomChars(MinimumLength - text.Length)) : text;
         }
     }
 }
