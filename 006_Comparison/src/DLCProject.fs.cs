@@ -451,11 +451,8 @@ namespace Rocksmith2014.DLCProject {
         /// uses the F# "input must be non-negative" text.
         /// </summary>
         internal static string randomChars(int count) {
-            string text;
             if (count < 0) {
-                object[] args = new object[3] { global::Microsoft.FSharp.Core.LanguagePrimitives.ErrorStrings.InputMustBeNonNegativeString, "count", count };
-                text = string.Format("{0}\n{1} = {2}", args);
-                throw new global::System.ArgumentException(text, "count");
+                throw new global::System.ArgumentException(string.Format("{0}\n{1} = {2}", new object[3] { global::Microsoft.FSharp.Core.LanguagePrimitives.ErrorStrings.InputMustBeNonNegativeString, "count", count }), "count");
             }
             // The array length is count, which the check above has already shown to be
             // non-negative, so the loop runs exactly count times.
