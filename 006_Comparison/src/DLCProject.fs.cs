@@ -2,7 +2,7 @@
 
 namespace Comparison {
     /// <summary>
-    /// Comparison is split into a chain of methods: CompareTitleKeys, then CompareSortKeys, then
+    /// Comparison is split into a chain of methods: CompareAuthorKeyAndArtist, then CompareSortKeys, then
     /// CompareAudioFields, then CompareMetadataTail. Each one returns the first non-zero field
     /// result and passes ties on to the next. The *WithComparer variants follow the same field
     /// order but use the supplied comparer instead of GenericComparer. Both chains must stay in the
@@ -117,7 +117,7 @@ namespace Comparison {
         /// This is the entry point of the comparison chain, with field order author, dlcKey, artistName, japaneseArtistName. A None
         /// option sorts before Some.
         /// </summary>
-        internal static int CompareTitleKeys(global::Rocksmith2014.DLCProject.DLCProject @this, global::Rocksmith2014.DLCProject.DLCProject other, global::Microsoft.FSharp.Core.Unit unitVar) {
+        internal static int CompareAuthorKeyAndArtist(global::Rocksmith2014.DLCProject.DLCProject @this, global::Rocksmith2014.DLCProject.DLCProject other, global::Microsoft.FSharp.Core.Unit unitVar) {
             int byAuthor = global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<string>>(global::Microsoft.FSharp.Core.LanguagePrimitives.GenericComparer, @this.author, other.author);
             if (byAuthor < 0) {
                 return byAuthor;
@@ -249,7 +249,7 @@ namespace Comparison {
             }
             return CompareAudioFieldsWithComparer(comp, @this, other, null);
         }
-        internal static int CompareTitleKeysWithComparer(global::System.Collections.IComparer comp, global::Rocksmith2014.DLCProject.DLCProject @this, global::Rocksmith2014.DLCProject.DLCProject other, global::Microsoft.FSharp.Core.Unit unitVar) {
+        internal static int CompareAuthorKeyAndArtistWithComparer(global::System.Collections.IComparer comp, global::Rocksmith2014.DLCProject.DLCProject @this, global::Rocksmith2014.DLCProject.DLCProject other, global::Microsoft.FSharp.Core.Unit unitVar) {
             int byAuthor = global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<string>>(comp, @this.author, other.author);
             if (byAuthor < 0) {
                 return byAuthor;
