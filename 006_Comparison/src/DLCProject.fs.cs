@@ -2,413 +2,350 @@
 
 namespace Comparison {
     /// <summary>
-    /// Comparison is split into a chain of methods: CompareTitleKeys, then CompareSortKeys, then
+    /// Comparison is split into a chain of methods: CompareAuthorKeyAndArtist, then CompareSortKeys, then
     /// CompareAudioFields, then CompareMetadataTail. Each one returns the first non-zero field
     /// result and passes ties on to the next. The *WithComparer variants follow the same field
     /// order but use the supplied comparer instead of GenericComparer. Both chains must stay in the
     /// same order, or the two kinds of ordering will disagree.
     /// </summary>
     internal static class DLCProjectComparer {
-        internal static int CompareMetadataTail(global::Rocksmith2014.DLCProject.DLCProject @this, global::Rocksmith2014.DLCProject.DLCProject obj, global::Microsoft.FSharp.Core.Unit unitVar) {
-            int num = global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<global::System.TimeSpan>>(global::Microsoft.FSharp.Core.LanguagePrimitives.GenericComparer, @this.nz, obj.nz);
-            if (num < 0) {
-                return num;
+        internal static int CompareMetadataTail(global::Rocksmith2014.DLCProject.DLCProject @this, global::Rocksmith2014.DLCProject.DLCProject other, global::Microsoft.FSharp.Core.Unit unitVar) {
+            int byAudioPreviewStartTime = global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<global::System.TimeSpan>>(global::Microsoft.FSharp.Core.LanguagePrimitives.GenericComparer, @this.audioPreviewStartTime, other.audioPreviewStartTime);
+            if (byAudioPreviewStartTime < 0) {
+                return byAudioPreviewStartTime;
             }
-            if (num > 0) {
-                return num;
+            if (byAudioPreviewStartTime > 0) {
+                return byAudioPreviewStartTime;
             }
-            int num2 = global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<short>>(global::Microsoft.FSharp.Core.LanguagePrimitives.GenericComparer, @this.oa, obj.oa);
-            if (num2 < 0) {
-                return num2;
+            int byPitchShift = global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<short>>(global::Microsoft.FSharp.Core.LanguagePrimitives.GenericComparer, @this.pitchShift, other.pitchShift);
+            if (byPitchShift < 0) {
+                return byPitchShift;
             }
-            if (num2 > 0) {
-                return num2;
+            if (byPitchShift > 0) {
+                return byPitchShift;
             }
-            int num3 = global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Collections.FSharpSet<string>>(global::Microsoft.FSharp.Core.LanguagePrimitives.GenericComparer, @this.ob, obj.ob);
-            if (num3 < 0) {
-                return num3;
+            int byIgnoredIssues = global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Collections.FSharpSet<string>>(global::Microsoft.FSharp.Core.LanguagePrimitives.GenericComparer, @this.ignoredIssues, other.ignoredIssues);
+            if (byIgnoredIssues < 0) {
+                return byIgnoredIssues;
             }
-            if (num3 > 0) {
-                return num3;
+            if (byIgnoredIssues > 0) {
+                return byIgnoredIssues;
             }
-            int num4;
             global::System.Collections.IComparer comparer = global::Microsoft.FSharp.Core.LanguagePrimitives.GenericComparer;
-            global::Microsoft.FSharp.Collections.FSharpList<global::Rocksmith2014.DLCProject.Arrangement> fSharpList = @this.oc;
-            global::Microsoft.FSharp.Collections.FSharpList<global::Rocksmith2014.DLCProject.Arrangement> obj2 = obj.oc;
             // Lists compare element by element. If one list is a prefix of the other, the shorter
             // list sorts first.
-            num4 = fSharpList.CompareTo((object)obj2, comparer);
-            if (num4 < 0) {
-                return num4;
+            int byArrangements = @this.arrangements.CompareTo(other.arrangements, comparer);
+            if (byArrangements < 0) {
+                return byArrangements;
             }
-            if (num4 > 0) {
-                return num4;
+            if (byArrangements > 0) {
+                return byArrangements;
             }
-            comparer = global::Microsoft.FSharp.Core.LanguagePrimitives.GenericComparer;
-            global::Microsoft.FSharp.Collections.FSharpList<global::Rocksmith2014.Common.Manifest.Tone> fSharpList2 = @this.od;
-            global::Microsoft.FSharp.Collections.FSharpList<global::Rocksmith2014.Common.Manifest.Tone> obj3 = obj.od;
-            // od is the last tie-breaker, so its result decides the order when every earlier field
+            // tones is the last tie-breaker, so its result decides the order when every earlier field
             // is equal.
-            return fSharpList2.CompareTo((object)obj3, comparer);
+            return @this.tones.CompareTo(other.tones, comparer);
         }
-        internal static int CompareAudioFields(global::Rocksmith2014.DLCProject.DLCProject @this, global::Rocksmith2014.DLCProject.DLCProject obj, global::Microsoft.FSharp.Core.Unit unitVar) {
-            int num;
+        internal static int CompareAudioFields(global::Rocksmith2014.DLCProject.DLCProject @this, global::Rocksmith2014.DLCProject.DLCProject other, global::Microsoft.FSharp.Core.Unit unitVar) {
+            int byAlbumArtFile = string.CompareOrdinal(@this.albumArtFile, other.albumArtFile);
+            if (byAlbumArtFile < 0) {
+                return byAlbumArtFile;
+            }
+            if (byAlbumArtFile > 0) {
+                return byAlbumArtFile;
+            }
             global::System.Collections.IComparer comparer = global::Microsoft.FSharp.Core.LanguagePrimitives.GenericComparer;
-            // The comparer set on the line above is not used by this ordinal string comparison.
-            num = string.CompareOrdinal(@this.nv, obj.nv);
-            if (num < 0) {
-                return num;
+            int byAudioFile = @this.audioFile.CompareTo(other.audioFile, comparer);
+            if (byAudioFile < 0) {
+                return byAudioFile;
             }
-            if (num > 0) {
-                return num;
+            if (byAudioFile > 0) {
+                return byAudioFile;
             }
-            comparer = global::Microsoft.FSharp.Core.LanguagePrimitives.GenericComparer;
-            int num2;
-            global::Rocksmith2014.Common.AudioFile audioFile = @this.nw;
-            global::Rocksmith2014.Common.AudioFile obj2 = obj.nw;
-            num2 = audioFile.CompareTo((object)obj2, comparer);
-            if (num2 < 0) {
-                return num2;
+            int byAudioFileLength = global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<global::System.TimeSpan>>(global::Microsoft.FSharp.Core.LanguagePrimitives.GenericComparer, @this.audioFileLength, other.audioFileLength);
+            if (byAudioFileLength < 0) {
+                return byAudioFileLength;
             }
-            if (num2 > 0) {
-                return num2;
+            if (byAudioFileLength > 0) {
+                return byAudioFileLength;
             }
-            int num3 = global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<global::System.TimeSpan>>(global::Microsoft.FSharp.Core.LanguagePrimitives.GenericComparer, @this.nx, obj.nx);
-            if (num3 < 0) {
-                return num3;
+            int byAudioPreviewFile = @this.audioPreviewFile.CompareTo(other.audioPreviewFile, comparer);
+            if (byAudioPreviewFile < 0) {
+                return byAudioPreviewFile;
             }
-            if (num3 > 0) {
-                return num3;
+            if (byAudioPreviewFile > 0) {
+                return byAudioPreviewFile;
             }
-            comparer = global::Microsoft.FSharp.Core.LanguagePrimitives.GenericComparer;
-            audioFile = @this.ny;
-            obj2 = obj.ny;
-            int num4 = audioFile.CompareTo((object)obj2, comparer);
-            if (num4 < 0) {
-                return num4;
-            }
-            if (num4 > 0) {
-                return num4;
-            }
-            return CompareMetadataTail(@this, obj, null);
+            return CompareMetadataTail(@this, other, null);
         }
-        internal static int CompareSortKeys(global::Rocksmith2014.DLCProject.DLCProject @this, global::Rocksmith2014.DLCProject.DLCProject obj, global::Microsoft.FSharp.Core.Unit unitVar) {
-            int num = global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<string>>(global::Microsoft.FSharp.Core.LanguagePrimitives.GenericComparer, @this.nq, obj.nq);
-            if (num < 0) {
-                return num;
+        internal static int CompareSortKeys(global::Rocksmith2014.DLCProject.DLCProject @this, global::Rocksmith2014.DLCProject.DLCProject other, global::Microsoft.FSharp.Core.Unit unitVar) {
+            int byJapaneseTitle = global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<string>>(global::Microsoft.FSharp.Core.LanguagePrimitives.GenericComparer, @this.japaneseTitle, other.japaneseTitle);
+            if (byJapaneseTitle < 0) {
+                return byJapaneseTitle;
             }
-            if (num > 0) {
-                return num;
+            if (byJapaneseTitle > 0) {
+                return byJapaneseTitle;
             }
-            int num2;
             global::System.Collections.IComparer comparer = global::Microsoft.FSharp.Core.LanguagePrimitives.GenericComparer;
-            global::Rocksmith2014.DLCProject.SortableString sortableString = @this.nr;
-            global::Rocksmith2014.DLCProject.SortableString obj2 = obj.nr;
-            num2 = sortableString.CompareTo((object)obj2, comparer);
-            if (num2 < 0) {
-                return num2;
+            int byTitle = @this.title.CompareTo(other.title, comparer);
+            if (byTitle < 0) {
+                return byTitle;
             }
-            if (num2 > 0) {
-                return num2;
+            if (byTitle > 0) {
+                return byTitle;
             }
-            comparer = global::Microsoft.FSharp.Core.LanguagePrimitives.GenericComparer;
-            sortableString = @this.nt;
-            obj2 = obj.nt;
-            int num3 = sortableString.CompareTo((object)obj2, comparer);
-            if (num3 < 0) {
-                return num3;
+            int byAlbumName = @this.albumName.CompareTo(other.albumName, comparer);
+            if (byAlbumName < 0) {
+                return byAlbumName;
             }
-            if (num3 > 0) {
-                return num3;
+            if (byAlbumName > 0) {
+                return byAlbumName;
             }
-            comparer = global::Microsoft.FSharp.Core.LanguagePrimitives.GenericComparer;
-            int num4;
-            int num5 = @this.nu;
-            int num6 = obj.nu;
-            // This yields exactly -1, 0 or 1, and avoids the overflow that num5 - num6 could cause
+            int year = @this.year;
+            int otherYear = other.year;
+            // This yields exactly -1, 0 or 1, and avoids the overflow that year - otherYear could cause
             // near the int limits.
-            num4 = ((num5 > num6) ? 1 : 0) - ((num5 < num6) ? 1 : 0);
-            if (num4 < 0) {
-                return num4;
+            int byYear = ((year > otherYear) ? 1 : 0) - ((year < otherYear) ? 1 : 0);
+            if (byYear < 0) {
+                return byYear;
             }
-            if (num4 > 0) {
-                return num4;
+            if (byYear > 0) {
+                return byYear;
             }
-            return CompareAudioFields(@this, obj, null);
+            return CompareAudioFields(@this, other, null);
         }
         /// <summary>
-        /// This is the entry point of the comparison chain, with field order nm, nn, no, np. A None
+        /// This is the entry point of the comparison chain, with field order author, dlcKey, artistName, japaneseArtistName. A None
         /// option sorts before Some.
         /// </summary>
-        internal static int CompareTitleKeys(global::Rocksmith2014.DLCProject.DLCProject @this, global::Rocksmith2014.DLCProject.DLCProject obj, global::Microsoft.FSharp.Core.Unit unitVar) {
-            int num = global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<string>>(global::Microsoft.FSharp.Core.LanguagePrimitives.GenericComparer, @this.nm, obj.nm);
-            if (num < 0) {
-                return num;
+        internal static int CompareAuthorKeyAndArtist(global::Rocksmith2014.DLCProject.DLCProject @this, global::Rocksmith2014.DLCProject.DLCProject other, global::Microsoft.FSharp.Core.Unit unitVar) {
+            int byAuthor = global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<string>>(global::Microsoft.FSharp.Core.LanguagePrimitives.GenericComparer, @this.author, other.author);
+            if (byAuthor < 0) {
+                return byAuthor;
             }
-            if (num > 0) {
-                return num;
+            if (byAuthor > 0) {
+                return byAuthor;
             }
-            int num2;
+            // dlcKey is compared ordinally, so the result is culture-independent and case-sensitive.
+            int byDlcKey = string.CompareOrdinal(@this.dlcKey, other.dlcKey);
+            if (byDlcKey < 0) {
+                return byDlcKey;
+            }
+            if (byDlcKey > 0) {
+                return byDlcKey;
+            }
             global::System.Collections.IComparer comparer = global::Microsoft.FSharp.Core.LanguagePrimitives.GenericComparer;
-            // nn is compared ordinally, so the result is culture-independent and case-sensitive.
-            num2 = string.CompareOrdinal(@this.nn, obj.nn);
-            if (num2 < 0) {
-                return num2;
+            int byArtistName = @this.artistName.CompareTo(other.artistName, comparer);
+            if (byArtistName < 0) {
+                return byArtistName;
             }
-            if (num2 > 0) {
-                return num2;
+            if (byArtistName > 0) {
+                return byArtistName;
             }
-            comparer = global::Microsoft.FSharp.Core.LanguagePrimitives.GenericComparer;
-            int num3;
-            global::Rocksmith2014.DLCProject.SortableString sortableString = @this.no;
-            global::Rocksmith2014.DLCProject.SortableString obj2 = obj.no;
-            num3 = sortableString.CompareTo((object)obj2, comparer);
-            if (num3 < 0) {
-                return num3;
+            int byJapaneseArtistName = global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<string>>(global::Microsoft.FSharp.Core.LanguagePrimitives.GenericComparer, @this.japaneseArtistName, other.japaneseArtistName);
+            if (byJapaneseArtistName < 0) {
+                return byJapaneseArtistName;
             }
-            if (num3 > 0) {
-                return num3;
+            if (byJapaneseArtistName > 0) {
+                return byJapaneseArtistName;
             }
-            int num4 = global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<string>>(global::Microsoft.FSharp.Core.LanguagePrimitives.GenericComparer, @this.np, obj.np);
-            if (num4 < 0) {
-                return num4;
-            }
-            if (num4 > 0) {
-                return num4;
-            }
-            return CompareSortKeys(@this, obj, null);
+            return CompareSortKeys(@this, other, null);
         }
         /// <summary>
         /// The comparer passed in as comp is forwarded unchanged to every nested option, set and
         /// list comparison.
         /// </summary>
-        internal static int CompareMetadataTailWithComparer(global::System.Collections.IComparer comp, global::Rocksmith2014.DLCProject.DLCProject @this, global::Rocksmith2014.DLCProject.DLCProject objTemp, global::Microsoft.FSharp.Core.Unit unitVar) {
-            int num = global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<global::System.TimeSpan>>(comp, @this.nz, objTemp.nz);
-            if (num < 0) {
-                return num;
+        internal static int CompareMetadataTailWithComparer(global::System.Collections.IComparer comp, global::Rocksmith2014.DLCProject.DLCProject @this, global::Rocksmith2014.DLCProject.DLCProject other, global::Microsoft.FSharp.Core.Unit unitVar) {
+            int byAudioPreviewStartTime = global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<global::System.TimeSpan>>(comp, @this.audioPreviewStartTime, other.audioPreviewStartTime);
+            if (byAudioPreviewStartTime < 0) {
+                return byAudioPreviewStartTime;
             }
-            if (num > 0) {
-                return num;
+            if (byAudioPreviewStartTime > 0) {
+                return byAudioPreviewStartTime;
             }
-            int num2 = global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<short>>(comp, @this.oa, objTemp.oa);
-            if (num2 < 0) {
-                return num2;
+            int byPitchShift = global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<short>>(comp, @this.pitchShift, other.pitchShift);
+            if (byPitchShift < 0) {
+                return byPitchShift;
             }
-            if (num2 > 0) {
-                return num2;
+            if (byPitchShift > 0) {
+                return byPitchShift;
             }
-            int num3 = global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Collections.FSharpSet<string>>(comp, @this.ob, objTemp.ob);
-            if (num3 < 0) {
-                return num3;
+            int byIgnoredIssues = global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Collections.FSharpSet<string>>(comp, @this.ignoredIssues, other.ignoredIssues);
+            if (byIgnoredIssues < 0) {
+                return byIgnoredIssues;
             }
-            if (num3 > 0) {
-                return num3;
+            if (byIgnoredIssues > 0) {
+                return byIgnoredIssues;
             }
-            int num4;
-            global::Microsoft.FSharp.Collections.FSharpList<global::Rocksmith2014.DLCProject.Arrangement> fSharpList = @this.oc;
-            global::Microsoft.FSharp.Collections.FSharpList<global::Rocksmith2014.DLCProject.Arrangement> obj = objTemp.oc;
-            num4 = fSharpList.CompareTo((object)obj, comp);
-            if (num4 < 0) {
-                return num4;
+            int byArrangements = @this.arrangements.CompareTo(other.arrangements, comp);
+            if (byArrangements < 0) {
+                return byArrangements;
             }
-            if (num4 > 0) {
-                return num4;
+            if (byArrangements > 0) {
+                return byArrangements;
             }
-            global::Microsoft.FSharp.Collections.FSharpList<global::Rocksmith2014.Common.Manifest.Tone> fSharpList2 = @this.od;
-            global::Microsoft.FSharp.Collections.FSharpList<global::Rocksmith2014.Common.Manifest.Tone> obj2 = objTemp.od;
-            return fSharpList2.CompareTo((object)obj2, comp);
+            return @this.tones.CompareTo(other.tones, comp);
         }
-        internal static int CompareAudioFieldsWithComparer(global::System.Collections.IComparer comp, global::Rocksmith2014.DLCProject.DLCProject @this, global::Rocksmith2014.DLCProject.DLCProject objTemp, global::Microsoft.FSharp.Core.Unit unitVar) {
-            int num = string.CompareOrdinal(@this.nv, objTemp.nv);
-            if (num < 0) {
-                return num;
+        internal static int CompareAudioFieldsWithComparer(global::System.Collections.IComparer comp, global::Rocksmith2014.DLCProject.DLCProject @this, global::Rocksmith2014.DLCProject.DLCProject other, global::Microsoft.FSharp.Core.Unit unitVar) {
+            int byAlbumArtFile = string.CompareOrdinal(@this.albumArtFile, other.albumArtFile);
+            if (byAlbumArtFile < 0) {
+                return byAlbumArtFile;
             }
-            if (num > 0) {
-                return num;
+            if (byAlbumArtFile > 0) {
+                return byAlbumArtFile;
             }
-            int num2;
-            global::Rocksmith2014.Common.AudioFile audioFile = @this.nw;
-            global::Rocksmith2014.Common.AudioFile obj = objTemp.nw;
-            num2 = audioFile.CompareTo((object)obj, comp);
-            if (num2 < 0) {
-                return num2;
+            int byAudioFile = @this.audioFile.CompareTo(other.audioFile, comp);
+            if (byAudioFile < 0) {
+                return byAudioFile;
             }
-            if (num2 > 0) {
-                return num2;
+            if (byAudioFile > 0) {
+                return byAudioFile;
             }
-            int num3 = global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<global::System.TimeSpan>>(comp, @this.nx, objTemp.nx);
-            if (num3 < 0) {
-                return num3;
+            int byAudioFileLength = global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<global::System.TimeSpan>>(comp, @this.audioFileLength, other.audioFileLength);
+            if (byAudioFileLength < 0) {
+                return byAudioFileLength;
             }
-            if (num3 > 0) {
-                return num3;
+            if (byAudioFileLength > 0) {
+                return byAudioFileLength;
             }
-            audioFile = @this.ny;
-            obj = objTemp.ny;
-            int num4 = audioFile.CompareTo((object)obj, comp);
-            if (num4 < 0) {
-                return num4;
+            int byAudioPreviewFile = @this.audioPreviewFile.CompareTo(other.audioPreviewFile, comp);
+            if (byAudioPreviewFile < 0) {
+                return byAudioPreviewFile;
             }
-            if (num4 > 0) {
-                return num4;
+            if (byAudioPreviewFile > 0) {
+                return byAudioPreviewFile;
             }
-            return CompareMetadataTailWithComparer(comp, @this, objTemp, null);
+            return CompareMetadataTailWithComparer(comp, @this, other, null);
         }
-        internal static int CompareSortKeysWithComparer(global::System.Collections.IComparer comp, global::Rocksmith2014.DLCProject.DLCProject @this, global::Rocksmith2014.DLCProject.DLCProject objTemp, global::Microsoft.FSharp.Core.Unit unitVar) {
-            int num = global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<string>>(comp, @this.nq, objTemp.nq);
-            if (num < 0) {
-                return num;
+        internal static int CompareSortKeysWithComparer(global::System.Collections.IComparer comp, global::Rocksmith2014.DLCProject.DLCProject @this, global::Rocksmith2014.DLCProject.DLCProject other, global::Microsoft.FSharp.Core.Unit unitVar) {
+            int byJapaneseTitle = global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<string>>(comp, @this.japaneseTitle, other.japaneseTitle);
+            if (byJapaneseTitle < 0) {
+                return byJapaneseTitle;
             }
-            if (num > 0) {
-                return num;
+            if (byJapaneseTitle > 0) {
+                return byJapaneseTitle;
             }
-            int num2;
-            global::Rocksmith2014.DLCProject.SortableString sortableString = @this.nr;
-            global::Rocksmith2014.DLCProject.SortableString obj = objTemp.nr;
-            num2 = sortableString.CompareTo((object)obj, comp);
-            if (num2 < 0) {
-                return num2;
+            int byTitle = @this.title.CompareTo(other.title, comp);
+            if (byTitle < 0) {
+                return byTitle;
             }
-            if (num2 > 0) {
-                return num2;
+            if (byTitle > 0) {
+                return byTitle;
             }
-            sortableString = @this.nt;
-            obj = objTemp.nt;
-            int num3 = sortableString.CompareTo((object)obj, comp);
-            if (num3 < 0) {
-                return num3;
+            int byAlbumName = @this.albumName.CompareTo(other.albumName, comp);
+            if (byAlbumName < 0) {
+                return byAlbumName;
             }
-            if (num3 > 0) {
-                return num3;
+            if (byAlbumName > 0) {
+                return byAlbumName;
             }
-            int num4;
-            int num5 = @this.nu;
-            int num6 = objTemp.nu;
-            num4 = ((num5 > num6) ? 1 : 0) - ((num5 < num6) ? 1 : 0);
-            if (num4 < 0) {
-                return num4;
+            int year = @this.year;
+            int otherYear = other.year;
+            int byYear = ((year > otherYear) ? 1 : 0) - ((year < otherYear) ? 1 : 0);
+            if (byYear < 0) {
+                return byYear;
             }
-            if (num4 > 0) {
-                return num4;
+            if (byYear > 0) {
+                return byYear;
             }
-            return CompareAudioFieldsWithComparer(comp, @this, objTemp, null);
+            return CompareAudioFieldsWithComparer(comp, @this, other, null);
         }
-        internal static int CompareTitleKeysWithComparer(global::System.Collections.IComparer comp, global::Rocksmith2014.DLCProject.DLCProject @this, global::Rocksmith2014.DLCProject.DLCProject objTemp, global::Microsoft.FSharp.Core.Unit unitVar) {
-            int num = global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<string>>(comp, @this.nm, objTemp.nm);
-            if (num < 0) {
-                return num;
+        internal static int CompareAuthorKeyAndArtistWithComparer(global::System.Collections.IComparer comp, global::Rocksmith2014.DLCProject.DLCProject @this, global::Rocksmith2014.DLCProject.DLCProject other, global::Microsoft.FSharp.Core.Unit unitVar) {
+            int byAuthor = global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<string>>(comp, @this.author, other.author);
+            if (byAuthor < 0) {
+                return byAuthor;
             }
-            if (num > 0) {
-                return num;
+            if (byAuthor > 0) {
+                return byAuthor;
             }
-            int num2 = string.CompareOrdinal(@this.nn, objTemp.nn);
-            if (num2 < 0) {
-                return num2;
+            int byDlcKey = string.CompareOrdinal(@this.dlcKey, other.dlcKey);
+            if (byDlcKey < 0) {
+                return byDlcKey;
             }
-            if (num2 > 0) {
-                return num2;
+            if (byDlcKey > 0) {
+                return byDlcKey;
             }
-            int num3;
-            global::Rocksmith2014.DLCProject.SortableString sortableString = @this.no;
-            global::Rocksmith2014.DLCProject.SortableString obj = objTemp.no;
-            num3 = sortableString.CompareTo((object)obj, comp);
-            if (num3 < 0) {
-                return num3;
+            int byArtistName = @this.artistName.CompareTo(other.artistName, comp);
+            if (byArtistName < 0) {
+                return byArtistName;
             }
-            if (num3 > 0) {
-                return num3;
+            if (byArtistName > 0) {
+                return byArtistName;
             }
-            int num4 = global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<string>>(comp, @this.np, objTemp.np);
-            if (num4 < 0) {
-                return num4;
+            int byJapaneseArtistName = global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<string>>(comp, @this.japaneseArtistName, other.japaneseArtistName);
+            if (byJapaneseArtistName < 0) {
+                return byJapaneseArtistName;
             }
-            if (num4 > 0) {
-                return num4;
+            if (byJapaneseArtistName > 0) {
+                return byJapaneseArtistName;
             }
-            return CompareSortKeysWithComparer(comp, @this, objTemp, null);
+            return CompareSortKeysWithComparer(comp, @this, other, null);
         }
         /// <summary>
         /// Combines every field, from the last one to the first, into a single hash using the same
         /// seed constant and shift-mix step. The fields used are the same ones that comparison and
-        /// equality look at, plus nl. Records that compare equal must hash equal, so any field
+        /// equality look at, plus version. Records that compare equal must hash equal, so any field
         /// added to equality also has to be added here.
         /// </summary>
         internal static int ComputeHash(global::System.Collections.IEqualityComparer comp, global::Rocksmith2014.DLCProject.DLCProject @this, global::Microsoft.FSharp.Core.Unit unitVar) {
-            int num = 0;
-            // Each step works as seed + fieldHash + (num << 6) + (num >> 2). The int arithmetic is
+            int hash = 0;
+            // Each step works as seed + fieldHash + (hash << 6) + (hash >> 2). The int arithmetic is
             // allowed to wrap, so an overflow never throws.
-            num = -1640531527 + (@this.od.GetHashCode(comp) + ((num << 6) + (num >> 2)));
-            num = -1640531527 + (@this.oc.GetHashCode(comp) + ((num << 6) + (num >> 2)));
-            num = -1640531527 + (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<global::Microsoft.FSharp.Collections.FSharpSet<string>>(comp, @this.ob) + ((num << 6) + (num >> 2)));
-            num = -1640531527 + (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<short>>(comp, @this.oa) + ((num << 6) + (num >> 2)));
-            num = -1640531527 + (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<global::System.TimeSpan>>(comp, @this.nz) + ((num << 6) + (num >> 2)));
-            num = -1640531527 + (@this.ny.GetHashCode(comp) + ((num << 6) + (num >> 2)));
-            num = -1640531527 + (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<global::System.TimeSpan>>(comp, @this.nx) + ((num << 6) + (num >> 2)));
-            num = -1640531527 + (@this.nw.GetHashCode(comp) + ((num << 6) + (num >> 2)));
+            hash = -1640531527 + (@this.tones.GetHashCode(comp) + ((hash << 6) + (hash >> 2)));
+            hash = -1640531527 + (@this.arrangements.GetHashCode(comp) + ((hash << 6) + (hash >> 2)));
+            hash = -1640531527 + (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<global::Microsoft.FSharp.Collections.FSharpSet<string>>(comp, @this.ignoredIssues) + ((hash << 6) + (hash >> 2)));
+            hash = -1640531527 + (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<short>>(comp, @this.pitchShift) + ((hash << 6) + (hash >> 2)));
+            hash = -1640531527 + (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<global::System.TimeSpan>>(comp, @this.audioPreviewStartTime) + ((hash << 6) + (hash >> 2)));
+            hash = -1640531527 + (@this.audioPreviewFile.GetHashCode(comp) + ((hash << 6) + (hash >> 2)));
+            hash = -1640531527 + (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<global::System.TimeSpan>>(comp, @this.audioFileLength) + ((hash << 6) + (hash >> 2)));
+            hash = -1640531527 + (@this.audioFile.GetHashCode(comp) + ((hash << 6) + (hash >> 2)));
             // A null string hashes to 0 here instead of throwing.
-            int num2 = -1640531527;
-            string text = @this.nv;
-            int num3;
+            string text = @this.albumArtFile;
+            int fieldHash;
             if (text == null) {
-                num3 = 0;
+                fieldHash = 0;
             } else {
-                object obj = text;
-                num3 = ((object)obj).GetHashCode();
+                fieldHash = text.GetHashCode();
             }
-            num = num2 + (num3 + ((num << 6) + (num >> 2)));
-            num = -1640531527 + (@this.nu + ((num << 6) + (num >> 2)));
-            num = -1640531527 + (@this.nt.GetHashCode(comp) + ((num << 6) + (num >> 2)));
-            num = -1640531527 + (@this.nr.GetHashCode(comp) + ((num << 6) + (num >> 2)));
-            num = -1640531527 + (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<string>>(comp, @this.nq) + ((num << 6) + (num >> 2)));
-            num = -1640531527 + (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<string>>(comp, @this.np) + ((num << 6) + (num >> 2)));
-            num = -1640531527 + (@this.no.GetHashCode(comp) + ((num << 6) + (num >> 2)));
-            int num4 = -1640531527;
-            text = @this.nn;
-            int num5;
+            hash = -1640531527 + (fieldHash + ((hash << 6) + (hash >> 2)));
+            hash = -1640531527 + (@this.year + ((hash << 6) + (hash >> 2)));
+            hash = -1640531527 + (@this.albumName.GetHashCode(comp) + ((hash << 6) + (hash >> 2)));
+            hash = -1640531527 + (@this.title.GetHashCode(comp) + ((hash << 6) + (hash >> 2)));
+            hash = -1640531527 + (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<string>>(comp, @this.japaneseTitle) + ((hash << 6) + (hash >> 2)));
+            hash = -1640531527 + (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<string>>(comp, @this.japaneseArtistName) + ((hash << 6) + (hash >> 2)));
+            hash = -1640531527 + (@this.artistName.GetHashCode(comp) + ((hash << 6) + (hash >> 2)));
+            text = @this.dlcKey;
             if (text == null) {
-                num5 = 0;
+                fieldHash = 0;
             } else {
-                object obj = text;
-                num5 = ((object)obj).GetHashCode();
+                fieldHash = text.GetHashCode();
             }
-            num = num4 + (num5 + ((num << 6) + (num >> 2)));
-            // nm and nl are the final inputs to the hash. nl has no counterpart in the comparison
-            // chain that starts at nm, so it can only affect this hash.
-            num = -1640531527 + (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<string>>(comp, @this.nm) + ((num << 6) + (num >> 2)));
-            int num6 = -1640531527;
-            text = @this.nl;
-            int num7;
+            hash = -1640531527 + (fieldHash + ((hash << 6) + (hash >> 2)));
+            // author and version are the final inputs to the hash. version has no counterpart in the comparison
+            // chain that starts at author, so it can only affect this hash.
+            hash = -1640531527 + (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<string>>(comp, @this.author) + ((hash << 6) + (hash >> 2)));
+            text = @this.version;
             if (text == null) {
-                num7 = 0;
+                fieldHash = 0;
             } else {
-                object obj = text;
-                num7 = ((object)obj).GetHashCode();
+                fieldHash = text.GetHashCode();
             }
-            num = num6 + (num7 + ((num << 6) + (num >> 2)));
-            return num;
+            hash = -1640531527 + (fieldHash + ((hash << 6) + (hash >> 2)));
+            return hash;
         }
         /// <summary>
         /// This is the second half of the equality chain, reached only after the sort-key fields
         /// have matched. It checks the audio fields first and then the metadata lists, stopping at
         /// the first difference.
         /// </summary>
-        internal static bool EqualsAudioFieldsWithComparer(global::Rocksmith2014.DLCProject.DLCProject @this, global::Rocksmith2014.DLCProject.DLCProject obj, global::System.Collections.IEqualityComparer comp, global::Microsoft.FSharp.Core.Unit unitVar) {
-            global::Rocksmith2014.Common.AudioFile audioFile = @this.nw;
-            global::Rocksmith2014.Common.AudioFile obj2 = obj.nw;
-            if (audioFile.Equals((object)obj2, comp)) {
-                if (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<global::System.TimeSpan>>(comp, @this.nx, obj.nx)) {
-                    audioFile = @this.ny;
-                    obj2 = obj.ny;
-                    if (audioFile.Equals((object)obj2, comp)) {
-                        if (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<global::System.TimeSpan>>(comp, @this.nz, obj.nz)) {
-                            if (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<short>>(comp, @this.oa, obj.oa)) {
-                                if (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<global::Microsoft.FSharp.Collections.FSharpSet<string>>(comp, @this.ob, obj.ob)) {
-                                    global::Microsoft.FSharp.Collections.FSharpList<global::Rocksmith2014.DLCProject.Arrangement> fSharpList = @this.oc;
-                                    global::Microsoft.FSharp.Collections.FSharpList<global::Rocksmith2014.DLCProject.Arrangement> obj3 = obj.oc;
-                                    if (fSharpList.Equals((object)obj3, comp)) {
-                                        global::Microsoft.FSharp.Collections.FSharpList<global::Rocksmith2014.Common.Manifest.Tone> fSharpList2 = @this.od;
-                                        global::Microsoft.FSharp.Collections.FSharpList<global::Rocksmith2014.Common.Manifest.Tone> obj4 = obj.od;
-                                        return fSharpList2.Equals((object)obj4, comp);
+        internal static bool EqualsAudioFieldsWithComparer(global::Rocksmith2014.DLCProject.DLCProject @this, global::Rocksmith2014.DLCProject.DLCProject other, global::System.Collections.IEqualityComparer comp, global::Microsoft.FSharp.Core.Unit unitVar) {
+            if (@this.audioFile.Equals(other.audioFile, comp)) {
+                if (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<global::System.TimeSpan>>(comp, @this.audioFileLength, other.audioFileLength)) {
+                    if (@this.audioPreviewFile.Equals(other.audioPreviewFile, comp)) {
+                        if (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<global::System.TimeSpan>>(comp, @this.audioPreviewStartTime, other.audioPreviewStartTime)) {
+                            if (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<short>>(comp, @this.pitchShift, other.pitchShift)) {
+                                if (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<global::Microsoft.FSharp.Collections.FSharpSet<string>>(comp, @this.ignoredIssues, other.ignoredIssues)) {
+                                    if (@this.arrangements.Equals((object)other.arrangements, comp)) {
+                                        return @this.tones.Equals((object)other.tones, comp);
                                     }
                                     return false;
                                 }
@@ -425,27 +362,21 @@ namespace Comparison {
             return false;
         }
         /// <summary>
-        /// Checks fields from nn through nv, then moves on to the audio fields. nm is not checked
+        /// Checks fields from dlcKey through albumArtFile, then moves on to the audio fields. author is not checked
         /// by this method or by EqualsAudioFieldsWithComparer.
         /// </summary>
-        internal static bool EqualsSortKeysWithComparer(global::Rocksmith2014.DLCProject.DLCProject @this, global::Rocksmith2014.DLCProject.DLCProject obj, global::System.Collections.IEqualityComparer comp, global::Microsoft.FSharp.Core.Unit unitVar) {
+        internal static bool EqualsSortKeysWithComparer(global::Rocksmith2014.DLCProject.DLCProject @this, global::Rocksmith2014.DLCProject.DLCProject other, global::System.Collections.IEqualityComparer comp, global::Microsoft.FSharp.Core.Unit unitVar) {
             // string.Equals treats two nulls as equal and returns false when only one side is
             // null.
-            if (string.Equals(@this.nn, obj.nn)) {
-                global::Rocksmith2014.DLCProject.SortableString sortableString = @this.no;
-                global::Rocksmith2014.DLCProject.SortableString obj2 = obj.no;
-                if (sortableString.Equals(obj2, comp)) {
-                    if (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<string>>(comp, @this.np, obj.np)) {
-                        if (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<string>>(comp, @this.nq, obj.nq)) {
-                            sortableString = @this.nr;
-                            obj2 = obj.nr;
-                            if (sortableString.Equals(obj2, comp)) {
-                                sortableString = @this.nt;
-                                obj2 = obj.nt;
-                                if (sortableString.Equals(obj2, comp)) {
-                                    if (@this.nu == obj.nu) {
-                                        if (string.Equals(@this.nv, obj.nv)) {
-                                            return EqualsAudioFieldsWithComparer(@this, obj, comp, unitVar);
+            if (string.Equals(@this.dlcKey, other.dlcKey)) {
+                if (@this.artistName.Equals(other.artistName, comp)) {
+                    if (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<string>>(comp, @this.japaneseArtistName, other.japaneseArtistName)) {
+                        if (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<string>>(comp, @this.japaneseTitle, other.japaneseTitle)) {
+                            if (@this.title.Equals(other.title, comp)) {
+                                if (@this.albumName.Equals(other.albumName, comp)) {
+                                    if (@this.year == other.year) {
+                                        if (string.Equals(@this.albumArtFile, other.albumArtFile)) {
+                                            return EqualsAudioFieldsWithComparer(@this, other, comp, unitVar);
                                         }
                                         return false;
                                     }
@@ -464,22 +395,22 @@ namespace Comparison {
             return false;
         }
         /// <summary>
-        /// Structural equality begins at nu and covers only the fields from nu through od. The
+        /// Structural equality begins at year and covers only the fields from year through tones. The
         /// earlier title and sort fields are not checked here.
         /// </summary>
-        internal static bool EqualsStructural(global::Rocksmith2014.DLCProject.DLCProject @this, global::Rocksmith2014.DLCProject.DLCProject obj, global::Microsoft.FSharp.Core.Unit unitVar) {
-            if (@this.nu == obj.nu) {
-                if (string.Equals(@this.nv, obj.nv)) {
-                    if (@this.nw.Equals((object)obj.nw)) {
+        internal static bool EqualsStructural(global::Rocksmith2014.DLCProject.DLCProject @this, global::Rocksmith2014.DLCProject.DLCProject other, global::Microsoft.FSharp.Core.Unit unitVar) {
+            if (@this.year == other.year) {
+                if (string.Equals(@this.albumArtFile, other.albumArtFile)) {
+                    if (@this.audioFile.Equals(other.audioFile)) {
                         // The ER form of equality follows F# rules, under which NaN equals NaN
                         // inside nested values.
-                        if (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<global::System.TimeSpan>>(@this.nx, obj.nx)) {
-                            if (@this.ny.Equals((object)obj.ny)) {
-                                if (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<global::System.TimeSpan>>(@this.nz, obj.nz)) {
-                                    if (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<short>>(@this.oa, obj.oa)) {
-                                        if (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<global::Microsoft.FSharp.Collections.FSharpSet<string>>(@this.ob, obj.ob)) {
-                                            if (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<global::Microsoft.FSharp.Collections.FSharpList<global::Rocksmith2014.DLCProject.Arrangement>>(@this.oc, obj.oc)) {
-                                                return global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<global::Microsoft.FSharp.Collections.FSharpList<global::Rocksmith2014.Common.Manifest.Tone>>(@this.od, obj.od);
+                        if (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<global::System.TimeSpan>>(@this.audioFileLength, other.audioFileLength)) {
+                            if (@this.audioPreviewFile.Equals(other.audioPreviewFile)) {
+                                if (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<global::System.TimeSpan>>(@this.audioPreviewStartTime, other.audioPreviewStartTime)) {
+                                    if (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<short>>(@this.pitchShift, other.pitchShift)) {
+                                        if (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<global::Microsoft.FSharp.Collections.FSharpSet<string>>(@this.ignoredIssues, other.ignoredIssues)) {
+                                            if (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<global::Microsoft.FSharp.Collections.FSharpList<global::Rocksmith2014.DLCProject.Arrangement>>(@this.arrangements, other.arrangements)) {
+                                                return global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<global::Microsoft.FSharp.Collections.FSharpList<global::Rocksmith2014.Common.Manifest.Tone>>(@this.tones, other.tones);
                                             }
                                             return false;
                                         }
@@ -520,11 +451,8 @@ namespace Rocksmith2014.DLCProject {
         /// uses the F# "input must be non-negative" text.
         /// </summary>
         internal static string randomChars(int count) {
-            string text;
             if (count < 0) {
-                object[] args = new object[3] { global::Microsoft.FSharp.Core.LanguagePrimitives.ErrorStrings.InputMustBeNonNegativeString, "count", count };
-                text = string.Format("{0}\n{1} = {2}", args);
-                throw new global::System.ArgumentException(text, "count");
+                throw new global::System.ArgumentException(string.Format("{0}\n{1} = {2}", new object[3] { global::Microsoft.FSharp.Core.LanguagePrimitives.ErrorStrings.InputMustBeNonNegativeString, "count", count }), "count");
             }
             // The array length is count, which the check above has already shown to be
             // non-negative, so the loop runs exactly count times.
@@ -548,7 +476,7 @@ namespace Rocksmith2014.DLCProject {
             // at least 5 characters. For example, a 3-character key gets 2 random letters
             // appended, while a key of 5 or more characters is returned unchanged. Because of that
             // padding, two calls with the same short inputs can return different keys.
-            return (text.Length < 5) ? (text + global::Rocksmith2014.DLCProject.DLCKey.randomChars(5 - text.Length)) : text;
+            return (text.Length < MinimumLength) ? (text + global::Rocksmith2014.DLCProject.DLCKey.randomChars(MinimumLength - text.Length)) : text;
         }
     }
 }
