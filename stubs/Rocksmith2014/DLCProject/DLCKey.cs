@@ -1,5 +1,5 @@
 // Stand-in for Rocksmith2014.DLCProject: the parts a DLC key is made of. The rest of DLCKey is in
-// 006_Comparison/src/DLCProject.fs.cs.
+// Comparison/src/DLCProject.fs.cs.
 namespace Rocksmith2014.DLCProject;
 
 public static partial class DLCKey
