@@ -155,6 +155,8 @@ public class SharedData : ObservableObject
     /// </summary>
     public async Task<bool> SaveSongCollectionToFileAsync(bool allowEmpty = false)
     {
+        await _saveLock.WaitAsync().ConfigureAwait(false);
+
         // Snapshot under the shared reader lock first: serializing the live ObservableCollection
         // concurrently with an importer merge throws InvalidOperationException.
         _collectionLock.EnterReadLock();
@@ -167,12 +169,10 @@ public class SharedData : ObservableObject
         // loss. Callers that genuinely intend an empty save opt in explicitly.
         if (snapshot.Count == 0 && !allowEmpty)
         {
+            _saveLock.Release();
             return false;
         }
 
-        // The empty check runs before this wait, so a refused empty save never queues behind
-        // another save.
-        await _saveLock.WaitAsync().ConfigureAwait(false);
         try
         {
             string version = LoadedSongCollectionVersion == "0" ? "0.1.4" : LoadedSongCollectionVersion;
